@@ -1,0 +1,6 @@
+namespace TubeBase.Converter
+{
+    public class DistortionMillimeterPerPixel : IResolution
+    {
+    }
+}

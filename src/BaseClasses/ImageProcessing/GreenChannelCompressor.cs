@@ -1,0 +1,17 @@
+namespace TubeBase.ImageProcessing
+{
+    /// <summary>Task-объект для компресии зеленого канала цвета у RGB-32 изображения</summary>
+    public class GreenChannelCompressor : BaseChannelCompressor
+    {
+        /// <inheritdoc />
+        public override unsafe void Compress(uint sourceValue0, uint sourceValue1, uint sourceValue2, uint sourceValue3, uint* targetImagePointer)
+        {
+            uint rVal = ((sourceValue3 >> 8) & 0xFF) << 24;
+            rVal |= ((sourceValue2 >> 8) & 0xFF) << 16;
+            rVal |= ((sourceValue1 >> 8) & 0xFF) << 8;
+            rVal |= ((sourceValue0 >> 8) & 0xFF);
+
+            *targetImagePointer = rVal;
+        }
+    }
+}

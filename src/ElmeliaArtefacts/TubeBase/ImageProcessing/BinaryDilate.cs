@@ -1,0 +1,56 @@
+using System;
+
+namespace TubeBase.ImageProcessing
+{
+    /// <summary>
+    /// Binary dilate image processing task
+    /// </summary>
+    public class BinaryDilate: BinaryKernelTask
+    {
+        #region Constructors
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public BinaryDilate()
+        {
+        }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public BinaryDilate(int kernelSize)
+            : base(kernelSize)
+        {
+        }
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public BinaryDilate(Kernel kernel)
+            : base(kernel)
+        {
+        }
+
+        #endregion
+
+        #region ImageTask overrides
+
+        /// <summary>
+        /// Executes the task based on raw pointer data
+        /// </summary>
+        /// <param name="sourceImagePointer">Pointer to start of the underlying source image</param>
+        /// <param name="targetImagePointer">Pointer to start of the underlying target image</param>
+        /// <param name="stride">Stride of the underlying image</param>
+        /// <param name="width">Width of the underlying image</param>
+        /// <param name="height">Height of the underlying image</param>
+        public override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
+        {
+            ErodeDilate(sourceImagePointer, targetImagePointer, stride, width, height, kernel, 0x00);
+        }
+
+        #endregion
+
+
+    }
+}

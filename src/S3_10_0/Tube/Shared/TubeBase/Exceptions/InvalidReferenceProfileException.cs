@@ -1,0 +1,11 @@
+using System;
+
+namespace TubeBase.Exceptions
+{
+    public class InvalidReferenceProfileException : Exception
+    {
+        public InvalidReferenceProfileException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,64 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using Native;
+using TubeBase.Exceptions;
+using TubeContracts.Configuration;
+using TubeContracts.Enums;
+
+namespace TubeBase.GrayValueProfile
+{
+    public class GrayValueProfile1DVertical : GrayValueProfile1D
+    {
+        public GrayValueProfile1DVertical(Rectangle roi) : base(roi, true)
+        {
+        }
+
+        protected override unsafe void FillBuffer(GrayValueProfileEvaluationMode mode, GrayValueProfileFilterType filter, bool rotate)
+        {
+            Rectangle shiftedRoi = roi;
+            shiftedRoi.X += shiftX;
+            Rectangle usedRectangle = shiftedRoi;
+            switch (mode)  // Pixels to read
+            {
+                case GrayValueProfileEvaluationMode.SinglePixel:
+                    usedRectangle = new Rectangle(shiftedRoi.X + shiftedRoi.Width / 2, shiftedRoi.Y, 1, shiftedRoi.Height);
+                    break;
+                case GrayValueProfileEvaluationMode.MeanValue:
+                case GrayValueProfileEvaluationMode.MeanValueRobust:
+                    usedRectangle = new Rectangle(shiftedRoi.X + shiftedRoi.Width / 2 - 1, shiftedRoi.Y, 3, shiftedRoi.Height);
+                    break;
+            }
+            if (rotate) usedRectangle = RotateRectangle(usedRectangle);
+            LockSourceImage();
+
+            int width = usedRectangle.Width;
+            int numberOfPixels = usedRectangle.Height;
+
+            tempBuffer.Lock();
+            int* channelGray = (int*)tempBuffer.Gray.MemoryPtr.ToPointer();
+            int* channelRed = (int*)tempBuffer.R.MemoryPtr.ToPointer();
+            int* channelGreen = (int*)tempBuffer.G.MemoryPtr.ToPointer();
+            int* channelBlue = (int*)tempBuffer.B.MemoryPtr.ToPointer();
+
+            for (int lineIndex = 0; lineIndex < numberOfPixels; lineIndex++)
+            {
+                int* ptr = GetPointer(usedRectangle.Left, usedRectangle.Top + lineIndex);
+                for (int columnIndex = 0; columnIndex < width; columnIndex++)
+                {
+                    double R = (*ptr & 0x00FF0000) >> 16;
+                    double G = (*ptr & 0x000FF00) >> 8;
+                    double B = (*ptr & 0x00000FF);
+                    channelGray[columnIndex] = (int)(0.2989 * R + 0.587 * G + 0.114 * B);
+                    channelRed[columnIndex] = (int)(R);
+                    channelGreen[columnIndex] = (int)(G);
+                    channelBlue[columnIndex] = (int)(B);
+                    ptr++;
+                }
+                EvaluateLine(lineIndex, width, mode);
+            }
+            tempBuffer.Unlock();
+
+            UnlockSourceImage();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TubeBase
+{
+    public interface IGPUShader
+    {
+        void LayoutImageComponents(bool isLiveViewEvent);
+    }
+}

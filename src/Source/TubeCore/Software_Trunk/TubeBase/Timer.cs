@@ -1,0 +1,14 @@
+namespace TubeBase
+{
+    public struct TimerCaps
+    {
+        public uint periodMin;
+        public uint periodMax;
+    }
+
+    public enum TimerMode
+    {
+        OneShot,
+        Periodic
+    }
+}

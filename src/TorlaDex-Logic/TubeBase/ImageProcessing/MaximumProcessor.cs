@@ -1,0 +1,25 @@
+using System;
+using StructureTypes;
+
+namespace TubeBase.ImageProcessing
+{
+    public class MaximumProcessor : IKernelProcessor
+    {
+        public byte Process(Kernel kernel)
+        {
+            byte[] data = kernel.Data;
+            Array.Sort(data);
+            return data[data.Length - 1];
+        }
+    }
+
+    public class MinimumProcessor : IKernelProcessor
+    {
+        public byte Process(Kernel kernel)
+        {
+            byte[] data = kernel.Data;
+            Array.Sort(data);
+            return data[0];
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Drawing;
+
+namespace TubeBase.ImageProcessing
+{
+    public class TranslateMySelfTask : ImageTranslateTask
+    {
+        public Color ColorToSet { get; set; } = Color.Black;
+
+        protected override Point TargetStartLocation { get { return TargetImageOffset; } }
+
+        public override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
+        {
+            if (Roi == null) Roi = new Rectangle(0, 0, width, height);
+            CheckTargetImageSize(width, height);
+            Rectangle roi = (Rectangle)Roi;
+            bool isGrayScale = stride - width < 4;
+            int colNumber = NumberOfLinesToProcess;
+            int lineLength = NumberOfPixelToProcessPerLine;
+            targetImagePointer = sourceImagePointer; // for the moment they are  the same;
+            unsafe
+            {
+                if (isGrayScale)
+                {
+                    byte color = ColorToSet.R;
+                    byte* sourceHor, targetHor;
+                    GetStartPointersGray(sourceImagePointer, targetImagePointer, stride, stride, out sourceHor, out targetHor);
+                    for (int y = 0; y < colNumber; y++)
+                    {
+                        byte* src = sourceHor;
+                        byte* trg = targetHor;
+                        for (int x = 0; x < lineLength; x++)
+                        {
+                            *trg = *src;
+                            *src = color;
+                            src++;
+                            trg++;
+                        }
+                        sourceHor += stride;
+                        targetHor += stride;
+                    }
+                }
+                else
+                {
+                    uint color = (uint)ColorToSet.ToArgb();
+                    uint* sourceHor, targetHor;
+                    GetStartPointersColorToColor(sourceImagePointer, targetImagePointer, width, width, out sourceHor, out targetHor);
+                    for (int y = 0; y < colNumber; y++)
+                    {
+                        uint* src = sourceHor;
+                        uint* trg = targetHor;
+                        for (int x = 0; x < lineLength; x++)
+                        {
+                            *trg = *src;
+                            *src = color;
+                            src++;
+                            trg++;
+                        }
+                        sourceHor += width;
+                        targetHor += width;
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,4 @@
+namespace TubeScanProtection
+{
+    public delegate int FeatureMethod(params object[] obj);
+}

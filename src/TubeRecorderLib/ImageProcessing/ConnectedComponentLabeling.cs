@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+
+namespace TubeBase.ImageProcessing
+{
+    public class ConnectedComponentLabeling : ImageTask
+    {
+        #region Constructor
+
+        public ConnectedComponentLabeling(IConnectedComponentLabeling ccl)
+        {
+            this.ccl = ccl;
+        }
+
+        #endregion
+
+        #region Objects
+
+        protected IConnectedComponentLabeling ccl;
+
+        protected List<Region> regions = new List<Region>();
+
+        public List<Region> Regions
+        {
+            get { return regions; }
+        }
+
+        #endregion
+
+        #region Properties
+
+        public bool GenerateRegions { get; set; }
+
+        public int LabelCount { get; set; }
+
+        #endregion
+
+        public override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
+        {
+            int maxLabel = 0;
+            LabelCount = ccl.Execute(sourceImagePointer, targetImagePointer, stride, width, height, ref maxLabel);
+
+            if (GenerateRegions == false)
+            {
+                return;
+            }
+
+            for (int label = 1; label <= LabelCount; label++)
+            {
+                regions.Add(new Region(targetImagePointer, maxLabel, width, height, label, 0, int.MaxValue));
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+struct TubeScanVersionStruct
+{
+    internal const string TubeScanVersion = "7.5.99.0";
+    internal const string TubeScanVersionExtension = "";
+
+    internal const string GitBranch = "";
+    internal const string BuildDate = "";
+    internal const string BuildUrl = "";
+    internal const string BuildNumber = "";
+    internal const string BuildJob = "";
+
+    internal const string Copyright = "";
+}

@@ -1,0 +1,30 @@
+using TubeBase;
+using Drawing = System.Drawing;
+using AuxData = TubeStorage.AuxData;
+
+namespace TubeBase
+{
+	public class tsManagedMemory
+	{
+        public TubeRollHistory.PdfRollDefectHistory RollDefectHistory;
+        public TubeRollHistory.PdfRollDefectHistory RollDefectHistoryShadow;
+        public TubeRollHistory.PdfRollDefectHistory RollDefectHistoryCopy;
+
+		public tsManagedMemory(int MaximumNumberOfRepeatsPerRoll, int nqSystemConst_MaxNumberOfImagesPerRepeat, 
+            int maxNumberOfLanes, int maxNumberOfMeasurementZonesPerRepeat)
+		{
+            RollDefectHistory = new TubeRollHistory.PdfRollDefectHistory(MaximumNumberOfRepeatsPerRoll, nqSystemConst_MaxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
+            RollDefectHistoryShadow = new TubeRollHistory.PdfRollDefectHistory(MaximumNumberOfRepeatsPerRoll, nqSystemConst_MaxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
+            RollDefectHistoryCopy = new TubeRollHistory.PdfRollDefectHistory(MaximumNumberOfRepeatsPerRoll, nqSystemConst_MaxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
+		}
+
+        /// <summary>
+        /// Clears both the current and the shadow Roll History.
+        /// </summary>
+        public void ClearReportHistory()
+        {
+           RollDefectHistory.Clear();
+           RollDefectHistoryShadow.Clear();
+        }
+    }
+}

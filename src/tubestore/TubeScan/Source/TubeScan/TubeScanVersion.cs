@@ -1,0 +1,23 @@
+using System;
+using System.Reflection;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+using AuxiliaryFunctions.Convert;
+
+
+namespace TubeBase
+{
+    public static class nqTubeScanVersion
+    {
+        private static string GetVersion()
+        {            
+            // Get software version from assembly.
+            Assembly thisAssembly = Assembly.GetEntryAssembly();
+            var version = FileVersionInfo.GetVersionInfo(thisAssembly.Location).ProductVersion;
+			return version;
+        }
+
+        public static readonly string Version = GetVersion();
+    }
+}
