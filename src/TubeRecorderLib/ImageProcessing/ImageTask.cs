@@ -313,7 +313,7 @@ namespace TubeBase.ImageProcessing
             this.Roi = Rectangle.FromLTRB(currentRoiLeft, currentRoiTop, currentRoiRight, currentRoiBottom);
         }
 
-        protected ExecutionInfo GetExecutionInfo(int imageStride, int imageWidth, int imageHeight, bool isGray)
+        protected ExecutionInfo GetExecutionInfo(int imageStride, int imageWidth, int imageHeight, bool isGray = true)
         {
             ExecutionInfo execInfo = new ExecutionInfo(Roi == null ? new Rectangle(0, 0, imageWidth, imageHeight) : Roi.Value);
 

@@ -1,5 +1,4 @@
 using System;
-using StructureTypes;
 
 namespace TubeBase.ImageProcessing
 {

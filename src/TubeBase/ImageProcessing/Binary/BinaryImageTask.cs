@@ -6,6 +6,9 @@ namespace TubeBase.ImageProcessing
  {
    public abstract class BinaryImageTask : ImageTask
     {
+      protected const byte FOREGROUND = 0;
+      protected const byte BACKGROUND = 255;
+
       protected Kernel foregroundIndices = new Kernel(3);
 
       protected BinaryImageTask() { }
