@@ -18,12 +18,15 @@ namespace TubeBase.ImageProcessing
             GrayValuesToSet = new System.Collections.Generic.List<byte> { 0 },
         };
 
+        private int expansionSize = 3;
+
         /// <summary>Размер расширения или сужения в пикселах</summary>
         public int ExpansionSize
         {
-            get => dilationTask.KernelSize;
+            get => expansionSize;
             set
             {
+                expansionSize = value;
                 dilationTask.KernelSize = value;
                 erosionTask.KernelSize = value;
             }
