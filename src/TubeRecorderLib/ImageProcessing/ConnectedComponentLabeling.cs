@@ -45,9 +45,18 @@ namespace TubeBase.ImageProcessing
                 return;
             }
 
+            regions.Clear();
+            byte[] mask = new byte[maxLabel * height];
             for (int label = 1; label <= LabelCount; label++)
             {
-                regions.Add(new Region(targetImagePointer, maxLabel, width, height, label, 0, int.MaxValue));
+                unsafe
+                {
+                    int* labels = (int*)targetImagePointer;
+                    for (int i = 0; i < mask.Length; i++)
+                        mask[i] = (byte)(labels[i] == label ? 0 : 255);
+                    fixed (byte* maskPointer = mask)
+                        regions.Add(new Region((IntPtr)maskPointer, maxLabel, width, height, 0, 0, int.MaxValue));
+                }
             }
         }
     }

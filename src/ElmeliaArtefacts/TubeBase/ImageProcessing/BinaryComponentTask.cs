@@ -28,7 +28,7 @@ namespace TubeBase.ImageProcessing
         /// </summary>
         public BinaryComponentTask(IntPtr labelImage32bpp)
         {
-            ccl = new ConnectedComponentLabeling(new StandardCclImplementation());
+            ccl = new ConnectedComponentLabeling(new StandardCclImplementation()) { GenerateRegions = true };
             labelImagePointer = labelImage32bpp;
         }
 
@@ -41,6 +41,7 @@ namespace TubeBase.ImageProcessing
         /// </summary>
         public override ImageTaskResult Run(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
+            FillImageData(labelImagePointer, 255, 4L * width * height);   // the labelling needs -1 in every unlabelled pixel
             ImageTaskResult ccl_result = ccl.Run(sourceImagePointer, labelImagePointer, stride, width, height);
 
             // The base class handles the result here.  The processing time is the sum of run and execution times

@@ -40,7 +40,7 @@ namespace TubeBase.ImageProcessing
 
             var maxval = regions.Max(x => x.BoundingBoxSize);
             var maxregion = regions.Where(x => x.BoundingBoxSize == maxval).First();
-            maxregion.ToImage(targetImagePointer, stride, width, height, false);
+            maxregion.ToImage(targetImagePointer, stride, width, height, true);
         }
         #endregion
 

@@ -41,7 +41,7 @@ namespace TubeBase.ImageProcessing
                 var rect = region.BoundingBox;
                 if (rect.Left==0 || rect.Top==0 || rect.Right==width || rect.Bottom==height)
                 {
-                    region.ToImage(targetImagePointer, stride, width, height, false);
+                    region.ToImage(targetImagePointer, stride, width, height, true);
                 }
             }
         }

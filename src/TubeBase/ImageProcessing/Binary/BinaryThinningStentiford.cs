@@ -68,7 +68,7 @@ namespace TubeBase.ImageProcessing
                             {
                               kernel.FillBackgroundOnBoundary((IntPtr)sourcePointer, 1, x, y,
                                                               stride, width, height);
-                              if (ThinningStentiford(kernel, (iLoop & 1), iLoop%1) )
+                              if (ThinningStentiford(kernel, (iLoop & 1), iLoop/2) )
                                 {
                                   *targetPointer=BACKGROUND;
                                 }
