@@ -51,7 +51,7 @@ namespace TubeBase.ImageProcessing
             if (MirrorX)
             {
                 dstStepX = -1;
-                ptrDst += strideDst/4 - 1;
+                ptrDst += strideDst - 1;
             }
 
             if (MirrorY)
@@ -130,7 +130,7 @@ namespace TubeBase.ImageProcessing
             Roi = info.Roi;
 
             int srcStride = width;
-            int dstStride = TargetImageSize.Width;
+            int dstStride = GetStrideGrayFromWidth(TargetImageSize.Width) / 4;
 
             Compressor.ByteOrderInverse = MirrorX;
             

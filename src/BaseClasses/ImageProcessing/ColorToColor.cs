@@ -24,7 +24,7 @@ namespace TubeBase.ImageProcessing
         {
             CheckTargetImageSize(width, height);
 
-            var info = GetExecutionInfo(stride, width, height);
+            Roi = GetExecutionInfo(stride, width, height).Roi;
 
             int strideSrc = width;
             int strideDst = TargetImageSize.Width <= 0 ? width : TargetImageSize.Width;

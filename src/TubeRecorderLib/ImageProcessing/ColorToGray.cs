@@ -33,6 +33,7 @@ namespace TubeBase.ImageProcessing
         public unsafe override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
             CheckTargetImageSize(width, height);
+            if (Roi == null) Roi = new Rectangle(0, 0, width, height);
 
             int colorStride = width;
             int grayStride = GetStrideGrayFromWidth(TargetImageSize.Width);
