@@ -118,5 +118,22 @@ namespace TubeBase.Tests
                 Assert.Equal(0, a[17, 17]);
             }
         }
+
+        [Fact]
+        public void BooleanOrOfGrayMasksStaysInsideTheImage()
+        {
+            // the lower half of each buffer lies outside the 20 x 20 image passed to the task
+            using (var a = new GrayImage(20, 40))
+            using (var b = new GrayImage(20, 40, 0))
+            {
+                a.FillRect(0, 0, 10, 40, 0);
+                b.FillRect(0, 10, 20, 30, 255);
+                Assert.Null(new BooleanOr().Run(a.Pointer, b.Pointer, a.Stride, 20, 20).Exception);
+                Assert.Equal(100, a.Count(0) - 200);
+                Assert.Equal(0, a[5, 5]);
+                Assert.Equal(255, a[5, 15]);
+                Assert.Equal(0, a[5, 21]);
+            }
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace TubeBase.ImageProcessing
             {
                 var pSrc = localSourcePointer;
                 var pDst = localTargetPointer;
-                for (int x = roi.Left; x < roi.Right; ++x)
+                for (int x = roi.Left; x < roi.Right; x += widthForCycle == width ? 1 : 4)
                 {
                     *pSrc |= *pDst;
                     ++pSrc;
