@@ -1,7 +1,5 @@
 using System.Threading;
-using TubeContracts;
 using TubeResources;
-using TubeResources.Generics;
 
 namespace TubeBase
 {

@@ -2,10 +2,7 @@ using AuxiliaryFunctions;
 using System;
 using System.Globalization;
 using System.Threading;
-using TubeContracts;
-using TubeContracts.Enums;
 using TubeResources;
-using TubeSystem;
 using static AuxiliaryFunctions.CommandLineParser;
 
 namespace TubeBase

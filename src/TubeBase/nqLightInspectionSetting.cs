@@ -1,6 +1,5 @@
 using AuxiliaryFunctions;
 using System.Xml.Serialization;
-using TubeUtilities;
 
 namespace TubeBase
 {

@@ -1,8 +1,6 @@
-using AuxiliaryFunctions;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
-using TubeUtilities;
 
 namespace TubeBase
 {

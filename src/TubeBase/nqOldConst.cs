@@ -1,5 +1,3 @@
-using TubeContracts;
-using TubeUtilities;
 
 namespace TubeBase
 {

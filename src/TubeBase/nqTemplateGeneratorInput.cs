@@ -1,4 +1,3 @@
-using TubeContracts.Structs;
 
 
 namespace TubeBase

@@ -4,10 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Globalization;
 using System.Xml.Serialization;
-using DomainObjects.Inspection;
-using TubeContracts.Enums;
-using TubeContracts.Inspection;
-using OperatorLevel = TubeContracts.Enums.OperatorLevel;
 
 namespace TubeBase;
 

@@ -3,12 +3,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Xml.Serialization;
-using TubeContracts;
 using TubeContracts.Hardware;
-using TubeLog;
-using TubeResources;
-using TubeResources.Localization;
-using TubeUtilities;
 
 namespace TubeBase
 {

@@ -1,8 +1,57 @@
 using System;
 using System.Drawing;
+using System.IO;
+using TubeStorage.Xml;
 
 namespace TubeBase
 {
+    /// <summary>
+    /// The machine's system settings: hardware, cameras, waste, cylinders and user-interface options, stored in SystemSettings.xml.
+    /// </summary>
+    public class nqSystemSettings
+    {
+        public const string FileName = "SystemSettings.xml";
+        public const string RootName = "SystemSettings";
+
+        /// <summary>
+        /// The newest file version this class writes and reads.
+        /// </summary>
+        public const int FileVersion = 1;
+
+        public nqLanguage CurrentLanguage { get; set; } = nqLanguage.nqEnglish;
+
+        /// <summary>
+        /// Lengths are shown in metric units (true) or imperial units (false).
+        /// </summary>
+        public bool bMetric { get; set; } = true;
+
+        public nqSystemSettingHardwareDefinition HardwareDefinition { get; } = new nqSystemSettingHardwareDefinition();
+
+        public nqSystemSettingStripeCamera StripeCameraConfiguration { get; } = new nqSystemSettingStripeCamera();
+
+        public nqSystemSettingWasteConfiguration WasteConfiguration { get; } = new nqSystemSettingWasteConfiguration();
+
+        public nqSystemSettingDefectViewEnhancement DefectViewEnhancementConfiguration { get; } = new nqSystemSettingDefectViewEnhancement();
+
+        public nqCylinderSettings CylinderSettings { get; } = new nqCylinderSettings();
+
+        /// <summary>
+        /// Reads the system settings from aDirectory; defaults when the file is missing, unreadable or of a newer version.
+        /// </summary>
+        public static nqSystemSettings Load(string aDirectory)
+        {
+            return CustomXmlDeserializer.DeserializeFromFileOrDefault<nqSystemSettings>(aDirectory, FileName, FileVersion);
+        }
+
+        /// <summary>
+        /// Writes the system settings to aDirectory.
+        /// </summary>
+        public void Save(string aDirectory)
+        {
+            CustomXmlSerializer.SerializeToFile(this, Path.Combine(aDirectory, FileName), FileVersion, RootName, nqTubeScanVersion.TubeScanAssemblyVersion, FileOptions.WriteThrough);
+        }
+    }
+
     public static class nqRandomExtensions
     {
         /// <summary>

@@ -1,7 +1,5 @@
 using System.Data.Common;
 using System.Xml.Serialization;
-using AuxiliaryFunctions;
-using ImageUI.Settings;
 
 namespace TubeBase
 {

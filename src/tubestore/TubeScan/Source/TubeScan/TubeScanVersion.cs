@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
-using AuxiliaryFunctions.Convert;
 
 
 namespace TubeBase
@@ -19,5 +18,9 @@ namespace TubeBase
         }
 
         public static readonly string Version = GetVersion();
+
+        public static string TubeScanVersion => Version;
+
+        public static string TubeScanAssemblyVersion => (Assembly.GetEntryAssembly() ?? typeof(nqTubeScanVersion).Assembly).GetName().Version.ToString();
     }
 }

@@ -1,0 +1,11 @@
+// Stand-in for the maker's TubeResources assembly: UserMessages, the culture of the user-message texts.
+using System.Globalization;
+
+namespace TubeResources
+{
+    public static class UserMessages
+    {
+        /// The culture the messages are looked up in; the thread's UI culture when not set.
+        public static CultureInfo Culture { get; set; }
+    }
+}
