@@ -9,7 +9,10 @@ namespace TubeBase
     {
       double myDouble = aInitialValue;
 
-      double.TryParse(aTextValue.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out myDouble);
+      if (!double.TryParse(aTextValue.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out myDouble))
+      {
+        myDouble = aInitialValue;
+      }
 
       return myDouble;
     }

@@ -12,7 +12,7 @@ namespace TubeBase
         private static string GetVersion()
         {            
             // Get software version from assembly.
-            Assembly thisAssembly = Assembly.GetEntryAssembly();
+            Assembly thisAssembly = Assembly.GetEntryAssembly() ?? typeof(nqTubeScanVersion).Assembly;
             var version = FileVersionInfo.GetVersionInfo(thisAssembly.Location).ProductVersion;
 			return version;
         }
