@@ -1,19 +1,10 @@
 using AuxiliaryFunctions;
-using AuxiliaryFunctions.Expressions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows.Media;
 using System.Xml.Serialization;
-using TubeBase.Containers;
-using TubeBase.RollData;
-using TubeContracts.Constants;
-using TubeContracts.Enums;
-using TubeContracts.Structs;
-using TubeHardware;
-using TubeLog;
-using TubeResources;
 using XmlIgnoreAttribute = System.Xml.Serialization.XmlIgnoreAttribute;
 using TubeStorage.Xml;
 

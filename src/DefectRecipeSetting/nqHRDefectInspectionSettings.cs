@@ -1,7 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using TubeContracts.System;
-using TubeStorage.Configuration;
 using TubeStorage.Xml;
 using TubeContracts.Configuration;
 using System.ComponentModel;

@@ -86,7 +86,7 @@ namespace TubeBase
             }
             catch (Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
             }
 
             if (obj != null)
@@ -97,14 +97,14 @@ namespace TubeBase
                 }
                 catch(Exception ex)
                 {
-                    TubeLog.nqLog.LogException(ex);
+                    nqLog.LogException(ex);
                 }
                 return obj;
             }
 
             if (!File.Exists(backupHandler.BackupFilePath))
             {
-                TubeLog.nqLog.LogError("Failed to deserialize file '{0}'. Default values are used, as backup folder does not exist! ", fileName);
+                nqLog.LogError("Failed to deserialize file '{0}'. Default values are used, as backup folder does not exist! ", fileName);
                 return TubeStorage.Xml.CustomXmlDeserializer.DeserializeFromFileOrDefault<T>(directory, fileName, maxSupportedVer);
             }
 
@@ -114,7 +114,7 @@ namespace TubeBase
             }
             catch (Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
 
                 obj = null;
             }
@@ -129,11 +129,11 @@ namespace TubeBase
             try
             {
                 backupHandler.RestoreBackupFile();
-                TubeLog.nqLog.LogError("Restored file '{0}' successfully from backup folder! ", fileName);
+                nqLog.LogError("Restored file '{0}' successfully from backup folder! ", fileName);
             }
             catch (Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
             }
 
             return obj;
@@ -151,7 +151,7 @@ namespace TubeBase
             }
             catch (Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
             }
 
             if (obj != null)
@@ -162,7 +162,7 @@ namespace TubeBase
                 }
                 catch (Exception ex)
                 {
-                    TubeLog.nqLog.LogException(ex);
+                    nqLog.LogException(ex);
                 }
 
                 return obj;
@@ -174,7 +174,7 @@ namespace TubeBase
             }
             catch(Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
 
                 throw;
             }
@@ -182,11 +182,11 @@ namespace TubeBase
             try
             {
                 nqBackupFileHandler.RestoreBackupFile();
-                TubeLog.nqLog.LogError("Restored file '{0}' successfully from backup folder! ", fileName);
+                nqLog.LogError("Restored file '{0}' successfully from backup folder! ", fileName);
             }
             catch (Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
             }
 
             return obj;
@@ -196,7 +196,7 @@ namespace TubeBase
         {
             try
             {
-                TubeStorage.Xml.CustomXmlSerializer.SerializeToFile(obj, fileName, ver, rootName, TubeSystem.nqTubeScanVersion.TubeScanAssemblyVersion, FileOptions.WriteThrough);
+                TubeStorage.Xml.CustomXmlSerializer.SerializeToFile(obj, fileName, ver, rootName, nqTubeScanVersion.TubeScanAssemblyVersion, FileOptions.WriteThrough);
 
                 BackupFileHandler nqBackupFileHandler = new BackupFileHandler(
                             Path.GetDirectoryName(fileName),
@@ -209,7 +209,7 @@ namespace TubeBase
             }
             catch (Exception ex)
             {
-                TubeLog.nqLog.LogException(ex);
+                nqLog.LogException(ex);
             }
         }
     }

@@ -14,7 +14,7 @@ namespace TubeStorage.Xml
 {
     /// Public read/write properties and fields become child elements; simple values (primitives, strings, enums and
     /// types whose TypeConverter round-trips a string) become text; dictionaries become Entry/Key/Value, lists Item;
-    /// get-only properties holding objects or collections are filled in place. [XmlIgnore] members are skipped.
+    /// get-only properties and readonly fields holding objects or collections are filled in place. [XmlIgnore] members are skipped.
     internal static class CustomXmlCodec
     {
         internal const string VersionAttribute = "Version";
@@ -190,7 +190,7 @@ namespace TubeStorage.Xml
                 }
                 foreach (FieldInfo field in aValue.GetType().GetFields(MemberFlags))
                 {
-                    if (!field.IsInitOnly && !field.IsLiteral && !field.IsDefined(typeof(XmlIgnoreAttribute), true))
+                    if (IsSerialized(field, aValue))
                     {
                         XElement element = new XElement(field.Name);
                         WriteValue(element, field.FieldType, field.GetValue(aValue), aOnPath);
@@ -199,6 +199,16 @@ namespace TubeStorage.Xml
                 }
             }
             aOnPath.Remove(aValue);
+        }
+
+        private static bool IsSerialized(FieldInfo aField, object aOwner)
+        {
+            if (aField.IsLiteral || aField.IsDefined(typeof(XmlIgnoreAttribute), true))
+            {
+                return false;
+            }
+            // readonly fields are kept only when they hold an object or a collection that can be filled in place
+            return !aField.IsInitOnly || (!aField.FieldType.IsValueType && !IsSimple(aField.FieldType) && aField.GetValue(aOwner) != null);
         }
 
         private static bool IsSerialized(PropertyInfo aProperty)
@@ -292,9 +302,16 @@ namespace TubeStorage.Xml
                         continue;
                     }
                     FieldInfo field = type.GetField(element.Name.LocalName, MemberFlags);
-                    if (field != null && !field.IsInitOnly && !field.IsLiteral && !field.IsDefined(typeof(XmlIgnoreAttribute), true))
+                    if (field != null && IsSerialized(field, aObject))
                     {
-                        field.SetValue(aObject, ReadValue(element, field.FieldType, field.GetValue(aObject)));
+                        if (field.IsInitOnly)
+                        {
+                            ReadInto(element, field.GetValue(aObject));
+                        }
+                        else
+                        {
+                            field.SetValue(aObject, ReadValue(element, field.FieldType, field.GetValue(aObject)));
+                        }
                     }
                 }
             }

@@ -1,4 +1,3 @@
-using TubeSystem;
 
 namespace TubeBase
 {

@@ -25,6 +25,20 @@ namespace TubeBase
         /// </summary>
         public bool bMetric { get; set; } = true;
 
+        public bool TraversingCameraExpected { get; set; }
+
+        public double StripeCamera_EncoderResolution_mm { get; set; }
+
+        public double TraversingCamera_EncoderResolution_mm { get; set; }
+
+        public double MaxPhysicalRepeatHeight_mm { get; set; }
+
+        public double WebMovementLimit_mm { get; set; }
+
+        public double RegistrationSampleZoneUIWidth_mm { get; set; }
+
+        public double RegistrationSampleZoneUIHeight_mm { get; set; }
+
         public nqSystemSettingHardwareDefinition HardwareDefinition { get; } = new nqSystemSettingHardwareDefinition();
 
         public nqSystemSettingStripeCamera StripeCameraConfiguration { get; } = new nqSystemSettingStripeCamera();
