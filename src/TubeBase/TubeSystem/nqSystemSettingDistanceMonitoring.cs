@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Linq;
-using TubeUtilities;
 using TubeContracts.Configuration;
 using AuxiliaryFunctions;
 using System.Xml.Serialization;

@@ -1,0 +1,32 @@
+// Stand-in for the maker's TubeContracts assembly: the gray-value-profile enums (evaluation mode, colour channel, filter, precise edge method).
+namespace TubeContracts.Enums
+{
+    public enum GrayValueProfileEvaluationMode
+    {
+        Average,
+        SinglePixel,
+        MeanValue,
+        MeanValueFullRoi,
+        MeanValueRobust
+    }
+
+    public enum GrayValueProfileChannelIndex
+    {
+        RED,
+        GREEN,
+        BLUE
+    }
+
+    public enum GrayValueProfileFilterType
+    {
+        NoFilter,
+        GaussianFilter,
+        AverageFilter
+    }
+
+    public enum GrayValueProfilePreciseEdgeDetectionMethod
+    {
+        Centroid,
+        Inflection
+    }
+}
