@@ -1,11 +1,5 @@
 using System.Drawing.Imaging;
 using System.Windows;
-using AuxiliaryFunctions;
-using AuxiliaryFunctions.Convert;
-using AuxiliaryFunctions.Logging;
-using AuxiliaryFunctions.SystemIO;
-using TubeBase.PixelStream;
-using UiControls;
 using Drawing = System.Drawing;
 
 namespace TubeBase

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using UiControls;
 using Drawing = System.Drawing;
 using Window = System.Windows.Window;
 

@@ -1,5 +1,5 @@
 using System;
-using TubeBase.Native;
+using Native;
 
 namespace TubeBase.ImageProcessing
 {

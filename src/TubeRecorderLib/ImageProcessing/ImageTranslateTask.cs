@@ -74,6 +74,28 @@ namespace TubeBase.ImageProcessing
             ptrDst = (uint*)targetImagePointer + TargetStartLocation.X + TargetStartLocation.Y * strideDst;
         }
 
+        protected unsafe byte* GetSourcePointerGray(IntPtr sourceImagePointer, int stride)
+        {
+            Rectangle roi = this.Roi.Value;
+            return (byte*)sourceImagePointer + roi.X + roi.Y * stride;
+        }
+
+        protected unsafe byte* GetTargetPointerGray(IntPtr targetImagePointer, int stride)
+        {
+            return (byte*)targetImagePointer + TargetStartLocation.X + TargetStartLocation.Y * stride;
+        }
+
+        protected unsafe uint* GetSourcePointerColor(IntPtr sourceImagePointer, int width)
+        {
+            Rectangle roi = this.Roi.Value;
+            return (uint*)sourceImagePointer + roi.X + roi.Y * width;
+        }
+
+        protected unsafe uint* GetTargetPointerColor(IntPtr targetImagePointer, int width)
+        {
+            return (uint*)targetImagePointer + TargetStartLocation.X + TargetStartLocation.Y * width;
+        }
+
         #endregion
     }
 }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics.Contracts;
 using System.Linq;
 
-using TubeBase.Automation;
 
 namespace TubeBase.ImageProcessing
 {

@@ -34,7 +34,7 @@ namespace TubeBase.ImageProcessing
 
             if (doPostProcessing)
             {
-                postProcessingTask.Execute(PostProcessingBuffer, targetImagePointer, targetStride, width, height);
+                ((ImageTask)postProcessingTask).Execute(PostProcessingBuffer, targetImagePointer, targetStride, width, height);
                 WriteDebugImageAction?.Invoke("FloodFillWithHistory_targetImage_morph", targetImagePointer, targetStride, width, height);
             }
 

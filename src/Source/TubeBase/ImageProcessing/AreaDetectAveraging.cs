@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using TubeUtilities.Helpers;
 
 namespace TubeBase.ImageProcessing
 {

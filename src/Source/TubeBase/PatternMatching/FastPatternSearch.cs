@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Drawing;
-using TubeBase.Native;
+using Native;
 
 namespace TubeBase.PatternMatching
 {

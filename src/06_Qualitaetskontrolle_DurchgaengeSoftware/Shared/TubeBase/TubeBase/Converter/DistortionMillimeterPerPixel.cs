@@ -2,5 +2,6 @@ namespace TubeBase.Converter
 {
     public class DistortionMillimeterPerPixel : IResolution
     {
+        public double Value { get; set; }
     }
 }

@@ -1,5 +1,3 @@
-using System.Windows;
-using ImageUI;
 
 namespace TubeBase.ImageProcessing
 {

@@ -1,0 +1,189 @@
+// Stand-in for the maker's Native buffer assembly: ExclusiveNativeBuffer, an image buffer of 32-bit cells in unmanaged memory with an exclusive lock.
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Native
+{
+    /// <summary>
+    /// Unmanaged image buffer of <see cref="Width"/> x <see cref="Height"/> 32-bit cells (BGRA pixels), rows packed at <see cref="Stride"/> bytes.
+    /// The part in use is <see cref="ColumnsInUse"/> x <see cref="RowsInUse"/>. <see cref="Lock"/> gives the calling thread exclusive use
+    /// (re-entrant) until the matching <see cref="Unlock"/>.
+    /// </summary>
+    public class ExclusiveNativeBuffer : IDisposable
+    {
+        private readonly object mSync = new object();
+        private IntPtr mMemory;
+        private int mLockCount;
+
+        public ExclusiveNativeBuffer(int aNumber, int aWidth, int aHeight, bool aIsCircular = false)
+        {
+            if (aWidth < 0 || aHeight < 0)
+            {
+                throw new ArgumentOutOfRangeException(aWidth < 0 ? nameof(aWidth) : nameof(aHeight));
+            }
+            Number = aNumber;
+            Width = aWidth;
+            Height = aHeight;
+            IsCircular = aIsCircular;
+            ColumnsInUse = aWidth;
+            RowsInUse = aHeight;
+            mMemory = Marshal.AllocHGlobal((IntPtr)Math.Max(1L, (long)Stride * aHeight));
+            Clear();
+        }
+
+        ~ExclusiveNativeBuffer()
+        {
+            Free();
+        }
+
+        /// <summary>Number given at construction (the camera/buffer number of the caller).</summary>
+        public int Number { get; private set; }
+
+        /// <summary>Number of 32-bit cells per row.</summary>
+        public int Width { get; private set; }
+
+        public int Height { get; private set; }
+
+        /// <summary>Bytes per row.</summary>
+        public int Stride { get { return Width * BytesPerPixel; } }
+
+        public int BytesPerPixel { get { return sizeof(int); } }
+
+        public bool IsCircular { get; private set; }
+
+        public int ColumnsInUse { get; set; }
+
+        public int RowsInUse { get; set; }
+
+        public IntPtr MemoryPtr
+        {
+            get
+            {
+                if (mMemory == IntPtr.Zero) throw new ObjectDisposedException(nameof(ExclusiveNativeBuffer));
+                return mMemory;
+            }
+        }
+
+        public long SizeInBytes { get { return (long)Stride * Height; } }
+
+        public bool IsLocked { get { return Volatile.Read(ref mLockCount) > 0; } }
+
+        /// <summary>Waits until no other thread holds the buffer, then holds it for the calling thread.</summary>
+        public void Lock()
+        {
+            Monitor.Enter(mSync);
+            mLockCount++;
+        }
+
+        /// <summary>Releases one <see cref="Lock"/> of the calling thread.</summary>
+        public void Unlock()
+        {
+            if (!Monitor.IsEntered(mSync))
+            {
+                throw new SynchronizationLockException("ExclusiveNativeBuffer.Unlock called by a thread that does not hold the lock.");
+            }
+            mLockCount--;
+            Monitor.Exit(mSync);
+        }
+
+        /// <summary>Releases one lock if the calling thread holds one; returns whether it did.</summary>
+        public bool TryUnlock()
+        {
+            if (!Monitor.IsEntered(mSync))
+            {
+                return false;
+            }
+            Unlock();
+            return true;
+        }
+
+        /// <summary>Sets every byte to 0.</summary>
+        public void Clear()
+        {
+            Clear(0);
+        }
+
+        /// <summary>Sets every byte to <paramref name="aValue"/>.</summary>
+        public void Clear(byte aValue)
+        {
+            uint cell = aValue * 0x01010101u;
+            Fill((int)cell);
+        }
+
+        /// <summary>Sets every 32-bit cell to <paramref name="aValue"/>.</summary>
+        public unsafe void Fill(int aValue)
+        {
+            int* p = (int*)MemoryPtr;
+            long count = (long)Width * Height;
+            for (long i = 0; i < count; i++)
+            {
+                p[i] = aValue;
+            }
+        }
+
+        /// <summary>Copies the used part into a new 32 bpp ARGB bitmap; with <paramref name="aUseAlpha"/> false every pixel is made opaque.</summary>
+        public unsafe Bitmap ToBitmap(bool aUseAlpha = false)
+        {
+            int columns = Math.Min(ColumnsInUse, Width);
+            int rows = Math.Min(RowsInUse, Height);
+            Bitmap bitmap = new Bitmap(columns, rows, PixelFormat.Format32bppArgb);
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, columns, rows), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            Lock();
+            try
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    uint* src = (uint*)((byte*)MemoryPtr + (long)y * Stride);
+                    uint* dst = (uint*)((byte*)data.Scan0 + (long)y * data.Stride);
+                    for (int x = 0; x < columns; x++)
+                    {
+                        dst[x] = aUseAlpha ? src[x] : src[x] | 0xFF000000u;
+                    }
+                }
+            }
+            finally
+            {
+                Unlock();
+                bitmap.UnlockBits(data);
+            }
+            return bitmap;
+        }
+
+        /// <summary>Creates a buffer of the bitmap's size holding its pixels as 32-bit BGRA cells.</summary>
+        public static unsafe ExclusiveNativeBuffer CreateFromBitmap(Bitmap aBitmap)
+        {
+            ExclusiveNativeBuffer buffer = new ExclusiveNativeBuffer(0, aBitmap.Width, aBitmap.Height, false);
+            BitmapData data = aBitmap.LockBits(new Rectangle(0, 0, aBitmap.Width, aBitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            try
+            {
+                for (int y = 0; y < aBitmap.Height; y++)
+                {
+                    Buffer.MemoryCopy((byte*)data.Scan0 + (long)y * data.Stride, (byte*)buffer.MemoryPtr + (long)y * buffer.Stride, buffer.Stride, (long)aBitmap.Width * 4);
+                }
+            }
+            finally
+            {
+                aBitmap.UnlockBits(data);
+            }
+            return buffer;
+        }
+
+        public void Dispose()
+        {
+            Free();
+            GC.SuppressFinalize(this);
+        }
+
+        private void Free()
+        {
+            IntPtr memory = Interlocked.Exchange(ref mMemory, IntPtr.Zero);
+            if (memory != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(memory);
+            }
+        }
+    }
+}
