@@ -41,7 +41,7 @@ namespace TubeBase.ImageProcessing
             }
 
             var startPointerSrc4 = (uint*) info.GetStartPointer((int*) sourceImagePointer, width);
-            var startPointerSrc2_4 = (uint*) info.GetStartPointer((int*) SourceImagePointer2, stride);
+            var startPointerSrc2_4 = (uint*) info.GetStartPointer((int*) SourceImagePointer2, width);
             var startPointerTarg4 = (uint*)info.GetStartPointer((int*)targetImagePointer, width);
 
             for (int y = roi.Top; y < roi.Bottom; y++)

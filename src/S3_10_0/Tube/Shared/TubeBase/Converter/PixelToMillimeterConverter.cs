@@ -18,7 +18,7 @@ namespace TubeBase.Converter
 
         public int ConvertBackNearestOdd(double millimeter)
         {
-            return NearestOdd(millimeter);
+            return NearestOdd(millimeter / Resolution.Value);
         }
     }
 }
