@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using TubeBase.Converter;
 using TubeBase.ImageProcessing;
 using Xunit;
@@ -201,7 +202,7 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void ImageDrawsShapesAndCopiesReadThroughImagePointer()
+        public void ImageDrawsShapesCopiesAndRendersARegion()
         {
             using (var image = new Image(10, 8, false, "shapes", true))
             using (var copy = new Image(10, 8, false, "copy", false))
@@ -214,6 +215,18 @@ namespace TubeBase.Tests
                     byte* red = pointer.GetLocationPointer(new Point(3, 3));
                     Assert.Equal(new byte[] { 0, 0, 255, 255 }, new[] { red[0], red[1], red[2], red[3] });
                     Assert.Equal(255, pointer.GetLocationPointer(new Point(6, 3))[1]);
+                }
+            }
+            using (var mask = new GrayImage(8, 8))
+            {
+                mask[3, 2] = 0;
+                mask[5, 4] = 0;
+                using (var drawn = new Image(new TubeBase.ImageProcessing.Region(mask.Pointer, 8, 8, 8, 0), false, null, "region"))
+                {
+                    BitmapData data = drawn.Lock();
+                    Assert.Equal(new Size(3, 3), drawn.Bitmap.Size);
+                    Assert.Equal(new byte[] { 0, 255, 0 }, new[] { Marshal.ReadByte(data.Scan0, 0), Marshal.ReadByte(data.Scan0, 1), Marshal.ReadByte(data.Scan0, 2 * data.Stride + 2) });
+                    drawn.Unlock(data);
                 }
             }
         }
