@@ -4,8 +4,8 @@ using AuxiliaryFunctions;
 
 namespace TubeBase
 {
-    public delegate void nqThreadBody(SynchronizationContext aUI, int aUniqueSequenceID);
-    public delegate void nqThreadStop(SynchronizationContext aUI, int aUniqueSequenceID);
+    public delegate void nqThreadBody(int aUniqueSequenceID);
+    public delegate void nqThreadStop(int aUniqueSequenceID);
 
     public abstract class nqThreadFactory
     {
@@ -15,6 +15,8 @@ namespace TubeBase
         protected bool threadIsBackground;
         public int runningThreadsCount;
 
+        public nqThread CreateThread(nqThreadBody body) { return CreateThread(SynchronizationContext.Current, body); }
+        public nqThread CreateThread(nqThreadBody body, nqThreadStop stop) { return CreateThread(SynchronizationContext.Current, body, stop); }
         public nqThread CreateThread(SynchronizationContext aUI, nqThreadBody body)
         {
             nqThread thread;

@@ -1,0 +1,7 @@
+namespace TubeBase
+{
+	public enum nqTaskType
+	{
+		ttDefault
+	}
+}
