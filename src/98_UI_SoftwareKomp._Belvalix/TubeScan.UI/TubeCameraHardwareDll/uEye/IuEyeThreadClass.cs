@@ -3,7 +3,6 @@ namespace TubeHardware
     using AuxiliaryFunctions;
     using System.Threading;
     using TubeBase;
-    using TubeBase.SystemSettings;
     using TubeContracts.Hardware;
 
     public interface IuEyeThreadClass
