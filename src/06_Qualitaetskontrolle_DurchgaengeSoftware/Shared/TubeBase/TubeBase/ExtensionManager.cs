@@ -6,7 +6,6 @@ namespace TubeBase.ExtensionManager
     using System.IO;
     using System.Linq;
     using System.Reflection;
-    using TubeUtilities;
 
     public class ExtensionManager
     {

@@ -1,5 +1,4 @@
 using JalbeNix.ServiceRegistry.ServiceContracts;
-using JalbeNix.ServiceRegistry.Utility;
 using System;
 using System.IO;
 using System.Reflection;

@@ -1,0 +1,7 @@
+// Stand-in for the maker's JalbeNix.ServiceRegistry.ServiceContracts assembly: SpliceResponse, the answer to a splice request.
+namespace JalbeNix.ServiceRegistry.ServiceContracts
+{
+    public class SpliceResponse
+    {
+    }
+}
