@@ -1,8 +1,6 @@
 using System;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;
-using TubeBase.Model.EventArgs;
-using TubeResources;
 using TubeSystem;
 using TubeSystem.Objects.Orders;
 

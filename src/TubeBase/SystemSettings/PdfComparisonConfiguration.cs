@@ -1,6 +1,5 @@
-using BrilatoSystems.ServiceRegistry;
-using BrilatoSystems.ServiceRegistry.ServiceContracts;
-using AuxiliaryFunctions.Extensions;
+using JalbeNix.ServiceRegistry;
+using JalbeNix.ServiceRegistry.ServiceContracts;
 
 namespace TubeBase.SystemSettings
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using AuxiliaryFunctions.Extensions;
 using NLog;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;

@@ -1,6 +1,6 @@
 using AuxiliaryFunctions;
-using BrilatoSystems.ServiceRegistry;
-using BrilatoSystems.ServiceRegistry.ServiceContracts;
+using JalbeNix.ServiceRegistry;
+using JalbeNix.ServiceRegistry.ServiceContracts;
 using System;
 using System.Collections.Generic;
 using System.IO;

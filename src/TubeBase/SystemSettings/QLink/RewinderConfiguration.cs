@@ -1,7 +1,6 @@
 using AuxiliaryFunctions;
-using AuxiliaryFunctions.Extensions;
-using BrilatoSystems.ServiceRegistry;
-using BrilatoSystems.ServiceRegistry.ServiceContracts;
+using JalbeNix.ServiceRegistry;
+using JalbeNix.ServiceRegistry.ServiceContracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
