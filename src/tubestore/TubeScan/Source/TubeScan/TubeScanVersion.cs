@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 
-using AuxiliaryFunctions.Convert;
 
 
 namespace TubeBase
@@ -13,11 +12,15 @@ namespace TubeBase
         private static string GetVersion()
         {            
             // Get software version from assembly.
-            Assembly thisAssembly = Assembly.GetEntryAssembly();
+            Assembly thisAssembly = Assembly.GetEntryAssembly() ?? typeof(nqTubeScanVersion).Assembly;
             var version = FileVersionInfo.GetVersionInfo(thisAssembly.Location).ProductVersion;
 			return version;
         }
 
         public static readonly string Version = GetVersion();
+
+        public static string TubeScanVersion => Version;
+
+        public static string TubeScanAssemblyVersion => (Assembly.GetEntryAssembly() ?? typeof(nqTubeScanVersion).Assembly).GetName().Version.ToString();
     }
 }
