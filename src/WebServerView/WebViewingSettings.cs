@@ -31,7 +31,7 @@ namespace TubeBase
 
             this.Add(aKeyName, key);
 
-            return defaultSet;
+            return key;
         }
     }
 
