@@ -303,6 +303,36 @@ namespace TubeBase
 		/// LogFileArchive
 		/// Within pathLog
 		/// </summary>
+		/// <summary>
+		/// The configuration directory under its newer name
+		/// </summary>
+		public static string pathNycamConfig
+		{
+			get { return pathRenlatixConfig; }
+		}
+
+		/// <summary>
+		/// Within pathJobs: the article of no job
+		/// </summary>
+		public static string noJob_subdir = "NoJob";
+
+		/// <summary>
+		/// Within nqBasePath: the orders of the local press
+		/// </summary>
+		private static string PathOrders_subdir = "RENLATIXOrders";
+		public static string PathOrders
+		{
+			get { return Path.Combine(nqBasePath, PathOrders_subdir); }
+		}
+
+		/// <summary>
+		/// The directory of the program (the entry assembly, else this library)
+		/// </summary>
+		public static string AssemblyDirectory
+		{
+			get { return Path.GetDirectoryName((System.Reflection.Assembly.GetEntryAssembly() ?? typeof(nqDirectory).Assembly).Location); }
+		}
+
 		public static string LogFileArchive = "Archive";
 
 		public static string CreateDateTimeSubDir(string aBaseDirectory, string aHint = null, string aErrorString = null)

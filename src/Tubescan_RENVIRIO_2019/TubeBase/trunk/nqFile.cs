@@ -109,6 +109,7 @@ namespace TubeBase
         public static string DefinitionHRDefectInspectionFileName = "HRDefectInspectionSettings.xml";
         public static string DefinitionScanModeInspectionFileName = "ScanModeInspectionSettings.xml";
         public static string DefinitionSharpenVisualSettingsFileName = "SharpenVisualSettings.xml";
+        public static string QLinkEditorSettingsFileName = "QLinkEditorSettings.xml";
 
         public static string OutputSimulationStreamFileNamePattern = SimulationStreamFileNamePattern;
         public static string InputSimulationStreamFileNamePattern = SimulationStreamFileNamePattern;
