@@ -1,4 +1,4 @@
-using AuxiliaryFunctions;
+using Convert = AuxiliaryFunctions.Convert;
 using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using TubeContracts;
