@@ -1,4 +1,3 @@
-using TubeBase.Base;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
 

@@ -542,7 +542,7 @@ namespace TubeBase
             // Update averaged value
             if (_mQueueValues.Count > 0)
             {
-                _mAverageValue = _mSumValues / _mQueueValues.Count;
+                _mAverageValue = (double)_mSumValues / _mQueueValues.Count;
             }
             else
             {
@@ -704,7 +704,7 @@ namespace TubeBase
             // Update averaged value
             if (_mQueueValues.Count > 0)
             {
-                _mAverageValue = _mSumValues / _mQueueValues.Count;
+                _mAverageValue = (double)_mSumValues / _mQueueValues.Count;
             }
             else
             {

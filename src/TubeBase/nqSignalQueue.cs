@@ -3,12 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using TubeLog;
-using TubeResources;
-using TubeSystem;
-using TubeUtilities;
 using System.Linq;
-using TubeSystem.Objects;
 
 namespace TubeBase.SystemQueues
 {
@@ -34,8 +29,8 @@ namespace TubeBase.SystemQueues
         public nqSignalQueue(
             Func<bool, bool> aSetIOMethod,
             Func<bool, bool> aResetIOMethod,
-            Func<bool,bool> aPresetIOMethod,
-            Func<bool,bool> aResetPresetIOMethod): base(1024 + 1)
+            Func<bool,bool> aPresetIOMethod = null,
+            Func<bool,bool> aResetPresetIOMethod = null): base(1024 + 1)
         {
             mSetIOMethod = aSetIOMethod;
             mResetIOMethod = aResetIOMethod;
@@ -185,7 +180,7 @@ namespace TubeBase.SystemQueues
                             mTimer.ReStartInterval((uint)mDurationTimerIntervalMs);
                         }
 
-                        if (signalsEnabled && !mUseDurationTimer || mTimer.IsRunning)
+                        if (signalsEnabled && (!mUseDurationTimer || mTimer.IsRunning))
                         {
                             retVal |= SetIO();
                         }
@@ -296,7 +291,7 @@ namespace TubeBase.SystemQueues
 
     }
 
-    public struct nqSignalEntry : IEqualityComparerWithTolerance<nqSignalEntry, long>
+    public struct nqSignalEntry : IComparer<nqSignalEntry>, IEqualityComparerWithTolerance<nqSignalEntry, long>, IEqualityComparer<nqSignalEntry>, IEquatableWithTolerance<nqSignalEntry, long>, IEquatable<nqSignalEntry>, IComparable<nqSignalEntry>, IComparableWithTolerance<nqSignalEntry, long>
     {
         public long SignalPosition;
         public long dataline;
@@ -449,7 +444,7 @@ namespace TubeBase.SystemQueues
         #endregion
     }
 
-    public struct nqErrorEntry : IEqualityComparerWithTolerance<nqErrorEntry, long>
+    public struct nqErrorEntry : IComparer<nqErrorEntry>, IEqualityComparerWithTolerance<nqErrorEntry, long>, IEqualityComparer<nqErrorEntry>, IEquatableWithTolerance<nqErrorEntry, long>, IEquatable<nqErrorEntry>, IComparable<nqErrorEntry>, IComparableWithTolerance<nqErrorEntry, long>
     {
         public long value;
 

@@ -504,34 +504,49 @@ namespace TubeBase
 
         #region Error Code Setting
 
-        public bool I2C_SetDefectIO(bool aRefresh)
+        public bool I2C_SetDefectIO(bool aRefresh = false)
         {
             return GD.Vision.MasterCamera.I2C.SetDefectIO(aRefresh);
         }
 
-        public bool I2C_ResetDefectIO(bool aRefresh)
+        public bool I2C_ResetDefectIO(bool aRefresh = false)
         {
             return (GD.Vision != null && GD.Vision.MasterCamera != null) ? GD.Vision.MasterCamera.I2C.ResetDefectIO(aRefresh) : true;
         }
 
-        public bool I2C_SetSlowDownIO(bool aRefresh)
+        public bool I2C_SetSlowDownIO(bool aRefresh = false)
         {
             return GD.Vision.MasterCamera.I2C.SetSlowDownIO(aRefresh) == 0;
         }
 
-        public bool I2C_ResetFinalStopIO(bool aRefresh)
+        public bool I2C_ResetFinalStopIO(bool aRefresh = false)
         {
             return (GD.Vision != null && GD.Vision.MasterCamera != null) ? GD.Vision.MasterCamera.I2C.ResetFinalStopIO(aRefresh) == 0 : true;
         }
 
-        public bool I2C_SetFinalStopIO(bool aRefresh)
+        public bool I2C_SetFinalStopIO(bool aRefresh = false)
         {
             return GD.Vision.MasterCamera.I2C.SetFinalStopIO(aRefresh, this.qFinalStop.Count() == 0) == 0;
         }
 
-        public bool I2C_ResetSlowDownIO(bool aRefresh)
+        public bool I2C_ResetSlowDownIO(bool aRefresh = false)
         {
             return this.qFinalStop.Count() != 0 || ((GD.Vision != null && GD.Vision.MasterCamera != null) ? (GD.Vision.MasterCamera.I2C.ResetSlowDownIO(aRefresh) == 0) : true);
+        }
+
+        public bool I2C_SetFinalStopIOForMultipleLaneOutput(bool aRefresh = false)
+        {
+            return (GD.Vision != null && GD.Vision.MasterCamera != null) ? GD.Vision.MasterCamera.I2C.SetFinalStopIO(aRefresh, false) == 0 : true;
+        }
+
+        public bool I2C_SetInspectionActiveIO(bool aRefresh = false)
+        {
+            return (GD.Vision != null && GD.Vision.MasterCamera != null) ? GD.Vision.MasterCamera.I2C.SetInspectionActiveIO(aRefresh) == 0 : true;
+        }
+
+        public bool I2C_ResetInspectionActiveIO(bool aRefresh = false)
+        {
+            return (GD.Vision != null && GD.Vision.MasterCamera != null) ? GD.Vision.MasterCamera.I2C.ResetInspectionActiveIO(aRefresh) == 0 : true;
         }
 
         #endregion End of Error Code Setting

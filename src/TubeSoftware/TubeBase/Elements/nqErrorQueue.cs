@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using TubeLog;
 using System.Threading;
 
 namespace TubeBase
@@ -22,6 +21,11 @@ namespace TubeBase
 		public nqErrorQueue(int aMaxDistance)
 		{
 			mMaxDistance = aMaxDistance;
+		}
+
+		public nqErrorQueue(int aMaxDistance, int aSize) : this(aMaxDistance)
+		{
+			Queue = new nqErrorEntry[aSize];
 		}
 
 		protected nqErrorEntry[] Queue = new nqErrorEntry[256];
@@ -178,6 +182,7 @@ namespace TubeBase
 			public void Reset()
 			{
 				yieldCount = -1;
+				position = _readPos - 1;
 			}
 
 			public object Current
