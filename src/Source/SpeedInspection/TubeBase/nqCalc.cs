@@ -786,6 +786,58 @@ namespace TubeBase
         }
         #endregion
 
+        #region CalculateWhtBalLUT
+        /// <summary>
+        /// Fills the white-balance LUT of a camera from its white reference image (aDirectory\aFileName, the sensor seen in its own
+        /// orientation; flipped here by the mirrors so the LUT is in image orientation): each cell holds the gains that bring the
+        /// reference's blue, green and red to the given averages, one byte a channel in 1/64 steps (64 = 1.0), at most 255.
+        /// Cells outside the reference image get 1.0.
+        /// </summary>
+        public static unsafe void CalculateWhtBalLUT(ExclusiveNativeBuffer aWhiteBalanceLUT, string aDirectory, string aFileName,
+            int aBlueAverage, int aGreenAverage, int aRedAverage, bool aUpDownMirror, bool aLeftRightMirror)
+        {
+            const int one = 64;
+            int[] averages = new int[] { aBlueAverage, aGreenAverage, aRedAverage };
+            using (Bitmap reference = new Bitmap(System.IO.Path.Combine(aDirectory, aFileName)))
+            using (Bitmap white = reference.Clone(new Rectangle(0, 0, reference.Width, reference.Height), PixelFormat.Format32bppArgb))
+            {
+                BitmapData data = white.LockBits(new Rectangle(0, 0, white.Width, white.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                aWhiteBalanceLUT.Lock();
+                try
+                {
+                    uint* lut = (uint*)aWhiteBalanceLUT.MemoryPtr.ToPointer();
+                    for (int y = 0; y < aWhiteBalanceLUT.Height; y++)
+                    {
+                        for (int x = 0; x < aWhiteBalanceLUT.Width; x++)
+                        {
+                            int sx = aLeftRightMirror ? white.Width - 1 - x : x;
+                            int sy = aUpDownMirror ? white.Height - 1 - y : y;
+                            uint gains = one | one << 8 | one << 16;
+                            if (sx >= 0 && sx < white.Width && sy >= 0 && sy < white.Height)
+                            {
+                                uint pixel = *(uint*)((byte*)data.Scan0 + (long)sy * data.Stride + sx * 4);
+                                gains = 0;
+                                for (int c = 0; c < 3; c++)
+                                {
+                                    int value = Math.Max(1, (int)((pixel >> (8 * c)) & 255));
+                                    gains |= (uint)Math.Min(255, (int)Math.Round((double)one * averages[c] / value)) << (8 * c);
+                                }
+                            }
+                            lut[(long)y * aWhiteBalanceLUT.Width + x] = gains;
+                        }
+                    }
+                }
+                finally
+                {
+                    aWhiteBalanceLUT.Unlock();
+                    white.UnlockBits(data);
+                }
+            }
+            aWhiteBalanceLUT.ColumnsInUse = aWhiteBalanceLUT.Width;
+            aWhiteBalanceLUT.RowsInUse = aWhiteBalanceLUT.Height;
+        }
+        #endregion
+
         public static long CalculateWorkflowSignalPosition_lines(double targetRepeat, long positionOffset_lines)
         {
             //Parameter involved: DynRepeatHeight, RepeatCounterTotal, ProcessedLines, positionOffsetInLines
