@@ -177,6 +177,68 @@ namespace Native
             return buffer;
         }
 
+        /// <summary>A new zeroed buffer of the same number, size and kind.</summary>
+        public ExclusiveNativeBuffer CloneEmpty()
+        {
+            return new ExclusiveNativeBuffer(Number, Width, Height, IsCircular);
+        }
+
+        /// <summary>As <see cref="ToBitmap(bool)"/> for the rows aFromLine (default 0) to aToLinePlus1 (default <see cref="RowsInUse"/>), kept inside the buffer.</summary>
+        public Bitmap ToBitmap(bool aUseAlpha, int? aFromLine, int? aToLinePlus1)
+        {
+            int from = Math.Max(0, Math.Min(aFromLine ?? 0, Height));
+            int to = Math.Max(from, Math.Min(aToLinePlus1 ?? RowsInUse, Height));
+            using (ExclusiveNativeBuffer rows = new ExclusiveNativeBuffer(Number, Width, to - from))
+            {
+                CopyRowsTo(rows, from, to - from);
+                rows.ColumnsInUse = ColumnsInUse;
+                return rows.ToBitmap(aUseAlpha);
+            }
+        }
+
+        private unsafe void CopyRowsTo(ExclusiveNativeBuffer aTarget, int aFromRow, int aRows)
+        {
+            Lock();
+            try
+            {
+                Buffer.MemoryCopy((byte*)MemoryPtr + (long)aFromRow * Stride, (void*)aTarget.MemoryPtr, aTarget.SizeInBytes, (long)aRows * Stride);
+            }
+            finally
+            {
+                Unlock();
+            }
+        }
+
+        /// <summary>
+        /// The buffer used as a byte image (one byte a pixel, rows at <see cref="Stride"/> bytes) as an opaque gray bitmap of
+        /// aDestWidth x aDestHeight: pixel x of row y shows byte aSrcLeftBound + x divided by aScaleFactor (at most 255).
+        /// </summary>
+        public unsafe Bitmap AsGrayscaleToBitmapUnsigned(int aDestWidth, int aDestHeight, int aSrcLeftBound, int aScaleFactor, bool aUseAlpha)
+        {
+            Bitmap bitmap = new Bitmap(aDestWidth, aDestHeight, PixelFormat.Format32bppArgb);
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, aDestWidth, aDestHeight), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            Lock();
+            try
+            {
+                for (int y = 0; y < aDestHeight; y++)
+                {
+                    byte* src = (byte*)MemoryPtr + (long)y * Stride + aSrcLeftBound;
+                    uint* dst = (uint*)((byte*)data.Scan0 + (long)y * data.Stride);
+                    for (int x = 0; x < aDestWidth; x++)
+                    {
+                        uint gray = (uint)Math.Min(255, src[x] / aScaleFactor);
+                        dst[x] = 0xFF000000u | gray << 16 | gray << 8 | gray;
+                    }
+                }
+            }
+            finally
+            {
+                Unlock();
+                bitmap.UnlockBits(data);
+            }
+            return bitmap;
+        }
+
         public void Dispose()
         {
             Free();
