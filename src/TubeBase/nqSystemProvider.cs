@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Drawing;
-using QS.Fix.Data;
 
 namespace TubeBase
 {
@@ -9,7 +8,7 @@ namespace TubeBase
     /// generic nqSystemProvider class
     /// contains generic events which are used by different nq projects
     /// </summary>
-    public class nqSystemProvider
+    public partial class nqSystemProvider
     {
 
         public nqTraversingCameraSystemProvider TraversingCamera = new nqTraversingCameraSystemProvider();
