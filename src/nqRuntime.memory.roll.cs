@@ -1,6 +1,5 @@
 using TubeBase;
 using Drawing = System.Drawing;
-using AuxData = TubeStorage.AuxData;
 
 namespace TubeBase
 {

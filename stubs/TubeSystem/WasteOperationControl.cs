@@ -1,0 +1,7 @@
+// Stand-in for the maker's TubeSystem assembly: WasteOperationControl, the waste operation of production (nothing of it is called yet).
+namespace TubeSystem
+{
+    public class WasteOperationControl
+    {
+    }
+}
