@@ -1,11 +1,9 @@
 using System;
 using System.Diagnostics;
 
-using TubeControls;
 using TubeHardware;
 using TubeInterop;
 using TubeSystem;
-using TubeSpeedAdvancedAlgorithms;
 using TubeUtilities;
 
 namespace TubeBase
