@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 
 using TubeScanProtection;
-using Brilato.Local;
 using NLog;
 using System.Diagnostics;
 using System.Security;

@@ -1,4 +1,3 @@
-using Brilato.Local;
 using NLog;
 using System;
 using System.Collections.Generic;

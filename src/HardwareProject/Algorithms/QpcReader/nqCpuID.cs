@@ -48,6 +48,65 @@ namespace TubeBase
             }
         }
 
+        /// <summary>Licence id of the processor (the code of the first processor's id)</summary>
+        public static string CpuCode
+        {
+            get { return Code; }
+        }
+
+        /// <summary>Licence id of the processors, read one by one (equals CpuCode on a machine with one processor)</summary>
+        public static string CpuCodeSlow
+        {
+            get
+            {
+                string CPUIds = String.Empty;
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT ProcessorId FROM Win32_Processor"))
+                {
+                    foreach (ManagementObject managObj in searcher.Get())
+                    {
+                        string CPUId = managObj["ProcessorId"].ToString();
+                        CPUIds += CPUId.Substring(0, CPUId.Length > 16 ? 16 : CPUId.Length);
+                    }
+                }
+                return GetCode(CPUIds, 8);
+            }
+        }
+
+        /// <summary>Licence id of the machine: processor id and main board serial number (8 hex digits)</summary>
+        public static string SystemID
+        {
+            get { return GetCode(GetCPUId() + GetBaseBoardSerial(), 4); }
+        }
+
+        /// <summary>Licence id of the machine: processor id and main board serial number (16 hex digits)</summary>
+        public static string SystemIDLong
+        {
+            get { return GetCode(GetCPUId() + GetBaseBoardSerial(), 8); }
+        }
+
+        private static string GetBaseBoardSerial()
+        {
+            string serial = String.Empty;
+            ManagementClass managClass = new ManagementClass("Win32_BaseBoard");
+            foreach (ManagementObject managObj in managClass.GetInstances())
+            {
+                if (serial == String.Empty)
+                {
+                    serial = Convert.ToString(managObj.Properties["SerialNumber"].Value).Trim();
+                }
+            }
+            return serial;
+        }
+
+        private static string GetCode(string aText, int aLength)
+        {
+            using (SHA1 sha1 = SHA1.Create())
+            {
+                byte[] plainByte = EncryptStringToBytes(aText, "_?CPUID?", "CPUCODE?").Reverse().ToArray();
+                return ByteArrayToString(sha1.ComputeHash(plainByte).Reverse().Take(aLength).ToArray());
+            }
+        }
+
         private static byte[] EncryptStringToBytes(string aText, string aKey, string aIV)
         {
             byte[] plainByte = Encoding.Unicode.GetBytes(aText);
