@@ -157,7 +157,7 @@ namespace Brilato.Licensing
 
         static string GetLicenseDir()
         {
-            UriBuilder uri = new UriBuilder(Assembly.GetEntryAssembly().CodeBase);
+            UriBuilder uri = new UriBuilder((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).CodeBase);
             return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
         }
 

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
+using Brilato.Licensing;
+using Xunit;
+
+namespace TubeBase.Tests
+{
+    public class LicensingTests
+    {
+        private static readonly byte[] Data = { 0x4D, 0x5A, 0x90, 0x00, 0x03, 0x00, 0x00, 0x00, 0x04, 0x00, 0x00, 0x00, 0xFF, 0xFF, 0x00, 0x00, 0xB8 };
+
+        [Fact]
+        public void Crypt_DecryptsWhatItEncryptsWithTheSameKey_AndNotWithAnother()
+        {
+            byte[] cipher = Crypt.EncryptBytesToBytes(Data, "4102858123");
+
+            Assert.NotEqual(Data, cipher);
+            Assert.Equal(Data, Crypt.DecryptBytesFromBytes(cipher, "4102858123"));
+            Assert.Throws<CryptographicException>(() => Crypt.DecryptBytesFromBytes(cipher, "4102858124"));
+        }
+
+        [Fact]
+        public void TsLicense_WithNoLicenceFile_ReportsNoLicence()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                Assert.False(tsLicense.InstallLicense(new[] { "4102858123" }, dir, "SIM0001"));
+                Assert.Null(tsLicense.FeatureProtection);
+                Assert.Null(tsLicense.InstallationCode);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void ProductionLicenceSwitches_FollowTheEntryAssemblyRule()
+        {
+            Assembly entry = Assembly.GetEntryAssembly();
+            if (entry == null)
+            {
+                // The override rule reads the entry assembly's name; xunit's test domain has none, so the class stops there.
+                var e = Assert.Throws<TypeInitializationException>(() => tsProductionLicense.LicenseFeatureCoarseInspection);
+                Assert.IsType<NullReferenceException>(e.InnerException);
+                return;
+            }
+            // Any entry assembly not named TUBESCAN overrides the licence file.
+            Assert.False(entry.GetName().Name.Equals("TUBESCAN", StringComparison.CurrentCultureIgnoreCase));
+            Assert.True(tsProductionLicense.LicenseFeatureCoarseInspection && tsProductionLicense.IsDistanceMonitoringEnabled);
+            Assert.True(tsProductionLicense.IsLicenseFeatureEnabled(11));
+            Assert.Equal(-1, tsProductionLicense.LicenseFeatureDaysAvailable(0));
+        }
+    }
+}
