@@ -3,6 +3,9 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using Brilato.Licensing;
+using JalbeNix.ServiceRegistry;
+using JalbeNix.ServiceRegistry.ServiceContracts;
+using TubeBase.Licensing;
 using Xunit;
 
 namespace TubeBase.Tests
@@ -36,6 +39,48 @@ namespace TubeBase.Tests
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void LicenceService_WithoutLicence_RefusesEveryFeature()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                var service = new BaseLicenseService();
+
+                Assert.False(service.InstallLicense(new[] { "4102858123" }, dir, null));
+                Assert.False(service.IsValid);
+                foreach (Licenses feature in Enum.GetValues(typeof(Licenses)))
+                {
+                    Assert.False(service.IsLicenseFeatureEnabled(feature));
+                    Assert.Equal(-1, service.LicenseFeatureDaysAvailable(feature));
+                    Assert.Equal(LicenseType.LICENCE_INVALID, service.GetLicenseType(feature));
+                }
+                Assert.Empty(service.AvailableLicenses);
+                Assert.Equal("", service.LicenseCustomer + service.LicenseSystemSN + service.LicenseProject + service.LicenseID);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void RegisteredLicenceService_WithoutSerialNumberService_StaysUninitialisedAndRefuses()
+        {
+            var service = new LicenseService();
+            var found = ServiceExtensions.Registry[ServiceType.License] as ILicenseService;
+
+            service.Initialize();
+
+            Assert.Same(service, found);
+            Assert.False(service.Initialized);
+            Assert.False(found.IsValid);
+            Assert.False(found.IsQLinkRewinder());
+            Assert.Equal(LicenseType.OFF, found.GetLicenseType(Licenses.Connect));
+            Assert.Equal(string.Empty, found.LicenseID);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NLog;
 using Brilato.Licensing;
+using JalbeNix.ServiceRegistry.ServiceContracts;
 
 namespace TubeBase
 {

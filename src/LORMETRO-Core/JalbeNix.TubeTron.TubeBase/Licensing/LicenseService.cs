@@ -3,7 +3,7 @@ using JalbeNix.ServiceRegistry;
 using JalbeNix.ServiceRegistry.ServiceContracts;
 using System;
 using System.Linq;
-using TubeBase.Licensing.TubeScanProtection;
+using Brilato.Licensing;
 using TubeScanProtection;
 
 namespace TubeBase.Licensing
@@ -79,7 +79,7 @@ namespace TubeBase.Licensing
       {
         try
         {
-          m_licenseInstalled = tsLicense.InstallLicense(serialNumbers.CameraSerialNumbers);
+          m_licenseInstalled = tsLicense.InstallLicense(serialNumbers.CameraSerialNumbers, null, null);
         }
         catch (Exception e)
         {
