@@ -12,7 +12,7 @@ namespace TubeBase.Tests
 {
     public class LicensingTests
     {
-        private static readonly byte[] Data = { 0x4D, 0x5A, 0x90, 0x00, 0x03, 0x00, 0x00, 0x00, 0x04, 0x00, 0x00, 0x00, 0xFF, 0xFF, 0x00, 0x00, 0xB8 };
+        private static readonly byte[] Data = System.Text.Encoding.ASCII.GetBytes("roll 42, lane 3, repeat 1000");
 
         [Fact]
         public void Crypt_DecryptsWhatItEncryptsWithTheSameKey_AndNotWithAnother()
