@@ -528,6 +528,7 @@ namespace TubeBase
                 else
                 {
                     mIlluminationSettings.Add(keyName, new nqIlluminationSetting());
+                    IlluminationSettingsEagleView = mIlluminationSettings[keyName];
                 }
             }
         }

@@ -1114,7 +1114,6 @@ namespace TubeBase
             return true;
         }
 
-        public delegate void DoubleAverageValueChangedHandler(double aOldAvg, double aNewAvg);
         public event DoubleAverageValueChangedHandler EvtAverageValueChanged;
         private double _mOldAverageValue = double.NaN;
     }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using AuxiliaryFunctions;
 using Microsoft.Win32;
 
 namespace TubeBase
@@ -360,6 +359,27 @@ namespace TubeBase
 				return null;
 			}
 			return patchFolder;
+		}
+
+		/// <summary>
+		/// The base directory all product directories lie in
+		/// </summary>
+		public static string BasePath
+		{
+			get { return nqBasePath; }
+		}
+
+		/// <summary>
+		/// Within nqBasePath: the recorded production data (defect films of the rolls)
+		/// </summary>
+		public static string PathProcessData = "RENLATIXProcessData";
+
+		/// <summary>
+		/// Within pathJobs: the job directory used while no job is loaded
+		/// </summary>
+		public static string pathNoJobInJobs
+		{
+			get { return Path.Combine(pathJobs, noJob_subdir); }
 		}
 
 	}

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using AuxiliaryFunctions;
 using System.Windows.Forms;
 using System.Threading;
 
@@ -251,10 +250,13 @@ namespace TubeBase
 
 		static private void Log(string logType, string format, params object[] arg)
 		{
-			PrintTimeStamp();
-			logFileStreamWriter.Write(logType + ": ");
-			logFileStreamWriter.WriteLine(format, arg);
-			logFileStreamWriter.Flush();
+			lock (logFileStreamWriter)
+			{
+				PrintTimeStamp();
+				logFileStreamWriter.Write(logType + ": ");
+				logFileStreamWriter.WriteLine(format, arg);
+				logFileStreamWriter.Flush();
+			}
 		}
 
 		static private void PrintTimeStamp()

@@ -56,8 +56,8 @@ namespace TubeBase
           nqHardwareHelperLib.GetSizeForDevID( displayDevice.DeviceID.Split( '\\' )[1], out horizontalSize_mm, out verticalSize_mm );
         }
 
-        RealPrimaryMonitor_X_px_mm = (double)verticalResolution_px / (double)verticalSize_mm;
-        RealPrimaryMonitor_Y_px_mm = (double)horizontalResolution_px / (double)horizontalSize_mm;
+        RealPrimaryMonitor_X_px_mm = (double)horizontalResolution_px / (double)horizontalSize_mm;
+        RealPrimaryMonitor_Y_px_mm = (double)verticalResolution_px / (double)verticalSize_mm;
         Gdi32.DeleteDC( deviceContext );
       }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using TubeStorage.Xml;
@@ -48,6 +49,35 @@ namespace TubeBase
         public nqSystemSettingDefectViewEnhancement DefectViewEnhancementConfiguration { get; } = new nqSystemSettingDefectViewEnhancement();
 
         public nqCylinderSettings CylinderSettings { get; } = new nqCylinderSettings();
+
+        /// <summary>
+        /// The operators who logged in last, the current one first.
+        /// </summary>
+        public List<string> RecentOperators { get; set; } = new List<string>();
+
+        public bool ShowDefectQueue { get; set; }
+
+        /// <summary>
+        /// Number of repeats the reference image spans.
+        /// </summary>
+        public int RepeatsInReferenceImage { get; set; } = 2;
+
+        public int RepeatsInReferenceImageMinus1
+        {
+            get { return this.RepeatsInReferenceImage - 1; }
+        }
+
+        public int MaximumNumberOfDefectStorageEntries { get; set; } = 10000;
+
+        /// <summary>
+        /// Capacity of the roll defect histories (repeats per roll).
+        /// </summary>
+        public int MaximumNumberOfRepeatsPerRoll { get; set; } = 100000;
+
+        /// <summary>
+        /// Machine speed and timing statistics from the cameras' hardware time stamps (true) or the computer's (false).
+        /// </summary>
+        public bool UseHardwareBasedTimingStatistic { get; set; }
 
         /// <summary>
         /// Reads the system settings from aDirectory; defaults when the file is missing, unreadable or of a newer version.

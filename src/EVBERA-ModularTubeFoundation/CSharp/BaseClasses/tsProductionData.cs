@@ -11,27 +11,14 @@ using TubeSystem.Workflow.DirectoryQueues;
 using AuxiliaryFunctions;
 using TubeUtilities;
 
-using TubeRecorder;
-using TubeRecorder.BufferedRecorder;
-using TubeRecorder.Enums;
 using TubeRecorder.DefectFile;
-using TubeRecorder.Defects;
-using TubeRecorder.Inspection;
-using TubeRecorder.Inspection.Enums;
-using TubeRecorder.Inspection.HistogramCreation;
-using TubeRecorder.NativeImages.UnsignedInt8Bit;
-using TubeRecorder.NativeImages.UnsignedInt16Bit;
-using TubeRecorder.Registration;
-using TubeRecorder.Services;
 
 using TubeResources;
 
 using TubeRollHistory;
 using TubeRollHistory.Enums;
 
-using DomainObjects;
 
-using TubeInterop;
 
 using TubeHardware;
 
@@ -43,11 +30,11 @@ namespace TubeBase
     /// <summary>
     /// contains all production data and provides data change signalling
     /// </summary>
-    public class tsProductionData : IDisposable
+    public partial class tsProductionData : IDisposable
     {
         #region To switch in what is running
 
-        public static readonly bool LicenseOverrideEnable = !Assembly.GetEntryAssembly().GetName().Name.Equals("TUBESCAN", StringComparison.CurrentCultureIgnoreCase);
+        public static readonly bool LicenseOverrideEnable = !(Assembly.GetEntryAssembly()?.GetName().Name ?? "TUBESCAN").Equals("TUBESCAN", StringComparison.CurrentCultureIgnoreCase);
 
         #endregion
 
@@ -94,6 +81,7 @@ namespace TubeBase
 
                 this.rollTicketProductionQueues.StartNewRoll(this.CurrentRollTicket);
             }
+            RaiseRollChange(this.CurrentRollTicket, this.State.IsInProduction);
         }
 
         public void UpdateRepeatConfig()
@@ -910,7 +898,7 @@ namespace TubeBase
             }
         }
 
-        public static string defectFilmFilePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().CodeBase);
+        public static string defectFilmFilePath = Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? typeof(tsProductionData).Assembly).CodeBase);
 
         private static char[] currentDefectFilmPathSeparator = { '_' };
 
@@ -1065,7 +1053,7 @@ namespace TubeBase
             int desiredStripeStartY;
             int modifiedStripeStartY;
             int modifiedStripeHeight; // height of stripe (calculated)
-            nqEye.ComputeStripeStartAndStripeHeight(leftRightMirror, GD.SystemSettings.StripeCameraConfiguration.CameraHShift, upDownMirror, GD.SystemSettings.StripeCameraConfiguration.CameraHShift, GD.SystemSettings.StripeCameraConfiguration.HiddenCameraAoiExtensionBottom, sensorHeight, requestedStripeHeight, stripeOffset, out modifiedStripeStartX, out desiredStripeStartY, out modifiedStripeStartY, out modifiedStripeHeight);
+            nqEye_ComputeStripeStartAndStripeHeight(leftRightMirror, GD.SystemSettings.StripeCameraConfiguration.CameraHShift, upDownMirror, GD.SystemSettings.StripeCameraConfiguration.CameraVShift, GD.SystemSettings.StripeCameraConfiguration.HiddenCameraAoiExtensionBottom, sensorHeight, requestedStripeHeight, stripeOffset, out modifiedStripeStartX, out desiredStripeStartY, out modifiedStripeStartY, out modifiedStripeHeight);
 
             int numberOfLinesToSkipFromTopDuringCopyStripe;
             if (upDownMirror)

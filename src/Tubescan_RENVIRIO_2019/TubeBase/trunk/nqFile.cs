@@ -140,5 +140,9 @@ namespace TubeBase
         public static string ConfigFileName = "TubeScanConfig.txt";
         public static string DebugLogFileName = "log.txt";
         public static string ActivityLogFileName = "log.txt";
+        /// <summary>
+        /// Date and time format for names of folders and files (sortable, no characters forbidden in paths)
+        /// </summary>
+        public static string CasualDateTimeFormat = "yyyy-MM-dd HH-mm-ss";
     }
 }

@@ -34,6 +34,28 @@ namespace TubeSystem.Objects.Orders
 
         public RepeatConfig RepeatConfig { get; set; }
 
+        public string Operator { get; set; }
+
+        public string RelativeDirectory { get; set; }
+
+        public string InspectionMachineSerialNumber { get; set; }
+
+        public string TicketName { get; set; }
+
+        public System.DateTime LocalCreationTime { get; set; } = System.DateTime.Now;
+
+        public System.DateTime LocalFinishTime { get; set; }
+
+        public System.DateTime UtcFinishTime { get; set; }
+
+        public int RepeatCounter { get; set; }
+
+        public int DefectCounter { get; set; }
+
+        public int InspectionOffCounter { get; set; }
+
+        public int DefectDuringInspectionOffCounter { get; set; }
+
         /// True when aOther is the same roll: same order, article and roll number.
         public bool IsSameRollAs(RollTicket aOther)
         {
