@@ -15,7 +15,7 @@ namespace TubeBase.Tests
                 timer.Tick += (s, e) => { Interlocked.Increment(ref ticks); ticked.Set(); };
 
                 timer.ReStartInterval(5000);
-                timer.ReStartInterval(20);
+                timer.ReStartInterval(300);
                 Assert.True(timer.IsRunning);
                 Assert.True(ticked.Wait(2000));
                 Thread.Sleep(100);
