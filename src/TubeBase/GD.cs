@@ -25,6 +25,16 @@ namespace TubeBase
         public static nqSystemProvider SystemProvider { get; set; } = new nqSystemProvider();
 
         /// <summary>
+        /// The native image buffers (reference, live, white balance, traversing camera images, ...); made by the program for its geometry.
+        /// </summary>
+        public static tsMemory Memory { get; set; }
+
+        /// <summary>
+        /// The camera threads (stripe and traversing cameras); null while no camera is attached.
+        /// </summary>
+        public static TubeHardware.IuEyeThreadClass Vision { get; set; }
+
+        /// <summary>
         /// The roll defect histories (active, shadow, copy).
         /// </summary>
         public static tsManagedMemory ManagedMemory

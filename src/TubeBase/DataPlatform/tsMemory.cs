@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using TubeAlgorithms;
-using TubeGlobals;
 
 namespace TubeBase
 {
@@ -399,7 +398,7 @@ namespace TubeBase
                 currentTraversingCameraImageWidth = traversingCameraImageWidth;
                 currentTraversingCameraImageHeight = traversingCameraImageHeight;
 
-                InternalCreateBuffers(currentWidth, currentHeight, aNumberOfStripeCamerasExpected, aStripeWidthPerCamera, aCameraSensorHeightOfStripeCameras, maxDistanceBetweenTraversingCameraImages_StripeCameraLines, traversingCameraImagesLength, traversingCameraImageWidth, traversingCameraImageHeight);
+                InternalCreateBuffers(currentWidth, currentHeight, currentNumberOfCameras, currentStripeWidthPerCamera, currentCameraSensorHeightOfStripeCameras, currentMaxDistanceBetweenTraversingCameraImages_StripeCameraLines, traversingCameraImagesLength, traversingCameraImageWidth, traversingCameraImageHeight);
             }
         }
 
