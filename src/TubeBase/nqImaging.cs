@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using TubeContracts;
-using TubeLog;
 using TubeSpeedBaseAlgorithms;
 using TubeUtilities;
 

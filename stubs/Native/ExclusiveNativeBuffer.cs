@@ -177,6 +177,29 @@ namespace Native
             return buffer;
         }
 
+        /// <summary>Copies the bitmap's pixels (as 32-bit BGRA cells) into the top-left of the buffer; the copied part becomes the part in use.</summary>
+        public unsafe void FromBitmap(Bitmap aBitmap)
+        {
+            int columns = Math.Min(aBitmap.Width, Width);
+            int rows = Math.Min(aBitmap.Height, Height);
+            BitmapData data = aBitmap.LockBits(new Rectangle(0, 0, columns, rows), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            Lock();
+            try
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    Buffer.MemoryCopy((byte*)data.Scan0 + (long)y * data.Stride, (byte*)MemoryPtr + (long)y * Stride, Stride, columns * 4L);
+                }
+                ColumnsInUse = columns;
+                RowsInUse = rows;
+            }
+            finally
+            {
+                Unlock();
+                aBitmap.UnlockBits(data);
+            }
+        }
+
         /// <summary>A new zeroed buffer of the same number, size and kind.</summary>
         public ExclusiveNativeBuffer CloneEmpty()
         {

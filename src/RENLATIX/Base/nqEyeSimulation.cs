@@ -67,14 +67,14 @@ namespace TubeBase
 		{
 			m_hCam = hCam;
 
-			cameraMode = GD.Settings.TraversingCameraExpected && m_hCam == GD.Settings.NumberOfCamerasExpected ? nqEye.CameraModes.Traversing : nqEye.CameraModes.Stripe;
+			cameraMode = GD.SystemSettings.TraversingCameraExpected && m_hCam == GD.Settings.NumberOfCamerasExpected ? nqEye.CameraModes.Traversing : nqEye.CameraModes.Stripe;
 
 			_open = true;
 
 			// Open input simulation stream for playback
-			if (!string.IsNullOrWhiteSpace(GD.Production.InputSimulationStreamFileNamePattern))
+			if (!string.IsNullOrWhiteSpace(GD.StartParams.InputSimulationStreamFileNamePattern))
 			{
-				fileStream = new System.IO.FileStream(string.Format(GD.Production.InputSimulationStreamFileNamePattern, m_hCam - 1), System.IO.FileMode.Open, System.IO.FileAccess.Read);  // m_hCam - 1 , 0..10
+				fileStream = new System.IO.FileStream(string.Format(GD.StartParams.InputSimulationStreamFileNamePattern, m_hCam - 1), System.IO.FileMode.Open, System.IO.FileAccess.Read);  // m_hCam - 1 , 0..10
 				safeFileHandle = fileStream.SafeFileHandle;
 
 				// Skip leading lines =>  models operation of DLL when readied to start acquisition (1st line still busy)
@@ -278,7 +278,7 @@ namespace TubeBase
 			if (_liveVideo)
 			{
 				// The waiting time simulates the acquisition of a stripe image.
-				System.Threading.Thread.Sleep(GD.Production.InputSimulationDelayMS);
+				System.Threading.Thread.Sleep(GD.StartParams.InputSimulationDelayMS);
 
 				StripeBuffer.Lock();
 
@@ -319,7 +319,7 @@ namespace TubeBase
 		{
 			IntPtr addr = StripeBuffer.MemoryPtr;
 
-			uint linesToRead = (uint)(GD.Production.CameraStripeHeight_lines * GD.Production.StripeWidthPerCamera * 4 /* RGB32 = 4 Bytes / pixel */);
+			uint linesToRead = (uint)(GD.Settings.CameraStripeHeight_lines * GD.Settings.StripeWidthPerCamera * 4 /* RGB32 = 4 Bytes / pixel */);
 
 			uint bytesRead = 0;
 			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);

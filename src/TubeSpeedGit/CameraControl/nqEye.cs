@@ -5,6 +5,7 @@ using System.Reflection;
 using Native;
 using System.Text;
 using System.Runtime.InteropServices;
+using TubeHardware;
 
 namespace TubeBase
 {
@@ -1140,7 +1141,7 @@ namespace TubeBase
             {
                 case CameraModes.Stripe:
                     noOfImageBuffers = GD.Settings.NoOfStripeBuffers;
-                    imageWidth = GD.Production.StripeWidthPerCamera;
+                    imageWidth = GD.Settings.StripeWidthPerCamera;
                     imageHeight = 200;
                     break;
                 case CameraModes.Traversing:
@@ -1242,8 +1243,8 @@ namespace TubeBase
                                                 GD.Settings.WhiteBalBlueAverage,
                                                 GD.Settings.WhiteBalGreenAverage,
                                                 GD.Settings.WhiteBalRedAverage,
-                                                GD.Settings.bUpDownMirror,
-                                                GD.Settings.bLeftRightMirror);
+                                                GD.Settings.MirrorUpDown,
+                                                GD.Settings.MirrorLeftRight);
             if (GD.Settings.GenerateDebugImages)
             {
                 string lutFilename = AppendSerialNumberToFilename("WhiteBalanceLut.bmp", '_');
@@ -1438,7 +1439,7 @@ namespace TubeBase
             ComputeStripeStartAndStripeHeight(leftRightMirror, GD.SystemSettings.StripeCameraConfiguration.CameraHShift, upDownMirror, GD.SystemSettings.StripeCameraConfiguration.CameraVShift, GD.SystemSettings.StripeCameraConfiguration.HiddenCameraAoiExtensionBottom, sensorHeight, requestedStripeHeight, stripeOffset, out modifiedStripeStartX, out desiredStripeStartY, out modifiedStripeStartY, out modifiedStripeHeight);
 
             int numberOfLinesToSkipFromTopDuringCopyStripe;
-            if (GD.Settings.bUpDownMirror)
+            if (upDownMirror)
             {
                 var desiredStripeEndY = desiredStripeStartY + requestedStripeHeight;
                 var modifiedStripeEndY = modifiedStripeStartY + modifiedStripeHeight;
@@ -1454,7 +1455,7 @@ namespace TubeBase
 
         private static bool IsUseRealCameras()
         {
-            bool useRealCameras = !GD.Production.UseSimulation && string.IsNullOrWhiteSpace(GD.Production.InputSimulationStreamFileNamePattern);
+            bool useRealCameras = !GD.StartParams.UseSimulation && string.IsNullOrWhiteSpace(GD.StartParams.InputSimulationStreamFileNamePattern);
             return useRealCameras;
         }
 

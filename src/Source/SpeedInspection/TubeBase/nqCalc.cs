@@ -5,9 +5,6 @@ namespace TubeBase
     using System.Drawing;
     using System.Drawing.Imaging;
     using TubeContracts.Enums;
-    using TubeContracts.Structs;
-    using TubeControls.StripMap.Flaw;
-    using TubeLog;
     using TubeSpeedBaseAlgorithms;
 
     public static class nqCalc

@@ -8,9 +8,8 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using TubeBase;
-using TubeBase.Native;
+using Native;
 using TubeInterop;
-using TubeInterop.Complete;
 using AuxiliaryFunctions;
 
 namespace TubeBase
@@ -983,7 +982,7 @@ namespace TubeBase
             var result = Kernel32.OpenFile(aFileName, out var openStruct, Kernel32.OpenFileStyle.Read);
             Kernel32.GetFileSizeEx(result, out long lFileSize);
             int lNumberOfBytes = (int)lFileSize;
-            int lWidth = GD.Production.StripeWidthPerCamera;
+            int lWidth = GD.Settings.StripeWidthPerCamera;
             int lLinewidth = lWidth * 4;
             int lNumberOfLines = lNumberOfBytes / lLinewidth;
             var lBuffer = new ExclusiveNativeBuffer(0, lWidth, lNumberOfLines, false);
