@@ -51,13 +51,6 @@ namespace TubeBase.Tests
         [Fact]
         public void PresentationGivesMonitorSizeAndPixelsPerMillimetre()
         {
-            if (Assembly.GetEntryAssembly() == null)
-            {
-                // the multi-monitor switch is licence-gated; the licence rule reads the entry assembly, which xunit's domain lacks
-                var e = Assert.Throws<TypeInitializationException>(() => nqPresentation.PrimaryMonitorRectangle);
-                Assert.IsType<TypeInitializationException>(e.InnerException);
-                return;
-            }
             Assert.Equal(Screen.PrimaryScreen.Bounds, nqPresentation.PrimaryMonitorRectangle);
             Assert.InRange(nqPresentation.RealPrimaryMonitor_X_px_mm, 1.0, 20.0);
             Assert.InRange(nqPresentation.RealPrimaryMonitor_Y_px_mm, 1.0, 20.0);

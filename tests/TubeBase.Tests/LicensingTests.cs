@@ -84,20 +84,14 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void ProductionLicenceSwitches_FollowTheEntryAssemblyRule()
+        public void ProductionLicenceSwitches_RefuseWithoutLicence()
         {
-            Assembly entry = Assembly.GetEntryAssembly();
-            if (entry == null)
-            {
-                // The override rule reads the entry assembly's name; xunit's test domain has none, so the class stops there.
-                var e = Assert.Throws<TypeInitializationException>(() => tsProductionLicense.LicenseFeatureCoarseInspection);
-                Assert.IsType<NullReferenceException>(e.InnerException);
-                return;
-            }
-            // Any entry assembly not named TUBESCAN overrides the licence file.
-            Assert.False(entry.GetName().Name.Equals("TUBESCAN", StringComparison.CurrentCultureIgnoreCase));
-            Assert.True(tsProductionLicense.LicenseFeatureCoarseInspection && tsProductionLicense.IsDistanceMonitoringEnabled);
-            Assert.True(tsProductionLicense.IsLicenseFeatureEnabled(11));
+            // xunit's test domain has no entry assembly: the override rule stays off and the licence file decides
+            Assert.Null(Assembly.GetEntryAssembly());
+            Assert.Null(tsLicense.FeatureProtection);
+            Assert.False(tsProductionLicense.LicenseFeatureCoarseInspection);
+            Assert.False(tsProductionLicense.IsDistanceMonitoringEnabled);
+            Assert.False(tsProductionLicense.IsLicenseFeatureEnabled(11));
             Assert.Equal(-1, tsProductionLicense.LicenseFeatureDaysAvailable(0));
         }
     }

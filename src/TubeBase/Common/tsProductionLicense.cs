@@ -10,7 +10,7 @@ namespace TubeBase
     public static class tsProductionLicense
     {
         /// <summary>True: The program ignores the entries of the license file</summary>
-        private static readonly bool LicenseOverrideEnable = !System.Reflection.Assembly.GetEntryAssembly().GetName().Name.Equals("TUBESCAN", StringComparison.CurrentCultureIgnoreCase);
+        private static readonly bool LicenseOverrideEnable = !(System.Reflection.Assembly.GetEntryAssembly()?.GetName().Name ?? "TUBESCAN").Equals("TUBESCAN", StringComparison.CurrentCultureIgnoreCase);
 
         /// <summary>Enables the feature TubeScanServer</summary>
         public static bool LicenseFeatureWebMonitoring => 
