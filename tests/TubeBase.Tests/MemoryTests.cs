@@ -1,5 +1,3 @@
-// Pending: tsMemory reads tsProductionLicense.IsQLinkRewinder, whose static initialiser throws under the xunit host (no entry assembly);
-// these tests pass once that class can initialise there (rename to MemoryTests.cs).
 using Xunit;
 
 #pragma warning disable 618 // tsMemory.CreateBuffers is marked obsolete but is how the program re-sizes the buffers
