@@ -54,6 +54,12 @@ namespace Native
 
         public bool IsCircular { get; private set; }
 
+        /// <summary>For a circular buffer: the mask that wraps a row number into the buffer (Height is a power of two); -1 otherwise.</summary>
+        public long CircularRowsMask { get { return IsCircular ? Height - 1 : -1; } }
+
+        /// <summary>Row of the buffer where the image's first line is (moves as a circular buffer is filled); 0 for a plain buffer.</summary>
+        public int TopLine { get; set; }
+
         public int ColumnsInUse { get; set; }
 
         public int RowsInUse { get; set; }

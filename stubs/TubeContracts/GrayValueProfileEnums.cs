@@ -14,7 +14,11 @@ namespace TubeContracts.Enums
     {
         RED,
         GREEN,
-        BLUE
+        BLUE,
+        Gray,
+        Red = RED,
+        Green = GREEN,
+        Blue = BLUE
     }
 
     public enum GrayValueProfileFilterType

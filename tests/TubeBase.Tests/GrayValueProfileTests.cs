@@ -1,0 +1,75 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using Native;
+using TubeBase.GrayValueProfile;
+using TubeContracts.Configuration;
+using TubeContracts.Enums;
+using Xunit;
+
+namespace TubeBase.Tests
+{
+    public class GrayValueProfileTests
+    {
+        // A blurred step from 40 to 200: 40, 60, 120, 180, 200 over pixels 28..32, its middle in pixel 30, i.e. at 30.5.
+        private static readonly int[] Ramp = { 40, 60, 120, 180, 200 };
+
+        private static int Gray(int i) { return Ramp[Math.Max(0, Math.Min(4, i - 28))]; }
+
+        /// <summary>A 60 x 60 colour buffer with the ramp edge across x (vertical edge line) or across y.</summary>
+        internal static ExclusiveNativeBuffer EdgeImage(bool acrossY, Func<int, int> gray = null)
+        {
+            gray = gray ?? Gray;
+            var buffer = new ExclusiveNativeBuffer(0, 60, 60);
+            for (int y = 0; y < 60; y++)
+                for (int x = 0; x < 60; x++)
+                {
+                    int v = gray(acrossY ? y : x);
+                    Marshal.WriteInt32(buffer.MemoryPtr, (y * 60 + x) * 4, unchecked((int)0xFF000000) | v << 16 | v << 8 | v);
+                }
+            return buffer;
+        }
+
+        [Fact]
+        public void HorizontalAndVerticalProfilesFindTheDrawnEdgeForEachFilterAndEdgeMethod()
+        {
+            var config = new Config();
+            foreach (GrayValueProfileFilterType filter in Enum.GetValues(typeof(GrayValueProfileFilterType)))
+                foreach (GrayValueProfilePreciseEdgeDetectionMethod method in Enum.GetValues(typeof(GrayValueProfilePreciseEdgeDetectionMethod)))
+                    foreach (bool vertical in new[] { false, true })
+                    {
+                        config.FilterType = filter;
+                        config.EdgeDetectionMethod = method;
+                        using (var image = EdgeImage(vertical))
+                        using (GrayValueProfile1D profile = vertical
+                            ? (GrayValueProfile1D)new GrayValueProfile1DVertical(new Rectangle(25, 10, 9, 40))
+                            : new GrayValueProfile1DHorizontal(new Rectangle(10, 25, 40, 9)))
+                        {
+                            profile.Process(image, config, GrayValueProfileEvaluationMode.MeanValue);
+                            Assert.True(profile.BestEdge != null, filter + "/" + method + "/" + vertical);
+                            Assert.True(Math.Abs(profile.BestEdge.Position - 20.5) <= 0.25, filter + "/" + method + "/" + vertical + ": " + profile.BestEdge.Position);
+                            Assert.False(profile.BestEdge.IsFalling);
+                        }
+                    }
+        }
+
+        internal class Config : IDistanceMonitoringConfiguration
+        {
+            public int MaximumNumberOfZonesAllowed { get; set; } = 8;
+            public int MaximumNumberOfPixelsPerProcessingLine { get; set; }
+            public int InitialNumberOfPixelsPerProcessingLine { get; set; }
+            public int MaximumNumberOfProcessingLinesPerMeasurement { get; set; }
+            public int InitialNumberOfProcessingLinesPerMeasurement { get; set; }
+            public int EdgeThreshold { get; set; } = 20;
+            public int MinimumGradientPerEdgePixel { get; set; } = 5;
+            public GrayValueProfileEvaluationMode EvaluationModeLastUsed { get; set; }
+            public GrayValueProfileChannelIndex ColorChannel { get; set; } = GrayValueProfileChannelIndex.Gray;
+            public GrayValueProfileFilterType FilterType { get; set; }
+            public GrayValueProfilePreciseEdgeDetectionMethod EdgeDetectionMethod { get; set; }
+            public string ProcessingAreaColorName { get; set; }
+            public int ProcessingAreaTransparency { get; set; }
+            public DistanceMonitoringProtocolEntryFrequency ProtocolEntryFrequency { get; set; }
+            public int SkipMeasurements { get; set; }
+        }
+    }
+}
