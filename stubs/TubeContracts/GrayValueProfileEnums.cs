@@ -3,11 +3,11 @@ namespace TubeContracts.Enums
 {
     public enum GrayValueProfileEvaluationMode
     {
-        Average,
         SinglePixel,
         MeanValue,
         MeanValueFullRoi,
-        MeanValueRobust
+        MeanValueRobust,
+        Average = MeanValue
     }
 
     public enum GrayValueProfileChannelIndex

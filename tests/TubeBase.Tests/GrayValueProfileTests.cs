@@ -53,6 +53,78 @@ namespace TubeBase.Tests
                     }
         }
 
+        private static GrayValueProfile1D Horizontal(ExclusiveNativeBuffer image, GrayValueProfileEvaluationMode mode = GrayValueProfileEvaluationMode.MeanValue,
+            int shiftX = 0, GrayValueProfile1D reference = null)
+        {
+            var profile = new GrayValueProfile1DHorizontal(new Rectangle(10, 25, 40, 9));
+            profile.Process(image, new Config(), mode, false, shiftX, reference);
+            return profile;
+        }
+
+        [Fact]
+        public void ShiftedHorizontalProfileReadsTheShiftedAreaInEveryEvaluationMode()
+        {
+            using (var image = EdgeImage(false))
+                foreach (var mode in new[] { GrayValueProfileEvaluationMode.SinglePixel, GrayValueProfileEvaluationMode.MeanValue,
+                    GrayValueProfileEvaluationMode.MeanValueFullRoi, GrayValueProfileEvaluationMode.MeanValueRobust })
+                {
+                    using (var profile = Horizontal(image, mode, 5))
+                        Assert.Equal(15.5, profile.BestEdge.Position, 3);
+                    using (var profile = Horizontal(image, mode, -20)) // clamped to the image's left border
+                        Assert.Equal(30.5, profile.BestEdge.Position, 3);
+                }
+        }
+
+        [Fact]
+        public void DistanceToTheReferenceEdgeHasTheSameSignForSharpAndSoftEdges()
+        {
+            using (var referenceImage = EdgeImage(false))
+            using (var soft = EdgeImage(false, i => Gray(i - 3)))
+            using (var sharp = EdgeImage(false, i => i < 33 ? 40 : 200))
+            using (var reference = Horizontal(referenceImage))
+            using (var softProfile = Horizontal(soft, reference: reference))
+            using (var sharpProfile = Horizontal(sharp, reference: reference))
+            {
+                Assert.Equal(20.5, reference.BestEdge.Position, 3);
+                Assert.Equal(3.0, softProfile.BestEdge.Distance, 3);
+                Assert.Equal(2.5, sharpProfile.BestEdge.Distance, 3);
+            }
+        }
+
+        [Fact]
+        public void ReferenceEdgeDirectionSelectsTheEdgeOfTheSameDirection()
+        {
+            // a bright band from x=30 to x=42: rising edge at 30.5 (nearest the profile's middle) and falling edge at 42.5
+            Func<int, int> band = i => i < 36 ? Gray(i) : Gray(72 - i);
+            using (var bandImage = EdgeImage(false, band))
+            using (var fallingImage = EdgeImage(false, i => Gray(72 - i)))
+            using (var alone = Horizontal(bandImage))
+            using (var falling = Horizontal(fallingImage))
+            using (var withReference = Horizontal(bandImage, reference: falling))
+            {
+                Assert.Equal(2, alone.NumberOfEdges);
+                Assert.False(alone.BestEdge.IsFalling);
+                Assert.Equal(20.5, alone.BestEdge.Position, 3);
+                Assert.True(withReference.BestEdge.IsFalling);
+                Assert.Equal(32.5, withReference.BestEdge.Position, 3);
+                Assert.Equal(0.0, withReference.BestEdge.Distance, 3);
+            }
+        }
+
+        [Fact]
+        public void NoEdgeIsFoundBelowTheThresholdOrWithoutAReferenceEdge()
+        {
+            using (var weak = EdgeImage(false, i => i < 30 ? 40 : 55))
+            using (var strong = EdgeImage(false))
+            using (var weakProfile = Horizontal(weak))
+            using (var referenced = Horizontal(strong, reference: weakProfile))
+            {
+                Assert.Null(weakProfile.BestEdge);
+                Assert.Equal(0, weakProfile.NumberOfEdges);
+                Assert.Null(referenced.BestEdge);
+            }
+        }
+
         internal class Config : IDistanceMonitoringConfiguration
         {
             public int MaximumNumberOfZonesAllowed { get; set; } = 8;

@@ -364,7 +364,7 @@ namespace TubeBase.GrayValueProfile
                 int lastRisingValue = ptrChannel[lastRisingIndex];
                 int lastFallValue = ptrChannel[lastFallIndex];
                 // last pixel gradient is too high, will be ignored if we are currently checking a falling edge only
-                if (!refProfileIsJustFalling && prevValue - recentValue < minGradient)
+                if (!refProfileIsJustRising && prevValue - recentValue < minGradient)
                 {
                     if (lastRisingValue - prevValue >= threshold)
                     {
@@ -374,7 +374,7 @@ namespace TubeBase.GrayValueProfile
                     lastRisingIndex = i;
                 }
                 // last pixel gradient is too high, will be ignored if we are currently checking a rising edge only
-                if (!refProfileIsJustRising && recentValue - prevValue < minGradient)
+                if (!refProfileIsJustFalling && recentValue - prevValue < minGradient)
                 {
                     if (prevValue - lastFallValue >= threshold)
                     {
@@ -418,7 +418,7 @@ namespace TubeBase.GrayValueProfile
                 {   // Absolute accurate edge
                     edges[posEdgeIndex] = new Edge(risingEdgeIndex, fallingEdgeIndex, leftAverage, rightAverage, fallingEdgeIndex);
                     // calculate difference to reference frame
-                    double tmpClosestMatch = referencePosition - fallingEdgeIndex;
+                    double tmpClosestMatch = fallingEdgeIndex - referencePosition;
                     if (isFalling)
                     {   // find the closest Falling edge, so if they are interlaced a Rising one can not outrun it
                         DetermineBestEdgeIndex(tmpClosestMatch, posEdgeIndex, ref closestFallingEdge, ref bestIndexFalling);

@@ -17,7 +17,7 @@ namespace TubeBase.GrayValueProfile
         {
             Rectangle shiftedRoi = roi;
             shiftedRoi.X += shiftX;
-            Rectangle usedRectangle = roi;
+            Rectangle usedRectangle = shiftedRoi;
             switch (mode)  // Pixels to read
             {
                 case GrayValueProfileEvaluationMode.SinglePixel:
