@@ -125,6 +125,29 @@ namespace TubeBase.Tests
             }
         }
 
+        [Fact]
+        public void PainterDrawsTheProfileItsEdgesAndTheGrayBackgroundIntoABitmap()
+        {
+            using (var image = EdgeImage(false))
+            using (var profile = Horizontal(image))
+            using (var bitmap = new Bitmap(80, 51))
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var pen = new Pen(Color.Red))
+            using (var edgePen = new Pen(Color.Blue))
+            {
+                var painter = new GrayValueProfile1DPainter(profile);
+                var area = new Rectangle(0, 0, 80, 51); // 2 pixels per profile element, 0.2 pixels per gray level
+                painter.DrawBackgroundImage(graphics, area, true);
+                Assert.Equal(Color.FromArgb(39, 39, 39).ToArgb(), bitmap.GetPixel(5, 20).ToArgb());
+                Assert.Equal(Color.FromArgb(199, 199, 199).ToArgb(), bitmap.GetPixel(75, 20).ToArgb());
+
+                painter.Draw(graphics, area, GrayValueProfileChannelIndex.Gray, pen, edgePen, true, true);
+                Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(10, 51 - 8).ToArgb());  // gray 39 near the bottom
+                Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(70, 51 - 40).ToArgb()); // gray 199 near the top
+                Assert.Equal(Color.Blue.ToArgb(), bitmap.GetPixel(41, 48).ToArgb());     // edge at 20.5 elements
+            }
+        }
+
         internal class Config : IDistanceMonitoringConfiguration
         {
             public int MaximumNumberOfZonesAllowed { get; set; } = 8;
