@@ -110,6 +110,7 @@ namespace TubeBase
         public static string DefinitionScanModeInspectionFileName = "ScanModeInspectionSettings.xml";
         public static string DefinitionSharpenVisualSettingsFileName = "SharpenVisualSettings.xml";
         public static string QLinkEditorSettingsFileName = "QLinkEditorSettings.xml";
+        public static string DistanceMonitoringResults = "DistanceMonitoringResults.csv";
 
         public static string OutputSimulationStreamFileNamePattern = SimulationStreamFileNamePattern;
         public static string InputSimulationStreamFileNamePattern = SimulationStreamFileNamePattern;
