@@ -48,6 +48,8 @@ namespace TubeBase
 
         public nqSystemSettingDefectViewEnhancement DefectViewEnhancementConfiguration { get; } = new nqSystemSettingDefectViewEnhancement();
 
+        public nqSystemSettingDistanceMonitoring DistanceMonitoringConfiguration { get; } = new nqSystemSettingDistanceMonitoring();
+
         public nqCylinderSettings CylinderSettings { get; } = new nqCylinderSettings();
 
         /// <summary>
