@@ -9,7 +9,6 @@ using Native;
 using TubeBase.GrayValueProfile;
 using TubeContracts.Configuration;
 using TubeContracts.Enums;
-using TubeContracts.FileSystem;
 using TubeContracts.Inspection;
 using TubeSystem;
 
