@@ -1,5 +1,3 @@
-using System;
-using System.Reflection;
 using Xunit;
 
 namespace TubeBase.Tests
@@ -7,20 +5,14 @@ namespace TubeBase.Tests
     public class DistanceMonitoringTests
     {
         [Fact]
-        public void DistanceMonitoringIsEnabledOnlyAsTheLicenceCodeAndTheDebugSwitchSay()
+        public void DistanceMonitoringIsRefusedWithoutLicenceWhateverTheDebugSwitchSays()
         {
+            Assert.False(tsProductionLicense.IsDistanceMonitoringEnabled); // no licence file on this host
             var configuration = new nqSystemSettingDistanceMonitoring();
-            if (Assembly.GetEntryAssembly() == null)
-            {
-                // the licence rule reads the entry assembly's name; xunit's test domain has none, so the licence class refuses
-                Assert.Throws<TypeInitializationException>(() => configuration.Enabled);
-                configuration.DebugDisableMeasurement = true;
-                Assert.Throws<TypeInitializationException>(() => configuration.Enabled);
-                return;
-            }
-            Assert.Equal(tsProductionLicense.IsDistanceMonitoringEnabled, configuration.Enabled);
+            Assert.False(configuration.Enabled);
             configuration.DebugDisableMeasurement = true;
             Assert.False(configuration.Enabled);
+            Assert.False(GD.SystemSettings.DistanceMonitoringConfiguration.Enabled);
         }
     }
 }
