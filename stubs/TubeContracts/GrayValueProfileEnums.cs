@@ -3,18 +3,22 @@ namespace TubeContracts.Enums
 {
     public enum GrayValueProfileEvaluationMode
     {
-        Average,
         SinglePixel,
         MeanValue,
         MeanValueFullRoi,
-        MeanValueRobust
+        MeanValueRobust,
+        Average = MeanValue
     }
 
     public enum GrayValueProfileChannelIndex
     {
         RED,
         GREEN,
-        BLUE
+        BLUE,
+        Gray,
+        Red = RED,
+        Green = GREEN,
+        Blue = BLUE
     }
 
     public enum GrayValueProfileFilterType
