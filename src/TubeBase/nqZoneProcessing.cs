@@ -17,7 +17,6 @@ using Native;
 using TubeBase.Commands;
 using TubeBase.ImageProcessing;
 using TubeContracts.Enums;
-using TubeSystem;
 using static AuxiliaryFunctions.InternalTrace;
 using static TubeBase.GD;
 using Image = TubeBase.ImageProcessing.Image;

@@ -152,6 +152,37 @@ namespace Native
             return bitmap;
         }
 
+        /// <summary>Copies the used part into a new 32 bpp ARGB bitmap showing each cell's low byte as a gray pixel; with
+        /// <paramref name="aUseAlpha"/> the cell's top byte is kept as alpha, otherwise every pixel is opaque.</summary>
+        public unsafe Bitmap AsGrayscaleToBitmap(bool aUseAlpha = false)
+        {
+            int columns = Math.Min(ColumnsInUse, Width);
+            int rows = Math.Min(RowsInUse, Height);
+            Bitmap bitmap = new Bitmap(columns, rows, PixelFormat.Format32bppArgb);
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, columns, rows), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            Lock();
+            try
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    uint* src = (uint*)((byte*)MemoryPtr + (long)y * Stride);
+                    uint* dst = (uint*)((byte*)data.Scan0 + (long)y * data.Stride);
+                    for (int x = 0; x < columns; x++)
+                    {
+                        uint gray = src[x] & 0xFFu;
+                        uint alpha = aUseAlpha ? src[x] & 0xFF000000u : 0xFF000000u;
+                        dst[x] = alpha | gray << 16 | gray << 8 | gray;
+                    }
+                }
+            }
+            finally
+            {
+                Unlock();
+                bitmap.UnlockBits(data);
+            }
+            return bitmap;
+        }
+
         /// <summary>Creates a buffer of the bitmap's size holding its pixels as 32-bit BGRA cells.</summary>
         public static unsafe ExclusiveNativeBuffer CreateFromBitmap(Bitmap aBitmap)
         {
