@@ -183,6 +183,35 @@ namespace Native
             return bitmap;
         }
 
+        /// <summary>Draws a rectangle frame into the buffer used as a byte image ("compact": one byte a pixel, rows at <see cref="Stride"/>
+        /// bytes, <see cref="ColumnsInUse"/> x <see cref="RowsInUse"/> pixels): aRectangle grown by aEnlargement on each side, the frame
+        /// aThickness pixels wide inwards, clipped to the used area.</summary>
+        public unsafe void DrawRectangleCompact(Rectangle aRectangle, int aEnlargement, int aThickness, byte aGrayValue)
+        {
+            Rectangle outer = Rectangle.Inflate(aRectangle, aEnlargement, aEnlargement);
+            Rectangle inner = Rectangle.Inflate(outer, -aThickness, -aThickness);
+            Rectangle clip = Rectangle.Intersect(outer, new Rectangle(0, 0, Math.Min(ColumnsInUse, Stride), Math.Min(RowsInUse, Height)));
+            Lock();
+            try
+            {
+                for (int y = clip.Top; y < clip.Bottom; y++)
+                {
+                    byte* row = (byte*)MemoryPtr + (long)y * Stride;
+                    for (int x = clip.Left; x < clip.Right; x++)
+                    {
+                        if (inner.Width <= 0 || inner.Height <= 0 || !inner.Contains(x, y))
+                        {
+                            row[x] = aGrayValue;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                Unlock();
+            }
+        }
+
         /// <summary>Creates a buffer of the bitmap's size holding its pixels as 32-bit BGRA cells.</summary>
         public static unsafe ExclusiveNativeBuffer CreateFromBitmap(Bitmap aBitmap)
         {
