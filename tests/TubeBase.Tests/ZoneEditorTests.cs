@@ -1,10 +1,13 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using ImageUI;
+using Native;
 using TubeBase.Commands;
 using TubeContracts.Enums;
 using Xunit;
+using Image = TubeBase.ImageProcessing.Image;
 using Region = TubeBase.ImageProcessing.Region;
 
 namespace TubeBase.Tests
@@ -99,6 +102,43 @@ namespace TubeBase.Tests
             var drawn = new List<LineStruct> { new LineStruct(0, 0, 0, 20) };
             Assert.Equal(new LineStruct(0, 10, 30, 10), GraphicCalculations.ConnectToClosestLine(new LineStruct(3, 10, 30, 10), drawn, 5));
             Assert.Equal(new LineStruct(8, 10, 30, 10), GraphicCalculations.ConnectToClosestLine(new LineStruct(8, 10, 30, 10), drawn, 5));
+        }
+
+        [Fact]
+        public void ZonePixelMap_SavedToJobFolder_LoadsBackEqual_AndIsRemoved()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ZonePixelMapTest_" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var image = new Image(12, 8, false, "zones", true))
+                using (var saved = new ExclusiveNativeBuffer(0, 16, 10, false))
+                using (var loaded = new ExclusiveNativeBuffer(1, 16, 10, false) { ColumnsInUse = 12, RowsInUse = 8 })
+                {
+                    image.FillRectangle(new SolidBrush(DrawPenCommand.PenColorMatrix), new Rectangle(1, 1, 4, 3));
+                    image.FillRectangle(new SolidBrush(DrawPenCommand.PenColorMask), new Rectangle(7, 4, 3, 3));
+                    nqZonePixelMapFile.Save(image, saved, folder);
+                    Assert.Equal(DrawPenCommand.PenColorMask.ToArgb(), Cell(saved, 8, 5));
+
+                    Assert.True(nqZonePixelMapFile.Load(loaded, folder));
+                    for (int y = 0; y < 8; y++)
+                        for (int x = 0; x < 12; x++)
+                            Assert.Equal(image.Bitmap.GetPixel(x, y).ToArgb(), Cell(loaded, x, y));
+
+                    nqZonePixelMapFile.Remove(folder, true);
+                    Assert.True(File.Exists(Path.Combine(folder, nqZonePixelMapFile.RestorableFileName)));
+                    Assert.False(nqZonePixelMapFile.Load(loaded, folder));
+                    Assert.Equal(Color.White.ToArgb(), Cell(loaded, 2, 2));
+                }
+            }
+            finally
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            }
+        }
+
+        static int Cell(ExclusiveNativeBuffer buffer, int x, int y)
+        {
+            return System.Runtime.InteropServices.Marshal.ReadInt32(buffer.MemoryPtr, y * buffer.Stride + x * 4);
         }
     }
 }
