@@ -1207,9 +1207,30 @@ namespace TubeBase
       contourToInspectionZones.TargetImageSize = new Size(inspectionZones.ColumnsInUse, inspectionZones.RowsInUse);
       contourToInspectionZones.ColorsToSet = CurrentContourToInspectionZoneColorsToSet;
       contourToInspectionZones.AssignOperator = CurrentContourToInspectionZoneAssignOperator;
+      contourToInspectionZones.TargetImageOffset = new Point(doRotate180 ? BufferXOffsetRotation : 0, 0);
+      if (doRotate180)
+        Rotate180(inspectionZones);
       AutoMatrixDataToTargetImage(inspectionZones.MemoryPtr, contourToInspectionZones, doRotate180);
+      if (doRotate180)
+        Rotate180(inspectionZones);
 
       inspectionZones.Unlock();
+    }
+
+    // The contours lie as the rotated, left-shifted reference shows them: they are drawn into the buffer turned the same way.
+    static unsafe void Rotate180(ExclusiveNativeBuffer buffer)
+    {
+      uint* cells = (uint*)buffer.MemoryPtr;
+      int columns = buffer.ColumnsInUse;
+      int rows = buffer.RowsInUse;
+      for (int i = 0, j = columns * rows - 1; i < j; i++, j--)
+      {
+        uint* a = cells + i / columns * buffer.Width + i % columns;
+        uint* b = cells + j / columns * buffer.Width + j % columns;
+        var swap = *a;
+        *a = *b;
+        *b = swap;
+      }
     }
 
     void AutoMatrixDataToMainWindow(IntPtr targetImagePointer, int targetWidth, int targetHeight, int targetOffsetY)
