@@ -30,6 +30,42 @@ namespace TubeBase
         public static tsMemory Memory { get; set; }
 
         /// <summary>
+        /// The job folder the zone pixel map was last loaded from (<see cref="LoadZonePixelMap"/>); <see cref="SaveZonePixelMap"/> writes it there.
+        /// </summary>
+        public static string ZonePixelMapPath { get; set; }
+
+        /// <summary>
+        /// Loads the zone pixel map of the job folder aPath into Memory.mZonePixelMap (its used area); false when the folder holds none
+        /// (the map is then white: no zones).
+        /// </summary>
+        public static bool LoadZonePixelMap(string aPath)
+        {
+            ZonePixelMapPath = aPath;
+            return nqZonePixelMapFile.Load(Memory.mZonePixelMap, aPath);
+        }
+
+        /// <summary>
+        /// Takes aImage as the zone pixel map: into Memory.mZonePixelMap and as a file into the job folder it was loaded from.
+        /// </summary>
+        public static void SaveZonePixelMap(ImageProcessing.Image aImage)
+        {
+            if (ZonePixelMapPath == null)
+            {
+                throw new System.InvalidOperationException("The zone pixel map is saved into the job folder it was loaded from; none was loaded.");
+            }
+            nqZonePixelMapFile.Save(aImage, Memory.mZonePixelMap, ZonePixelMapPath);
+        }
+
+        /// <summary>
+        /// Removes the zone pixel map from the job folder aPath (kept as restorable copy with aRestorable) and clears Memory.mZonePixelMap.
+        /// </summary>
+        public static void RemoveZonePixelMap(string aPath, bool aRestorable)
+        {
+            nqZonePixelMapFile.Remove(aPath, aRestorable);
+            Memory?.mZonePixelMap?.Clear(255);
+        }
+
+        /// <summary>
         /// The camera threads (stripe and traversing cameras); null while no camera is attached.
         /// </summary>
         public static TubeHardware.IuEyeThreadClass Vision { get; set; }

@@ -108,30 +108,36 @@ namespace TubeBase.Tests
         public void ZonePixelMap_SavedToJobFolder_LoadsBackEqual_AndIsRemoved()
         {
             string folder = Path.Combine(Path.GetTempPath(), "ZonePixelMapTest_" + System.Guid.NewGuid().ToString("N"));
+            var memory = GD.Memory;
             try
             {
+                using (GD.Memory = new tsMemory(16, 10, 1, 16, 4, 4, 1, 4, 4))
                 using (var image = new Image(12, 8, false, "zones", true))
-                using (var saved = new ExclusiveNativeBuffer(0, 16, 10, false))
-                using (var loaded = new ExclusiveNativeBuffer(1, 16, 10, false) { ColumnsInUse = 12, RowsInUse = 8 })
                 {
+                    var map = GD.Memory.mZonePixelMap;
+                    map.ColumnsInUse = 12;
+                    map.RowsInUse = 8;
+                    Assert.False(GD.LoadZonePixelMap(folder));
                     image.FillRectangle(new SolidBrush(DrawPenCommand.PenColorMatrix), new Rectangle(1, 1, 4, 3));
                     image.FillRectangle(new SolidBrush(DrawPenCommand.PenColorMask), new Rectangle(7, 4, 3, 3));
-                    nqZonePixelMapFile.Save(image, saved, folder);
-                    Assert.Equal(DrawPenCommand.PenColorMask.ToArgb(), Cell(saved, 8, 5));
+                    GD.SaveZonePixelMap(image);
+                    Assert.Equal(DrawPenCommand.PenColorMask.ToArgb(), Cell(map, 8, 5));
 
-                    Assert.True(nqZonePixelMapFile.Load(loaded, folder));
+                    map.Clear();
+                    Assert.True(GD.LoadZonePixelMap(folder));
                     for (int y = 0; y < 8; y++)
                         for (int x = 0; x < 12; x++)
-                            Assert.Equal(image.Bitmap.GetPixel(x, y).ToArgb(), Cell(loaded, x, y));
+                            Assert.Equal(image.Bitmap.GetPixel(x, y).ToArgb(), Cell(map, x, y));
 
-                    nqZonePixelMapFile.Remove(folder, true);
+                    GD.RemoveZonePixelMap(folder, true);
+                    Assert.Equal(Color.White.ToArgb(), Cell(map, 2, 2));
                     Assert.True(File.Exists(Path.Combine(folder, nqZonePixelMapFile.RestorableFileName)));
-                    Assert.False(nqZonePixelMapFile.Load(loaded, folder));
-                    Assert.Equal(Color.White.ToArgb(), Cell(loaded, 2, 2));
+                    Assert.False(GD.LoadZonePixelMap(folder));
                 }
             }
             finally
             {
+                GD.Memory = memory;
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
             }
         }
