@@ -158,6 +158,66 @@ namespace Native
             return bitmap;
         }
 
+        /// <summary>Copies the used part into a new 32 bpp ARGB bitmap showing each cell's low byte as a gray pixel; with
+        /// <paramref name="aUseAlpha"/> the cell's top byte is kept as alpha, otherwise every pixel is opaque.</summary>
+        public unsafe Bitmap AsGrayscaleToBitmap(bool aUseAlpha = false)
+        {
+            int columns = Math.Min(ColumnsInUse, Width);
+            int rows = Math.Min(RowsInUse, Height);
+            Bitmap bitmap = new Bitmap(columns, rows, PixelFormat.Format32bppArgb);
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, columns, rows), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            Lock();
+            try
+            {
+                for (int y = 0; y < rows; y++)
+                {
+                    uint* src = (uint*)((byte*)MemoryPtr + (long)y * Stride);
+                    uint* dst = (uint*)((byte*)data.Scan0 + (long)y * data.Stride);
+                    for (int x = 0; x < columns; x++)
+                    {
+                        uint gray = src[x] & 0xFFu;
+                        uint alpha = aUseAlpha ? src[x] & 0xFF000000u : 0xFF000000u;
+                        dst[x] = alpha | gray << 16 | gray << 8 | gray;
+                    }
+                }
+            }
+            finally
+            {
+                Unlock();
+                bitmap.UnlockBits(data);
+            }
+            return bitmap;
+        }
+
+        /// <summary>Draws a rectangle frame into the buffer used as a byte image ("compact": one byte a pixel, rows at <see cref="Stride"/>
+        /// bytes, <see cref="ColumnsInUse"/> x <see cref="RowsInUse"/> pixels): aRectangle grown by aEnlargement on each side, the frame
+        /// aThickness pixels wide inwards, clipped to the used area.</summary>
+        public unsafe void DrawRectangleCompact(Rectangle aRectangle, int aEnlargement, int aThickness, byte aGrayValue)
+        {
+            Rectangle outer = Rectangle.Inflate(aRectangle, aEnlargement, aEnlargement);
+            Rectangle inner = Rectangle.Inflate(outer, -aThickness, -aThickness);
+            Rectangle clip = Rectangle.Intersect(outer, new Rectangle(0, 0, Math.Min(ColumnsInUse, Stride), Math.Min(RowsInUse, Height)));
+            Lock();
+            try
+            {
+                for (int y = clip.Top; y < clip.Bottom; y++)
+                {
+                    byte* row = (byte*)MemoryPtr + (long)y * Stride;
+                    for (int x = clip.Left; x < clip.Right; x++)
+                    {
+                        if (inner.Width <= 0 || inner.Height <= 0 || !inner.Contains(x, y))
+                        {
+                            row[x] = aGrayValue;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                Unlock();
+            }
+        }
+
         /// <summary>Creates a buffer of the bitmap's size holding its pixels as 32-bit BGRA cells.</summary>
         public static unsafe ExclusiveNativeBuffer CreateFromBitmap(Bitmap aBitmap)
         {
