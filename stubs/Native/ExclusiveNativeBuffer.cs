@@ -1,4 +1,4 @@
-// Stand-in for the maker's Native buffer assembly: ExclusiveNativeBuffer, an image buffer of 32-bit cells in unmanaged memory with an exclusive lock.
+// Stand-in for the maker's Native buffer assembly: ExclusiveNativeBuffer, an image buffer of 32-bit cells in unmanaged memory with an exclusive lock, and the defect-stream decoders.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -170,6 +170,83 @@ namespace Native
             }
             return buffer;
         }
+
+        #region defect streams
+
+        // A defect stream (the visual data of one defect blob in a defect file) is NumberOfRleBlocks 4-byte run blocks, then
+        // one BGR triple per defect pixel in run order. A run block is a ushort skip (background pixels before the run) and a
+        // ushort length (defect pixels in the run), counted in raster order over the blob's width x height box, each block
+        // going on from the end of the previous one. A blob pixel (column, row) lands on the buffer pixel
+        // (x + column + regX, y + row + regY); pixels outside the buffer are skipped.
+
+        /// <summary>Copies aLength bytes from aSource to aDestination.</summary>
+        public static unsafe void CopyMemory(IntPtr aDestination, IntPtr aSource, int aLength)
+        {
+            Buffer.MemoryCopy((void*)aSource, (void*)aDestination, aLength, aLength);
+        }
+
+        /// <summary>Writes the blob's live BGR pixels as opaque 32-bit cells.</summary>
+        public void ReconstructBgrDefectStream(IntPtr aStream, int aX, int aY, int aWidth, int aHeight, int aNumberOfRleBlocks, int aRegX, int aRegY)
+        {
+            ReconstructDefectStream(aStream, aX + aRegX, aY + aRegY, aWidth, aHeight, aNumberOfRleBlocks, DefectStreamTarget.Bgr, 0);
+        }
+
+        /// <summary>Writes aGrayValue for every defect pixel into the buffer used as a compact byte mask: one byte a pixel, rows of ColumnsInUse bytes.</summary>
+        public void ReconstructByteMaskDefectStream(IntPtr aStream, int aX, int aY, int aWidth, int aHeight, int aNumberOfRleBlocks, int aRegX, int aRegY, byte aGrayValue)
+        {
+            ReconstructDefectStream(aStream, aX + aRegX, aY + aRegY, aWidth, aHeight, aNumberOfRleBlocks, DefectStreamTarget.ByteMask, aGrayValue);
+        }
+
+        /// <summary>Marks every defect pixel as an opaque red 32-bit cell.</summary>
+        public void ReconstructBgraMaskDefectStream(IntPtr aStream, int aX, int aY, int aWidth, int aHeight, int aNumberOfRleBlocks, int aRegX, int aRegY)
+        {
+            ReconstructDefectStream(aStream, aX + aRegX, aY + aRegY, aWidth, aHeight, aNumberOfRleBlocks, DefectStreamTarget.BgraMask, 0);
+        }
+
+        private enum DefectStreamTarget { Bgr, ByteMask, BgraMask }
+
+        private unsafe void ReconstructDefectStream(IntPtr aStream, int aLeft, int aTop, int aWidth, int aHeight, int aNumberOfRleBlocks,
+            DefectStreamTarget aTarget, byte aGrayValue)
+        {
+            if (aWidth <= 0 || aHeight <= 0)
+            {
+                return;
+            }
+            int columns = aTarget == DefectStreamTarget.ByteMask ? Math.Min(ColumnsInUse, Width) : Width;
+            byte* memory = (byte*)MemoryPtr;
+            ushort* block = (ushort*)aStream;
+            byte* bgr = (byte*)aStream + aNumberOfRleBlocks * 4;
+            long position = 0;
+            long size = (long)aWidth * aHeight;
+            for (int b = 0; b < aNumberOfRleBlocks; b++)
+            {
+                position += block[2 * b];
+                int length = block[2 * b + 1];
+                for (int i = 0; i < length; i++, position++, bgr += 3)
+                {
+                    int bx = aLeft + (int)(position % aWidth);
+                    int by = aTop + (int)(position / aWidth);
+                    if (position >= size || bx < 0 || by < 0 || bx >= columns || by >= Height)
+                    {
+                        continue;
+                    }
+                    switch (aTarget)
+                    {
+                        case DefectStreamTarget.Bgr:
+                            *((uint*)(memory + (long)by * Stride) + bx) = 0xFF000000u | ((uint)bgr[2] << 16) | ((uint)bgr[1] << 8) | bgr[0];
+                            break;
+                        case DefectStreamTarget.ByteMask:
+                            *(memory + (long)by * columns + bx) = aGrayValue;
+                            break;
+                        default:
+                            *((uint*)(memory + (long)by * Stride) + bx) = 0xFFFF0000u;
+                            break;
+                    }
+                }
+            }
+        }
+
+        #endregion defect streams
 
         public void Dispose()
         {
