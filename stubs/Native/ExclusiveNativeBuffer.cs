@@ -191,7 +191,7 @@ namespace Native
             ReconstructDefectStream(aStream, aX + aRegX, aY + aRegY, aWidth, aHeight, aNumberOfRleBlocks, DefectStreamTarget.Bgr, 0);
         }
 
-        /// <summary>Writes aGrayValue for every defect pixel into the buffer used as a compact byte mask: one byte a pixel, rows of ColumnsInUse bytes.</summary>
+        /// <summary>Writes aGrayValue for every defect pixel into the buffer used as a compact byte mask: one byte a pixel, rows at Stride bytes, ColumnsInUse pixels a row.</summary>
         public void ReconstructByteMaskDefectStream(IntPtr aStream, int aX, int aY, int aWidth, int aHeight, int aNumberOfRleBlocks, int aRegX, int aRegY, byte aGrayValue)
         {
             ReconstructDefectStream(aStream, aX + aRegX, aY + aRegY, aWidth, aHeight, aNumberOfRleBlocks, DefectStreamTarget.ByteMask, aGrayValue);
@@ -236,7 +236,7 @@ namespace Native
                             *((uint*)(memory + (long)by * Stride) + bx) = 0xFF000000u | ((uint)bgr[2] << 16) | ((uint)bgr[1] << 8) | bgr[0];
                             break;
                         case DefectStreamTarget.ByteMask:
-                            *(memory + (long)by * columns + bx) = aGrayValue;
+                            *(memory + (long)by * Stride + bx) = aGrayValue;
                             break;
                         default:
                             *((uint*)(memory + (long)by * Stride) + bx) = 0xFFFF0000u;

@@ -28,8 +28,6 @@ namespace TubeRecorder.DefectFile
             fmReadOnlyFast,
         }
 
-        public const string FileExtension = ".nqdf";
-
         private const uint FileMagic = 0x4644514E; // "NQDF"
         private const uint EntryMagic = 0x4544514E; // "NQDE"
         private const uint FileVersion = 1;
@@ -45,14 +43,16 @@ namespace TubeRecorder.DefectFile
         private long mPosition = FileHeaderSize;
         private long mLastReferenceOffset = -1;
 
-        /// <summary>Creates (or replaces) the file aFilePath/aFileName.nqdf for writing.</summary>
-        public nqDefectFile(int aMaximumNumberOfBlobsPerEntry, int aBytesPerPixel, string aFilePath, string aFileName,
-            uint aMaximumNumberOfEntries, nqReferenceEntryPixelFormat aReferencePixelFormat, uint aNumberOfLanes, uint aUserValue1, uint aUserValue2)
+        /// <summary>Creates (or replaces) the file aFilePath/aFileName for writing; the reference size given here is only recorded in the file header.</summary>
+        public nqDefectFile(int aMaxBlobsPerEntry, int aBytesPerPixel, string aFilePath, string aFileName,
+            uint aMaxEntries, nqReferenceEntryPixelFormat aReferencePixelFormat, uint aNumberOfLanes, int aReferenceWidth, int aReferenceHeight)
         {
             FilePath = aFilePath;
             FileName = aFileName;
             Mode = nqDefectFileMode.fmReadWrite;
-            MaximumNumberOfBlobsPerEntry = aMaximumNumberOfBlobsPerEntry;
+            MaxBlobsPerEntry = aMaxBlobsPerEntry;
+            MaxEntries = aMaxEntries;
+            ReferencePixelFormat = aReferencePixelFormat;
             BytesPerPixel = aBytesPerPixel;
             NumberOfLanes = aNumberOfLanes;
             mWriteHandle = Kernel32.OpenFile(FullName, out Kernel32.OFSTRUCT openStruct, Kernel32.OpenFileStyle.Create | Kernel32.OpenFileStyle.ReadWrite);
@@ -62,8 +62,8 @@ namespace TubeRecorder.DefectFile
             }
             FileHandle = new SafeFileHandle(new IntPtr(mWriteHandle), false);
             byte[] header = new byte[FileHeaderSize];
-            uint[] fields = { FileMagic, FileVersion, (uint)aMaximumNumberOfBlobsPerEntry, (uint)aBytesPerPixel, aMaximumNumberOfEntries,
-                (uint)aReferencePixelFormat, aNumberOfLanes, aUserValue1, aUserValue2 };
+            uint[] fields = { FileMagic, FileVersion, (uint)aMaxBlobsPerEntry, (uint)aBytesPerPixel, aMaxEntries,
+                (uint)aReferencePixelFormat, aNumberOfLanes, (uint)aReferenceWidth, (uint)aReferenceHeight };
             Buffer.BlockCopy(fields, 0, header, 0, fields.Length * 4);
             Write(header);
             CurrentEntry = new EntryData();
@@ -74,7 +74,9 @@ namespace TubeRecorder.DefectFile
             FilePath = aWriter.FilePath;
             FileName = aWriter.FileName;
             Mode = nqDefectFileMode.fmReadOnlyFast;
-            MaximumNumberOfBlobsPerEntry = aWriter.MaximumNumberOfBlobsPerEntry;
+            MaxBlobsPerEntry = aWriter.MaxBlobsPerEntry;
+            MaxEntries = aWriter.MaxEntries;
+            ReferencePixelFormat = aWriter.ReferencePixelFormat;
             BytesPerPixel = aWriter.BytesPerPixel;
             NumberOfLanes = aWriter.NumberOfLanes;
             CurrentEntry = new EntryData();
@@ -84,11 +86,16 @@ namespace TubeRecorder.DefectFile
 
         public string FileName { get; }
 
-        public string FullName => Path.Combine(FilePath, FileName + FileExtension);
+        public string FullName => Path.Combine(FilePath, FileName);
 
         public nqDefectFileMode Mode { get; }
 
-        public int MaximumNumberOfBlobsPerEntry { get; }
+        public int MaxBlobsPerEntry { get; }
+
+        /// <summary>Recorded in the file header.</summary>
+        public uint MaxEntries { get; }
+
+        public nqReferenceEntryPixelFormat ReferencePixelFormat { get; }
 
         public int BytesPerPixel { get; }
 
@@ -115,9 +122,9 @@ namespace TubeRecorder.DefectFile
         /// <summary>Writes the header of a defect entry on the defective lanes (numbered from 1); the caller then writes its aNumberOfBlobs blobs. Returns the entry number.</summary>
         public ulong BeginDefectEntry(ulong aRepeatNumber, int aRegX, int aRegY, double aRegQuality, int[] aDefectiveLanes, uint aNumberOfBlobs)
         {
-            if (aNumberOfBlobs > MaximumNumberOfBlobsPerEntry)
+            if (aNumberOfBlobs > MaxBlobsPerEntry)
             {
-                throw new ArgumentOutOfRangeException(nameof(aNumberOfBlobs), $"at most {MaximumNumberOfBlobsPerEntry} blobs an entry");
+                throw new ArgumentOutOfRangeException(nameof(aNumberOfBlobs), $"at most {MaxBlobsPerEntry} blobs an entry");
             }
             return BeginEntry(0, aRepeatNumber, aRegX, aRegY, aRegQuality, 0, 0, 0, 0, aNumberOfBlobs, aDefectiveLanes);
         }
