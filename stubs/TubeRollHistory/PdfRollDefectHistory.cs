@@ -9,6 +9,7 @@ namespace TubeRollHistory
     /// </summary>
     public class PdfRollDefectHistory
     {
+        private readonly object mLock = new object();
         private readonly int[] mLabels;
         private readonly int[] mDefectiveLabels;
         private readonly int[] mDefectiveLabelsInspectionOff;
@@ -16,13 +17,16 @@ namespace TubeRollHistory
 
         public PdfRollDefectHistory(int aMaximumNumberOfRepeats, int aMaximumNumberOfImagesPerRepeat, int aMaximumNumberOfLanes, int aMaximumNumberOfMeasurementZonesPerRepeat)
         {
-            MaximumNumberOfLanes = aMaximumNumberOfLanes;
+            MaxRepeatsPerRoll = aMaximumNumberOfRepeats;
+            MaxLanes = aMaximumNumberOfLanes;
             mLabels = new int[aMaximumNumberOfLanes];
             mDefectiveLabels = new int[aMaximumNumberOfLanes];
             mDefectiveLabelsInspectionOff = new int[aMaximumNumberOfLanes];
         }
 
-        public int MaximumNumberOfLanes { get; }
+        public int MaxRepeatsPerRoll { get; }
+
+        public int MaxLanes { get; }
 
         public int RepeatCounterTotal { get; private set; }
 
@@ -36,46 +40,60 @@ namespace TubeRollHistory
         /// <summary>Labels of all lanes.</summary>
         public int LabelCounterTotal { get; private set; }
 
+        /// <summary>Counts one inspected repeat without its lanes and labels.</summary>
+        public void AddRepeat(bool aDefective, bool aInspectionDisabled)
+        {
+            AddRepeat(0, 0, 0, aInspectionDisabled, aDefective);
+        }
+
         /// <summary>
         /// Counts one repeat of aNumberOfLanes lanes with aLabelLines label lines; aDefectiveLaneMask has bit i set for a defect on lane i.
         /// </summary>
         public void AddRepeat(int aNumberOfLanes, int aLabelLines, uint aDefectiveLaneMask, bool aInspectionDisabled)
         {
-            if (aNumberOfLanes < 0 || aNumberOfLanes > MaximumNumberOfLanes)
+            AddRepeat(aNumberOfLanes, aLabelLines, aDefectiveLaneMask, aInspectionDisabled, false);
+        }
+
+        private void AddRepeat(int aNumberOfLanes, int aLabelLines, uint aDefectiveLaneMask, bool aInspectionDisabled, bool aDefective)
+        {
+            lock (mLock)
             {
-                throw new ArgumentOutOfRangeException(nameof(aNumberOfLanes));
-            }
-            RepeatCounterTotal++;
-            LabelLineCounter += aLabelLines;
-            LabelCounterTotal += aLabelLines * aNumberOfLanes;
-            bool defective = false;
-            for (int lane = 0; lane < aNumberOfLanes; lane++)
-            {
-                mLabels[lane] += aLabelLines;
-                if (lane < 32 && (aDefectiveLaneMask & (1u << lane)) != 0)
+                if (aNumberOfLanes < 0 || aNumberOfLanes > MaxLanes)
                 {
-                    defective = true;
-                    if (aInspectionDisabled)
+                    throw new ArgumentOutOfRangeException(nameof(aNumberOfLanes));
+                }
+                RepeatCounterTotal++;
+                LabelLineCounter += aLabelLines;
+                LabelCounterTotal += aLabelLines * aNumberOfLanes;
+                bool defective = aDefective;
+                for (int lane = 0; lane < aNumberOfLanes; lane++)
+                {
+                    mLabels[lane] += aLabelLines;
+                    if (lane < 32 && (aDefectiveLaneMask & (1u << lane)) != 0)
                     {
-                        mDefectiveLabelsInspectionOff[lane] += aLabelLines;
-                    }
-                    else
-                    {
-                        mDefectiveLabels[lane] += aLabelLines;
+                        defective = true;
+                        if (aInspectionDisabled)
+                        {
+                            mDefectiveLabelsInspectionOff[lane] += aLabelLines;
+                        }
+                        else
+                        {
+                            mDefectiveLabels[lane] += aLabelLines;
+                        }
                     }
                 }
-            }
-            if (aInspectionDisabled)
-            {
-                DisabledInspectionRepeatCounterTotal++;
-                if (defective)
+                if (aInspectionDisabled)
                 {
-                    DisabledInspectionAndDefectiveRepeatCounterTotal++;
+                    DisabledInspectionRepeatCounterTotal++;
+                    if (defective)
+                    {
+                        DisabledInspectionAndDefectiveRepeatCounterTotal++;
+                    }
                 }
-            }
-            else if (defective)
-            {
-                mDefectiveRepeats++;
+                else if (defective)
+                {
+                    mDefectiveRepeats++;
+                }
             }
         }
 
@@ -88,7 +106,7 @@ namespace TubeRollHistory
         public int GetDefectiveLabelCounterTotal(bool aIncludeDisabledInspection)
         {
             int total = 0;
-            for (int lane = 0; lane < MaximumNumberOfLanes; lane++)
+            for (int lane = 0; lane < MaxLanes; lane++)
             {
                 total += GetDefectiveLabelCounterOfLane(lane, aIncludeDisabledInspection);
             }
@@ -107,15 +125,18 @@ namespace TubeRollHistory
 
         public void Clear()
         {
-            RepeatCounterTotal = 0;
-            DisabledInspectionRepeatCounterTotal = 0;
-            DisabledInspectionAndDefectiveRepeatCounterTotal = 0;
-            LabelLineCounter = 0;
-            LabelCounterTotal = 0;
-            mDefectiveRepeats = 0;
-            Array.Clear(mLabels, 0, mLabels.Length);
-            Array.Clear(mDefectiveLabels, 0, mDefectiveLabels.Length);
-            Array.Clear(mDefectiveLabelsInspectionOff, 0, mDefectiveLabelsInspectionOff.Length);
+            lock (mLock)
+            {
+                RepeatCounterTotal = 0;
+                DisabledInspectionRepeatCounterTotal = 0;
+                DisabledInspectionAndDefectiveRepeatCounterTotal = 0;
+                LabelLineCounter = 0;
+                LabelCounterTotal = 0;
+                mDefectiveRepeats = 0;
+                Array.Clear(mLabels, 0, mLabels.Length);
+                Array.Clear(mDefectiveLabels, 0, mDefectiveLabels.Length);
+                Array.Clear(mDefectiveLabelsInspectionOff, 0, mDefectiveLabelsInspectionOff.Length);
+            }
         }
     }
 }
