@@ -1,4 +1,4 @@
-// Stand-in for the maker's TubeInterop assembly: Kernel32, raw file open/read/seek/size/close (kernel32 on Windows, libc on Linux/Mono).
+// Stand-in for the maker's TubeInterop assembly: Kernel32, the Win32 file calls done with this machine's C library.
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
@@ -6,29 +6,30 @@ using Microsoft.Win32.SafeHandles;
 namespace TubeInterop
 {
     /// <summary>
-    /// The kernel32 file calls with their Win32 signatures. On Windows they go to kernel32.dll; elsewhere (Mono) a file handle is a
-    /// POSIX file descriptor and the same work is done by libc open/read/lseek/close.
+    /// The kernel32 file calls the library makes. Under Mono a file handle is the operating system's file descriptor
+    /// (also the value of a FileStream's SafeFileHandle), so the calls go to the C library's open/read/write/lseek/close.
     /// </summary>
-    public static class Kernel32
+    public static partial class Kernel32
     {
-        public enum MoveMethod : uint
-        {
-            FILE_BEGIN = 0,
-            FILE_CURRENT = 1,
-            FILE_END = 2
-        }
+        #region defect-file and raw buffer file I/O
 
+        /// <summary>uStyle flags of <see cref="OpenFile"/> (the Win32 OF_* values).</summary>
         [Flags]
         public enum OpenFileStyle : uint
         {
-            Read = 0x00000000
+            Read = 0x0000,
+            Write = 0x0001,
+            ReadWrite = 0x0002,
+            ShareDenyNone = 0x0040,
+            Create = 0x1000,
         }
 
+        /// <summary>Win32 OFSTRUCT: filled by <see cref="OpenFile"/>.</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct OFSTRUCT
         {
             public byte cBytes;
-            public byte fFixedDisc;
+            public byte fFixedDisk;
             public ushort nErrCode;
             public ushort Reserved1;
             public ushort Reserved2;
@@ -36,123 +37,168 @@ namespace TubeInterop
             public string szPathName;
         }
 
-        private const int HFILE_ERROR = -1;
+        /// <summary>The value OpenFile returns on failure (HFILE_ERROR).</summary>
+        public const int HFILE_ERROR = -1;
 
-        private static bool IsUnix { get { return Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX; } }
+        private const int O_RDONLY = 0x0000;
+        private const int O_WRONLY = 0x0001;
+        private const int O_RDWR = 0x0002;
+        private const int O_CREAT = 0x0040;
+        private const int O_TRUNC = 0x0200;
+        private const int SEEK_SET = 0;
+        private const int SEEK_CUR = 1;
+        private const int SEEK_END = 2;
 
-        /// <summary>Opens a file; answers its handle, or HFILE_ERROR (-1).</summary>
+        [DllImport("libc", EntryPoint = "open", SetLastError = true)]
+        private static extern int LibcOpen(string path, int flags, int mode);
+
+        [DllImport("libc", EntryPoint = "read", SetLastError = true)]
+        private static extern IntPtr LibcRead(int fd, IntPtr buffer, UIntPtr count);
+
+        [DllImport("libc", EntryPoint = "write", SetLastError = true)]
+        private static extern IntPtr LibcWrite(int fd, IntPtr buffer, UIntPtr count);
+
+        [DllImport("libc", EntryPoint = "lseek", SetLastError = true)]
+        private static extern long LibcSeek(int fd, long offset, int whence);
+
+        [DllImport("libc", EntryPoint = "close", SetLastError = true)]
+        private static extern int LibcClose(int fd);
+
+        [DllImport("libc", EntryPoint = "strerror")]
+        private static extern IntPtr LibcStrError(int errno);
+
+        [ThreadStatic]
+        private static int mLastError;
+
+        /// <summary>Opens (with <see cref="OpenFileStyle.Create"/>: creates or truncates) a file; returns its handle or <see cref="HFILE_ERROR"/>.</summary>
         public static int OpenFile(string lpFileName, out OFSTRUCT lpReOpenBuff, OpenFileStyle uStyle)
         {
-            lpReOpenBuff = new OFSTRUCT { szPathName = lpFileName };
-            if (!IsUnix)
+            int flags = (uStyle & OpenFileStyle.ReadWrite) != 0 ? O_RDWR : (uStyle & OpenFileStyle.Write) != 0 ? O_WRONLY : O_RDONLY;
+            if ((uStyle & OpenFileStyle.Create) != 0)
             {
-                return WinOpenFile(lpFileName, out lpReOpenBuff, uStyle);
+                flags |= O_CREAT | O_TRUNC;
             }
-            int fd = open(lpFileName, O_RDONLY);
-            if (fd < 0)
+            int fd = LibcOpen(lpFileName, flags, Convert.ToInt32("644", 8));
+            int error = fd < 0 ? SaveLastError() : 0;
+            lpReOpenBuff = new OFSTRUCT
             {
-                lpReOpenBuff.nErrCode = (ushort)Marshal.GetLastWin32Error();
-                return HFILE_ERROR;
-            }
-            return fd;
-        }
-
-        public static bool GetFileSizeEx(int hFile, out long lpFileSize)
-        {
-            if (!IsUnix)
-            {
-                return WinGetFileSizeEx(new IntPtr(hFile), out lpFileSize);
-            }
-            long current = lseek(hFile, 0, (int)MoveMethod.FILE_CURRENT);
-            lpFileSize = lseek(hFile, 0, (int)MoveMethod.FILE_END);
-            lseek(hFile, current, (int)MoveMethod.FILE_BEGIN);
-            return current >= 0 && lpFileSize >= 0;
-        }
-
-        public static bool ReadFile(SafeFileHandle hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped)
-        {
-            if (!IsUnix)
-            {
-                return WinReadFile(hFile.DangerousGetHandle(), lpBuffer, nNumberOfBytesToRead, out lpNumberOfBytesRead, lpOverlapped);
-            }
-            return UnixRead((int)hFile.DangerousGetHandle(), lpBuffer, nNumberOfBytesToRead, out lpNumberOfBytesRead);
+                cBytes = (byte)Marshal.SizeOf(typeof(OFSTRUCT)),
+                nErrCode = (ushort)error,
+                szPathName = lpFileName,
+            };
+            return fd < 0 ? HFILE_ERROR : fd;
         }
 
         public static bool ReadFile(int hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped)
         {
-            if (!IsUnix)
-            {
-                return WinReadFile(new IntPtr(hFile), lpBuffer, nNumberOfBytesToRead, out lpNumberOfBytesRead, lpOverlapped);
-            }
-            return UnixRead(hFile, lpBuffer, nNumberOfBytesToRead, out lpNumberOfBytesRead);
+            return ReadFile(new IntPtr(hFile), lpBuffer, nNumberOfBytesToRead, out lpNumberOfBytesRead, lpOverlapped);
         }
 
-        public static bool SetFilePointerEx(SafeFileHandle hFile, long liDistanceToMove, out long lpNewFilePointer, MoveMethod dwMoveMethod)
+        /// <summary>Reads up to the requested count (less only at the end of the file).</summary>
+        public static bool ReadFile(IntPtr hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped)
         {
-            if (!IsUnix)
+            lpNumberOfBytesRead = 0;
+            while (lpNumberOfBytesRead < nNumberOfBytesToRead)
             {
-                return WinSetFilePointerEx(hFile.DangerousGetHandle(), liDistanceToMove, out lpNewFilePointer, dwMoveMethod);
-            }
-            lpNewFilePointer = lseek((int)hFile.DangerousGetHandle(), liDistanceToMove, (int)dwMoveMethod);
-            return lpNewFilePointer >= 0;
-        }
-
-        public static bool CloseHandle(IntPtr hObject)
-        {
-            if (!IsUnix)
-            {
-                return WinCloseHandle(hObject);
-            }
-            return close(hObject.ToInt32()) == 0;
-        }
-
-        // Like ReadFile on a disk file: reads until the count is reached or the end of the file.
-        private static bool UnixRead(int fd, IntPtr buffer, uint count, out uint bytesRead)
-        {
-            bytesRead = 0;
-            while (bytesRead < count)
-            {
-                long n = read(fd, buffer + (int)bytesRead, new IntPtr(count - bytesRead)).ToInt64();
+                long n = (long)LibcRead(hFile.ToInt32(), lpBuffer + (int)lpNumberOfBytesRead, (UIntPtr)(nNumberOfBytesToRead - lpNumberOfBytesRead));
                 if (n < 0)
                 {
+                    SaveLastError();
                     return false;
                 }
                 if (n == 0)
                 {
                     break;
                 }
-                bytesRead += (uint)n;
+                lpNumberOfBytesRead += (uint)n;
             }
             return true;
         }
 
-        private const int O_RDONLY = 0;
+        public static bool ReadFile(SafeFileHandle hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped)
+        {
+            return ReadFile(hFile.DangerousGetHandle(), lpBuffer, nNumberOfBytesToRead, out lpNumberOfBytesRead, lpOverlapped);
+        }
 
-        [DllImport("libc", SetLastError = true)]
-        private static extern int open(string pathname, int flags);
+        /// <summary>Writes the whole count unless the system refuses.</summary>
+        public static bool WriteFile(IntPtr hFile, IntPtr lpBuffer, uint nNumberOfBytesToWrite, out uint lpNumberOfBytesWritten, IntPtr lpOverlapped)
+        {
+            lpNumberOfBytesWritten = 0;
+            while (lpNumberOfBytesWritten < nNumberOfBytesToWrite)
+            {
+                long n = (long)LibcWrite(hFile.ToInt32(), lpBuffer + (int)lpNumberOfBytesWritten, (UIntPtr)(nNumberOfBytesToWrite - lpNumberOfBytesWritten));
+                if (n <= 0)
+                {
+                    SaveLastError();
+                    return false;
+                }
+                lpNumberOfBytesWritten += (uint)n;
+            }
+            return true;
+        }
 
-        [DllImport("libc", SetLastError = true)]
-        private static extern IntPtr read(int fd, IntPtr buf, IntPtr count);
+        /// <summary>dwMoveMethod of SetFilePointerEx (the Win32 values).</summary>
+        public enum MoveMethod : uint
+        {
+            FILE_BEGIN = 0,
+            FILE_CURRENT = 1,
+            FILE_END = 2,
+        }
 
-        [DllImport("libc", SetLastError = true)]
-        private static extern long lseek(int fd, long offset, int whence);
+        public static bool SetFilePointerEx(IntPtr hFile, long liDistanceToMove, out long lpNewFilePointer, MoveMethod dwMoveMethod)
+        {
+            lpNewFilePointer = LibcSeek(hFile.ToInt32(), liDistanceToMove, dwMoveMethod == MoveMethod.FILE_BEGIN ? SEEK_SET : dwMoveMethod == MoveMethod.FILE_CURRENT ? SEEK_CUR : SEEK_END);
+            if (lpNewFilePointer < 0)
+            {
+                SaveLastError();
+                return false;
+            }
+            return true;
+        }
 
-        [DllImport("libc", SetLastError = true)]
-        private static extern int close(int fd);
+        public static bool SetFilePointerEx(SafeFileHandle hFile, long liDistanceToMove, out long lpNewFilePointer, MoveMethod dwMoveMethod)
+        {
+            return SetFilePointerEx(hFile.DangerousGetHandle(), liDistanceToMove, out lpNewFilePointer, dwMoveMethod);
+        }
 
-        [DllImport("kernel32.dll", EntryPoint = "OpenFile", CharSet = CharSet.Ansi, SetLastError = true)]
-        private static extern int WinOpenFile(string lpFileName, out OFSTRUCT lpReOpenBuff, OpenFileStyle uStyle);
+        /// <summary>The size of the file in bytes; the file pointer is left where it was.</summary>
+        public static bool GetFileSizeEx(int hFile, out long lpFileSize)
+        {
+            long current = LibcSeek(hFile, 0, SEEK_CUR);
+            lpFileSize = current < 0 ? -1 : LibcSeek(hFile, 0, SEEK_END);
+            if (lpFileSize < 0)
+            {
+                SaveLastError();
+                lpFileSize = 0;
+                return false;
+            }
+            LibcSeek(hFile, current, SEEK_SET);
+            return true;
+        }
 
-        [DllImport("kernel32.dll", EntryPoint = "GetFileSizeEx", SetLastError = true)]
-        private static extern bool WinGetFileSizeEx(IntPtr hFile, out long lpFileSize);
+        public static bool CloseHandle(IntPtr hObject)
+        {
+            if (LibcClose(hObject.ToInt32()) != 0)
+            {
+                SaveLastError();
+                return false;
+            }
+            return true;
+        }
 
-        [DllImport("kernel32.dll", EntryPoint = "ReadFile", SetLastError = true)]
-        private static extern bool WinReadFile(IntPtr hFile, IntPtr lpBuffer, uint nNumberOfBytesToRead, out uint lpNumberOfBytesRead, IntPtr lpOverlapped);
+        /// <summary>The system's text for the last failed call of this class on the calling thread.</summary>
+        public static string GetWinIoErrorMessage()
+        {
+            string text = Marshal.PtrToStringAnsi(LibcStrError(mLastError));
+            return $"{text} (error {mLastError})";
+        }
 
-        [DllImport("kernel32.dll", EntryPoint = "SetFilePointerEx", SetLastError = true)]
-        private static extern bool WinSetFilePointerEx(IntPtr hFile, long liDistanceToMove, out long lpNewFilePointer, MoveMethod dwMoveMethod);
+        private static int SaveLastError()
+        {
+            mLastError = Marshal.GetLastWin32Error();
+            return mLastError;
+        }
 
-        [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
-        private static extern bool WinCloseHandle(IntPtr hObject);
+        #endregion defect-file and raw buffer file I/O
     }
 }
