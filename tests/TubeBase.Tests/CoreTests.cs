@@ -1,14 +1,161 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using TubeSystem.Objects.Orders;
 using Xunit;
 
 namespace TubeBase.Tests
 {
-    public class CoreTests
+    public class SafeSample
     {
-        private readonly string folder = "jobs";
+        public int Value { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>
+    /// The central classes behind GD: user settings, production data, system provider, statistics, folders and safe serialization.
+    /// They share GD, so they run one after the other in this class.
+    /// </summary>
+    public class CoreTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "TubeBaseCore_" + Guid.NewGuid().ToString("N"));
+
+        public CoreTests()
+        {
+            Directory.CreateDirectory(folder);
+            GD.Settings = NewUserSettings(new nqIlluminationSettings { { "DEFAULT", new nqIlluminationSetting() } });
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        internal static nqUserSettings NewUserSettings(nqIlluminationSettings aIllumination)
+        {
+            var hrDefect = new nqHRDefectInspectionSettings();
+            foreach (string key in new[] { "SMALL", "MEDIUM", "LARGE" })
+            {
+                var recipe = new nqHRDefectInspectionSetting();
+                nqHRDefectInspectionSetting.CheckAndSetDefaultValues(recipe, key);
+                hrDefect.Add(key, recipe);
+            }
+            return new nqUserSettings(GD.SystemSettings, GD.StartParams,
+                new nqLightInspectionSettings { { "NORMAL", new nqLightInspectionSetting() } }, new nqLightInspectionSettings { { "NORMAL", new nqLightInspectionSetting() } },
+                new nqColorInspectionSettings { { "NORMAL", new nqColorInspectionSetting() } }, new nqColorInspectionSettings { { "NORMAL", new nqColorInspectionSetting() } },
+                new nqDefectInspectionSettings { { "MEDIUM", new nqDefectInspectionSetting() } }, hrDefect,
+                new nqScanModeInspectionSettings { { "NORMAL", new nqScanModeInspectionSetting() } }, new nqSharpenVisualSettings { { "MEDIUM", new nqSharpenVisualSetting() } },
+                aIllumination, new nqMeasurementSettings(), new nqWebViewingSettings { { "NORMAL", new nqWebViewingSetting() } });
+        }
+
+        [Fact]
+        public void FoldersAndArchivedFilesAreMadeWhereTheCodeSays()
+        {
+            // installation layout below the base directory
+            Assert.Equal(Path.Combine(nqDirectory.BasePath, "RENLATIXLog"), nqDirectory.pathLog);
+            Assert.Equal(Path.Combine(nqDirectory.BasePath, "RENLATIXJobs", "NoJob"), nqDirectory.pathNoJobInJobs);
+            Assert.Equal(Path.Combine(nqDirectory.BasePath, "RENLATIXProg", "TubeScanDLL"), nqDirectory.pathTubeScanDLLProg);
+
+            string before = DateTime.UtcNow.ToString("yyyy-MM-dd HH-mm");
+            string made = nqDirectory.CreateDateTimeSubDir(folder, "Roll 7");
+            string after = DateTime.UtcNow.ToString("yyyy-MM-dd HH-mm");
+            Assert.True(Directory.Exists(made));
+            Assert.Equal(folder, Path.GetDirectoryName(made));
+            Assert.Contains(Path.GetFileName(made), new[] { before + " Roll 7", after + " Roll 7" });
+
+            // a second archived file of the same second is numbered
+            string file = Path.Combine(folder, "job.xml");
+            File.WriteAllText(file, "1");
+            nqFile.CheckAndArchive(file, "Archive");
+            File.WriteAllText(file, "2");
+            File.SetCreationTimeUtc(file, File.GetCreationTimeUtc(Directory.GetFiles(Path.Combine(folder, "Archive"))[0]));
+            nqFile.CheckAndArchive(file, "Archive");
+            Assert.False(File.Exists(file));
+            string[] archived = Directory.GetFiles(Path.Combine(folder, "Archive"), "job_*.xml");
+            Assert.Equal(2, archived.Length);
+            Assert.Contains(archived, a => a.EndsWith("_0001.xml") && File.ReadAllText(a) == "2");
+        }
+
+        [Fact]
+        public void UserSettingsSelectRecipesByKeyAndHRPresetsGiveTheirValues()
+        {
+            nqUserSettings settings = GD.Settings;
+            Assert.Same(settings.HRDefectInspectionSetting, settings.HRDefectInspectionSetting);
+            settings.HRDefectInspectionSettingKeyName = "small";
+            Assert.Equal(4, settings.HRDefectInspectionSetting.MinWidth);
+            Assert.Equal(70, settings.HRDefectInspectionSetting.MinDensityInPercent);
+            settings.HRDefectInspectionSettingKeyName = "LARGE";
+            Assert.Equal(12, settings.HRDefectInspectionSetting.MinHeight);
+            Assert.Equal(50, settings.HRDefectInspectionSetting.MinDensityInPercent);
+
+            var matrix = new nqHRDefectInspectionSettingMatrix();
+            nqHRDefectInspectionSetting.CheckAndSetDefaultValues(matrix, "MEDIUM");
+            Assert.Equal(16, matrix.MinWidth);
+            matrix.MinWidth = 5;
+            nqHRDefectInspectionSetting.CheckAndSetDefaultValues(matrix, "LARGE");   // set values are kept
+            Assert.Equal(5, matrix.MinWidth);
+
+            // the EagleView illumination entry missing from the job is added and selected
+            Assert.NotNull(settings.IlluminationSettingsEagleView);
+            Assert.Throws<KeyNotFoundException>(() => settings.SharpenVisualSettingKeyName = "HUGE");
+        }
+
+        [Fact]
+        public void SafeSerializationKeepsABackupAndRestoresItWhenTheFileIsDamaged()
+        {
+            string file = Path.Combine(folder, "sample.xml");
+            nqSafeSerializationWrapper.SerializeToFile(new SafeSample { Value = 42, Name = "job" }, file, 1, "Sample");
+            Assert.True(File.Exists(Path.Combine(folder, BackupFileHandler.BackupDirectoryName, "sample.xml")));
+
+            File.WriteAllText(file, "<Sample><broken");
+            SafeSample loaded = nqSafeSerializationWrapper.DeserializeFromFileOrDefault<SafeSample>(folder, "sample.xml", 1);
+            Assert.Equal(42, loaded.Value);
+            Assert.Equal("job", nqSafeSerializationWrapper.DeserializeFromFileOrDefault<SafeSample>(folder, "sample.xml", 1).Name);  // file restored
+
+            // no backup: defaults
+            File.WriteAllText(Path.Combine(folder, "other.xml"), "damaged");
+            Assert.Equal(0, nqSafeSerializationWrapper.DeserializeFromFileOrDefault<SafeSample>(folder, "other.xml", 1).Value);
+        }
+
+        [Fact]
+        public void ProductionDataRollChangeRaisesRollChange()
+        {
+            GD.Settings.NumberOfLanes = 2;
+            GD.Settings.Lanes = new[] { new LANEstruc { left_pos = 0, width = 100, enabled = true }, new LANEstruc { left_pos = 100, width = 100, enabled = true } };
+            var production = new tsProductionData();
+            production.CurrentlyLoadedJobName = "Label A";
+            var tickets = new List<RollTicket>();
+            tsProductionData.RollChangeHandler handler = (ticket, inProduction) => { Assert.False(inProduction); tickets.Add(ticket); };
+            tsProductionData.RollChange += handler;
+            try
+            {
+                production.GenerateNewRollTicket();
+                production.RollCounter++;
+                production.GenerateNewRollTicket();
+            }
+            finally
+            {
+                tsProductionData.RollChange -= handler;
+            }
+            Assert.Equal(2, tickets.Count);
+            Assert.Same(production.CurrentRollTicket, tickets[1]);
+            Assert.Equal(new[] { 1, 2 }, new[] { tickets[0].RollNumber, tickets[1].RollNumber });
+            Assert.Equal("Label A", tickets[1].ArticleID);
+            Assert.Equal(2, tickets[1].RepeatConfig.LaneCount);
+
+            // no camera: resetting the outputs answers done, the licence-gated switches refuse without a licence
+            Assert.True(production.I2C_ResetDefectIO() && production.I2C_ResetFinalStopIO() && production.I2C_ResetSlowDownIO());
+            if (Assembly.GetEntryAssembly() == null)
+            {
+                Assert.Throws<TypeInitializationException>(() => production.RunCoarseInspection);
+            }
+            else
+            {
+                Assert.Equal(tsProductionLicense.LicenseFeatureCoarseInspection, production.RunCoarseInspection);
+            }
+        }
 
         [Fact]
         public void SystemProviderEventsReachTheirSubscribers()
@@ -32,20 +179,32 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void HRDefectRecipePresetsGiveTheirValues()
+        public void StatisticsFromGivenSamples()
         {
-            var recipe = new nqHRDefectInspectionSetting();
-            nqHRDefectInspectionSetting.CheckAndSetDefaultValues(recipe, "SMALL");
-            Assert.Equal(new[] { 4, 4, 4, 70 }, new[] { recipe.MinWidth, recipe.MinHeight, recipe.SplashLength, recipe.MinDensityInPercent });
-            recipe.SetRecipeDefaultValues("LARGE");
-            Assert.Equal(new[] { 12, 50 }, new[] { recipe.MinWidth, recipe.MinDensityInPercent });
+            GD.Settings.StatisticsGuiUpdateInterval = 2;
+            var statistics = new nqStatistics(1000);
+            var published = new List<string>();
+            statistics.NewInspectionStatisticEvent += (min, average, max) => published.Add(min + "/" + average + "/" + max);
+            statistics.NewLineLagStatisticEvent += (min, average, max) => published.Add("lag " + min + "/" + average + "/" + max);
+            foreach (long time in new long[] { 10, 20, 30, 50 })
+            {
+                statistics.RegisterInspectionTime(time);
+            }
+            Assert.Equal(new[] { "10/15/20", "30/40/50" }, published);
 
-            var matrix = new nqHRDefectInspectionSettingMatrix();
-            nqHRDefectInspectionSetting.CheckAndSetDefaultValues(matrix, "MEDIUM");
-            Assert.Equal(16, matrix.MinWidth);
-            matrix.MinWidth = 5;
-            nqHRDefectInspectionSetting.CheckAndSetDefaultValues(matrix, "LARGE");   // values set by the user are kept
-            Assert.Equal(5, matrix.MinWidth);
+            // lines: 3 stripes of the stripe height arrive, 2 stripes are processed
+            int stripe = GD.Settings.CameraStripeHeight_lines;
+            for (int i = 0; i < 3; i++)
+            {
+                statistics.NewStripeArrived(new[] { 0 }, (ulong)(i * 100000), new int[1], 1);   // one stripe each 10 ms (10 MHz clock)
+            }
+            statistics.RepeatProcessed(stripe, stripe);
+            statistics.RepeatProcessed(stripe, stripe);
+            Assert.Equal(stripe, statistics.LineLag);
+            Assert.Equal("lag " + stripe + "/" + 1.5 * stripe + "/" + 2 * stripe, published[2]);
+
+            double mmPerStripe = GD.Settings.StripeCamera_EncoderStripeHeightWithOffset_mm_per_stripe * GD.Settings.StripeCamera_StaticStripeCorrectionFactor;
+            Assert.Equal(mmPerStripe / 10.0, statistics.HardwareBasedShortAverageMachineSpeed_m_per_sec, 9);
         }
 
         [Fact]

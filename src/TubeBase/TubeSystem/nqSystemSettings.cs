@@ -50,6 +50,10 @@ namespace TubeBase
 
         public nqCylinderSettings CylinderSettings { get; } = new nqCylinderSettings();
 
+        public nqSystemSettingsDefectQueue DefectQueueConfiguration { get; } = new nqSystemSettingsDefectQueue();
+
+        public nqSystemSettingSnapshotRecording SnapshotRecordingConfiguration { get; } = new nqSystemSettingSnapshotRecording();
+
         /// <summary>
         /// The operators who logged in last, the current one first.
         /// </summary>
