@@ -213,7 +213,8 @@ namespace TubeStorage.Xml
 
         private static bool IsSerialized(PropertyInfo aProperty)
         {
-            if (aProperty.GetIndexParameters().Length > 0 || aProperty.GetGetMethod() == null || aProperty.IsDefined(typeof(XmlIgnoreAttribute), true))
+            // XmlIgnore first: a WPF-typed property (ignored) cannot have its parameters read where WPF is missing (Mono)
+            if (aProperty.IsDefined(typeof(XmlIgnoreAttribute), true) || aProperty.GetIndexParameters().Length > 0 || aProperty.GetGetMethod() == null)
             {
                 return false;
             }

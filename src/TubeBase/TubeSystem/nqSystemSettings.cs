@@ -52,6 +52,12 @@ namespace TubeBase
 
         public nqCylinderSettings CylinderSettings { get; } = new nqCylinderSettings();
 
+        public nqSystemSettingsDefectQueue DefectQueueConfiguration { get; } = new nqSystemSettingsDefectQueue();
+
+        public nqSystemSettingSnapshotRecording SnapshotRecordingConfiguration { get; } = new nqSystemSettingSnapshotRecording();
+
+        public nqSystemSettingZoneProcessing ZoneProcessingConfiguration { get; } = new nqSystemSettingZoneProcessing();
+
         /// <summary>
         /// The operators who logged in last, the current one first.
         /// </summary>
