@@ -83,6 +83,20 @@ namespace TubeBase
         public static nqStatistics Statistic { get; set; }
 
         /// <summary>
+        /// Writes the user (job) settings into the folder aPath (nqFile.UserSettingsFileName, a backup kept) and, with aWithSystemSettings,
+        /// the system settings beside them.
+        /// </summary>
+        public static void SaveAllSettings(string aPath, bool aWithSystemSettings)
+        {
+            System.IO.Directory.CreateDirectory(aPath);
+            nqSafeSerializationWrapper.SerializeToFile(Settings, System.IO.Path.Combine(aPath, nqFile.UserSettingsFileName), 1, "UserSettings");
+            if (aWithSystemSettings)
+            {
+                SystemSettings.Save(aPath);
+            }
+        }
+
+        /// <summary>
         /// The roll defect histories (active, shadow, copy).
         /// </summary>
         public static tsManagedMemory ManagedMemory

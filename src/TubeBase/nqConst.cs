@@ -13,5 +13,10 @@ namespace TubeBase
         public static readonly Color BitMaskColorInspectionZoneMatrix = Color.FromArgb(0x00000100);
         public static readonly Color BitMaskColorInspectionZoneSecondary = Color.FromArgb(0x00000200);
         public static readonly Color BitMaskColorInspectionZoneMask = Color.FromArgb(0x00000400);
+
+        // Names of the order, article and roll parts of a barcode or roll name (named capture groups of the QLink input expression).
+        public const string KeyName_OrderID = "OrderID";
+        public const string KeyName_ArticleID = "ArticleID";
+        public const string KeyName_RollID = "RollID";
     }
 }

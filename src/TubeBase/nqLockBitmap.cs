@@ -2,7 +2,6 @@ using AuxiliaryFunctions;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using TubeLog;
 using TubeUtilities;
 
 namespace TubeBase

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using AuxiliaryFunctions;
 using Native;
-using TubeLog;
+using TubeLog = TubeBase;
 using TubeSystem;
 
 
@@ -174,7 +174,7 @@ namespace TubeBase
       currentRapportNumber = aCurrentRapportNumber;
       nextAcceptableLine += minimumDistanceBetweenSnapshots_lines;
 
-      TubeSystem.nqUtilities.CopyBufferDataOnly(aSnapshot, externalBufferToUse);
+      nqUtilities.CopyBufferDataOnly(aSnapshot, externalBufferToUse);
       _queueNotifier.Set();
     }
 

@@ -73,6 +73,10 @@ namespace TubeBase
         /// </summary>
         public bool TakeNewReferenceImageSequence = true;
 
+        public int TraversingCameraImageWidth => GD.SystemSettings.TraversingCameraConfiguration.CameraImage.ImageWidth;
+
+        public int TraversingCameraImageHeight => GD.SystemSettings.TraversingCameraConfiguration.CameraImage.ImageHeight;
+
         public tsTCProductionData(tsProductionData aProductionData)
 		{
 			this.productionData = aProductionData;

@@ -19,6 +19,11 @@ namespace TubeBase
         /// </summary>
         public const int FileVersion = 1;
 
+        public nqSystemSettings()
+        {
+            TraversingCameraConfiguration = new nqSystemSettingTraversingCamera(this);
+        }
+
         public nqLanguage CurrentLanguage { get; set; } = nqLanguage.nqEnglish;
 
         /// <summary>
@@ -44,6 +49,8 @@ namespace TubeBase
 
         public nqSystemSettingStripeCamera StripeCameraConfiguration { get; } = new nqSystemSettingStripeCamera();
 
+        public nqSystemSettingTraversingCamera TraversingCameraConfiguration { get; }
+
         public nqSystemSettingWasteConfiguration WasteConfiguration { get; } = new nqSystemSettingWasteConfiguration();
 
         public nqSystemSettingDefectViewEnhancement DefectViewEnhancementConfiguration { get; } = new nqSystemSettingDefectViewEnhancement();
@@ -57,6 +64,13 @@ namespace TubeBase
         public nqSystemSettingSnapshotRecording SnapshotRecordingConfiguration { get; } = new nqSystemSettingSnapshotRecording();
 
         public nqSystemSettingZoneProcessing ZoneProcessingConfiguration { get; } = new nqSystemSettingZoneProcessing();
+
+        public nqSystemSettingPlacement PlacementConfiguration { get; } = new nqSystemSettingPlacement();
+
+        /// <summary>
+        /// The traversing camera's calibration points (stepper position to image X) per web-viewing mode.
+        /// </summary>
+        public nqTraversingCameraCalibrationPositions TraversingCameraCalibrationSettings { get; } = new nqTraversingCameraCalibrationPositions();
 
         /// <summary>
         /// The operators who logged in last, the current one first.

@@ -25,5 +25,10 @@ namespace TubeBase
         public volatile bool CameraAcquisitionEnabled;
 
         public volatile bool TakeNewReference;
+
+        /// <summary>
+        /// The current reference image has been compared against the job's PDF.
+        /// </summary>
+        public bool ReferenceImageComparedAgainstPDF { get; set; }
     }
 }

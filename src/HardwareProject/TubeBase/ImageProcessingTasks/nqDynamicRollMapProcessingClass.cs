@@ -2,9 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Threading;
-using TubeContracts.Sensors;
-using TubeLog;
-using TubeResources.Language;
 using TubeSystem;
 using TubeSystem.Objects.Orders;
 

@@ -17,5 +17,10 @@ namespace TubeBase
         {
             uniqueSequencyID = aUniqueSequenceID;
         }
+
+        public ThreadState ThreadState
+        {
+            get { return _thread.ThreadState; }
+        }
     }
 }
