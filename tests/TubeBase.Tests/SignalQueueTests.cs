@@ -11,6 +11,11 @@ namespace TubeBase.Tests
         private int mSets;
         private int mResets;
 
+        public SignalQueueTests()
+        {
+            GD.Settings = CoreTests.NewUserSettings(new nqIlluminationSettings { { "DEFAULT", new nqIlluminationSetting() } });
+        }
+
         private nqSignalQueue NewQueue(params nqSignalEntry[] entries)
         {
             var queue = new nqSignalQueue(r => { Interlocked.Increment(ref mSets); return true; }, r => { Interlocked.Increment(ref mResets); return true; });
