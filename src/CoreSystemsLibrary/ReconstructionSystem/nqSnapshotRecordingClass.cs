@@ -172,7 +172,7 @@ namespace TubeBase
       busy = true;
       currentSnapshotLine = aCurrentLine;
       currentRapportNumber = aCurrentRapportNumber;
-      nextAcceptableLine += minimumDistanceBetweenSnapshots_lines;
+      nextAcceptableLine = aCurrentLine + minimumDistanceBetweenSnapshots_lines;
 
       nqUtilities.CopyBufferDataOnly(aSnapshot, externalBufferToUse);
       _queueNotifier.Set();
