@@ -5,8 +5,13 @@ using Xunit;
 
 namespace TubeBase.Tests
 {
-    public class VisualDefectEnhancementTests
+    public class VisualDefectEnhancementTests : System.IDisposable
     {
+        public void Dispose()
+        {
+            GD.SystemSettings.DefectViewEnhancementConfiguration.VisualDefectViewEnhancementEnabled = false;   // other tests decode defect masks
+        }
+
         [Fact]
         public void SmallDefectBlobs_GetAHighlightFrame_BigOnesDoNot()
         {
