@@ -30,7 +30,7 @@ namespace TubeBase
             string modifiedTitle = string.IsNullOrWhiteSpace(title) ? string.Format("TubeScan {0}", nqTubeScanVersion.Version) : string.Format("TubeScan {0} - {1}", nqTubeScanVersion.Version, title);
             owner.StartPosition = FormStartPosition.Manual;
             Rectangle screenRectangle = SystemInformation.VirtualScreen;
-            owner.Location = new Point(screenRectangle.Bottom + 10, screenRectangle.Right + 10);
+            owner.Location = new Point(screenRectangle.Right + 10, screenRectangle.Bottom + 10);
 
             // Show an "invisible" owner form that acts as owner of MessageBox
             owner.Show();
