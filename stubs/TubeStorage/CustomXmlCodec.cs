@@ -213,10 +213,20 @@ namespace TubeStorage.Xml
 
         private static bool IsSerialized(PropertyInfo aProperty)
         {
-            // XmlIgnore first: a WPF-typed property (ignored) cannot have its parameters read where WPF is missing (Mono)
-            if (aProperty.IsDefined(typeof(XmlIgnoreAttribute), true) || aProperty.GetIndexParameters().Length > 0 || aProperty.GetGetMethod() == null)
+            if (aProperty.IsDefined(typeof(XmlIgnoreAttribute), true))
             {
                 return false;
+            }
+            try
+            {
+                if (aProperty.GetIndexParameters().Length > 0 || aProperty.GetGetMethod() == null)
+                {
+                    return false;
+                }
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                return false;   // a property of a type whose assembly this machine lacks (WPF under Mono) cannot be written here
             }
             // get-only members are kept only when they hold an object or a collection that can be filled in place
             return aProperty.GetSetMethod() != null || (!aProperty.PropertyType.IsValueType && !IsSimple(aProperty.PropertyType));
