@@ -353,7 +353,7 @@ namespace TubeBase
                     nqLog.LogInfo("nqEye.InitCamera: Initializing the simulation camera with device ID {0}. Remember: The device ID is not the camera ID used by TubeScan.", deviceID);
                     #endregion
 
-                    var returnValue = mEyeSim.InitCamera(deviceID);
+                    var returnValue = mEyeSim.InitCamera(deviceID + 1); // the simulation counts camera handles from 1
                     uEyeThreadClass.CheckUEyeReturnCode(returnValue, ErrorMessages.CAMERA_NOT_INITIALIZED);
 
                     #region logging
