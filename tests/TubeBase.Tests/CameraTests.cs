@@ -151,6 +151,72 @@ namespace TubeBase.Tests
         }
 
         [Fact]
+        public void SimulatedCameraWhiteBalanceLutFromItsWhiteReferenceCorrectsTheCopiedStripes()
+        {
+            GlobalDataSnapshot.SetStripeCameras(2, Width, 6, 1);
+            GD.StartParams.UseSimulation = true;
+            GD.StartParams.InputSimulationStreamFileNamePattern = WriteRawStripeFiles(2, 1);
+            GD.Settings.CameraSensorHeightOfStripeCameras = 16;
+            GD.Settings.GenerateDebugImages = true;
+            GD.Production.UseWhiteBalanceShadowBuffer = new bool[2];
+            Directory.CreateDirectory(nqDirectory.pathNycamConfig);
+            Directory.CreateDirectory(nqDirectory.pathDebug);
+            var made = new System.Collections.Generic.List<string>();
+            try
+            {
+                using (GD.Memory = new tsMemory(12, 8, 2, Width, 16, 8, 1, 8, 8))
+                using (var snapshot = new ExclusiveNativeSnapshootBuffer(0, 12, 8))
+                {
+                    var images = new IntPtr[2];
+                    for (int cameraID = 0; cameraID < 2; cameraID++)
+                    {
+                        nqEye camera = nqEye.CreateCamera(cameraID, false);
+                        camera.InitializeImageMemory();
+                        camera.CaptureVideo(0);
+                        Grab(camera, out images[cameraID]);
+
+                        // the sensor's white reference (whtbal file of model, mode and serial): the stripe rows 6..9 of the sensor
+                        // are seen as blue 120, green 200, red 240, the rest as 240 everywhere
+                        string whiteReference = Path.Combine(nqDirectory.pathNycamConfig, "WhiteBalance_UI124xLE-C_Stripe_" + camera.GetSerialNumber() + ".bmp");
+                        made.Add(whiteReference);
+                        made.Add(Path.Combine(nqDirectory.pathDebug, "WhiteBalanceLut_" + camera.GetSerialNumber() + ".bmp"));
+                        using (var white = new System.Drawing.Bitmap(Width, 16))
+                        {
+                            for (int y = 0; y < 16; y++)
+                                for (int x = 0; x < Width; x++)
+                                    white.SetPixel(x, y, y >= 6 && y < 10 ? System.Drawing.Color.FromArgb(240, 200, 120) : System.Drawing.Color.FromArgb(240, 240, 240));
+                            white.Save(whiteReference, System.Drawing.Imaging.ImageFormat.Bmp);
+                        }
+                        camera.CalculateColorCorr(cameraID);
+                    }
+
+                    // the LUT went into the shadow buffer, which is now the one in use; gains in 1/64: blue 128, green 77, red 64
+                    Assert.Equal(new[] { true, true }, GD.Production.UseWhiteBalanceShadowBuffer);
+                    var lut = new int[Width * 16];
+                    Marshal.Copy(GD.Memory.WhiteBalanceShadowBuffer[1].MemoryPtr, lut, 0, lut.Length);
+                    Assert.Equal(64 << 16 | 77 << 8 | 128, lut[6 * Width]);
+                    Assert.Equal(64 << 16 | 64 << 8 | 64, lut[5 * Width]);
+                    Assert.True(File.Exists(made[3])); // the LUT as debug image
+
+                    nqImaging.CopyStripesWithWhiteBalance(snapshot, new[] { 0, 0 }, images);
+                    var rows = new int[12 * 8];
+                    Marshal.Copy(snapshot.MemoryPtr, rows, 0, rows.Length);
+                    for (int y = 0; y < Lines; y++)
+                        for (int x = 0; x < 12; x++)
+                        {
+                            uint raw = StripePixel(x / 6, 0, y, x % 6 + 1);
+                            uint expected = (raw >> 16 & 255) << 16 | (raw >> 8 & 255) * 77 / 64 << 8 | Math.Min(255, (raw & 255) * 2);
+                            Assert.Equal(expected, (uint)rows[y * 12 + x]);
+                        }
+                }
+            }
+            finally
+            {
+                made.ForEach(File.Delete);
+            }
+        }
+
+        [Fact]
         public void WithoutSimulationTheUEyeStandInReportsNoCameraWhenTheCameraIsInitialised()
         {
             GD.StartParams = new tsStartParams();
