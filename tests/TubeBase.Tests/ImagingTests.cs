@@ -103,6 +103,31 @@ namespace TubeBase.Tests
             {
                 Assert.Equal(new Size(4, 3), three.Size);
             }
+
+            // the emergency dump: all inspection images, the settings and the live buffer's position, in a time-stamped debug folder
+            using (var image = new ExclusiveNativeBuffer(0, 4, 2))
+            using (var live = new ExclusiveNativeSnapshootBuffer(0, 4, 4) { TopLine = 3, NextLine = 7 })
+            using (var channels = new ExclusiveNativeBufferRGBTuple(0, 4, 2))
+            {
+                Write(image, Rgb);
+                string[] before = Directory.Exists(nqDirectory.pathDebug) ? Directory.GetDirectories(nqDirectory.pathDebug) : new string[0];
+                nqUtilities.EmergencySaveImages(false, 0, 0, 1, image, image, live, channels, channels, channels, null, null); // no inspection zones without an inspection licence
+                string dump = Directory.GetDirectories(nqDirectory.pathDebug).Except(before).Single();
+                try
+                {
+                    Assert.Subset(Directory.GetFiles(dump).Select(Path.GetFileName).ToHashSet(),
+                        new[] { "reference.bmp", "defect.bmp", "live.bmp", "min.bmp", "max_blue.bmp", "init.xml", "Info.txt" }.ToHashSet());
+                    Assert.Contains("aLiveBuffer.TopLine=3", File.ReadAllText(Path.Combine(dump, "Info.txt")));
+                    using (var reference = new Bitmap(Path.Combine(dump, "reference.bmp")))
+                    {
+                        Assert.Equal(Rgb(1, 2) | unchecked((int)0xFF000000), reference.GetPixel(2, 1).ToArgb());
+                    }
+                }
+                finally
+                {
+                    Directory.Delete(dump, true);
+                }
+            }
         }
 
         [Fact]
