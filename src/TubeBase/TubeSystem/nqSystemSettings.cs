@@ -19,6 +19,11 @@ namespace TubeBase
         /// </summary>
         public const int FileVersion = 1;
 
+        public nqSystemSettings()
+        {
+            TraversingCameraConfiguration = new nqSystemSettingTraversingCamera(this);
+        }
+
         public nqLanguage CurrentLanguage { get; set; } = nqLanguage.nqEnglish;
 
         /// <summary>
@@ -44,6 +49,8 @@ namespace TubeBase
 
         public nqSystemSettingStripeCamera StripeCameraConfiguration { get; } = new nqSystemSettingStripeCamera();
 
+        public nqSystemSettingTraversingCamera TraversingCameraConfiguration { get; }
+
         public nqSystemSettingWasteConfiguration WasteConfiguration { get; } = new nqSystemSettingWasteConfiguration();
 
         public nqSystemSettingDefectViewEnhancement DefectViewEnhancementConfiguration { get; } = new nqSystemSettingDefectViewEnhancement();
@@ -51,6 +58,19 @@ namespace TubeBase
         public nqSystemSettingDistanceMonitoring DistanceMonitoringConfiguration { get; } = new nqSystemSettingDistanceMonitoring();
 
         public nqCylinderSettings CylinderSettings { get; } = new nqCylinderSettings();
+
+        public nqSystemSettingsDefectQueue DefectQueueConfiguration { get; } = new nqSystemSettingsDefectQueue();
+
+        public nqSystemSettingSnapshotRecording SnapshotRecordingConfiguration { get; } = new nqSystemSettingSnapshotRecording();
+
+        public nqSystemSettingZoneProcessing ZoneProcessingConfiguration { get; } = new nqSystemSettingZoneProcessing();
+
+        public nqSystemSettingPlacement PlacementConfiguration { get; } = new nqSystemSettingPlacement();
+
+        /// <summary>
+        /// The traversing camera's calibration points (stepper position to image X) per web-viewing mode.
+        /// </summary>
+        public nqTraversingCameraCalibrationPositions TraversingCameraCalibrationSettings { get; } = new nqTraversingCameraCalibrationPositions();
 
         /// <summary>
         /// The operators who logged in last, the current one first.
