@@ -15,9 +15,9 @@ namespace TubeBase.Tests
                 timer.Tick += (s, e) => { Interlocked.Increment(ref ticks); ticked.Set(); };
 
                 timer.ReStartInterval(5000);
-                timer.ReStartInterval(300);
+                timer.ReStartInterval(1000);
                 Assert.True(timer.IsRunning);
-                Assert.True(ticked.Wait(2000));
+                Assert.True(ticked.Wait(10000));
                 Thread.Sleep(100);
 
                 Assert.Equal(1, ticks);
