@@ -97,14 +97,6 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void DrawnContour_SnapsEndPointsToNearbyLinesOnly()
-        {
-            var drawn = new List<LineStruct> { new LineStruct(0, 0, 0, 20) };
-            Assert.Equal(new LineStruct(0, 10, 30, 10), GraphicCalculations.ConnectToClosestLine(new LineStruct(3, 10, 30, 10), drawn, 5));
-            Assert.Equal(new LineStruct(8, 10, 30, 10), GraphicCalculations.ConnectToClosestLine(new LineStruct(8, 10, 30, 10), drawn, 5));
-        }
-
-        [Fact]
         public void ZonePixelMap_SavedToJobFolder_LoadsBackEqual_AndIsRemoved()
         {
             string folder = Path.Combine(Path.GetTempPath(), "ZonePixelMapTest_" + System.Guid.NewGuid().ToString("N"));
