@@ -2,12 +2,14 @@ namespace TubeBase
 {
     /// <summary>
     /// Global data: the settings and runtime objects the whole library reads.
-    /// The roll histories are made on first use; a program may set its own.
+    /// The program sets the user settings and the statistics once loaded; production data and roll histories are made on first use.
     /// </summary>
     public static class GD
     {
         private static readonly object creationLock = new object();
         private static tsManagedMemory managedMemory;
+        private static tsProductionData production;
+        private static tsTCProductionData tcProduction;
 
         /// <summary>
         /// The machine's system settings (SystemSettings.xml).
@@ -18,6 +20,11 @@ namespace TubeBase
         /// The parameters the program was started with.
         /// </summary>
         public static tsStartParams StartParams { get; set; } = new tsStartParams();
+
+        /// <summary>
+        /// The user (job) settings.
+        /// </summary>
+        public static nqUserSettings Settings { get; set; }
 
         /// <summary>
         /// The application-wide event hub.
@@ -71,6 +78,25 @@ namespace TubeBase
         public static TubeHardware.IuEyeThreadClass Vision { get; set; }
 
         /// <summary>
+        /// Processing-time and machine-speed statistics.
+        /// </summary>
+        public static nqStatistics Statistic { get; set; }
+
+        /// <summary>
+        /// Writes the user (job) settings into the folder aPath (nqFile.UserSettingsFileName, a backup kept) and, with aWithSystemSettings,
+        /// the system settings beside them.
+        /// </summary>
+        public static void SaveAllSettings(string aPath, bool aWithSystemSettings)
+        {
+            System.IO.Directory.CreateDirectory(aPath);
+            nqSafeSerializationWrapper.SerializeToFile(Settings, System.IO.Path.Combine(aPath, nqFile.UserSettingsFileName), 1, "UserSettings");
+            if (aWithSystemSettings)
+            {
+                SystemSettings.Save(aPath);
+            }
+        }
+
+        /// <summary>
         /// The roll defect histories (active, shadow, copy).
         /// </summary>
         public static tsManagedMemory ManagedMemory
@@ -83,6 +109,24 @@ namespace TubeBase
                 }
             }
             set { managedMemory = value; }
+        }
+
+        /// <summary>
+        /// The runtime production state.
+        /// </summary>
+        public static tsProductionData Production
+        {
+            get { lock (creationLock) { return production ?? (production = new tsProductionData()); } }
+            set { production = value; }
+        }
+
+        /// <summary>
+        /// The traversing camera's runtime state.
+        /// </summary>
+        public static tsTCProductionData TCProduction
+        {
+            get { lock (creationLock) { return tcProduction ?? (tcProduction = new tsTCProductionData(Production)); } }
+            set { tcProduction = value; }
         }
     }
 }

@@ -213,9 +213,20 @@ namespace TubeStorage.Xml
 
         private static bool IsSerialized(PropertyInfo aProperty)
         {
-            if (aProperty.GetIndexParameters().Length > 0 || aProperty.GetGetMethod() == null || aProperty.IsDefined(typeof(XmlIgnoreAttribute), true))
+            if (aProperty.IsDefined(typeof(XmlIgnoreAttribute), true))
             {
                 return false;
+            }
+            try
+            {
+                if (aProperty.GetIndexParameters().Length > 0 || aProperty.GetGetMethod() == null)
+                {
+                    return false;
+                }
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                return false;   // a property of a type whose assembly this machine lacks (WPF under Mono) cannot be written here
             }
             // get-only members are kept only when they hold an object or a collection that can be filled in place
             return aProperty.GetSetMethod() != null || (!aProperty.PropertyType.IsValueType && !IsSimple(aProperty.PropertyType));

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Threading;
 using AuxiliaryFunctions;
 using Native;
-using TubeLog;
+using TubeLog = TubeBase;
 using TubeSystem;
 
 
@@ -172,9 +172,9 @@ namespace TubeBase
       busy = true;
       currentSnapshotLine = aCurrentLine;
       currentRapportNumber = aCurrentRapportNumber;
-      nextAcceptableLine += minimumDistanceBetweenSnapshots_lines;
+      nextAcceptableLine = aCurrentLine + minimumDistanceBetweenSnapshots_lines;
 
-      TubeSystem.nqUtilities.CopyBufferDataOnly(aSnapshot, externalBufferToUse);
+      nqUtilities.CopyBufferDataOnly(aSnapshot, externalBufferToUse);
       _queueNotifier.Set();
     }
 
