@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -8,15 +9,25 @@ using TubeBase.Commands;
 using Xunit;
 using Image = TubeBase.ImageProcessing.Image;
 
-// Waits for GD.Settings (nqUserSettings) and GD.Production (tsProductionData), which come into the build together with
-// nqZoneProcessing; the test project then needs <Reference Include="WindowsBase" /> (System.Windows.Point/Vector).
-// The expected values were checked with stand-in settings: a 64 x 40 reference with a 2 x 2 matrix of dark labels
-// (x 6..25 and 38..57, y 4..15 and 24..35) on white web, one lane over the whole width, scale 1.
 namespace TubeBase.Tests
 {
-    public class ZoneProcessingTests
+    /// <summary>
+    /// The zone editor's engine on a 64 x 40 reference with a 2 x 2 matrix of dark labels (x 6..25 and 38..57, y 4..15 and 24..35)
+    /// on white web, one lane over the whole width, screen scale 1.
+    /// </summary>
+    public class ZoneProcessingTests : IDisposable
     {
         const int W = 64, H = 40;
+        readonly tsMemory memory = GD.Memory;
+
+        public void Dispose()
+        {
+            GD.Memory?.Dispose();
+            GD.Memory = memory;
+            GD.Production.ZoneProcessing = null;
+            GD.SystemSettings.ZoneProcessingConfiguration.MultipleZoneProcessingEnabled = false;
+            ZoneEditorUndoRedo.Clear();
+        }
 
         static void Set(ExclusiveNativeBuffer b, int x, int y, uint v) => Marshal.WriteInt32(b.MemoryPtr, y * b.Stride + x * 4, (int)v);
         static uint Get(ExclusiveNativeBuffer b, int x, int y) => (uint)Marshal.ReadInt32(b.MemoryPtr, y * b.Stride + x * 4);
@@ -32,7 +43,7 @@ namespace TubeBase.Tests
                 for (int x = 0; x < W; x++)
                     if ((x >= 6 && x < 26 || secondLabelColumn && x >= 38 && x < 58) && (y >= 4 && y < 16 || y >= 24 && y < 36))
                         Set(reference, x, y, 0xFF202020);
-            var s = GD.Settings;
+            var s = GD.Settings = CoreTests.NewUserSettings(new nqIlluminationSettings { { "DEFAULT", new nqIlluminationSetting() } });
             s.NumberOfLanes = 1;
             s.Lanes[0].left_pos = 0;
             s.Lanes[0].enabled = true;
