@@ -11,6 +11,7 @@ namespace TubeRollHistory
     {
         private readonly object mLock = new object();
         private readonly int[] mLabels;
+        private readonly int[] mLabelsInspectionOff;
         private readonly int[] mDefectiveLabels;
         private readonly int[] mDefectiveLabelsInspectionOff;
         private int mDefectiveRepeats;
@@ -20,6 +21,7 @@ namespace TubeRollHistory
             MaxRepeatsPerRoll = aMaximumNumberOfRepeats;
             MaxLanes = aMaximumNumberOfLanes;
             mLabels = new int[aMaximumNumberOfLanes];
+            mLabelsInspectionOff = new int[aMaximumNumberOfLanes];
             mDefectiveLabels = new int[aMaximumNumberOfLanes];
             mDefectiveLabelsInspectionOff = new int[aMaximumNumberOfLanes];
         }
@@ -69,6 +71,10 @@ namespace TubeRollHistory
                 for (int lane = 0; lane < aNumberOfLanes; lane++)
                 {
                     mLabels[lane] += aLabelLines;
+                    if (aInspectionDisabled)
+                    {
+                        mLabelsInspectionOff[lane] += aLabelLines;
+                    }
                     if (lane < 32 && (aDefectiveLaneMask & (1u << lane)) != 0)
                     {
                         defective = true;
@@ -118,6 +124,12 @@ namespace TubeRollHistory
             return mLabels[aLane];
         }
 
+        /// <summary>Labels of lane aLane produced while inspection was off.</summary>
+        public int GetDisabledInspectionLabelCounterOfLane(int aLane)
+        {
+            return mLabelsInspectionOff[aLane];
+        }
+
         public int GetDefectiveLabelCounterOfLane(int aLane, bool aIncludeDisabledInspection)
         {
             return mDefectiveLabels[aLane] + (aIncludeDisabledInspection ? mDefectiveLabelsInspectionOff[aLane] : 0);
@@ -134,6 +146,7 @@ namespace TubeRollHistory
                 LabelCounterTotal = 0;
                 mDefectiveRepeats = 0;
                 Array.Clear(mLabels, 0, mLabels.Length);
+                Array.Clear(mLabelsInspectionOff, 0, mLabelsInspectionOff.Length);
                 Array.Clear(mDefectiveLabels, 0, mDefectiveLabels.Length);
                 Array.Clear(mDefectiveLabelsInspectionOff, 0, mDefectiveLabelsInspectionOff.Length);
             }

@@ -1,5 +1,6 @@
-// Stand-in for the maker's TubeSystem assembly: OrderPosition, the position an order adds for an article.
+// Stand-in for the maker's TubeSystem assembly: OrderPosition, the position an order adds for an article, with the counters of its rolls.
 using System.Collections.Generic;
+using TubeSystem.Objects.Orders;
 using TubeSystem.Workflow.NetCounters;
 
 namespace TubeSystem.Workflow
@@ -24,5 +25,13 @@ namespace TubeSystem.Workflow
         public string[] PdfReference { get; set; }
 
         public IEnumerable<RollNetCounter> RollCounters => m_RollCounters;
+
+        /// Starts counting the roll aRoll on this position; it is the position's roll in production until the next is added.
+        public RollNetCounter AddRoll(RollTicket aRoll)
+        {
+            var counter = new RollNetCounter(aRoll);
+            m_RollCounters.Add(counter);
+            return counter;
+        }
     }
 }

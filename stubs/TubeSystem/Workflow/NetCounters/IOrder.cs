@@ -1,5 +1,6 @@
-// Stand-in for the maker's TubeSystem assembly: IOrder, an order with its description and positions.
+// Stand-in for the maker's TubeSystem assembly: IOrder, an order with its description and positions, counting its roll in production.
 using System.Collections.Generic;
+using TubeRollHistory;
 
 namespace TubeSystem.Workflow.NetCounters
 {
@@ -14,5 +15,8 @@ namespace TubeSystem.Workflow.NetCounters
         IEnumerable<IOrderPosition> OrderPositions { get; }
 
         void AddPosition(string articleID);
+
+        /// Counts the roll defect history (lanes 0 to laneCount - 1) into the counter of the roll in production.
+        void UpdateRollCounters(PdfRollDefectHistory rollHistory, int laneCount);
     }
 }
