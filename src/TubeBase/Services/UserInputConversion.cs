@@ -91,7 +91,7 @@ namespace TubeBase.Services
         public double UserToMM(string textInput, double defaultValue)
         {
             double value = defaultValue;
-            double.TryParse(textInput, out value);
+            value = double.TryParse(textInput, out value) ? value : defaultValue;
             if (this.currentlyMetric == false)
             {
                 value = Convert.Length.From_inch_To_mm(value);
@@ -103,7 +103,7 @@ namespace TubeBase.Services
         public double UserToM(string textInput, double defaultValue)
         {
             double value = defaultValue;
-            double.TryParse(textInput, out value);
+            value = double.TryParse(textInput, out value) ? value : defaultValue;
             if (this.currentlyMetric == false)
             {
                 value = Convert.Length.From_ft_To_m(value);

@@ -179,6 +179,7 @@ namespace TubeBase.SystemSettings.QLink
             m_SettingsWindowBounds = other.SettingsWindowBounds;
             m_DefectImageWindowBounds = other.DefectImageWindowBounds;
             m_SettingsCode = other.SettingsCode;
+            m_RollTicketSourceInfos.Clear();
             foreach (RollTicketSourceInfo info in other.RollTicketSourceInfos)
             {
                 m_RollTicketSourceInfos.Add(info);
