@@ -168,8 +168,9 @@ namespace TubeBase.Tests
                 Assert.Equal(2, notification.Pos);
                 Assert.Equal("A2", notification.Article.ArticleID);
                 Assert.Equal("R1", notification.Roll.RollID);
-                Assert.Equal(new long[] { 30, 5, 10, 15 }, new[] { notification.Roll.TotalLabelCount, notification.Roll.BadLabelCount - notification.Roll.NotInspectedLabelCount, notification.Roll.NotInspectedLabelCount, notification.Roll.GoodLabelCount });
-                Assert.Equal(new long[] { 3, 1, 1 }, new[] { notification.Roll.TotalRepeatCount, notification.Roll.GoodRepeatCount, notification.Roll.NotInspectedRepeatCount });
+                // 30 labels on 2 lanes: 5 defective while inspecting, 10 with inspection off; of 3 repeats only the first is good
+                Assert.Equal(new long[] { 30, 15, 15, 10 }, new[] { notification.Roll.TotalLabelCount, notification.Roll.GoodLabelCount, notification.Roll.BadLabelCount, notification.Roll.NotInspectedLabelCount });
+                Assert.Equal(new long[] { 3, 1, 2, 1 }, new[] { notification.Roll.TotalRepeatCount, notification.Roll.GoodRepeatCount, notification.Roll.BadRepeatCount, notification.Roll.NotInspectedRepeatCount });
             }
         }
 
@@ -230,7 +231,7 @@ namespace TubeBase.Tests
             public string Name { get; set; }
         }
 
-        /// A temp folder, and the registry, system provider, production data, system settings and editor file name restored afterwards.
+        /// A temp folder and an empty registry; the registry, system provider, production data, system settings and editor file name restored afterwards.
         private sealed class GlobalScope : IDisposable
         {
             private static readonly FieldInfo RegistryField = typeof(ServiceRegistry).GetField("m_Services", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -244,6 +245,7 @@ namespace TubeBase.Tests
             public GlobalScope()
             {
                 m_Registry = new Dictionary<ServiceType, IService>(Services);
+                Services.Clear();
                 GD.SystemProvider = new nqSystemProvider();
                 GD.SystemSettings = new nqSystemSettings();
                 Folder = Path.Combine(Path.GetTempPath(), "svc2_" + Guid.NewGuid().ToString("N"));
