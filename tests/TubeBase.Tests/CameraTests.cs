@@ -168,9 +168,10 @@ namespace TubeBase.Tests
                 using (var snapshot = new ExclusiveNativeSnapshootBuffer(0, 12, 8))
                 {
                     var images = new IntPtr[2];
+                    var cameras = new nqEye[2];
                     for (int cameraID = 0; cameraID < 2; cameraID++)
                     {
-                        nqEye camera = nqEye.CreateCamera(cameraID, false);
+                        nqEye camera = cameras[cameraID] = nqEye.CreateCamera(cameraID, false);
                         camera.InitializeImageMemory();
                         camera.CaptureVideo(0);
                         Grab(camera, out images[cameraID]);
@@ -208,6 +209,7 @@ namespace TubeBase.Tests
                             uint expected = (raw >> 16 & 255) << 16 | (raw >> 8 & 255) * 77 / 64 << 8 | Math.Min(255, (raw & 255) * 2);
                             Assert.Equal(expected, (uint)rows[y * 12 + x]);
                         }
+                    Assert.Equal(0, cameras[0].UnlockSeqBuf(-1, images[0]) | cameras[1].UnlockSeqBuf(-1, images[1])); // the grabbed images live until given back
                 }
             }
             finally
