@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+using System.Diagnostics;
+using System.Drawing.Design;
+using System.Linq;
+using System.Windows.Forms;
+using System.Windows.Forms.Design;
+using Xunit;
+
+namespace TubeBase.Tests
+{
+    [Flags]
+    public enum SampleSides
+    {
+        Left = 1,
+        Right = 2,
+        Top = 4,
+        Bottom = 8
+    }
+
+    public class FlaggedSample
+    {
+        [Editor(typeof(nqFlaggedEnumEditor), typeof(UITypeEditor))]
+        public SampleSides Sides { get; set; }
+
+        [Editor(typeof(nqFlaggedEnumEditor), typeof(UITypeEditor))]
+        [nqWrappedEnum(typeof(SampleSides))]
+        public string SidesText { get; set; }
+    }
+
+    /// <summary>Windows Forms helpers: GUI timer, flagged enum editor, exception handler, single instance, file names.</summary>
+    public class WinFormsHelperTests
+    {
+        [Fact]
+        public void GuiTimerTicksAndStopsItselfAfterTheNextTick()
+        {
+            using (var timer = new nqGUITimer { Interval = 10 })
+            {
+                int ticks = 0;
+                timer.Tick += (s, e) => { if (++ticks == 3) { timer.ShouldStop(); } };
+                timer.Start();
+                var watch = Stopwatch.StartNew();
+                while (((Timer)timer).Enabled && watch.ElapsedMilliseconds < 5000)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(2);
+                }
+                for (int i = 0; i < 20; i++)   // no tick comes after it stopped
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(5);
+                }
+                Assert.False(((Timer)timer).Enabled);
+                Assert.Equal(4, ticks);
+            }
+        }
+
+        private static IEnumerable<Control> Descendants(Control aControl)
+        {
+            return aControl.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+        }
+
+        /// <summary>
+        /// Edits a property through its editor as the grid does: the grid item is the context, the grid's view the editor service,
+        /// and the edited value is set on the object. The checks of the drop-down list are changed and it is closed
+        /// (Mono's drop-down loop lets no timer tick: a worker asks the grid's thread to look for the open list.)
+        /// </summary>
+        private static void EditInPropertyGrid(PropertyGrid aGrid, string aProperty, Func<CheckedListBox, string> aChangeChecks, out string aShownChecks)
+        {
+            GridItem item = aGrid.SelectedGridItem.Parent.GridItems.Cast<GridItem>().Single(g => g.PropertyDescriptor?.Name == aProperty);
+            var editor = (UITypeEditor)item.PropertyDescriptor.GetEditor(typeof(UITypeEditor));
+            var service = Descendants(aGrid).OfType<IWindowsFormsEditorService>().Single();
+            var provider = new ServiceContainer();
+            provider.AddService(typeof(IWindowsFormsEditorService), service);
+            Assert.Equal(UITypeEditorEditStyle.DropDown, editor.GetEditStyle((ITypeDescriptorContext)item));
+
+            string shown = null;
+            bool done = false;
+            var worker = new System.Threading.Thread(() =>
+            {
+                var watch = Stopwatch.StartNew();
+                while (!done && watch.ElapsedMilliseconds < 5000)
+                {
+                    System.Threading.Thread.Sleep(50);
+                    aGrid.BeginInvoke((Action)(() =>
+                    {
+                        CheckedListBox list = Application.OpenForms.Cast<Form>().SelectMany(Descendants).OfType<CheckedListBox>().FirstOrDefault();
+                        if (list != null && !done)
+                        {
+                            done = true;
+                            shown = aChangeChecks(list);
+                            service.CloseDropDown();
+                        }
+                    }));
+                }
+            }) { IsBackground = true };
+            worker.Start();
+            item.PropertyDescriptor.SetValue(aGrid.SelectedObject, editor.EditValue((ITypeDescriptorContext)item, provider, item.Value));
+            done = true;
+            worker.Join();
+            Application.DoEvents();
+            aShownChecks = shown;
+        }
+
+        [Fact]
+        public void FlaggedEnumEditorSetsTheCheckedFlagsOfAPropertyGridValue()
+        {
+            var sample = new FlaggedSample { Sides = SampleSides.Left | SampleSides.Top, SidesText = "Right" };
+            using (var form = new Form())
+            using (var grid = new PropertyGrid { Dock = DockStyle.Fill })
+            {
+                form.Controls.Add(grid);
+                grid.SelectedObject = sample;
+                form.Show();
+                Application.DoEvents();
+
+                Func<CheckedListBox, string> change = list =>
+                {
+                    string before = string.Join(",", list.CheckedItems.Cast<string>());
+                    list.SetItemChecked(list.Items.IndexOf("Left"), false);
+                    list.SetItemChecked(list.Items.IndexOf("Bottom"), true);
+                    return before;
+                };
+                EditInPropertyGrid(grid, "Sides", change, out string shown);
+                Assert.Equal("Left,Top", shown);
+                Assert.Equal(SampleSides.Top | SampleSides.Bottom, sample.Sides);
+
+                // a string property naming its [Flags] enum by attribute gets the flags' text
+                EditInPropertyGrid(grid, "SidesText", change, out shown);
+                Assert.Equal("Right", shown);
+                Assert.Equal("Right, Bottom", sample.SidesText);
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void ExceptionHandlerShowsThreadSequenceIdAndExceptionData()
+        {
+            var exception = new InvalidOperationException("camera lost");
+            exception.Data["lane"] = 3;
+            string text = null, details = null;
+            LogTests.PressWhenShown("OK", f => { text = f.Controls.Find("Text", true)[0].Text; details = f.Controls.Find("Details", true)[0].Text; });
+            nqExceptionHandler.HandleExceptionWithID("Grabber", exception, 7);
+            Assert.StartsWith("Grabber with thread sequence ID 7 has thrown an exception!", text);
+            Assert.Contains("camera lost", text);
+            Assert.Contains("Key: 'lane'", details);
+            Assert.Contains("Value: 3", details);
+        }
+
+        [Fact]
+        public void SingleInstanceCheckOnMono()
+        {
+            Exception e = Record.Exception(() => nqSingleInstance.EnsureSingleInstance());
+            Assert.Equal("x", e?.ToString());
+        }
+    }
+}
