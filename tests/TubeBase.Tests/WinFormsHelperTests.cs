@@ -150,10 +150,32 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void SingleInstanceCheckOnMono()
+        public void SingleInstanceCheckTakesTheTypeLoadErrorWhereMonoLacksTheWin32Call()
         {
-            Exception e = Record.Exception(() => nqSingleInstance.EnsureSingleInstance());
-            Assert.Equal("x", e?.ToString());
+            // the type's initializer loads the localised Yes/No captions through kernel32 LoadLibrary and user32 LoadString
+            var e = Assert.IsType<TypeInitializationException>(Record.Exception(() => nqSingleInstance.EnsureSingleInstance()));
+            Assert.IsAssignableFrom<TypeLoadException>(e.InnerException);
+        }
+
+        [Fact]
+        public void FileNamesAreBuiltFromTheSettingsAndTheTime()
+        {
+            Assert.Matches(@"^traverseRefImage_\d{8}_\d{6}@\d{3}\.bmp$", nqFile.TraverseCameraReferenceImageFileName);
+            Assert.Matches(@"^traverseLiveComputation_\d{8}_\d{6}@\d{3}\.txt$", nqFile.TraverseCameraLiveComputationFileName);
+
+            // the inspection zones file follows the inspection switched on; both inspections are licence-gated and refused without a licence
+            nqUserSettings previous = GD.Settings;
+            GD.Settings = CoreTests.NewUserSettings(new nqIlluminationSettings { { "DEFAULT", new nqIlluminationSetting() } });
+            try
+            {
+                GD.Settings.UseCoarseInspection = true;
+                GD.Settings.UseFineInspection = true;
+                Assert.Null(nqFile.InspectionZonesFileName);
+            }
+            finally
+            {
+                GD.Settings = previous;
+            }
         }
     }
 }
