@@ -77,30 +77,31 @@ namespace TubeBase.Tests
             Assert.Equal(UITypeEditorEditStyle.DropDown, editor.GetEditStyle((ITypeDescriptorContext)item));
 
             string shown = null;
-            bool done = false;
-            var worker = new System.Threading.Thread(() =>
+            using (var closed = new System.Threading.ManualResetEventSlim())
             {
-                var watch = Stopwatch.StartNew();
-                while (!done && watch.ElapsedMilliseconds < 5000)
+                var worker = new System.Threading.Thread(() =>
                 {
-                    System.Threading.Thread.Sleep(50);
-                    aGrid.BeginInvoke((Action)(() =>
+                    var watch = Stopwatch.StartNew();
+                    while (!closed.Wait(50) && watch.ElapsedMilliseconds < 5000)
                     {
-                        CheckedListBox list = Application.OpenForms.Cast<Form>().SelectMany(Descendants).OfType<CheckedListBox>().FirstOrDefault();
-                        if (list != null && !done)
+                        aGrid.BeginInvoke((Action)(() =>
                         {
-                            done = true;
-                            shown = aChangeChecks(list);
-                            service.CloseDropDown();
-                        }
-                    }));
-                }
-            }) { IsBackground = true };
-            worker.Start();
-            item.PropertyDescriptor.SetValue(aGrid.SelectedObject, editor.EditValue((ITypeDescriptorContext)item, provider, item.Value));
-            done = true;
-            worker.Join();
-            Application.DoEvents();
+                            CheckedListBox list = Application.OpenForms.Cast<Form>().SelectMany(Descendants).OfType<CheckedListBox>().FirstOrDefault();
+                            if (list != null && !closed.IsSet)
+                            {
+                                closed.Set();
+                                shown = aChangeChecks(list);
+                                service.CloseDropDown();
+                            }
+                        }));
+                    }
+                }) { IsBackground = true };
+                worker.Start();
+                item.PropertyDescriptor.SetValue(aGrid.SelectedObject, editor.EditValue((ITypeDescriptorContext)item, provider, item.Value));
+                closed.Set();
+                worker.Join();
+                Application.DoEvents();
+            }
             aShownChecks = shown;
         }
 
