@@ -131,36 +131,25 @@ namespace Native
         }
 
         /// <summary>Copies the used part into a new 32 bpp ARGB bitmap; with <paramref name="aUseAlpha"/> false every pixel is made opaque.</summary>
-        public unsafe Bitmap ToBitmap(bool aUseAlpha = false)
+        public Bitmap ToBitmap(bool aUseAlpha = false)
         {
-            int columns = Math.Min(ColumnsInUse, Width);
-            int rows = Math.Min(RowsInUse, Height);
-            Bitmap bitmap = new Bitmap(columns, rows, PixelFormat.Format32bppArgb);
-            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, columns, rows), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-            Lock();
-            try
-            {
-                for (int y = 0; y < rows; y++)
-                {
-                    uint* src = (uint*)((byte*)MemoryPtr + (long)y * Stride);
-                    uint* dst = (uint*)((byte*)data.Scan0 + (long)y * data.Stride);
-                    for (int x = 0; x < columns; x++)
-                    {
-                        dst[x] = aUseAlpha ? src[x] : src[x] | 0xFF000000u;
-                    }
-                }
-            }
-            finally
-            {
-                Unlock();
-                bitmap.UnlockBits(data);
-            }
-            return bitmap;
+            return CellsToBitmap(cell => aUseAlpha ? cell : cell | 0xFF000000u);
         }
 
         /// <summary>Copies the used part into a new 32 bpp ARGB bitmap showing each cell's low byte as a gray pixel; with
         /// <paramref name="aUseAlpha"/> the cell's top byte is kept as alpha, otherwise every pixel is opaque.</summary>
-        public unsafe Bitmap AsGrayscaleToBitmap(bool aUseAlpha = false)
+        public Bitmap AsGrayscaleToBitmap(bool aUseAlpha = false)
+        {
+            return CellsToBitmap(cell =>
+            {
+                uint gray = cell & 0xFFu;
+                uint alpha = aUseAlpha ? cell & 0xFF000000u : 0xFF000000u;
+                return alpha | gray << 16 | gray << 8 | gray;
+            });
+        }
+
+        /// <summary>The used part as a new 32 bpp ARGB bitmap, each pixel made from its 32-bit cell by aPixel.</summary>
+        private unsafe Bitmap CellsToBitmap(Func<uint, uint> aPixel)
         {
             int columns = Math.Min(ColumnsInUse, Width);
             int rows = Math.Min(RowsInUse, Height);
@@ -175,9 +164,7 @@ namespace Native
                     uint* dst = (uint*)((byte*)data.Scan0 + (long)y * data.Stride);
                     for (int x = 0; x < columns; x++)
                     {
-                        uint gray = src[x] & 0xFFu;
-                        uint alpha = aUseAlpha ? src[x] & 0xFF000000u : 0xFF000000u;
-                        dst[x] = alpha | gray << 16 | gray << 8 | gray;
+                        dst[x] = aPixel(src[x]);
                     }
                 }
             }

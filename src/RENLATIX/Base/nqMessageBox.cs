@@ -7,8 +7,10 @@ namespace TubeBase
 	/// <summary>
 	/// Modal TubeScan message box: shows a text with the buttons asked for and returns the button pressed.
 	/// </summary>
-	public static class nqMessageBox
+	public abstract class nqMessageBox
 	{
+		protected nqMessageBox() { }
+
 		/// <summary>
 		/// The button sets of the box (same values as MessageBoxButtons).
 		/// </summary>
