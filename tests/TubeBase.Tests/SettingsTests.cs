@@ -68,6 +68,24 @@ namespace TubeBase.Tests
         }
 
         [Fact]
+        public void DefaultSystemSettingsKeepTheJobsRepeatHeightAndLetProductionStart()
+        {
+            using (new GlobalDataSnapshot())
+            {
+                GD.SystemSettings = nqSystemSettings.Load(folder);
+                GlobalDataSnapshot.SetStripeCameras(1, 64, 64, 0);
+                GD.Settings.PhysicalRepeatHeight_mm = 62;
+                Assert.Equal(62, GD.Settings.PhysicalRepeatHeight_mm);
+                GD.Settings.PhysicalRepeatHeight_mm = 150;
+                Assert.Equal(150, GD.Settings.PhysicalRepeatHeight_mm);
+                Assert.Equal(40, GD.Settings.WebMovementXMax);
+
+                GD.Production.InitAfterLoad();
+                Assert.InRange(GD.Settings.StripeCamera_EncoderStripeHeightWithOffset_pulses, 1, 1000);
+            }
+        }
+
+        [Fact]
         public void IlluminationFlashTimesAreQuantisedOrClampedByFpgaType()
         {
             nqSystemSettings saved = GD.SystemSettings;

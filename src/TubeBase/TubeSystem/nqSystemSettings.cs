@@ -33,13 +33,22 @@ namespace TubeBase
 
         public bool TraversingCameraExpected { get; set; }
 
-        public double StripeCamera_EncoderResolution_mm { get; set; }
+        /// <summary>
+        /// Web length of one encoder pulse; by default one stripe-camera line (the user settings' 0.3125 mm camera resolution).
+        /// </summary>
+        public double StripeCamera_EncoderResolution_mm { get; set; } = 0.3125;
 
-        public double TraversingCamera_EncoderResolution_mm { get; set; }
+        public double TraversingCamera_EncoderResolution_mm { get; set; } = 0.3125;
 
-        public double MaxPhysicalRepeatHeight_mm { get; set; }
+        /// <summary>
+        /// Longest repeat a job may set (the user settings clamp PhysicalRepeatHeight_mm to it).
+        /// </summary>
+        public double MaxPhysicalRepeatHeight_mm { get; set; } = 1000;
 
-        public double WebMovementLimit_mm { get; set; }
+        /// <summary>
+        /// Widest web movement a job may set; by default the user settings' 40 px at 0.3125 mm.
+        /// </summary>
+        public double WebMovementLimit_mm { get; set; } = 12.5;
 
         public double RegistrationSampleZoneUIWidth_mm { get; set; }
 
