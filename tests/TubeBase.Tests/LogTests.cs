@@ -78,6 +78,10 @@ namespace TubeBase.Tests
             nqLog.LogTraceInfo("trace info on {0}", id);
             nqLog.LogTraceDebug("trace debug still off {0}", id);
             nqLog.LogTraceInfos = false;
+            PressWhenShown("OK");
+            nqLog.LogTraceDebugs = true;
+            nqLog.LogTraceDebug("trace debug on {0}", id);
+            nqLog.LogTraceDebugs = false;
 
             string log = ReadLog();
             Assert.Contains("INFO: info " + id, log);
@@ -85,8 +89,8 @@ namespace TubeBase.Tests
             Assert.Contains("ERROR: error " + id, log);
             Assert.Contains("EXCEPTION MESSAGE:" + Environment.NewLine + "exception " + id, log);
             Assert.Contains("TRACE INFO: trace info on " + id, log);
-            Assert.DoesNotContain("trace info off " + id, log);
-            Assert.DoesNotContain("trace debug", log.Split('\n').Where(l => l.Contains(id)).Aggregate("", (a, l) => a + l));
+            Assert.Contains("TRACE DEBUG: trace debug on " + id, log);
+            Assert.DoesNotContain("off " + id, log);
         }
 
         [Fact]

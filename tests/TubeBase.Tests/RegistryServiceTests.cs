@@ -98,8 +98,8 @@ namespace TubeBase.Tests
                 Assert.Equal("10.000", conversion.MToUser(3.048, "{0:0.000}").Replace(',', '.'));
                 Assert.Equal(25.4, conversion.UserToMM("1", 0), 9);
                 Assert.Equal(3.048, conversion.UserToM("10", 0), 9);
-                Assert.Equal(25.4, conversion.UserToMM("", 1), 9);
-                Assert.Equal(3.048, conversion.UserToM("ten", 10), 9);
+                Assert.Equal(12.7, conversion.UserToMM("abc", 12.7));
+                Assert.Equal(10.0, conversion.UserToM("ten", 10));
             }
         }
 

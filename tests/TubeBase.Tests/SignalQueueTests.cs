@@ -101,6 +101,13 @@ namespace TubeBase.Tests
             enumerator.Reset();
             Assert.True(enumerator.MoveNext());
             Assert.Equal(400, ((nqErrorQueue.nqErrorEntry)enumerator.Current).value);
+
+            // dequeuing an emptied queue leaves its top where the next entry goes
+            queue.Dequeue();
+            queue.Dequeue();
+            queue.Dequeue();
+            queue.InsertSignal(0, 600, 0, 0, 600, 0, 0, 1.0);
+            Assert.Equal(new long[] { 600 }, queue.Cast<nqErrorQueue.nqErrorEntry>().Select(e => e.value).ToArray());
         }
     }
 }

@@ -20,6 +20,14 @@ namespace TubeBase.Tests
         Bottom = 8
     }
 
+    [Flags]
+    public enum SampleAccess
+    {
+        Read = 1,
+        Write = 2,
+        ReadWrite = Read | Write
+    }
+
     public class FlaggedSample
     {
         [Editor(typeof(nqFlaggedEnumEditor), typeof(UITypeEditor))]
@@ -28,6 +36,9 @@ namespace TubeBase.Tests
         [Editor(typeof(nqFlaggedEnumEditor), typeof(UITypeEditor))]
         [nqWrappedEnum(typeof(SampleSides))]
         public string SidesText { get; set; }
+
+        [Editor(typeof(nqFlaggedEnumEditor), typeof(UITypeEditor))]
+        public SampleAccess Access { get; set; }
     }
 
     /// <summary>Windows Forms helpers: GUI timer, flagged enum editor, exception handler, single instance, file names.</summary>
@@ -108,7 +119,7 @@ namespace TubeBase.Tests
         [Fact]
         public void FlaggedEnumEditorSetsTheCheckedFlagsOfAPropertyGridValue()
         {
-            var sample = new FlaggedSample { Sides = SampleSides.Left | SampleSides.Top, SidesText = "Right" };
+            var sample = new FlaggedSample { Sides = SampleSides.Left | SampleSides.Top, SidesText = "Right", Access = SampleAccess.Read };
             using (var form = new Form())
             using (var grid = new PropertyGrid { Dock = DockStyle.Fill })
             {
@@ -132,6 +143,11 @@ namespace TubeBase.Tests
                 EditInPropertyGrid(grid, "SidesText", change, out shown);
                 Assert.Equal("Right", shown);
                 Assert.Equal("Right, Bottom", sample.SidesText);
+
+                // a combined member is ticked only when all its flags are set
+                EditInPropertyGrid(grid, "Access", list => string.Join(",", list.CheckedItems.Cast<string>()), out shown);
+                Assert.Equal("Read", shown);
+                Assert.Equal(SampleAccess.Read, sample.Access);
                 form.Close();
             }
         }

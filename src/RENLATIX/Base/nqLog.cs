@@ -231,7 +231,7 @@ namespace TubeBase
 		{
 			if (LogTraceDebugs)
 			{
-				Log("TRACE DEBUF", format, arg);
+				Log("TRACE DEBUG", format, arg);
 			}
 		}
 

@@ -91,8 +91,9 @@ namespace TubeBase.Services
         public double UserToMM(string textInput, double defaultValue)
         {
             double value = defaultValue;
-            value = double.TryParse(textInput, out value) ? value : defaultValue;
-            if (this.currentlyMetric == false)
+            bool parsed = double.TryParse(textInput, out value);
+            value = parsed ? value : defaultValue;
+            if (parsed && this.currentlyMetric == false)
             {
                 value = Convert.Length.From_inch_To_mm(value);
             }
@@ -103,8 +104,9 @@ namespace TubeBase.Services
         public double UserToM(string textInput, double defaultValue)
         {
             double value = defaultValue;
-            value = double.TryParse(textInput, out value) ? value : defaultValue;
-            if (this.currentlyMetric == false)
+            bool parsed = double.TryParse(textInput, out value);
+            value = parsed ? value : defaultValue;
+            if (parsed && this.currentlyMetric == false)
             {
                 value = Convert.Length.From_ft_To_m(value);
             }

@@ -60,7 +60,8 @@ namespace TubeBase
                 for (var i = 0; i < enumNames.GetLength(0); i++)
                 {
                     var item = enumNames[i];
-                    bool @checked = ((iValue & (int)Enum.Parse(enumType, item)) != 0);
+                    var flag = (int)Enum.Parse(enumType, item);
+                    bool @checked = ((iValue & flag) != 0 && (iValue & flag) == flag);
                     lb.Items.Add(item, @checked);
                 }
                 #endregion

@@ -70,11 +70,10 @@ namespace TubeBase
 				// This behavior is intended in this implementation and no error
 				Queue[ReadPos].value = 0;
 
-				ReadPos++;
-
 				// Important: BEFORE decrementing queue length!
 				if (Interlocked.Read(ref InQueue) > 0)
 				{
+					ReadPos++;
 					Interlocked.Decrement(ref InQueue);
 				}
 
