@@ -42,6 +42,26 @@ namespace TubeBase.Tests
         }
 
         [Fact]
+        public void TsLicense_WithALicenceFileHoldingNoLicence_RefusesIt()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lic-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllBytes(Path.Combine(dir, "ffe_16244_037_TubeScan.lic"), Data);
+
+                // every id (simulation, system, processor) is tried on the file; the last refusal reaches the caller
+                var refused = Assert.Throws<Exception>(() => tsLicense.InstallLicense(null, dir, "SIM-4711"));
+                Assert.Equal("No valid license file found", refused.Message);
+                Assert.Null(tsLicense.FeatureProtection);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void LicenceService_WithoutLicence_RefusesEveryFeature()
         {
             string dir = Path.Combine(Path.GetTempPath(), "lic-" + Guid.NewGuid().ToString("N"));

@@ -205,17 +205,19 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void SerialNumberServiceWithoutLicenceFileOrCameraAnswersTheDefaults()
+        public void SerialNumberServiceWithoutLicenceFileOrCameraAnswersTheSystemIDAndTheDefaults()
         {
             using (new GlobalScope())
             {
                 var service = new SerialNumberService();
                 var serialNumbers = (ISerialNumberService)ServiceExtensions.Registry[ServiceType.SerialNumbers];
 
-                // the SystemID is read through WMI (System.Management), which Mono does not implement: Initialize stops there
-                Assert.Throws<NotImplementedException>(() => serialNumbers.Initialize());
+                serialNumbers.Initialize();
                 Assert.Same(service, serialNumbers);
-                Assert.False(serialNumbers.Initialized);
+                Assert.True(serialNumbers.Initialized);
+                Assert.Matches("^[0-9A-F]{8}$", serialNumbers.SystemID);
+                Assert.Equal(nqCpuID.SystemID, serialNumbers.SystemID);
+                Assert.Equal(serialNumbers.SystemID + " (Automatic)", new EditorConfiguration().LicenseID);
                 Assert.Equal("00.000", serialNumbers.MachineSerialNumber);
                 Assert.Empty(CameraCheck.GetCameraInfos());
                 Assert.Empty(serialNumbers.CameraSerialNumbers);
