@@ -51,6 +51,24 @@ namespace TubeBase.Tests
                     for (int x = 0; x < 40; x++)
                         Assert.Equal(single[x, y], tiled[x, y]);
             }
+
+            using (var gray = new GrayImage(12, 8))
+            using (var grayMean = new GrayImage(12, 8, 0))
+            using (var color = new GrayImage(12, 8, 0, 4))
+            using (var colorMean = new GrayImage(12, 8, 0, 4))
+            {
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 12; x++)
+                    {
+                        gray[x, y] = Noise(x, y);
+                        color.SetInt(x, y, Noise(x, y) * 0x010101);
+                    }
+                new KernelProcessing { IsGray = true, KernelSize = 5, KernelProcessor = new MeanProcessor() }.Run(gray.Pointer, grayMean.Pointer, 12, 12, 8);
+                new KernelProcessing { KernelSize = 5, KernelProcessor = new MeanProcessor() }.Run(color.Pointer, colorMean.Pointer, 48, 12, 8);
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 12; x++)
+                        Assert.Equal(grayMean[x, y] * 0x010101, colorMean.GetInt(x, y));
+            }
         }
 
         [Fact]
@@ -95,12 +113,12 @@ namespace TubeBase.Tests
                     for (int x = 0; x < 32; x++)
                     {
                         pattern[x, y] = Noise(x, y);
-                        search[x, y] = Noise(x - 3, y + 2);
+                        search[x, y] = Noise(x + 4, y - 4); // pasted at (-4, 4), the edge of the search range
                     }
                 var gray = new MatchingSADGray(4, 4, roi, new Size(32, 20));
                 gray.Execute(pattern.Pointer, search.Pointer, 32, 32, 20);
-                Assert.Equal(3, gray.Result.OffsetX);
-                Assert.Equal(-2, gray.Result.OffsetY);
+                Assert.Equal(-4, gray.Result.OffsetX);
+                Assert.Equal(4, gray.Result.OffsetY);
                 Assert.Equal(1.0, gray.Result.Quality);
             }
             using (var pattern = new GrayImage(32, 20, 0, 4))
@@ -108,14 +126,18 @@ namespace TubeBase.Tests
             {
                 for (int y = 0; y < 20; y++)
                     for (int x = 0; x < 32; x++)
-                    {
                         pattern.SetInt(x, y, ColorNoise(x, y));
-                        search.SetInt(x, y, ColorNoise(x + 2, y - 1));
+                for (int y = 0; y < 4; y++)
+                    for (int x = 0; x < 4; x++)
+                    {
+                        search.SetInt(17 + x, 11 + y, ColorNoise(20 + x, 8 + y)); // pasted at (-3, 3), the edge of the search range
+                        search.SetInt(26 + x, 5 + y, ColorNoise(20 + x, 8 + y)); // and at (6, -3), beyond it
                     }
-                var color = new MatchingSADColor(3, 3, roi, new Size(32, 20));
+                var color = new MatchingSADColor(3, 3, new Rectangle(20, 8, 4, 4), new Size(32, 20));
                 color.Execute(pattern.Pointer, search.Pointer, 128, 32, 20);
-                Assert.Equal(-2, color.Result.OffsetX);
-                Assert.Equal(1, color.Result.OffsetY);
+                Assert.Equal(-3, color.Result.OffsetX);
+                Assert.Equal(3, color.Result.OffsetY);
+                Assert.Equal(1.0, color.Result.Quality);
             }
         }
 

@@ -213,7 +213,7 @@ namespace TubeBase.ImageProcessing
                 //right
                 for (int y = y3; y < y4; y++)
                 {
-                    for (int x = varRX2, xx2 = x4; x < varX2; x += 4, xx2++)
+                    for (int x = varRX2, xx2 = x2; x < varX2; x += 4, xx2++)
                     {
                         for (int c = 0; c < 3; ++c)
                         {

@@ -51,9 +51,9 @@ namespace TubeBase.ImageProcessing
 
             uint* g = this.GetSourcePointerColor(sourceImagePointer, g_size_x);
 
-            for (y = v_area.Top; y < v_area.Bottom; ++y)
+            for (y = v_area.Top; y <= v_area.Bottom - f_roi.Height; ++y)
             {
-                for (x = v_area.Left; x < v_area.Right; ++x)
+                for (x = v_area.Left; x <= v_area.Right - f_roi.Width; ++x)
                 {
                     this.targetStartLocation = new Point(x, y);
                     var f = this.GetTargetPointerColor(targetImagePointer, f_size_x);
@@ -64,9 +64,9 @@ namespace TubeBase.ImageProcessing
 
                     sad = 0;
 
-                    for (int currentRow = 0, currentRowMax = f_roi.Height - Math.Max(0, y + f_roi.Height - height); currentRow < currentRowMax; ++currentRow)
+                    for (int currentRow = 0, currentRowMax = f_roi.Height; currentRow < currentRowMax; ++currentRow)
                     {
-                        for (int currentColumn = 0, currentColumnMax = f_roi.Width - Math.Max(0, x + f_roi.Width - width); currentColumn < currentColumnMax; ++currentColumn)
+                        for (int currentColumn = 0, currentColumnMax = f_roi.Width; currentColumn < currentColumnMax; ++currentColumn)
                         {
                             sad += Math.Abs(((int)*g_temp & 255) - ((int)*f_temp & 255));
                             sad += Math.Abs((((int)*g_temp >> 8) & 255) - (((int)*f_temp >> 8) & 255));

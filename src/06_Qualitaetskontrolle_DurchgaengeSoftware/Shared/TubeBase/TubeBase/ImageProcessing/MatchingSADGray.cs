@@ -51,9 +51,9 @@ namespace TubeBase.ImageProcessing
 
             byte* g = this.GetSourcePointerGray(patternPointer, g_size_x);
 
-            for (y = v_area.Top; y < v_area.Bottom - f_roi.Height; ++y)
+            for (y = v_area.Top; y <= v_area.Bottom - f_roi.Height; ++y)
             {
-                for (x = v_area.Left; x < v_area.Right - f_roi.Width; ++x)
+                for (x = v_area.Left; x <= v_area.Right - f_roi.Width; ++x)
                 {
                     this.targetStartLocation = new Point(x, y);
 
