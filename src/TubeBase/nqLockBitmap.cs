@@ -49,6 +49,7 @@ namespace TubeBase
     }
 
     private IntPtr Iptr = IntPtr.Zero;
+    private int stride;
 
     /// <summary>
     /// Constructor. 
@@ -90,6 +91,7 @@ namespace TubeBase
           bitmapData = bitmapSource.LockBits(rect, ImageLockMode.ReadWrite, bitmapSource.PixelFormat);
           // Get the address of the first line.
           Iptr = bitmapData.Scan0;
+          stride = bitmapData.Stride;
         }
         else
         {
@@ -103,11 +105,11 @@ namespace TubeBase
 
           bufferSource.Lock();
           Iptr = bufferSource.MemoryPtr;
+          stride = bufferSource.Stride;
         }
-        int bytes = this.Width * Height;
-        int usageDepth = Depth / 8;
+        int bytes = stride * Height;
         // Copy the values into an array.
-        Pixels = new byte[bytes * usageDepth];
+        Pixels = new byte[bytes];
         System.Runtime.InteropServices.Marshal.Copy(Iptr, Pixels, 0, Pixels.Length);
       }
       catch (Exception ex)
@@ -153,7 +155,7 @@ namespace TubeBase
     {
       Color clr = Color.Empty;
       int usageDepth = Depth / 8;
-      int cCount = (y * Width + x) * usageDepth;
+      int cCount = y * stride + x * usageDepth;
       if (cCount > Pixels.Length - usageDepth)
         throw new IndexOutOfRangeException();
       if (Depth == 32) // For 32 bpp get Red, Green, Blue and Alpha
@@ -187,7 +189,7 @@ namespace TubeBase
     public void SetPixel(int x, int y, Color color)
     {
       int usageDepth = Depth / 8;
-      int cCount = (y * Width + x) * usageDepth;
+      int cCount = y * stride + x * usageDepth;
       if (Depth == 32) // For 32 bpp set Red, Green, Blue and Alpha
       {
         Pixels[cCount] = color.B;

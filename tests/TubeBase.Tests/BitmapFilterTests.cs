@@ -8,11 +8,11 @@ namespace TubeBase.Tests
 {
     public class BitmapFilterTests
     {
-        private static Bitmap Filled(int size, Color color)
+        private static Bitmap Filled(int width, int height, Color color, PixelFormat format = PixelFormat.Format32bppArgb)
         {
-            var bitmap = new Bitmap(size, size, PixelFormat.Format32bppArgb);
-            for (int y = 0; y < size; y++)
-                for (int x = 0; x < size; x++)
+            var bitmap = new Bitmap(width, height, format);
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
                     bitmap.SetPixel(x, y, color);
             return bitmap;
         }
@@ -20,8 +20,8 @@ namespace TubeBase.Tests
         [Fact]
         public void MaskedFiltersChangeOnlyThePixelsUnderTheMask()
         {
-            using (var image = Filled(4, Color.FromArgb(255, 100, 100, 100)))
-            using (var mask = Filled(2, Color.FromArgb(0, 0, 0, 0)))
+            using (var image = Filled(5, 4, Color.FromArgb(255, 100, 100, 100), PixelFormat.Format24bppRgb)) // rows of 15 bytes padded to 16
+            using (var mask = Filled(2, 2, Color.FromArgb(0, 0, 0, 0)))
             {
                 mask.SetPixel(0, 0, Color.White);
                 mask.SetPixel(1, 1, Color.White);
@@ -40,7 +40,7 @@ namespace TubeBase.Tests
         public void MaskedOverlayOnANativeBufferKeepsTheMaskInsideTheBuffer()
         {
             using (var buffer = new ExclusiveNativeBuffer(0, 4, 4))
-            using (var mask = Filled(3, Color.White))
+            using (var mask = Filled(3, 3, Color.White))
             {
                 buffer.Lock();
                 for (int i = 0; i < 16; i++) Marshal.WriteInt32(buffer.MemoryPtr, i * 4, Color.Gray.ToArgb());

@@ -191,6 +191,10 @@ namespace TubeBase.Tests
                 new FindSquarePatternCorners().Run(src.Pointer, dst.Pointer, 40, 40, 40);
                 Assert.Equal(9, dst.Count(0));
                 Assert.Equal(0, dst[20, 10]);
+                dst.FillRect(0, 0, 40, 40, 7);
+                new FindSquarePatternCorners { Roi = new Rectangle(10, 10, 20, 15) }.Run(src.Pointer, dst.Pointer, 40, 40, 40);
+                Assert.Equal(4, dst.Count(0));
+                Assert.Equal(new byte[] { 0, 0, 7 }, new[] { dst[10, 10], dst[20, 20], dst[35, 30] }); // nothing written outside the ROI
 
                 var down = new DownScale { DivX = 10, DivY = 10 };
                 down.Run(src.Pointer, dst.Pointer, 40, 40, 40);

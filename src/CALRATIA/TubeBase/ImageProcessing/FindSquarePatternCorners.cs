@@ -49,7 +49,7 @@ namespace TubeBase.ImageProcessing
 
             if (pixelsAsGrayValues)
             {
-                int firstPixel = left + top * stride;
+                int firstPixel = (left - rectangle.Left) + (top - rectangle.Top) * stride;
 
                 byte* posSource = execInfo.GetStartPointer((byte*)sourceImagePointer, stride) + firstPixel;
                 byte* ptarget = execInfo.GetStartPointer((byte*)targetImagePointer, stride) + firstPixel;
