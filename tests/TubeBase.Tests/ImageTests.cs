@@ -230,10 +230,16 @@ namespace TubeBase.Tests
         [Fact]
         public void ImageDrawsShapesCopiesAndRendersARegion()
         {
-            using (var image = new Image(10, 8, false, "shapes", true))
+            using (var memory = new GrayImage(10, 8, 255, 4))
+            using (var image = new Image(memory.Pointer, 10, 8, false, "shapes"))
             using (var copy = new Image(10, 8, false, "copy", false))
             {
                 image.FillRectangle(Brushes.Red, new Rectangle(2, 2, 3, 3));
+                Assert.Equal(Color.Red.ToArgb(), memory.GetInt(3, 3)); // in the wrapped memory right after drawing
+                image.FillEllipse(Brushes.Blue, new Rectangle(6, 0, 3, 3));
+                Assert.Equal(Color.Blue.ToArgb(), memory.GetInt(7, 1));
+                image.FillPolygon(Brushes.Lime, new[] { new Point(0, 5), new Point(4, 5), new Point(4, 8), new Point(0, 8) });
+                Assert.Equal(Color.Lime.ToArgb(), memory.GetInt(2, 6));
                 image.CopyTo(copy);
                 using (var pointer = new ImagePointer(copy))
                 unsafe

@@ -126,6 +126,7 @@ namespace TubeBase.ImageProcessing
             {
                 g.FillRectangle(brush, rectangle);
             }
+            Unlock(Lock());
         }
 
         public void FillEllipse(Brush brush, Rectangle rectangle)
@@ -134,6 +135,7 @@ namespace TubeBase.ImageProcessing
             {
                 g.FillEllipse(brush, rectangle);
             }
+            Unlock(Lock());
         }
 
         public void FillPolygon(Brush brush, Point[] points)
@@ -142,6 +144,7 @@ namespace TubeBase.ImageProcessing
             {
                 g.FillPolygon(brush, points);
             }
+            Unlock(Lock());
         }
 
         public void Dispose()
