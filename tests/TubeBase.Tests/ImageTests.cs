@@ -51,6 +51,24 @@ namespace TubeBase.Tests
                     for (int x = 0; x < 40; x++)
                         Assert.Equal(single[x, y], tiled[x, y]);
             }
+
+            using (var gray = new GrayImage(12, 8))
+            using (var grayMean = new GrayImage(12, 8, 0))
+            using (var color = new GrayImage(12, 8, 0, 4))
+            using (var colorMean = new GrayImage(12, 8, 0, 4))
+            {
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 12; x++)
+                    {
+                        gray[x, y] = Noise(x, y);
+                        color.SetInt(x, y, Noise(x, y) * 0x010101);
+                    }
+                new KernelProcessing { IsGray = true, KernelSize = 5, KernelProcessor = new MeanProcessor() }.Run(gray.Pointer, grayMean.Pointer, 12, 12, 8);
+                new KernelProcessing { KernelSize = 5, KernelProcessor = new MeanProcessor() }.Run(color.Pointer, colorMean.Pointer, 48, 12, 8);
+                for (int y = 0; y < 8; y++)
+                    for (int x = 0; x < 12; x++)
+                        Assert.Equal(grayMean[x, y] * 0x010101, colorMean.GetInt(x, y));
+            }
         }
 
         [Fact]
@@ -95,12 +113,12 @@ namespace TubeBase.Tests
                     for (int x = 0; x < 32; x++)
                     {
                         pattern[x, y] = Noise(x, y);
-                        search[x, y] = Noise(x - 3, y + 2);
+                        search[x, y] = Noise(x + 4, y - 4); // pasted at (-4, 4), the edge of the search range
                     }
                 var gray = new MatchingSADGray(4, 4, roi, new Size(32, 20));
                 gray.Execute(pattern.Pointer, search.Pointer, 32, 32, 20);
-                Assert.Equal(3, gray.Result.OffsetX);
-                Assert.Equal(-2, gray.Result.OffsetY);
+                Assert.Equal(-4, gray.Result.OffsetX);
+                Assert.Equal(4, gray.Result.OffsetY);
                 Assert.Equal(1.0, gray.Result.Quality);
             }
             using (var pattern = new GrayImage(32, 20, 0, 4))
@@ -108,14 +126,18 @@ namespace TubeBase.Tests
             {
                 for (int y = 0; y < 20; y++)
                     for (int x = 0; x < 32; x++)
-                    {
                         pattern.SetInt(x, y, ColorNoise(x, y));
-                        search.SetInt(x, y, ColorNoise(x + 2, y - 1));
+                for (int y = 0; y < 4; y++)
+                    for (int x = 0; x < 4; x++)
+                    {
+                        search.SetInt(17 + x, 11 + y, ColorNoise(20 + x, 8 + y)); // pasted at (-3, 3), the edge of the search range
+                        search.SetInt(26 + x, 5 + y, ColorNoise(20 + x, 8 + y)); // and at (6, -3), beyond it
                     }
-                var color = new MatchingSADColor(3, 3, roi, new Size(32, 20));
+                var color = new MatchingSADColor(3, 3, new Rectangle(20, 8, 4, 4), new Size(32, 20));
                 color.Execute(pattern.Pointer, search.Pointer, 128, 32, 20);
-                Assert.Equal(-2, color.Result.OffsetX);
-                Assert.Equal(1, color.Result.OffsetY);
+                Assert.Equal(-3, color.Result.OffsetX);
+                Assert.Equal(3, color.Result.OffsetY);
+                Assert.Equal(1.0, color.Result.Quality);
             }
         }
 
@@ -169,6 +191,10 @@ namespace TubeBase.Tests
                 new FindSquarePatternCorners().Run(src.Pointer, dst.Pointer, 40, 40, 40);
                 Assert.Equal(9, dst.Count(0));
                 Assert.Equal(0, dst[20, 10]);
+                dst.FillRect(0, 0, 40, 40, 7);
+                new FindSquarePatternCorners { Roi = new Rectangle(10, 10, 20, 15) }.Run(src.Pointer, dst.Pointer, 40, 40, 40);
+                Assert.Equal(4, dst.Count(0));
+                Assert.Equal(new byte[] { 0, 0, 7 }, new[] { dst[10, 10], dst[20, 20], dst[35, 30] }); // nothing written outside the ROI
 
                 var down = new DownScale { DivX = 10, DivY = 10 };
                 down.Run(src.Pointer, dst.Pointer, 40, 40, 40);
@@ -204,10 +230,16 @@ namespace TubeBase.Tests
         [Fact]
         public void ImageDrawsShapesCopiesAndRendersARegion()
         {
-            using (var image = new Image(10, 8, false, "shapes", true))
+            using (var memory = new GrayImage(10, 8, 255, 4))
+            using (var image = new Image(memory.Pointer, 10, 8, false, "shapes"))
             using (var copy = new Image(10, 8, false, "copy", false))
             {
                 image.FillRectangle(Brushes.Red, new Rectangle(2, 2, 3, 3));
+                Assert.Equal(Color.Red.ToArgb(), memory.GetInt(3, 3)); // in the wrapped memory right after drawing
+                image.FillEllipse(Brushes.Blue, new Rectangle(6, 0, 3, 3));
+                Assert.Equal(Color.Blue.ToArgb(), memory.GetInt(7, 1));
+                image.FillPolygon(Brushes.Lime, new[] { new Point(0, 5), new Point(4, 5), new Point(4, 8), new Point(0, 8) });
+                Assert.Equal(Color.Lime.ToArgb(), memory.GetInt(2, 6));
                 image.CopyTo(copy);
                 using (var pointer = new ImagePointer(copy))
                 unsafe
