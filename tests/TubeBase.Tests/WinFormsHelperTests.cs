@@ -151,11 +151,58 @@ namespace TubeBase.Tests
         }
 
         [Fact]
-        public void SingleInstanceCheckTakesTheTypeLoadErrorWhereMonoLacksTheWin32Call()
+        public void SingleInstanceCheckEndsTheRunningTubeScanProcessWhenAnsweredYes()
         {
-            // the type's initializer loads the localised Yes/No captions through kernel32 LoadLibrary and user32 LoadString
-            var e = Assert.IsType<TypeInitializationException>(Record.Exception(() => nqSingleInstance.EnsureSingleInstance()));
-            Assert.IsAssignableFrom<TypeLoadException>(e.InnerException);
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            string probe = System.IO.Path.Combine(folder, "tubescan_probe");
+            System.IO.File.Copy("/bin/sleep", probe);
+            // the check's message box names the running process and the Yes/No captions (Mono's box keeps its text in msgbox_text); Yes is pressed
+            int shown = 0;
+            string text = null;
+            string[] buttons = null;
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                if (box != null && box.DialogResult == DialogResult.None)
+                {
+                    shown++;
+                    text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(box);
+                    buttons = box.Controls.OfType<Button>().Select(b => b.Text.Replace("&", "")).ToArray();
+                    box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick();
+                }
+            };
+            using (Process other = Process.Start(probe, "600"))
+            {
+                try
+                {
+                    while (Process.GetProcessById(other.Id).ProcessName != "tubescan_probe")   // started, not yet under its own name
+                    {
+                        System.Threading.Thread.Sleep(10);
+                    }
+                    timer.Start();
+                    nqSingleInstance.EnsureSingleInstance();
+                    Assert.Equal(1, shown);
+                    Assert.Contains("tubescan_probe", text);
+                    Assert.EndsWith("and must be terminated before continue.\r\n\r\n  - Yes : try to terminate these applications before continue\r\n  - No : quit this program", text);
+                    Assert.Equal(new[] { "Yes", "No" }, buttons);
+                    Assert.Throws<ArgumentException>(() => Process.GetProcessById(other.Id));
+
+                    // with no such process running it shows nothing
+                    nqSingleInstance.EnsureSingleInstance();
+                    Assert.Equal(1, shown);
+                }
+                finally
+                {
+                    timer.Dispose();
+                    if (!other.HasExited)
+                    {
+                        other.Kill();
+                    }
+                    System.IO.Directory.Delete(folder, true);
+                }
+            }
         }
 
         [Fact]
