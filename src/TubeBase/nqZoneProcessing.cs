@@ -594,7 +594,7 @@ namespace TubeBase
               }
               else
               {
-                labelTopCorrection = Math.Min(lastRowInBuffer, lastRowInBuffer + gapStartingAtTop.FinalPosition - halHeight);
+                labelTopCorrection = Math.Min(lastRowInBuffer, gapEndingAtBottom.FinalPosition - gapEndingAtBottom.NumberOfConsecutiveMatches + 1 + halHeight);
               }
             }
           }

@@ -53,6 +53,28 @@ namespace TubeBase.Tests
                     }
         }
 
+        [Fact]
+        public void FullAreaMeanProfileAveragesEveryLineOfAnAreaWithMoreLinesThanProfilePixels()
+        {
+            using (var image = new ExclusiveNativeBuffer(0, 100, 100) { ColumnsInUse = 100, RowsInUse = 100 })
+            {
+                for (int y = 0; y < 100; y++)
+                    for (int x = 0; x < 100; x++)
+                        Marshal.WriteInt32(image.MemoryPtr, (y * 100 + x) * 4, (x < 50) == (y < 50) ? 0x282828 : 0xC8C8C8);   // gray 40 or 200 by quadrant
+                foreach (bool vertical in new[] { false, true })
+                    using (GrayValueProfile1D profile = vertical
+                        ? (GrayValueProfile1D)new GrayValueProfile1DVertical(new Rectangle(0, 0, 100, 20))
+                        : new GrayValueProfile1DHorizontal(new Rectangle(0, 0, 20, 100)))
+                    {
+                        profile.Process(image, new Config(), GrayValueProfileEvaluationMode.MeanValueFullRoi);
+                        var values = new int[20];
+                        Marshal.Copy(profile.GetChannelPointer(GrayValueProfileChannelIndex.Gray), values, 0, 20);
+                        profile.UnlockSpecificChannel(GrayValueProfileChannelIndex.Gray);
+                        Assert.All(values, v => Assert.Equal(119, v));   // half the lines gray 39, half 199 (40 and 200 in the gray weights)
+                    }
+            }
+        }
+
         private static GrayValueProfile1D Horizontal(ExclusiveNativeBuffer image, GrayValueProfileEvaluationMode mode = GrayValueProfileEvaluationMode.MeanValue,
             int shiftX = 0, GrayValueProfile1D reference = null)
         {

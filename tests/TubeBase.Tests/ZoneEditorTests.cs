@@ -53,8 +53,9 @@ namespace TubeBase.Tests
             Assert.Equal(matrix, Argb(8, 10));
             Assert.Equal(white, Argb(17, 10));
             Assert.Equal(new List<LineStruct> { contour }, ZoneEditorUndoRedo.EdgeStrokes);
-            Assert.Equal(white, Argb(10, 20));                                                   // contours show only before label extraction
-            Assert.Equal(DrawContourCommand.EraseDrawingColor.ToArgb(), Argb(10, 20, true));
+            Assert.Equal(DrawContourCommand.ContourDrawingColorAfter.ToArgb(), Argb(10, 20));
+            Assert.Equal(DrawContourCommand.ContourDrawingColorBefore.ToArgb(), Argb(10, 20, true));   // the contour over its erase band
+            Assert.Equal(DrawContourCommand.EraseDrawingColor.ToArgb(), Argb(10, 18, true));
 
             ZoneEditorUndoRedo.Undo();
             Assert.Empty(ZoneEditorUndoRedo.EdgeStrokes);

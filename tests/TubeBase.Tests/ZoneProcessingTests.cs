@@ -32,7 +32,7 @@ namespace TubeBase.Tests
         static void Set(ExclusiveNativeBuffer b, int x, int y, uint v) => Marshal.WriteInt32(b.MemoryPtr, y * b.Stride + x * 4, (int)v);
         static uint Get(ExclusiveNativeBuffer b, int x, int y) => (uint)Marshal.ReadInt32(b.MemoryPtr, y * b.Stride + x * 4);
 
-        static nqZoneProcessing Setup(bool secondLabelColumn = true)
+        static nqZoneProcessing Setup(bool secondLabelColumn = true, int singleLabelRowTop = -1)
         {
             GD.Memory = new tsMemory(W, H, 1, W, 4, 4, 1, 4, 4);
             var reference = GD.Memory.mReference;
@@ -41,7 +41,7 @@ namespace TubeBase.Tests
             reference.Fill(unchecked((int)0xFFFFFFFF));
             for (int y = 0; y < H; y++)
                 for (int x = 0; x < W; x++)
-                    if ((x >= 6 && x < 26 || secondLabelColumn && x >= 38 && x < 58) && (y >= 4 && y < 16 || y >= 24 && y < 36))
+                    if ((x >= 6 && x < 26 || secondLabelColumn && x >= 38 && x < 58) && (singleLabelRowTop < 0 ? y >= 4 && y < 16 || y >= 24 && y < 36 : y >= singleLabelRowTop && y < singleLabelRowTop + 12))
                         Set(reference, x, y, 0xFF202020);
             var s = GD.Settings = CoreTests.NewUserSettings(new nqIlluminationSettings { { "DEFAULT", new nqIlluminationSetting() } });
             s.NumberOfLanes = 1;
@@ -79,6 +79,19 @@ namespace TubeBase.Tests
                 zp.AutoMatrixDataToInspectionZones(zones, false);
                 Assert.Equal(0x101u, Get(zones, 1, 1));    // web: matrix, lane kept
                 Assert.Equal(1u, Get(zones, 10, 8));       // label untouched
+            }
+        }
+
+        [Fact]
+        public void AutoMatrixDetection_PutsTheLabelTopInTheMiddleOfTheGapAcrossTheRepeatBorder()
+        {
+            foreach (var (row, expectedTop) in new[] { (9, 35), (20, 6) })   // the 24-row gap mostly at the bottom, mostly at the top: top 12 rows after its start
+            {
+                var zp = Setup(singleLabelRowTop: row);
+                zp.ExtractLabels(true);
+                Assert.True(zp.FindLabelGaps(out int labelTop, out _));
+                Assert.Equal(expectedTop, labelTop);
+                GD.Memory.Dispose();
             }
         }
 

@@ -22,6 +22,7 @@ namespace TubeBase.Commands
 
         public override void Execute(object o)
         {
+            (o as Graphics).DrawLine(CurrentContourDrawingPen, Line.P1, Line.P2);
         }
 
         public override void PreliminaryExecute(object o)

@@ -167,9 +167,10 @@ namespace TubeBase.GrayValueProfile
                 ColumnsInUse = bufferSizeDimension1,
                 RowsInUse = bufferSizeDimension2
             };
-            tempBuffer = new ExclusiveNativeBufferGrRGBTuple(0, bufferSizeDimension1, bufferSizeDimension2)
+            int numberOfAveragedLines = Math.Max(3, isVerticalProcessing ? roi.Width : roi.Height);
+            tempBuffer = new ExclusiveNativeBufferGrRGBTuple(0, numberOfAveragedLines, bufferSizeDimension2)
             {
-                ColumnsInUse = bufferSizeDimension1,
+                ColumnsInUse = numberOfAveragedLines,
                 RowsInUse = bufferSizeDimension2
             };
             int maxNumberOfEdges = isVerticalProcessing ? roi.Height : roi.Width;
