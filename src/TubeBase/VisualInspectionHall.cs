@@ -198,6 +198,7 @@ namespace TubeBase
 	            Rectangle blobRect = Rectangle.FromLTRB((int)blob.Left, (int)blob.Top, blob.Right + 1, blob.Bottom + 1);
                 refBuffer.ReconstructByteMaskDefectStream(blob.VisualDataStream, blobRect.Left, blobRect.Top, blobRect.Width, blobRect.Height, 
                     blob.NumberOfRleBlocks, aEntryData.RegX, aEntryData.RegY, GetDefectMaskGrayValue(blob));
+                blobRect.Offset(aEntryData.RegX, aEntryData.RegY);
 
                 if (blob.DefectFlags.HasFlag(blobFlagToLookFor))
                 {

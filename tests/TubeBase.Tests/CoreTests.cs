@@ -153,6 +153,52 @@ namespace TubeBase.Tests
         }
 
         [Fact]
+        public void ProductionDataCameraRepeatYReportsReferenceValidityWhenPassingToOrFromZero()
+        {
+            var production = new tsProductionData();
+            var seen = new List<string>();
+            int before = 0;
+            SenderHandler handler = () => seen.Add(before + "->" + production.CameraRepeatY);
+            GD.SystemProvider.ReferenceIsValidChangedEvent += handler;
+            try
+            {
+                foreach (int value in new[] { 7, 9, 0, 0 })
+                {
+                    before = production.CameraRepeatY;
+                    production.CameraRepeatY = value;
+                }
+            }
+            finally
+            {
+                GD.SystemProvider.ReferenceIsValidChangedEvent -= handler;
+            }
+            Assert.Equal(new[] { "0->7", "9->0" }, seen);
+        }
+
+        [Fact]
+        public void TraversingCameraProductionDataReportsTheActiveRegistrationImage()
+        {
+            var seen = new List<string>();
+            SenderHandler registration = () => seen.Add("registration image");
+            SenderHandler stabilization = () => seen.Add("stabilization");
+            GD.SystemProvider.TraversingCamera.ActiveVisibleRegistrationImageChanged += registration;
+            GD.SystemProvider.TraversingCamera.ImageStabilizationEnabledChanged += stabilization;
+            try
+            {
+                using (var production = new tsTCProductionData(new tsProductionData()))
+                {
+                    production.ActiveVisibleRegistrationImage = tsTCProductionData.VisibleRegistrationImage.Reference;
+                }
+            }
+            finally
+            {
+                GD.SystemProvider.TraversingCamera.ActiveVisibleRegistrationImageChanged -= registration;
+                GD.SystemProvider.TraversingCamera.ImageStabilizationEnabledChanged -= stabilization;
+            }
+            Assert.Equal(new[] { "registration image" }, seen);
+        }
+
+        [Fact]
         public void SystemProviderEventsReachTheirSubscribers()
         {
             var provider = new nqSystemProvider();

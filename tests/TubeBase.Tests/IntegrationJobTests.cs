@@ -131,6 +131,12 @@ namespace TubeBase.Tests
                 Assert.False(recording.CanAcceptSnapshot(20499));
                 Assert.Throws<InvalidOperationException>(() => recording.AcceptSnaphsot(20499, snapshot, 8));
                 Assert.True(recording.CanAcceptSnapshot(20500));
+
+                using (var tiff = new nqSnapshotRecordingClass(target, true, "Label", 500, 0.1, mFolder, ImageFileFormat.TIFF))
+                {
+                    tiff.AcceptSnaphsot(20000, snapshot, 7);
+                    Assert.True(SpinWait.SpinUntil(() => !tiff.IsBusy && Directory.GetFiles(mFolder, "Snapshot_0000_Label_00002m_000007_*.tif").Length == 1, 5000));
+                }
             }
         }
 

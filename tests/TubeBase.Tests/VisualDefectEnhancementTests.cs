@@ -1,5 +1,8 @@
+using System;
+using System.IO;
 using System.Runtime.InteropServices;
 using Native;
+using TubeRecorder.DefectFile;
 using TubeSpeedAlgorithms;
 using Xunit;
 
@@ -7,13 +10,7 @@ namespace TubeBase.Tests
 {
     public class VisualDefectEnhancementTests : System.IDisposable
     {
-        public void Dispose()
-        {
-            GD.SystemSettings.DefectViewEnhancementConfiguration.VisualDefectViewEnhancementEnabled = false;   // other tests decode defect masks
-        }
-
-        [Fact]
-        public void SmallDefectBlobs_GetAHighlightFrame_BigOnesDoNot()
+        public VisualDefectEnhancementTests()
         {
             var c = GD.SystemSettings.DefectViewEnhancementConfiguration;
             c.VisualDefectViewEnhancementEnabled = true;
@@ -22,7 +19,16 @@ namespace TubeBase.Tests
             c.EnhancedBlobRectangleEnlargementInPixel = 1;
             c.EnhancedRectangleThicknessInPixel = 1;
             c.MaximumBlobSizeForDefectViewEnhancementInPixel = 3;
+        }
 
+        public void Dispose()
+        {
+            GD.SystemSettings.DefectViewEnhancementConfiguration.VisualDefectViewEnhancementEnabled = false;   // other tests decode defect masks
+        }
+
+        [Fact]
+        public void SmallDefectBlobs_GetAHighlightFrame_BigOnesDoNot()
+        {
             using (var defects = new ExclusiveNativeBuffer(0, 20, 12, false) { ColumnsInUse = 20, RowsInUse = 12 })
             using (var view = new ExclusiveNativeBuffer(1, 20, 12, false) { ColumnsInUse = 20, RowsInUse = 12 })
             {
@@ -42,6 +48,42 @@ namespace TubeBase.Tests
                 Assert.Equal(255, At(5, 5));
                 Assert.Equal(0, At(3, 3));
                 Assert.Equal(0, At(9, 1));
+            }
+        }
+
+        [Fact]
+        public void DefectMaskOfARegisteredEntry_FramesTheDefectWhereItsPixelsLand()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "DefectEnhancementTest_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            IntPtr workingArea = Marshal.AllocHGlobal(4096), runs = Marshal.AllocHGlobal(4), bgr = Marshal.AllocHGlobal(12);
+            try
+            {
+                Marshal.Copy(new short[] { 0, 4 }, 0, runs, 2);   // all 4 pixels of the 2 x 2 box
+                using (var reference = new ExclusiveNativeBuffer(0, 12, 8, false))
+                using (var writer = new nqDefectFile(32, 4, folder, "defects", 100, nqReferenceEntryPixelFormat.LANE_COUNTER, 1, 12, 8))
+                {
+                    writer.BeginReferenceEntry(0, 12, 8, 8, 12);
+                    reference.WriteToStream(writer.FileHandle);
+                    writer.BeginDefectEntry(1, 2, 1, 0.9, new[] { 1 }, 1);   // registration (2, 1)
+                    nqExclusiveNativeBufferFileExtension.WriteSingleDefectToStream(writer.FileHandle.DangerousGetHandle(), workingArea,
+                        nqDefectBlobFlags.NQ_DBFLAGS_NONE, 4, 3, 5, 4, 4, 4, 1, runs, bgr);
+                    using (var reader = writer.CreateSharedReadOnlyInstance())
+                    {
+                        Assert.True(reader.GotoAndReadEntry(2, false));
+                        using (var mask = reader.CurrentEntry.AsDefectMaskToByteBuffer())
+                            for (int y = 0; y < 8; y++)
+                                for (int x = 0; x < 12; x++)   // the pixels at (6..7, 4..5) and their frame one pixel around
+                                    Assert.Equal(x >= 5 && x <= 8 && y >= 3 && y <= 6 ? 255 : 0, Marshal.ReadByte(mask.MemoryPtr, y * mask.Stride + x));
+                    }
+                }
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(workingArea);
+                Marshal.FreeHGlobal(runs);
+                Marshal.FreeHGlobal(bgr);
+                Directory.Delete(folder, true);
             }
         }
     }

@@ -38,6 +38,7 @@ namespace TubeBase
       result.Add(ImageFileFormat.BMP, ".bmp");
       result.Add(ImageFileFormat.JPEG, ".jpg");
       result.Add(ImageFileFormat.PNG, ".png");
+      result.Add(ImageFileFormat.TIFF, ".tif");
       return result;
     }
 

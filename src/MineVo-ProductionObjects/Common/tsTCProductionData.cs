@@ -315,7 +315,7 @@ namespace TubeBase
                 if (this.activeVisibleRegistrationImage != value)
                 {
                     this.activeVisibleRegistrationImage = value;
-                    GD.SystemProvider.TraversingCamera.RaiseImageStabilizationEnabledChangedEvent();
+                    GD.SystemProvider.TraversingCamera.RaiseActiveVisibleRegistrationImageChangedEvent();
                 }
             }
         }

@@ -547,7 +547,7 @@ namespace TubeBase
             }
             set
             {
-                bool referenceRepeatIndicatorChanged = ((this.cameraRepeatY != 0 && value != 0) || (this.cameraRepeatY == 0 && value == 0));
+                bool referenceRepeatIndicatorChanged = ((this.cameraRepeatY != 0 && value == 0) || (this.cameraRepeatY == 0 && value != 0));
                 this.cameraRepeatY = value;
                 if (referenceRepeatIndicatorChanged) { GD.SystemProvider.RaiseReferenceIsValidChangedEvent(); }
             }
