@@ -30,12 +30,31 @@ namespace TubeBase.Tests
                 using (var src = new GrayImage(20, 20))
                 using (var dst = new GrayImage(20, 20))
                 {
-                    src.FillRect(3, 8, 14, 5, 0);
+                    src.FillRect(3, 8, 14, 4, 0);
                     Assert.Null(thinning.Run(src.Pointer, dst.Pointer, src.Stride, 20, 20).Exception);
-                    // one pixel thick along the middle row (the SE thinning keeps spurs to the corners)
+                    // one pixel thick along a middle row (the SE thinning keeps spurs to the corners)
                     bool thin = Enumerable.Range(6, 8).All(x => dst[x, 10] == 0 && dst[x, 9] == 255 && dst[x, 11] == 255);
                     Assert.True(thin, thinning.Name + ": " + Dump(dst));
                 }
+            }
+            // Stentiford repeats its passes until nothing changes: a filled square shrinks to its centre,
+            // and a thinned disc (the task leaves its result in the source) stays as it is when thinned again
+            using (var src = new GrayImage(20, 20))
+            using (var dst = new GrayImage(20, 20))
+            {
+                var stentiford = new BinaryThinningStentiford();
+                src.FillRect(5, 5, 9, 9, 0);
+                stentiford.Run(src.Pointer, dst.Pointer, src.Stride, 20, 20);
+                Assert.True(dst.Count(0) <= 2 && dst[9, 9] == 0, Dump(dst));
+
+                src.FillRect(0, 0, 20, 20, 255);
+                for (int y = 7; y <= 13; y++)
+                    for (int x = 7; x <= 13; x++)
+                        if ((x - 10) * (x - 10) + (y - 10) * (y - 10) <= 9) src[x, y] = 0;
+                stentiford.Run(src.Pointer, dst.Pointer, src.Stride, 20, 20);
+                int thinned = dst.Count(0);
+                stentiford.Run(src.Pointer, dst.Pointer, src.Stride, 20, 20);
+                Assert.Equal(thinned, dst.Count(0));
             }
         }
 
@@ -72,10 +91,13 @@ namespace TubeBase.Tests
                 Assert.Equal(64, Enumerable.Range(5, 8).Sum(y => Enumerable.Range(5, 8).Count(x => dst[x, y] == 0)));
                 Assert.Equal(0, Enumerable.Range(0, 20).Count(x => dst[x, 1] == 0));
 
+                // a full-height bar splits the outside in two: both parts fill, the bar, the ring and its inside do not
+                src.FillRect(16, 0, 2, 20, 0);
                 new BinaryFillOuter(tmp.Pointer).Run(src.Pointer, dst.Pointer, src.Stride, 20, 20);
                 Assert.Equal(0, dst[1, 1]);
                 Assert.Equal(0, dst[19, 19]);
                 Assert.Equal(255, dst[8, 8]);
+                Assert.Equal(400 - 100 - 40, dst.Count(0));
 
                 new BinaryFloodFill(new Point(8, 8)).Run(src.Pointer, dst.Pointer, src.Stride, 20, 20);
                 Assert.Equal(64, dst.Count(0));

@@ -43,12 +43,13 @@ namespace TubeBase.ImageProcessing
 
             BinaryFill fillTask = new BinaryFill(seed.Value) { SuppressFillTargetWithBackground = true };
             FillImageData(targetImagePointer, 255, (stride * height));
+            CopyImageData(sourceImagePointer, temporaryBuffer, stride * height);
             fillTask.Execute(sourceImagePointer, targetImagePointer, stride, width, height);
             while (seed != null)
             {
-                seed = FindBackgroundPixelOnBorder(targetImagePointer, stride, width, height);
+                fillTask.Execute(sourceImagePointer, temporaryBuffer, stride, width, height);
+                seed = FindBackgroundPixelOnBorder(temporaryBuffer, stride, width, height);
                 if (seed == null) break;
-                CopyImageData(targetImagePointer, temporaryBuffer, stride * height);
                 fillTask.Seed = seed.Value;
                 fillTask.Execute(temporaryBuffer, targetImagePointer, stride, width, height);
             }

@@ -30,10 +30,10 @@ namespace TubeBase.ImageProcessing
           CopyImageData(sourceImagePointer, targetImagePointer, stride*height);
           while (exchangedPixels!=previousValue)
             {
+              previousValue = exchangedPixels;
+              exchangedPixels = 0;
               for (int iLoop = 0; iLoop<4; iLoop++)
                 {
-                  previousValue = exchangedPixels;
-                  exchangedPixels = 0;
                   byte* continueSourcePointer = (byte*)sourceImagePointer;
                   byte* continueTargetPointer = (byte*)targetImagePointer;
                   int startX = width-1;
@@ -81,8 +81,8 @@ namespace TubeBase.ImageProcessing
                         }
                       yOffset++;
                     }
+                  CopyImageData(targetImagePointer, sourceImagePointer, stride*height);
                 }
-              CopyImageData(targetImagePointer, sourceImagePointer, stride*height);
             }
         }
 
