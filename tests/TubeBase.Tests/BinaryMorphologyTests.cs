@@ -1,3 +1,4 @@
+using System.Drawing;
 using TubeBase.ImageProcessing;
 using Xunit;
 
@@ -133,6 +134,16 @@ namespace TubeBase.Tests
                 Assert.Equal(0, a[5, 5]);
                 Assert.Equal(255, a[5, 15]);
                 Assert.Equal(0, a[5, 21]);
+            }
+            // with ROI (4,0,8,16) only columns 4..11 of the four set rows take the OR (8 x 4 = 32 pixels)
+            using (var a = new GrayImage(16, 17, 0))
+            using (var b = new GrayImage(16, 17, 0))
+            {
+                b.FillRect(0, 0, 16, 4, 255);
+                Assert.Null(new BooleanOr { Roi = new Rectangle(4, 0, 8, 16) }.Run(a.Pointer, b.Pointer, a.Stride, 16, 16).Exception);
+                Assert.Equal(32, a.Count(255));
+                Assert.Equal(255, a[4, 0]);
+                Assert.Equal(255, a[11, 3]);
             }
         }
     }

@@ -11,8 +11,8 @@ namespace TubeBase.ImageProcessing
 
             int widthForCycle = stride - width < 4 ? stride / 4 : width;
 
-            uint* localSourcePointer = (uint*)info.GetStartPointer((int*)sourceImagePointer, widthForCycle);
-            uint* localTargetPointer = (uint*)info.GetStartPointer((int*)targetImagePointer, widthForCycle);
+            uint* localSourcePointer = (uint*)info.GetLinePointer((int*)sourceImagePointer, widthForCycle) + roi.Left / (widthForCycle == width ? 1 : 4);
+            uint* localTargetPointer = (uint*)info.GetLinePointer((int*)targetImagePointer, widthForCycle) + roi.Left / (widthForCycle == width ? 1 : 4);
 
             for (int y = roi.Top; y < roi.Bottom; ++y)
             {
