@@ -112,6 +112,14 @@ namespace TubeBase.Tests
                     Assert.Equal(pair.Value, Bytes(gray));
                 }
             }
+            // MirrorX reverses the row: blue 180..250 comes out 250..180
+            using (var row = new GrayImage(8, 1, 0, 4))
+            using (var mirrored = new GrayImage(8, 1))
+            {
+                for (int x = 0; x < 8; x++) row.SetInt(x, 0, Color.FromArgb(0, 0, 180 + 10 * x).ToArgb());
+                Assert.Null(new ColorChannelCompressToByte { MirrorX = true }.Run(row.Pointer, mirrored.Pointer, row.Stride, 8, 1).Exception);
+                Assert.Equal(new byte[] { 250, 240, 230, 220, 210, 200, 190, 180 }, Bytes(mirrored));
+            }
         }
     }
 }

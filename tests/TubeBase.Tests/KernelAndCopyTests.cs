@@ -69,6 +69,21 @@ namespace TubeBase.Tests
                 Assert.Equal(255, img[9, 3]);
                 Assert.Equal(8, img.Count(255));
             }
+            // a shift right (the row 0..11 by 3) and a shift down (a colour column by 1) keep every pixel they move
+            using (var row = new GrayImage(12, 1))
+            {
+                for (int x = 0; x < 12; x++) row[x, 0] = (byte)x;
+                var right = new TranslateMySelfTask { Roi = new Rectangle(0, 0, 12, 1), TargetImageOffset = new Point(3, 0) };
+                Assert.Null(right.Run(row.Pointer, IntPtr.Zero, row.Stride, 12, 1).Exception);
+                for (int x = 0; x < 12; x++) Assert.Equal(Math.Max(0, x - 3), row[x, 0]);
+            }
+            using (var column = new GrayImage(2, 4, 0, 4))
+            {
+                for (int y = 0; y < 4; y++) column.SetInt(0, y, y + 1);
+                var down = new TranslateMySelfTask { Roi = new Rectangle(0, 0, 2, 4), TargetImageOffset = new Point(0, 1) };
+                Assert.Null(down.Run(column.Pointer, IntPtr.Zero, column.Stride, 2, 4).Exception);
+                Assert.Equal(new[] { Color.Black.ToArgb(), 1, 2, 3 }, new[] { column.GetInt(0, 0), column.GetInt(0, 1), column.GetInt(0, 2), column.GetInt(0, 3) });
+            }
         }
 
         [Fact]

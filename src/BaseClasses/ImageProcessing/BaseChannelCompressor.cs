@@ -11,7 +11,10 @@ namespace TubeBase.ImageProcessing
         /// <param name="targetImagePointer">Указатель на байт-приемник</param>
         public unsafe void Compress(uint* sourceImagePointer, uint* targetImagePointer)
         {
-            Compress(*sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer, targetImagePointer);
+            if (ByteOrderInverse)
+                Compress(sourceImagePointer[3], sourceImagePointer[2], sourceImagePointer[1], sourceImagePointer[0], targetImagePointer);
+            else
+                Compress(*sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer++, *sourceImagePointer, targetImagePointer);
         }
 
         /// <summary>Компрессует 4 бута-значения (32-битного изображения) и сохраняет в таргет 8-битное значение</summary>

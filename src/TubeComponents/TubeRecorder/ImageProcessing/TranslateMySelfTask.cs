@@ -25,14 +25,16 @@ namespace TubeBase.ImageProcessing
                     byte color = ColorToSet.R;
                     byte* sourceHor, targetHor;
                     GetStartPointersGray(sourceImagePointer, targetImagePointer, stride, stride, out sourceHor, out targetHor);
+                    bool backward = targetHor > sourceHor; // a shift right or down runs from the last pixel back (i mirrors x and y), so each is read before it is overwritten
                     for (int y = 0; y < colNumber; y++)
                     {
                         byte* src = sourceHor;
                         byte* trg = targetHor;
                         for (int x = 0; x < lineLength; x++)
                         {
-                            *trg = *src;
-                            *src = color;
+                            int i = backward ? (colNumber - 1 - 2 * y) * stride + lineLength - 1 - 2 * x : 0;
+                            trg[i] = src[i];
+                            src[i] = color;
                             src++;
                             trg++;
                         }
@@ -45,14 +47,16 @@ namespace TubeBase.ImageProcessing
                     uint color = (uint)ColorToSet.ToArgb();
                     uint* sourceHor, targetHor;
                     GetStartPointersColorToColor(sourceImagePointer, targetImagePointer, width, width, out sourceHor, out targetHor);
+                    bool backward = targetHor > sourceHor;
                     for (int y = 0; y < colNumber; y++)
                     {
                         uint* src = sourceHor;
                         uint* trg = targetHor;
                         for (int x = 0; x < lineLength; x++)
                         {
-                            *trg = *src;
-                            *src = color;
+                            int i = backward ? (colNumber - 1 - 2 * y) * width + lineLength - 1 - 2 * x : 0;
+                            trg[i] = src[i];
+                            src[i] = color;
                             src++;
                             trg++;
                         }
