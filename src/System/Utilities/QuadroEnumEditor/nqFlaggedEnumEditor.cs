@@ -61,7 +61,7 @@ namespace TubeBase
                 {
                     var item = enumNames[i];
                     var flag = (int)Enum.Parse(enumType, item);
-                    bool @checked = ((iValue & flag) != 0 && (iValue & flag) == flag);
+                    bool @checked = (flag != 0 && (iValue & flag) == flag);
                     lb.Items.Add(item, @checked);
                 }
                 #endregion
