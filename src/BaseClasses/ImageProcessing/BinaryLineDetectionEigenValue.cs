@@ -103,7 +103,7 @@ namespace TubeBase.ImageProcessing
             int xEnd = roi.Right < width - halfKernelSize ? roi.Right : width - halfKernelSize;
             int yEnd = roi.Bottom < height - halfKernelSize ? roi.Bottom : height - halfKernelSize;
 
-            byte* startSourcePointer = info.GetStartPointer((byte*)sourceImagePointer, stride);
+            byte* startSourcePointer = (byte*)sourceImagePointer;
 
             byte* currentPointer;
 
@@ -114,7 +114,7 @@ namespace TubeBase.ImageProcessing
             double x2Avg;
             double x1x2Avg;
 
-            int shiftToStartPointOfKernel = halfKernelSize * stride + halfKernelSize;
+            int shiftToStartPointOfKernel = yStart * stride + xStart;
 
             for (int y = yStart; y < yEnd; ++y)
             {
@@ -219,7 +219,7 @@ namespace TubeBase.ImageProcessing
             }
 
             // записываем результат работы
-            byte* targetPointer = info.GetStartPointer((byte*)targetImagePointer, stride);
+            byte* targetPointer = (byte*)targetImagePointer;
             byte* localTargetPointer;
 
             for (int y = 0; y < height; ++y)
