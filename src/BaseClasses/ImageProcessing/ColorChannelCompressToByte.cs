@@ -139,6 +139,8 @@ namespace TubeBase.ImageProcessing
             uint* pSrc,pDst;
             int height4 = NumberOfLinesToProcess;
             int width4 = width / 4;
+            int fullGroups = width / 4;
+            uint* tail = stackalloc uint[4];
             int shift = dstStride * dstStepY;
             while (width4 * 4 < width) width4++;
             for (int y = 0; y < height4; ++y)
@@ -147,7 +149,14 @@ namespace TubeBase.ImageProcessing
                 pDst = localTargetPointer;
                 for (int x = 0; x < width4; ++x)
                 {
-                    CompressedPixelCount += ConditionalCompress((IntPtr)pSrc, (IntPtr)pDst);
+                    uint* pIn = pSrc;
+                    if (x == fullGroups)
+                    {
+                        for (int i = 0; i < 4; ++i)
+                            tail[i] = i < width - fullGroups * 4 ? pSrc[i] : 0;
+                        pIn = tail;
+                    }
+                    CompressedPixelCount += ConditionalCompress((IntPtr)pIn, (IntPtr)pDst);
                     pSrc += 4;
                     pDst+= dstStepX;
                 }
