@@ -770,7 +770,7 @@ namespace TubeBase
         [XmlIgnore]
         public int StripeWidthPerCamera;
         [XmlIgnore]
-        public int NumberOfStripeCamerasExpected { get { return mSystemSettings.TraversingCameraExpected || mStartParams.TcGuiSimulation ? NumberOfCamerasExpected - 1 : NumberOfCamerasExpected; } }
+        public int NumberOfStripeCamerasExpected { get { return mSystemSettings.TraversingCameraExpected ? NumberOfCamerasExpected - 1 : NumberOfCamerasExpected; } }
         [XmlIgnore]
         public double StripeWidthPerCamera_mm { get { return StripeWidthPerCamera * stripeCamera_cameraResolution_mm; } }
         [XmlIgnore]
