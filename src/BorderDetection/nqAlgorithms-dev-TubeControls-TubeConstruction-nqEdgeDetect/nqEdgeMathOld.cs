@@ -411,7 +411,7 @@ namespace nqEdgeDetect
             
             TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(channedlBuffersOriginal.R, morphBuffers.R, outputBuf, 1, 2);
             TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(channedlBuffersOriginal.G, morphBuffers.G, outputBuf, 1, 2);
-            TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(channedlBuffersOriginal.R, morphBuffers.G, outputBuf, 1, 2);
+            TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(channedlBuffersOriginal.B, morphBuffers.B, outputBuf, 1, 2);
 
             //объединяем в один буффер серого
             Native.ExclusiveNativeBufferRGBTuple.CreateInt32GrayscaleFromChannelsSignedByte(grayBufferMorph, 
@@ -508,7 +508,7 @@ namespace nqEdgeDetect
             
             TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.R, aTempBuffer, 1, 2);
             TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.G, aMorphBufferrs.G, aTempBuffer, 1, 2);
-            TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.G, aTempBuffer, 1, 2);
+            TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.B, aMorphBufferrs.B, aTempBuffer, 1, 2);
 
             Native.ExclusiveNativeBuffer grayBufferMorph = aTempBuffer;
 
@@ -604,7 +604,7 @@ namespace nqEdgeDetect
             
             TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.R, aTempBuffer, 1, 2);
             TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.G, aMorphBufferrs.G, aTempBuffer, 1, 2);
-            TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.R, aMorphBufferrs.G, aTempBuffer, 1, 2);
+            TubeSpeedAlgorithms.nqAlgorithms.fastShrinkNof8(aChannelBufers.B, aMorphBufferrs.B, aTempBuffer, 1, 2);
 
             Native.ExclusiveNativeBuffer grayBufferMorph = aTempBuffer;
 
@@ -945,8 +945,8 @@ namespace nqEdgeDetect
         public static unsafe System.Drawing.Bitmap MakeLogFromGrayscaleDilate(System.Drawing.Bitmap aOriginal)
         {
 
-            ImageErosionDilation.ExtBitmap.DilateAndErodeFilter(aOriginal, 3, ImageErosionDilation.ExtBitmap.MorphologyType.Dilation, true, true, true);
-            System.Drawing.Bitmap original = MakeGrayscale3(aOriginal);
+            System.Drawing.Bitmap dilated = ImageErosionDilation.ExtBitmap.DilateAndErodeFilter(aOriginal, 3, ImageErosionDilation.ExtBitmap.MorphologyType.Dilation, true, true, true);
+            System.Drawing.Bitmap original = MakeGrayscale3(dilated);
             System.Drawing.Imaging.BitmapData bitmapData1;
             System.Drawing.Imaging.BitmapData bitmapData2;
             System.Drawing.Rectangle rect;
@@ -1037,7 +1037,7 @@ namespace nqEdgeDetect
             }
             for (int i = window + 1; i < _length; ++i)
             {
-                _sums[i - window] = _sums[i - window - 1] - sums[i - window] + sums[i];
+                _sums[i - window] = _sums[i - window - 1] - sums[i - window - 1] + sums[i - 1];
             }
             int sum = 0;
             int I = 0;
@@ -1061,7 +1061,7 @@ namespace nqEdgeDetect
             }
             for (int i = window + 1; i < _length; ++i)
             {
-                _sums[i - window] = _sums[i - window - 1] - sums[i - window] + sums[i];
+                _sums[i - window] = _sums[i - window - 1] - sums[i - window - 1] + sums[i - 1];
             }
             double sum = double.MinValue;
             int I = 0;
@@ -1085,7 +1085,7 @@ namespace nqEdgeDetect
             }
             for (int i = window + 1; i < _length; ++i)
             {
-                _sums[i - window] = _sums[i - window - 1] - sums[_length - 1 - (i - window)] + sums[_length - 1 - i];
+                _sums[i - window] = _sums[i - window - 1] - sums[_length - 1 - (i - window - 1)] + sums[_length - 1 - (i - 1)];
             }
             int sum = 0;
             int I = 0;
@@ -1109,7 +1109,7 @@ namespace nqEdgeDetect
             }
             for (int i = window + 1; i < _length; ++i)
             {
-                _sums[i - window] = _sums[i - window - 1] - sums[_length - 1 - (i - window)] + sums[_length - 1 - i];
+                _sums[i - window] = _sums[i - window - 1] - sums[_length - 1 - (i - window - 1)] + sums[_length - 1 - (i - 1)];
             }
             double sum = double.MinValue;
             int I = 0;
