@@ -39,8 +39,8 @@ namespace TubeBase.ImageProcessing
             Rectangle roi = executionInfo.Roi;
             FillImageData(targetImagePointer, 255, (stride * height));
 
-            byte* sourceBasePointer = executionInfo.GetLinePointer((byte*)sourceImagePointer, stride);
-            byte* targetBasePointer = executionInfo.GetLinePointer((byte*)targetImagePointer, stride);
+            byte* sourceBasePointer = executionInfo.GetLinePointer((byte*)sourceImagePointer, stride) + roi.Left;
+            byte* targetBasePointer = executionInfo.GetLinePointer((byte*)targetImagePointer, stride) + roi.Left;
             {
                 byte* sourceRunPointer;
                 byte* targetRunPointer;
