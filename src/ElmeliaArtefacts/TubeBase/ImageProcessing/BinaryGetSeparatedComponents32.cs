@@ -226,7 +226,7 @@ namespace TubeBase.ImageProcessing
             var workSource = Inverted ? sourceImagePointer : targetImagePointer;
 
             // First fill with white, else noise confuses the stack and we get a mess
-            FillImageData(workTarget, 255, stride, roi.Height, roi.Width);
+            FillImageData((IntPtr)((byte*)workTarget + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
             fillTask.Execute(workSource, workTarget, stride, width, height);
             logImageAction?.Invoke("ccl32_filled", workTarget, stride, width, height);
             if (Inverted)
