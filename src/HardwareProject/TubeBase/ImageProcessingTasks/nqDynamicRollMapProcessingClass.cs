@@ -137,18 +137,17 @@ namespace TubeBase
                 while (selectedDefectStorageIndex != int.MinValue)
                 {
                     _queueNotifier.WaitOne();
-                    if (selectedDefectStorageIndex > 0)
+                    int localDefectStorageIndex = selectedDefectStorageIndex;
+                    if (localDefectStorageIndex > 0 && Interlocked.CompareExchange(ref selectedDefectStorageIndex, 0, localDefectStorageIndex) == localDefectStorageIndex)
                     {
-                        ulong entryNumber = (ulong)selectedDefectStorageIndex;
+                        ulong entryNumber = (ulong)localDefectStorageIndex;
                         uint localWasteMask = (uint)selectedDefectWasteMask;
                         selectedDefectWasteMask = 0;
-                        selectedDefectStorageIndex = 0;
                         SelectDefectStorageEntry(entryNumber, localWasteMask);
                     }
-                    if (selectedEventStorageIndex > 0)
+                    int localEventStorageIndex = selectedEventStorageIndex;
+                    if (localEventStorageIndex > 0 && Interlocked.CompareExchange(ref selectedEventStorageIndex, 0, localEventStorageIndex) == localEventStorageIndex)
                     {
-                        int localEventStorageIndex = selectedEventStorageIndex;
-                        selectedEventStorageIndex = 0;
                         SelectEventStorageEntry(localEventStorageIndex);
                     }
                     Thread.Sleep(1);
