@@ -135,6 +135,8 @@ namespace TubeBase
 		[Obsolete("This is a total crazy attempt to show WinForm-Object from non GUI Thread! This method is subject to definitively remove in next version!")]
 		static public void LogException(Exception ex, string message)
 		{
+			lock (logFileStreamWriter)
+			{
 			PrintTimeStamp();
 
 			if (message != null)
@@ -149,6 +151,7 @@ namespace TubeBase
 			logFileStreamWriter.WriteLine("EXCEPTION STACK TRACE:");
 			logFileStreamWriter.WriteLine(ex.StackTrace);
 			logFileStreamWriter.Flush();
+			}
 
 			if (message != null)
 			{
@@ -158,6 +161,8 @@ namespace TubeBase
 
 		static public void LogException(Exception ex)
 		{
+			lock (logFileStreamWriter)
+			{
 			PrintTimeStamp();
 
 			logFileStreamWriter.WriteLine("EXCEPTION MESSAGE:");
@@ -167,10 +172,13 @@ namespace TubeBase
 			logFileStreamWriter.WriteLine("EXCEPTION STACK TRACE:");
 			logFileStreamWriter.WriteLine(ex.StackTrace);
 			logFileStreamWriter.Flush();
+			}
 		}
 
 		static public void LogExceptionWithCustomMessageWithID(Exception ex, string customMessage, int threadID)
 		{
+			lock (logFileStreamWriter)
+			{
 			PrintTimeStamp();
 
 			logFileStreamWriter.WriteLine("{0} with thread sequence ID {1} has thrown an exception!", Thread.CurrentThread.Name, threadID);
@@ -183,6 +191,7 @@ namespace TubeBase
 			logFileStreamWriter.WriteLine("EXCEPTION STACK TRACE:");
 			logFileStreamWriter.WriteLine(ex.StackTrace);
 			logFileStreamWriter.Flush();
+			}
 		}
 
 		[Obsolete("This is a total crazy attempt to show WinForm-Object from non GUI Thread! This method is subject to definitively remove in next version!")]
