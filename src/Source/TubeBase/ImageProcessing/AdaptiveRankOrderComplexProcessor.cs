@@ -6,7 +6,8 @@ namespace TubeBase.ImageProcessing
     {
         public byte Process(Kernel kernel)
         {
-            byte[] data = kernel.Data;
+            byte[] pixels = kernel.Data;
+            byte[] data = (byte[])pixels.Clone();
             int n = data.Length; // number of points in the data set
             Array.Sort(data);
 
@@ -31,14 +32,14 @@ namespace TubeBase.ImageProcessing
                 for (int j = 0; j < k - 1; j++) 
                 {
                     int position = i * k + j;   //horizontal
-                    int difference = data[position + 1] - data[position];
+                    int difference = pixels[position + 1] - pixels[position];
                     total += difference;
                     ptuplel[differenceCount++] = difference;
                 }
             }
 
             //calculate the average ptuplel value
-            double average = total / n;    //compute mean of the ptuplel values
+            double average = total / N;    //compute mean of the ptuplel values
 
             //standard deviation of the ptuplel values
             double ptuplelStandardDeviation = 0;
@@ -59,14 +60,14 @@ namespace TubeBase.ImageProcessing
                 for (int j = 0; j < k; j++) 
                 {
                     int position = i * k + j;       //veritical
-                    int difference = data[position] - data[position - k];
+                    int difference = pixels[position] - pixels[position - k];
                     total += difference;
                     ptuplel[differenceCount++] = difference;
                 }
             }
 
             //compute average of the ptuplel values
-            average = total / n;
+            average = total / N;
 
             //standard deviation of the ptuplel values
             double ptuplelStandardDeviation2 = 0;
