@@ -208,7 +208,7 @@ namespace TubeBase.ImageProcessing
                         wPtr = wStart + (yy + 1) * stride;
                     }
 
-                    if (y > 0)
+                    if (y > start)
                     {
                         difference1 += Math.Abs(sum - lastGray);
                         difference2 += Math.Abs(SumsGray[x, y] - SumsGray[x, y - 1]);
@@ -219,7 +219,7 @@ namespace TubeBase.ImageProcessing
             }
             else
             {
-                for (var y = 0; y < numGridElementsY; y++)
+                for (var y = start; y < end; y++)
                 {
                     var x = result.BestGridElement.X;
                     var wStart = (uint*)((int*)imageComparePointer + offset + y * gridElementSizeY * width + x * gridElementSizeX);
@@ -239,7 +239,7 @@ namespace TubeBase.ImageProcessing
                         wPtr = wStart + (yy + 1) * width;
                     }
 
-                    if (y > 0)
+                    if (y > start)
                     {
                         difference1 += Math.Abs((sumR + sumG + sumB) - lastGray);
 
