@@ -35,7 +35,7 @@ namespace TubeBase.ImageProcessing
     {
         public override byte Operate(byte numerator, byte divider)
         {
-            return (byte)Math.Max(0, Math.Min(255, Bias + numerator / divider));
+            return (byte)Math.Max(0, Math.Min(255, Bias + numerator / Math.Max(1, (int)divider)));
         }
     }
 
