@@ -695,8 +695,8 @@ namespace TubeBase
             }
 
             // Exchange value and update sum
-            int oldValue = RemoveLastValueAndPushNewValue(aNewValue);
             Double oldWeight = RemoveLastWeightAndPushNewWeight(aNewWeight);
+            int oldValue = RemoveLastValueAndPushNewValue(aNewValue);
 
             _mSumValues -= oldValue;
             _mSumValues += aNewValue;
@@ -1027,10 +1027,16 @@ namespace TubeBase
             if (aNewValue < AcceptableMinValue || aNewValue > AcceptableMaxValue)
             {
                 double runningMaximumWeight = GetRunningMaximumWeight();
-                if (aNewWeight >= runningMaximumWeight * 1.05)
+                if (aNewWeight >= runningMaximumWeight * 0.75)
                 {
                     return false;
                 }
+            }
+
+            // Check also for external acceptance based on start value
+            if (aNewValue < _mStartValue * 0.75 || aNewValue > _mStartValue * 1.25)
+            {
+                return false;
             }
 
             return true;
@@ -1070,8 +1076,8 @@ namespace TubeBase
             }
 
             // Exchange value and update sum
-            Double oldValue = RemoveLastValueAndPushNewValue(aNewValue);
             Double oldWeight = RemoveLastWeightAndPushNewWeight(aNewWeight);
+            Double oldValue = RemoveLastValueAndPushNewValue(aNewValue);
 
             _mSumValues -= oldValue;
             _mSumValues += aNewValue;
