@@ -715,7 +715,7 @@ namespace TubeBase
 
             for (r = 0; r < h; r++)
             {
-                for (c = 0; c < w2; c++)
+                for (c = 0; c < w4; c++)
                 {
                     uint b = (pSrc + r * inWidth)[c*2];
                     uint b_next = *(uint*)(pSrc + r * inWidth + c * 2 + 1);
@@ -733,7 +733,7 @@ namespace TubeBase
 
 
             aOutBuffer.RowsInUse = r;
-            aOutBuffer.ColumnsInUse = c * 2;
+            aOutBuffer.ColumnsInUse = c * 4;
 
             aInBuffer.Unlock();
             if (aInBuffer != aOutBuffer) aOutBuffer.Unlock();
