@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace TubeBase.ImageProcessing
 {
@@ -23,6 +24,13 @@ namespace TubeBase.ImageProcessing
 
         private int size;
         private byte[] data;
+        private GCHandle dataHandle;
+
+        ~Kernel()
+        {
+            if (dataHandle.IsAllocated)
+                dataHandle.Free();
+        }
 
         /// <summary>
         /// Creates a new instance of the <see cref="Kernel"> class,
@@ -58,8 +66,10 @@ namespace TubeBase.ImageProcessing
             {
                 unsafe
                 {
+                    if (ExternalData.StartPointer == IntPtr.Zero && !dataHandle.IsAllocated)
+                        dataHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
                     return ExternalData.StartPointer == IntPtr.Zero
-                        ? new DataInfo { StartPointer = (IntPtr)data[0], Stride = size }
+                        ? new DataInfo { StartPointer = dataHandle.AddrOfPinnedObject(), Stride = size }
                         : ExternalData;
                 }
             }
@@ -306,6 +316,11 @@ namespace TubeBase.ImageProcessing
 
                         data[y * size + x] = *(ptr + pixelPosition);
                     }
+                }
+                else
+                {
+                    for (int x = 0; x < size; x++)
+                        data[y * size + x] = color;
                 }
             }
         }
