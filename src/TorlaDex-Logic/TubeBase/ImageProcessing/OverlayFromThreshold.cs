@@ -82,7 +82,7 @@ namespace TubeBase.ImageProcessing
                             pixelRaise = true;
                         }
 
-                        mapColor = *varR;
+                        mapColor = pixelRaise ? 0xff000000 : *varR;
 
                         pixelColor = *varS;
 
