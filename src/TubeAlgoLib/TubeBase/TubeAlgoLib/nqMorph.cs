@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 namespace TubeBase
 {
@@ -21,7 +22,9 @@ namespace TubeBase
             int height = aInBuffer.RowsInUse;
             int width = aInBuffer.ColumnsInUse;
 
-            int* a = (int*)ptrIn.ToPointer();
+            int* o = (int*)ptrIn.ToPointer();
+            int[] a = new int[stride * height];
+            Marshal.Copy(ptrIn, a, 0, stride * height);
 
             int tmp;
 
@@ -121,7 +124,7 @@ namespace TubeBase
 
                     int val = redC << 16 | greenC << 8 | blueC;
 
-                    a[stride * row + col] = val;
+                    o[stride * row + col] = val;
                 }
             }
 
@@ -343,7 +346,9 @@ namespace TubeBase
             int height = aInBuffer.RowsInUse;
             int width = aInBuffer.ColumnsInUse;
 
-            int* a = (int*)ptrIn.ToPointer();
+            int* o = (int*)ptrIn.ToPointer();
+            int[] a = new int[stride * height];
+            Marshal.Copy(ptrIn, a, 0, stride * height);
 
             int tmp;
 
@@ -443,7 +448,7 @@ namespace TubeBase
 
                     int val = redC << 16 | greenC << 8 | blueC;
 
-                    a[stride * row + col] = val;
+                    o[stride * row + col] = val;
                 }
             }
 
@@ -1514,19 +1519,21 @@ namespace TubeBase
             {
                 srow = (stride * ((i + topLine) & circularRowsMask)) + aRegX;
                 pLine = pPixelsIn + srow;
+                uint* pUp = pPixelsIn + (stride * ((i - 1 + topLine) & circularRowsMask)) + aRegX;
+                uint* pDown = pPixelsIn + (stride * ((i + 1 + topLine) & circularRowsMask)) + aRegX;
 
                 for (j = 1; j < colInUse - 1; j++)
                 {
                     uint* pLine2 = pLine + j;
                     p0 = (*pLine2);
-                    p1 = (*(pLine2 - stride - 1));
-                    p2 = (*(pLine2 - stride));
-                    p3 = (*(pLine2 - stride + 1));
+                    p1 = (*(pUp + j - 1));
+                    p2 = (*(pUp + j));
+                    p3 = (*(pUp + j + 1));
                     p4 = (*(pLine2 - 1));
                     p5 = (*(pLine2 + 1));
-                    p6 = (*(pLine2 + stride - 1));
-                    p7 = (*(pLine2 + stride));
-                    p8 = (*(pLine2 + stride + 1));
+                    p6 = (*(pDown + j - 1));
+                    p7 = (*(pDown + j));
+                    p8 = (*(pDown + j + 1));
 
                     pConvoluted = SeparatedAverage9u(p0, p1, p2, p3, p4, p5, p6, p8, p7);
                     pPixelsOut[stride * i + j] = pConvoluted;
@@ -1536,6 +1543,7 @@ namespace TubeBase
             //edges, first horizontal lines, top
             srow = (stride * ((0 + topLine) & circularRowsMask)) + aRegX;
             pLine = pPixelsIn + srow;
+            uint* pSecondLine = pPixelsIn + (stride * ((1 + topLine) & circularRowsMask)) + aRegX;
 
             int j1;
             uint g0, g1, g2, g3, g4, g5, gConvoluted;
@@ -1545,9 +1553,9 @@ namespace TubeBase
                 g0 = (*pLine2);
                 g1 = (*(pLine2 - 1));
                 g2 = (*(pLine2 + 1));
-                g3 = (*(pLine2 + stride - 1));
-                g4 = (*(pLine2 + stride));
-                g5 = (*(pLine2 + stride + 1));
+                g3 = (*(pSecondLine + j1 - 1));
+                g4 = (*(pSecondLine + j1));
+                g5 = (*(pSecondLine + j1 + 1));
 
                 gConvoluted = SeparatedAverage6u(g0, g1, g2, g3, g4, g5);
 
@@ -1557,6 +1565,7 @@ namespace TubeBase
             //edges, bottom
             srow = (stride * ((rowsInUse - 1 + topLine) & circularRowsMask)) + aRegX;
             pLine = pPixelsIn + srow;
+            uint* pSecondLastLine = pPixelsIn + (stride * ((rowsInUse - 2 + topLine) & circularRowsMask)) + aRegX;
 
             int j2;
             uint f0, f1, f2, f3, f4, f5, fConvoluted;
@@ -1564,9 +1573,9 @@ namespace TubeBase
             {
                 uint* pLine2 = pLine + j2;
                 f0 = (*pLine2);
-                f1 = (*(pLine2 - stride - 1));
-                f2 = (*(pLine2 - stride));
-                f3 = (*(pLine2 - stride + 1));
+                f1 = (*(pSecondLastLine + j2 - 1));
+                f2 = (*(pSecondLastLine + j2));
+                f3 = (*(pSecondLastLine + j2 + 1));
                 f4 = (*(pLine2 - 1));
                 f5 = (*(pLine2 + 1));
 
@@ -1583,14 +1592,16 @@ namespace TubeBase
             {
                 srow = (stride * ((i1 + topLine) & circularRowsMask)) + aRegX;
                 pLine = pPixelsIn + srow;
+                uint* pUp = pPixelsIn + (stride * ((i1 - 1 + topLine) & circularRowsMask)) + aRegX;
+                uint* pDown = pPixelsIn + (stride * ((i1 + 1 + topLine) & circularRowsMask)) + aRegX;
 
                 uint* pLine2 = pLine;
                 e0 = (*pLine2);
-                e1 = (*(pLine2 - stride));
-                e2 = (*(pLine2 - stride + 1));
+                e1 = (*pUp);
+                e2 = (*(pUp + 1));
                 e3 = (*(pLine2 + 1));
-                e4 = (*(pLine2 + stride));
-                e5 = (*(pLine2 + stride + 1));
+                e4 = (*pDown);
+                e5 = (*(pDown + 1));
 
                 eConvoluted = SeparatedAverage6u(e0, e1, e2, e3, e4, e5);
 
@@ -1605,14 +1616,16 @@ namespace TubeBase
             {
                 srow = (stride * ((i2 + topLine) & circularRowsMask)) + aRegX;
                 pLine = pPixelsIn + srow;
+                uint* pUp = pPixelsIn + (stride * ((i2 - 1 + topLine) & circularRowsMask)) + aRegX;
+                uint* pDown = pPixelsIn + (stride * ((i2 + 1 + topLine) & circularRowsMask)) + aRegX;
 
                 uint* pLine2 = pLine + (colInUse - 1);
                 dg0 = (*pLine2);
-                dg1 = (*(pLine2 - stride - 1));
-                dg2 = (*(pLine2 - stride));
+                dg1 = (*(pUp + colInUse - 2));
+                dg2 = (*(pUp + colInUse - 1));
                 dg3 = (*(pLine2 - 1));
-                dg4 = (*(pLine2 + stride - 1));
-                dg5 = (*(pLine2 + stride));
+                dg4 = (*(pDown + colInUse - 2));
+                dg5 = (*(pDown + colInUse - 1));
 
                 dConvoluted = SeparatedAverage6u(dg0, dg1, dg2, dg3, dg4, dg5);
 
@@ -1628,8 +1641,8 @@ namespace TubeBase
             uint* pLine2_a = pLine;
             c0 = (*pLine2_a);
             c1 = (*(pLine2_a + 1));
-            c2 = (*(pLine2_a + stride));
-            c3 = (*(pLine2_a + stride + 1));
+            c2 = (*pSecondLine);
+            c3 = (*(pSecondLine + 1));
 
             cConvoluted = SeparatedAverage4u(c0, c1, c2, c3);
 
@@ -1642,8 +1655,8 @@ namespace TubeBase
             uint l0, l1, l2, l3, lConvoluted;
             uint* pLine2_b = pLine;
             l0 = (*pLine2_b);
-            l1 = (*(pLine2_b - stride));
-            l2 = (*(pLine2_b - stride + 1));
+            l1 = (*pSecondLastLine);
+            l2 = (*(pSecondLastLine + 1));
             l3 = (*(pLine2_b + 1));
 
             lConvoluted = SeparatedAverage4u(l0, l1, l2, l3);
@@ -1658,8 +1671,8 @@ namespace TubeBase
             uint* pLine2_c = pLine + (colInUse - 1);
             r0 = (*pLine2_c);
             r1 = (*(pLine2_c - 1));
-            r2 = (*(pLine2_c + stride - 1));
-            r3 = (*(pLine2_c + stride));
+            r2 = (*(pSecondLine + colInUse - 2));
+            r3 = (*(pSecondLine + colInUse - 1));
 
             rConvoluted = SeparatedAverage4u(r0, r1, r2, r3);
 
@@ -1672,8 +1685,8 @@ namespace TubeBase
             uint s0, s1, s2, s3, sConvoluted;
             uint* pLine2_d = pLine + (colInUse - 1);
             s0 = (*pLine2_d);
-            s1 = (*(pLine2_d - stride - 1));
-            s2 = (*(pLine2_d - stride));
+            s1 = (*(pSecondLastLine + colInUse - 2));
+            s2 = (*(pSecondLastLine + colInUse - 1));
             s3 = (*(pLine2_d - 1));
 
             sConvoluted = SeparatedAverage4u(s0, s1, s2, s3);
