@@ -205,6 +205,25 @@ namespace TubeBase
             AuxiliaryFunctions.Termination.SafeDispose(ref mPrimaryInspectionZonesByte);
             AuxiliaryFunctions.Termination.SafeDispose(ref mPrimaryInspectionZonesByteShadow);
 
+            AuxiliaryFunctions.Termination.SafeDispose(ref mSecondaryInspectionZonesByte);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mSecondaryInspectionZonesByteShadow);
+
+            AuxiliaryFunctions.Termination.SafeDispose(ref mMatrixInspectionZonesByte);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mMatrixInspectionZonesByteShadow);
+
+            AuxiliaryFunctions.Termination.SafeDispose(ref mLaneInfoByte);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mLaneInfoByteShadow);
+
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZonePixelMap);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneDataTempBuffer1);
+
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneEditingContourByteBuffer);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneEditingExtractedLabelByteBuffer);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneEditingEdgesByteBuffer);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneEditingMagicWandByteBuffer);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneEditingMagicWandPostProcessingByteBuffer);
+            AuxiliaryFunctions.Termination.SafeDispose(ref mZoneEditingMagicWandFloodBoundsByteBuffer);
+
             AuxiliaryFunctions.Termination.SafeDispose(ref mMinRefGrRGBTmp);
             AuxiliaryFunctions.Termination.SafeDispose(ref mRollMapDefectReferenceBuffer);
             AuxiliaryFunctions.Termination.SafeDispose(ref mRollMapDefectReferenceWithMaskBuffer);
