@@ -138,29 +138,29 @@ namespace TubeBase.ImageProcessing
           byte* linePointer = executionInfo.GetStartPointer(((byte*)sourceImagePointer), stride);
           byte* pointer = linePointer;
           for (int x = roi.Left; x<roi.Right; x++)
-              if (pointer[x]==255)
-                  return new Point(x, 0);
+              if (pointer[x-roi.Left]==255)
+                  return new Point(x, roi.Top);
 
-          int lastX = width-1;
+          int lastX = roi.Right-1;
           for (int y = roi.Top; y<roi.Bottom; y++)
             {
-              if (pointer[lastX]==255)
+              if (pointer[lastX-roi.Left]==255)
                   return new Point(lastX, y);
               pointer+=stride;
             }
 
-          int lastY = height-1;
+          int lastY = roi.Bottom-1;
           pointer = linePointer;
-          pointer+=stride*lastY;
+          pointer+=stride*(lastY-roi.Top);
           for (int x = roi.Left; x<roi.Right; x++)
-              if (pointer[x]==255)
+              if (pointer[x-roi.Left]==255)
                   return new Point(x, lastY);
 
           pointer = linePointer;
           for (int y = roi.Top; y<roi.Bottom; y++)
             {
               if (*pointer==255)
-                  return new Point(0, y);
+                  return new Point(roi.Left, y);
               pointer+=stride;
             }
           return null;
