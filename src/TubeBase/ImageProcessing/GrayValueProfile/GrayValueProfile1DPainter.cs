@@ -53,6 +53,7 @@ namespace TubeBase.GrayValueProfile
             }
             bitmap.UnlockBits(bitmapData);
             graphics.DrawImage(bitmap, 0, 0);
+            bitmap.Dispose();
         }
 
         public unsafe void Draw(Graphics graphics, Rectangle clientRectangle, GrayValueProfileChannelIndex channelIndex, Pen pen, Pen edgePen, bool drawGrayValues = true, bool drawEdges = false, bool drawAverages = false)
