@@ -106,7 +106,14 @@ namespace TubeBase.SystemSettings.QLink
         public bool ShowDefectImageWindow
         {
             get { return m_ShowImageViewWindow; }
-            set { m_ShowImageViewWindow = value; }
+            set
+            {
+                if (m_ShowImageViewWindow != value)
+                {
+                    m_ShowImageViewWindow = value;
+                    ShowDefectImageWindowChanged?.Invoke(value);
+                }
+            }
         }
 
         private Rect m_DefectImageWindowBounds;
