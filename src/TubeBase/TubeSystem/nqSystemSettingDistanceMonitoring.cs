@@ -97,7 +97,7 @@ namespace TubeBase
         {
             get => maximumNumberOfPixelsPerProcessingLine;
 
-            set => maximumNumberOfPixelsPerProcessingLine = value.LimitValue(initialNumberOfPixelsPerProcessingLine, 100);
+            set => maximumNumberOfPixelsPerProcessingLine = value.LimitValue(nqSystemSettingDistanceMonitoring.MinimumNumberOfPixelsPerProcessingLine, 100);
         }
 
         public int InitialNumberOfPixelsPerProcessingLine
@@ -111,7 +111,7 @@ namespace TubeBase
         {
             get => maximumNumberOfProcessingLinesPerMeasurement;
 
-            set => maximumNumberOfProcessingLinesPerMeasurement = value.LimitValue(initialNumberOfProcessingLinesPerMeasurement, 100);
+            set => maximumNumberOfProcessingLinesPerMeasurement = value.LimitValue(nqSystemSettingDistanceMonitoring.MinimumNumberOfProcessingLinesPerMeasurement, 100);
         }
 
         public int InitialNumberOfProcessingLinesPerMeasurement
