@@ -393,7 +393,7 @@ namespace TubeBase
             public int SearchEnd => (int)(SearchEnd_mm / userSettings.CameraResolution_mm);
 
             [XmlIgnore]
-            public double LedAverageWidth_mm => (X_mm(Left) - X_mm(Right)) / 3.0;
+            public double LedAverageWidth_mm => (X_mm(Right) - X_mm(Left)) / 3.0;
 
             /// <summary>
             /// Gets a value indicating wether all LED positions are defined or not (no X coordinate is 0).
