@@ -39,8 +39,15 @@ namespace TubeBase
             buffer.Lock();
 	        IntPtr memoryPtr = buffer.MemoryPtr;
 	        uint numberOfBytesToWrite = (uint)(buffer.RowsInUse * buffer.ColumnsInUse * buffer.BytesPerPixel);
-	        uint numberOfBytesWritten;
-	        bool success = Kernel32.WriteFile(fileHandleIntPtr, memoryPtr, numberOfBytesToWrite, out numberOfBytesWritten, IntPtr.Zero);
+	        uint numberOfBytesWritten = 0;
+	        uint rowPitch = (uint)(buffer.ColumnsInUse * buffer.BytesPerPixel);
+	        bool success = true;
+	        for (int row = 0; row < buffer.RowsInUse && success; row++)
+	        {
+	            uint rowBytesWritten;
+	            success = Kernel32.WriteFile(fileHandleIntPtr, memoryPtr + row * buffer.Stride, rowPitch, out rowBytesWritten, IntPtr.Zero);
+	            numberOfBytesWritten += rowBytesWritten;
+	        }
 	        buffer.Unlock();
 	        fileHandle.DangerousRelease();
 	        if (!success)
@@ -146,7 +153,11 @@ namespace TubeBase
             defectBuffer.ColumnsInUse = (int)currentSelectedEntryData.ReferenceColumnsInUse;
 
             defectBuffer.Lock();
-            MemCpy(defectBuffer.MemoryPtr, currentSelectedEntryData.ReferenceDataPtr, (ulong)(defectBuffer.Stride * defectBuffer.Height));
+            int referencePitch = defectBuffer.ColumnsInUse * defectBuffer.BytesPerPixel;
+            for (int row = 0; row < defectBuffer.RowsInUse; row++)
+            {
+                MemCpy(defectBuffer.MemoryPtr + row * defectBuffer.Stride, currentSelectedEntryData.ReferenceDataPtr + row * referencePitch, (ulong)referencePitch);
+            }
             defectBuffer.Unlock();
 
             return defectBuffer;
