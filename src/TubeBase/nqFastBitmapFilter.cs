@@ -54,9 +54,9 @@ namespace TubeBase
                         ++c;
                         color = aSrc.GetPixel(x + aMaskOffX, y + aMaskOffY);
                         a = color.A;
-                        rc = (byte)(color.R * r);
-                        gc = (byte)(color.G * g);
-                        bc = (byte)(color.B * b);
+                        rc = (byte)Math.Min(255.0, color.R * r);
+                        gc = (byte)Math.Min(255.0, color.G * g);
+                        bc = (byte)Math.Min(255.0, color.B * b);
                         aSrc.SetPixel(x + aMaskOffX, y + aMaskOffY, Color.FromArgb(a, rc, gc, bc));
                     }
                 }
