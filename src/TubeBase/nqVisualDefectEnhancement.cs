@@ -67,6 +67,13 @@ namespace TubeBase
       {
         if (c.SuppressEnhancementInCaseOfBiggerDefects)
         {
+          if (!NeedEnhancement(bounds))
+          {
+            this.Reset();
+
+            return false;
+          }
+
           return true;
         }
 
