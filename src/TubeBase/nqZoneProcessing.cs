@@ -383,7 +383,7 @@ namespace TubeBase
 
       if (args.DoLaneDetection)
       {
-        var detectionCompleted = laneDividerPositions!.Count > 0;
+        var detectionCompleted = laneDividerPositions!.Count > 2;
         result.LaneDetectionSucceeded = detectionCompleted;
         if (detectionCompleted)
         {
@@ -881,7 +881,7 @@ namespace TubeBase
         if (!allZonesSelected)
         {
           // Overlay disabled lanes 
-          DisabledLanesToTarget(overlayBuffer.BackBuffer, roi.Width, roi.Width, roi.Height, 0, new AssignWithTransparencyUint(), Settings.MaskColor, false, true, true);
+          DisabledLanesToTarget(overlayBuffer.BackBuffer, overlayBuffer.BackBufferStride, roi.Width, roi.Height, 0, new AssignWithTransparencyUint(), Settings.MaskColor, false, true, true);
         }
 
         overlayBuffer.AddDirtyRect(new Int32Rect(0, 0, roi.Width, roi.Height));
@@ -1112,7 +1112,7 @@ namespace TubeBase
       else
       {
         extension += start;
-        start = Math.Abs(start);
+        start = 0;
       }
     }
     #endregion
