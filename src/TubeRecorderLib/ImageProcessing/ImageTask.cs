@@ -194,23 +194,26 @@ namespace TubeBase.ImageProcessing
 
         public static void CopyImageData(IntPtr sourceImagePointer, IntPtr targetImagePointer, long numberOfBytesToCopy)
         {
-            WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)numberOfBytesToCopy);
+            WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)Math.Min(numberOfBytesToCopy, int.MaxValue));
 
-            if (numberOfBytesToCopy > int.MaxValue)
+            while (numberOfBytesToCopy > int.MaxValue)
             {
-                numberOfBytesToCopy >>= 32;
-                WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)numberOfBytesToCopy);
+                numberOfBytesToCopy -= int.MaxValue;
+                targetImagePointer += int.MaxValue;
+                sourceImagePointer += int.MaxValue;
+                WinApi.memcpy(targetImagePointer, sourceImagePointer, (int)Math.Min(numberOfBytesToCopy, int.MaxValue));
             }
         }
 
         public static void FillImageData(IntPtr targetImagePointer, int grayValue, long numberOfBytesToFill)
         {
-            WinApi.memset(targetImagePointer, grayValue, (int)numberOfBytesToFill);
+            WinApi.memset(targetImagePointer, grayValue, (int)Math.Min(numberOfBytesToFill, int.MaxValue));
 
-            if (numberOfBytesToFill > int.MaxValue)
+            while (numberOfBytesToFill > int.MaxValue)
             {
-                numberOfBytesToFill >>= 32;
-                WinApi.memset(targetImagePointer, grayValue, (int)numberOfBytesToFill);
+                numberOfBytesToFill -= int.MaxValue;
+                targetImagePointer += int.MaxValue;
+                WinApi.memset(targetImagePointer, grayValue, (int)Math.Min(numberOfBytesToFill, int.MaxValue));
             }
         }
 
