@@ -1194,7 +1194,7 @@ namespace TubeBase
             int i = 0;
             for (i = 0; i < this.ImageBuffers.Length; i++)
             {
-                returnValue = UnlockSeqBuf(-1, ImageBuffers[i].pMemory);
+                returnValue = UnlockSeqBuf(-1, mEye != null ? new IntPtr(Marshal.ReadInt64(ImageBuffers[i].pMemory)) : ImageBuffers[i].pMemory);
                 if (returnValue != -1)
                     numberOfUnlockedBuffers++;
             }
