@@ -154,8 +154,12 @@ namespace TubeBase
         }
         else
         {
-          KillProcesses(runningProcess);
+          bool killed = KillProcesses(runningProcess);
           runningProcess = getRunningKnownProcesses();
+          if (!killed || runningProcess.Count() > 0)
+          {
+            currentProcess.Kill();
+          }
         }
       }
     }
