@@ -16,6 +16,9 @@ namespace TubeBase
 
         public nqWebViewingSetting EnsureKey(string aKeyName)
         {
+            if (this.ContainsKey(aKeyName))
+                return this[aKeyName];
+
             nqWebViewingSetting key = new nqWebViewingSetting();
             nqWebViewingSetting defaultSet = this["NORMAL"];
             key.Localizable = defaultSet.Localizable;
