@@ -33,16 +33,20 @@ namespace TubeBase
 
             longBuffer[0] = '\0';
 
-            int length = 0;
-            for (var v = val; v > 0; v /= 10)
+            int length = (val <= 0) ? 1 : 0;
+            for (var v = val; v != 0; v /= 10)
                 length++;
-            while (val > 0)
+            if (val < 0)
+                longBuffer[0] = '-';
+            if (val == 0)
+                longBuffer[0] = '0';
+            while (val != 0)
             {
-                longBuffer[(length - index - 1)] = chars[(val % 10)];
+                longBuffer[(length - index - 1)] = chars[Math.Abs(val % 10)];
                 val /= 10;
                 index++;
             }
-            longBuffer[index] = '\0';
+            longBuffer[length] = '\0';
         }
 
         private unsafe static void ConvertLong(long val, nqFixedString aString)
