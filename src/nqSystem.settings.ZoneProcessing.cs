@@ -65,7 +65,7 @@ namespace TubeBase
         public Color MatrixColor
         {
             get => ResolveColorFromName(matrixColorName);
-            set => matrixColorName = value.Name;
+            set => matrixColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
         }
 
 
@@ -92,7 +92,7 @@ namespace TubeBase
         public Color MaskColor
         {
             get => ResolveColorFromName(maskColorName);
-            set => maskColorName = value.Name;
+            set => maskColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
         }
 
         [XmlIgnore]
@@ -120,7 +120,7 @@ namespace TubeBase
       public Color SecondaryZoneColor     
       {
           get => ResolveColorFromName(secondaryZoneColorName);
-          set => secondaryZoneColorName = value.Name;
+          set => secondaryZoneColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
       }
 
     
@@ -137,7 +137,7 @@ namespace TubeBase
         public Color AllZonesSelectedColor  
         {
             get =>ResolveColorFromName(allZonesSelectedColorName);
-            set => allZonesSelectedColorName = value.Name;
+            set => allZonesSelectedColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
         }
 
         private Color ResolveColorFromName(string colorName)
