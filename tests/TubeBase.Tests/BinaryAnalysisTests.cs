@@ -19,6 +19,13 @@ namespace TubeBase.Tests
                 Assert.Equal(20, dst.Count(0));
                 Assert.Equal(0, dst[5, 8]);
                 Assert.Equal(255, dst[7, 7]);
+
+                // the simple contour within a region of interest that starts right of the image's left edge
+                src.FillRect(0, 0, 20, 20, 255);
+                src.FillRect(12, 5, 6, 6, 0);
+                new BinaryContourSimple { Roi = new Rectangle(4, 0, 16, 20) }.Run(src.Pointer, dst.Pointer, src.Stride, 20, 20);
+                Assert.Equal(20, dst.Count(0));
+                Assert.Equal(0, dst[17, 8]);
             }
         }
 

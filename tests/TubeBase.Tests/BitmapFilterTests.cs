@@ -33,6 +33,9 @@ namespace TubeBase.Tests
 
                 Assert.Equal(2, nqFastBitmapFilter.MaskedRGBAddColorFilter(image, mask, 1, 1, 250, -150, 0));
                 Assert.Equal(Color.FromArgb(255, 255, 0, 200).ToArgb(), image.GetPixel(1, 1).ToArgb());
+
+                nqFastBitmapFilter.MaskedRGBMultColorFilter(image, mask, 1, 1, 1.0, 1.0, 2.0);
+                Assert.Equal(Color.FromArgb(255, 255, 0, 255).ToArgb(), image.GetPixel(1, 1).ToArgb()); // 400 is clamped to 255
             }
         }
 

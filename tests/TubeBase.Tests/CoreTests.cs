@@ -100,6 +100,19 @@ namespace TubeBase.Tests
             // the EagleView illumination entry missing from the job is added and selected
             Assert.NotNull(settings.IlluminationSettingsEagleView);
             Assert.Throws<KeyNotFoundException>(() => settings.SharpenVisualSettingKeyName = "HUGE");
+
+            // in traversing camera simulation the simulated camera comes on top of the stripe cameras
+            settings.NumberOfCamerasExpected = 2;
+            GD.StartParams.TcGuiSimulation = true;
+            try
+            {
+                Assert.Equal(2, settings.NumberOfStripeCamerasExpected);
+                Assert.Equal(3, settings.GetFullNumberOfCamerasExpected());
+            }
+            finally
+            {
+                GD.StartParams.TcGuiSimulation = false;
+            }
         }
 
         [Fact]

@@ -88,6 +88,26 @@ namespace TubeBase.Tests
                     }
                 }
             }
+
+            // a reference narrower than its buffer is written and read back row by row
+            using (var reference = new ExclusiveNativeBuffer(0, 8, 2, false) { ColumnsInUse = 5, RowsInUse = 2 })
+            using (var writer = new nqDefectFile(32, 4, mFolder, "narrow", 100, nqReferenceEntryPixelFormat.LANE_COUNTER, 2, 8, 2))
+            {
+                for (int i = 0; i < 16; i++)
+                    Marshal.WriteInt32(reference.MemoryPtr, i * 4, i);
+                writer.BeginReferenceEntry(0, 8, 2, 2, 5);
+                reference.WriteToStream(writer.FileHandle);
+                using (var reader = writer.CreateSharedReadOnlyInstance())
+                {
+                    Assert.True(reader.GotoAndReadEntry(1, false));
+                    using (var image = reader.CurrentEntry.AsReferenceImageToBuffer())
+                    using (var entry = reader.CurrentEntry.AsReferenceEntryToBuffer())
+                    {
+                        Assert.Equal(12, Cell(image, 4, 1));
+                        Assert.Equal(12, Cell(entry, 4, 1));
+                    }
+                }
+            }
         }
 
         [Fact]

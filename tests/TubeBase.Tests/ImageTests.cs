@@ -34,6 +34,13 @@ namespace TubeBase.Tests
                 task.Run(src.Pointer, dst.Pointer, 12, 12, 12);
                 Assert.Equal(90, dst[6, 4]);
                 Assert.Equal(9, dst.Count(90));
+
+                // the adaptive rank order filter takes a dark speck in a bright area for noise
+                src.FillRect(0, 0, 12, 12, 100);
+                src[5, 5] = 0;
+                task.KernelProcessor = new AdaptiveRankOrderComplexProcessor();
+                task.Run(src.Pointer, dst.Pointer, 12, 12, 12);
+                Assert.Equal(100, dst[5, 5]);
             }
 
             using (var src = new GrayImage(40, 30))
@@ -157,6 +164,12 @@ namespace TubeBase.Tests
                     pair.Key.SourceImagePointer2 = b.Pointer;
                     Assert.Null(pair.Key.Run(a.Pointer, dst.Pointer, 8, 8, 4).Exception);
                     Assert.Equal(32, dst.Count(pair.Value));
+                }
+
+                using (var zero = new GrayImage(8, 4, 0))
+                {
+                    Assert.Null(new Divide { SourceImagePointer2 = zero.Pointer }.Run(a.Pointer, dst.Pointer, 8, 8, 4).Exception);
+                    Assert.Equal(32, dst.Count(200));
                 }
             }
 

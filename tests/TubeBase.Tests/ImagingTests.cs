@@ -80,6 +80,32 @@ namespace TubeBase.Tests
         }
 
         [Fact]
+        public void ColourMorphologyTakesEachNeighbourhoodOnceAndTheSnapshotAverageWrapsRoundTheBuffer()
+        {
+            using (var image = new ExclusiveNativeBuffer(0, 7, 7) { ColumnsInUse = 7, RowsInUse = 7 })
+            {
+                int At(int x, int y) => Marshal.ReadInt32(image.MemoryPtr, (y * 7 + x) * 4);
+                for (int i = 0; i < 49; i++) Marshal.WriteInt32(image.MemoryPtr, i * 4, i == 2 * 7 + 2 ? 0xC8C8C8 : 0);
+                nqMorph.Dilate(image);
+                Assert.Equal(0xC8C8C8, At(3, 3));
+                Assert.Equal(0, At(4, 1));          // a 3 x 3 maximum, not one that runs on through the pixels just dilated
+                for (int i = 0; i < 49; i++) Marshal.WriteInt32(image.MemoryPtr, i * 4, i == 2 * 7 + 2 ? 0 : 0xC8C8C8);
+                nqMorph.Erode(image);
+                Assert.Equal(0, At(3, 3));
+                Assert.Equal(0xC8C8C8, At(4, 1));
+            }
+
+            // rows 0, 1 and 2 of the snapshot lie in rows 7, 0 and 1 of its circular buffer
+            using (var snapshot = new ExclusiveNativeSnapshootBuffer(0, 4, 8) { TopLine = 7, ColumnsInUse = 4, RowsInUse = 3 })
+            using (var averaged = new ExclusiveNativeBuffer(0, 4, 8))
+            {
+                for (int i = 0; i < 32; i++) Marshal.WriteInt32(snapshot.MemoryPtr, i * 4, i < 8 || i >= 28 ? 0x5A5A5A : 0);
+                nqMorph.AverageRawSnapshootImage(snapshot, averaged, 0);
+                for (int i = 0; i < 12; i++) Assert.Equal(0x5A5A5A, Marshal.ReadInt32(averaged.MemoryPtr, i * 4) & 0xFFFFFF);
+            }
+        }
+
+        [Fact]
         public void UtilitiesLoadRawStripeFilesAndSaveDebugImages()
         {
             GlobalDataSnapshot.SetStripeCameras(1, 4, 4, 0);

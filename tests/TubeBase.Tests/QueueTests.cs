@@ -108,10 +108,12 @@ namespace TubeBase.Tests
             Assert.True(queue.Push(9.0, 1.0));
             Assert.True(queue.Push(9.2, 1.0));
             Assert.False(queue.Push(11.0, 1.0));
+            Assert.False(queue.Probe(13.0, 0.1));                   // a probe answers as the push does
             Assert.False(queue.Push(13.0, 0.1));
             Assert.True(queue.Push(12.0, 0.1));
 
             Assert.Equal(10.6, queue.AverageValue, 9);
+            Assert.Equal(0.55, queue.AverageWeight, 9);             // the weight of the skipped first value is skipped too
             Assert.Equal(2, changes.Count);
             Assert.True(double.IsNaN(changes[0].Item1));
             Assert.Equal(9.2, changes[1].Item1, 9);

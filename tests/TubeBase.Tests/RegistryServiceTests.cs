@@ -200,6 +200,10 @@ namespace TubeBase.Tests
                     Assert.Equal("S-42", loaded.SettingsCode);
                     Assert.Equal("Press 1", Assert.Single(loaded.RollTicketSourceInfos).Name);
                 }
+                bool? shown = null;
+                editor.ShowDefectImageWindowChanged += aShown => shown = aShown;
+                editor.ShowDefectImageWindow = false;
+                Assert.False(shown);
                 settings.Remove(editor);
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -32,6 +33,9 @@ namespace TubeBase.Tests
             settings.WasteConfiguration.ActivationCount = 9;
             settings.DefectViewEnhancementConfiguration.EnhancedRectangleThicknessInPixel = 3;
             settings.CylinderSettings.Add(new nqCylinderSetting("C400") { UserEnteredLength_mm = 400.5, LengthOffset_mm = -0.25 });
+            settings.DistanceMonitoringConfiguration.InitialNumberOfPixelsPerProcessingLine = 8;
+            settings.DistanceMonitoringConfiguration.MaximumNumberOfPixelsPerProcessingLine = 10;
+            settings.ZoneProcessingConfiguration.MaskColor = Color.FromArgb(128, 10, 20, 30);
 
             settings.Save(folder);
             nqSystemSettings loaded = nqSystemSettings.Load(folder);
@@ -45,6 +49,9 @@ namespace TubeBase.Tests
             Assert.Equal(3, loaded.DefectViewEnhancementConfiguration.EnhancedRectangleThicknessInPixel);
             Assert.Equal(400.25, loaded.CylinderSettings.ElementFromName("C400").RealLength_mm);
             Assert.Equal(1, loaded.CylinderSettings.Count);
+            Assert.Equal(10, loaded.DistanceMonitoringConfiguration.MaximumNumberOfPixelsPerProcessingLine);
+            Assert.Equal(8, loaded.DistanceMonitoringConfiguration.InitialNumberOfPixelsPerProcessingLine);
+            Assert.Equal(Color.FromArgb(128, 10, 20, 30).ToArgb(), loaded.ZoneProcessingConfiguration.MaskColor.ToArgb());
         }
 
         [Fact]

@@ -48,6 +48,16 @@ namespace TubeBase.Tests
                 Assert.Equal(255, At(5, 5));
                 Assert.Equal(0, At(3, 3));
                 Assert.Equal(0, At(9, 1));
+
+                // with a full list, a bigger defect still suppresses the frames
+                GD.SystemSettings.DefectViewEnhancementConfiguration.SuppressEnhancementInCaseOfBiggerDefects = true;
+                view.Clear();
+                var enhancement = new nqVisualDefectEnhancement();
+                for (int i = 0; i < 5; i++)
+                    Assert.True(enhancement.AddBlobBoundsAndCheckIfFurtherBoundsToBeConsidered(new System.Drawing.Rectangle(3, 3, 2, 2)));
+                Assert.False(enhancement.AddBlobBoundsAndCheckIfFurtherBoundsToBeConsidered(new System.Drawing.Rectangle(10, 2, 8, 7)));
+                enhancement.EnhancedRectanglesToBuffer(view, 255);
+                Assert.Equal(0, At(2, 2));
             }
         }
 

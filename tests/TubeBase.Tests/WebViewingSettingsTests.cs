@@ -14,6 +14,7 @@ namespace TubeBase.Tests
             inverted.RotateLiveImage = true;
 
             Assert.Same(inverted, settings["INVERTED"]);
+            Assert.Same(inverted, settings.EnsureKey("INVERTED"));
             Assert.True(inverted.MirrorUpDown);
             Assert.False(settings["NORMAL"].RotateLiveImage);
         }

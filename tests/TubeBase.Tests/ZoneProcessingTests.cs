@@ -141,6 +141,7 @@ namespace TubeBase.Tests
                 var zp = Setup();
                 GD.LoadZonePixelMap(folder);
                 zp.UserDrawnZonesImage.FillRectangle(DrawPenCommand.BrushMatrix, new Rectangle(8, 6, 4, 4));
+                zp.UserDrawnZonesImage.FillRectangle(DrawPenCommand.BrushMatrix, new Rectangle(0, 0, 2, 2));
                 zp.CurrentPixelmapOffset = new System.Windows.Vector(-3, -2);   // zones move 3 right, 2 down
                 zp.CompleteEditing();
 
@@ -148,6 +149,7 @@ namespace TubeBase.Tests
                 Assert.True(GD.LoadZonePixelMap(folder));
                 Assert.Equal((uint)DrawPenCommand.PenColorMatrix.ToArgb(), Get(GD.Memory.mZonePixelMap, 11, 8));
                 Assert.Equal(0xFFFFFFFFu, Get(GD.Memory.mZonePixelMap, 8, 6));
+                Assert.Equal((uint)DrawPenCommand.PenColorMatrix.ToArgb(), Get(GD.Memory.mZonePixelMap, 3, 2)); // a zone at the image origin moves too
 
                 zp.DiscardZonePixelMap();
             }
