@@ -1,20 +1,20 @@
 namespace TubeBase.ImageProcessing
 {
-    public abstract class ImageKernelTaskxxx : ImageTask
+    public abstract class ImageKernelTask : ImageTask
     {
         #region Constructor
 
-        public ImageKernelTaskxxx()
+        public ImageKernelTask()
         {
             this.kernel = new Kernel(3);
         }
 
-        public ImageKernelTaskxxx(int kernelSize)
+        public ImageKernelTask(int kernelSize)
         {
             this.kernel = new Kernel(kernelSize);
         }
 
-        public ImageKernelTaskxxx(Kernel kernel)
+        public ImageKernelTask(Kernel kernel)
         {
             this.kernel = kernel;
         }

@@ -2,7 +2,7 @@ using System;
 
 namespace TubeBase.ImageProcessing
 {
-    public class KernelProcessing : ImageKernelTaskxxx
+    public class KernelProcessing : ImageKernelTask
     {
         public KernelProcessing()
         {
