@@ -112,7 +112,7 @@ namespace TubeBase.ImageProcessing
             double x1x2Sum;
             double x1Avg;
             double x2Avg;
-            double x1x2Avg;
+            double pixelCount;
 
             int shiftToStartPointOfKernel = yStart * stride + xStart;
 
@@ -126,7 +126,7 @@ namespace TubeBase.ImageProcessing
                     x1x2Sum = 0;
                     x1Avg = 0;
                     x2Avg = 0;
-                    x1x2Avg = 0;
+                    pixelCount = 0;
 
                     if (*currentPointer != 255)
                     {
@@ -154,7 +154,7 @@ namespace TubeBase.ImageProcessing
                                 continue;
                             }
 
-                            ++x1x2Avg;
+                            ++pixelCount;
 
                             x1Avg += localX;
                             x2Avg += localY;
@@ -181,17 +181,17 @@ namespace TubeBase.ImageProcessing
                         }
                     }
 
-                    if (x1x2Avg > 0)
+                    if (pixelCount > 0)
                     {
-                        x1Avg /= x1x2Avg;
-                        x2Avg /= x1x2Avg;
+                        x1Avg /= pixelCount;
+                        x2Avg /= pixelCount;
 
                         double x1AvgSqr = x1Avg * x1Avg;
                         double x2AvgSqr = x2Avg * x2Avg;
 
-                        double varX1 = x1Sqrsum / x1x2Avg - x1AvgSqr;
-                        double varX2 = x2Sqrsum / x1x2Avg - x2AvgSqr;
-                        double varX1X2 = x1x2Sum / x1x2Avg - x1Avg * x2Avg;
+                        double varX1 = x1Sqrsum / pixelCount - x1AvgSqr;
+                        double varX2 = x2Sqrsum / pixelCount - x2AvgSqr;
+                        double varX1X2 = x1x2Sum / pixelCount - x1Avg * x2Avg;
 
                         float ev1 = (float)(0.5 * (varX1 + varX2 - System.Math.Sqrt(System.Math.Pow(varX1 - varX2, 2) + 4 * System.Math.Pow(varX1X2, 2))));
 
@@ -205,10 +205,10 @@ namespace TubeBase.ImageProcessing
                             int kernelY = i / kernelSize;
 
                             int actualX = x + kernelX - halfKernelSize;
-                            int actualY = (y + kernelY - halfKernelSize) * width + actualX;
+                            int bufferIndex = (y + kernelY - halfKernelSize) * width + actualX;
 
-                            if (ev1 < smallEigenvalueBuffer[actualY])
-                                smallEigenvalueBuffer[actualY] = ev1;
+                            if (ev1 < smallEigenvalueBuffer[bufferIndex])
+                                smallEigenvalueBuffer[bufferIndex] = ev1;
                         }
                     }
 

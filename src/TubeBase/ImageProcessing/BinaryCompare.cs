@@ -16,11 +16,11 @@ namespace TubeBase.ImageProcessing
 			byte* pDst = executionInfo.GetStartPointer((byte*)targetImagePointer, stride);
 			unsafe
 			{
-				for (int oldY = roi.Top; oldY < roi.Bottom; oldY++)
+				for (int y = roi.Top; y < roi.Bottom; y++)
 				{
 					byte* pSrcLocal = pSrc;
 					byte* pDstLocal = pDst;
-					for (int oldX = roi.Left; oldX < roi.Right; oldX++)
+					for (int x = roi.Left; x < roi.Right; x++)
 					{
 						if (ConditionMet(*pSrcLocal, *pDstLocal))
 						{

@@ -37,8 +37,8 @@ namespace TubeBase.ImageProcessing
 
         public override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
-            int maxLabel = 0;
-            LabelCount = ccl.Execute(sourceImagePointer, targetImagePointer, stride, width, height, ref maxLabel);
+            int strideApplied = 0;
+            LabelCount = ccl.Execute(sourceImagePointer, targetImagePointer, stride, width, height, ref strideApplied);
 
             if (GenerateRegions == false)
             {
@@ -46,7 +46,7 @@ namespace TubeBase.ImageProcessing
             }
 
             regions.Clear();
-            byte[] mask = new byte[maxLabel * height];
+            byte[] mask = new byte[strideApplied * height];
             for (int label = 1; label <= LabelCount; label++)
             {
                 unsafe
@@ -55,7 +55,7 @@ namespace TubeBase.ImageProcessing
                     for (int i = 0; i < mask.Length; i++)
                         mask[i] = (byte)(labels[i] == label ? 0 : 255);
                     fixed (byte* maskPointer = mask)
-                        regions.Add(new Region((IntPtr)maskPointer, maxLabel, width, height, 0, 0, int.MaxValue));
+                        regions.Add(new Region((IntPtr)maskPointer, strideApplied, width, height, 0, 0, int.MaxValue));
                 }
             }
         }

@@ -56,7 +56,7 @@ namespace TubeBase.ImageProcessing
             stack.Push(seed);
 
             int index = seed.Y * stride + seed.X;
-            byte predicatValue = basePointerSource[index];
+            byte seedValue = basePointerSource[index];
             while (stack.Count > 0)
             {
                 // pick process a element from the top of the stack
@@ -68,7 +68,7 @@ namespace TubeBase.ImageProcessing
                 byte* targetCurrent = basePointerTarget + index;
 
                 // fill pixels with the seed value that have not been filled yet
-                if (*sourceCurrent == predicatValue && *targetCurrent != 0x00)
+                if (*sourceCurrent == seedValue && *targetCurrent != 0x00)
                 {
                     *targetCurrent = 0x00;
                     AddValidNeighboursToStack(stack, p, width, height);

@@ -119,10 +119,10 @@ namespace TubeBase.ImageProcessing
                         continue;
                     }
 
-                    int minX = y;
-                    int minY = x;
-                    int maxX = y;
-                    int maxY = x;
+                    int top = y;
+                    int left = x;
+                    int bottom = y;
+                    int right = x;
 
                     // We have a starting point in processing
                     labelsCount++;
@@ -156,21 +156,21 @@ namespace TubeBase.ImageProcessing
                                         stack.Push(pushPoint);
 
                                         // inspect the neighbour coordinate to determine if it forms a bigger bounding box
-                                        if (pushPoint.X < minY)
-                                            minY = pushPoint.X;
-                                        if (pushPoint.Y < minX)
-                                            minX = pushPoint.Y;
-                                        if (pushPoint.X > maxY)
-                                            maxY = pushPoint.X;
-                                        if (pushPoint.Y > maxX)
-                                            maxX = pushPoint.Y;
+                                        if (pushPoint.X < left)
+                                            left = pushPoint.X;
+                                        if (pushPoint.Y < top)
+                                            top = pushPoint.Y;
+                                        if (pushPoint.X > right)
+                                            right = pushPoint.X;
+                                        if (pushPoint.Y > bottom)
+                                            bottom = pushPoint.Y;
                                     }
                                 }
                             }
                         }
                     }
 
-                    Rectangle boundingBox = Rectangle.FromLTRB(minY, minX, maxY + 1, maxX + 1);
+                    Rectangle boundingBox = Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
                     if (!ComponentIsTooSmall(boundingBox))
                     {
                         // We got a valid component that is bigger than what we want

@@ -263,11 +263,11 @@ namespace TubeBase.ImageProcessing
 
           for (int y = validRectangle.Top; y<validRectangle.Bottom; y++)
             {
-              byte* firstPixelOfRow = rowPointer;
+              byte* pixelPointer = rowPointer;
 
               for (int x = validRectangle.Left; x<validRectangle.Right; x++)
                 {
-                  if (*firstPixelOfRow==0)
+                  if (*pixelPointer==0)
                     {
                       Point pixelCoordinate = new Point(x, y);
                       double distance = GetEuclideanDistance(p, pixelCoordinate);
@@ -277,7 +277,7 @@ namespace TubeBase.ImageProcessing
                           returnValue = pixelCoordinate;
                         }
                     }
-                  firstPixelOfRow++;
+                  pixelPointer++;
                 }
               rowPointer+=stride;
             }

@@ -24,42 +24,42 @@ namespace TubeBase.ImageProcessing
                                           int stride, int width, int height)
       {
           //wird im loop unten auf 0 gesetzt
-          int exchangedPixels = int.MaxValue;
-          int previousValue = exchangedPixels-1;
+          int remainingPixels = int.MaxValue;
+          int previousValue = remainingPixels-1;
 
           CopyImageData(sourceImagePointer, targetImagePointer, stride*height);
-          while (exchangedPixels!=previousValue)
+          while (remainingPixels!=previousValue)
             {
-              previousValue = exchangedPixels;
-              exchangedPixels = 0;
+              previousValue = remainingPixels;
+              remainingPixels = 0;
               for (int iLoop = 0; iLoop<4; iLoop++)
                 {
                   byte* continueSourcePointer = (byte*)sourceImagePointer;
                   byte* continueTargetPointer = (byte*)targetImagePointer;
-                  int startX = width-1;
-                  int startY = height-1;
-                  int incrementX = 0;
-                  int incrementY = 0;
-                  int xMovement = 1;
-                  int yIncrement = 1;
+                  int lastX = width-1;
+                  int lastY = height-1;
+                  int firstX = 0;
+                  int firstY = 0;
+                  int stepX = 1;
+                  int stepY = 1;
 
                   if (iLoop==2 || iLoop == 3)
                     {
-                      incrementX = startX; 
-                      xMovement = -1; 
+                      firstX = lastX; 
+                      stepX = -1; 
                     }
                   if (iLoop==1||iLoop==2)
                     {
-                      incrementY = startY; 
-                      yIncrement = -1;
+                      firstY = lastY; 
+                      stepY = -1;
                     }
 
                   int yOffset = 0;
-                  for (int y = incrementY; yOffset < height; y += yIncrement)
+                  for (int y = firstY; yOffset < height; y += stepY)
                     {
                       int yLineIncrement = stride*y;
                       int xOffset = 0;
-                      for (int x = incrementX; xOffset < width; x += xMovement)
+                      for (int x = firstX; xOffset < width; x += stepX)
                         {
                           int lineFullIncrement = yLineIncrement+x;
                           byte* sourcePointer = continueSourcePointer+lineFullIncrement;
@@ -74,7 +74,7 @@ namespace TubeBase.ImageProcessing
                                 }
                               else
                                 {
-                                  exchangedPixels++;
+                                  remainingPixels++;
                                 }
                             }
                           xOffset++;

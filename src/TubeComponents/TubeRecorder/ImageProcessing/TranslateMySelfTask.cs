@@ -15,7 +15,7 @@ namespace TubeBase.ImageProcessing
             CheckTargetImageSize(width, height);
             Rectangle roi = (Rectangle)Roi;
             bool isGrayScale = stride - width < 4;
-            int colNumber = NumberOfLinesToProcess;
+            int lineCount = NumberOfLinesToProcess;
             int lineLength = NumberOfPixelToProcessPerLine;
             targetImagePointer = sourceImagePointer; // for the moment they are  the same;
             unsafe
@@ -26,13 +26,13 @@ namespace TubeBase.ImageProcessing
                     byte* sourceHor, targetHor;
                     GetStartPointersGray(sourceImagePointer, targetImagePointer, stride, stride, out sourceHor, out targetHor);
                     bool backward = targetHor > sourceHor; // a shift right or down runs from the last pixel back (i mirrors x and y), so each is read before it is overwritten
-                    for (int y = 0; y < colNumber; y++)
+                    for (int y = 0; y < lineCount; y++)
                     {
                         byte* src = sourceHor;
                         byte* trg = targetHor;
                         for (int x = 0; x < lineLength; x++)
                         {
-                            int i = backward ? (colNumber - 1 - 2 * y) * stride + lineLength - 1 - 2 * x : 0;
+                            int i = backward ? (lineCount - 1 - 2 * y) * stride + lineLength - 1 - 2 * x : 0;
                             trg[i] = src[i];
                             src[i] = color;
                             src++;
@@ -48,13 +48,13 @@ namespace TubeBase.ImageProcessing
                     uint* sourceHor, targetHor;
                     GetStartPointersColorToColor(sourceImagePointer, targetImagePointer, width, width, out sourceHor, out targetHor);
                     bool backward = targetHor > sourceHor;
-                    for (int y = 0; y < colNumber; y++)
+                    for (int y = 0; y < lineCount; y++)
                     {
                         uint* src = sourceHor;
                         uint* trg = targetHor;
                         for (int x = 0; x < lineLength; x++)
                         {
-                            int i = backward ? (colNumber - 1 - 2 * y) * width + lineLength - 1 - 2 * x : 0;
+                            int i = backward ? (lineCount - 1 - 2 * y) * width + lineLength - 1 - 2 * x : 0;
                             trg[i] = src[i];
                             src[i] = color;
                             src++;

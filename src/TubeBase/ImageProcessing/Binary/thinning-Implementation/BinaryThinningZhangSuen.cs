@@ -25,14 +25,14 @@ namespace TubeBase.ImageProcessing
                                           int stride, int width, int height)
         {
           //wird im loop unten auf 0 gesetzt
-          int exchangedPixels = int.MaxValue;
-          int previousValue = exchangedPixels-1;
+          int remainingPixels = int.MaxValue;
+          int previousValue = remainingPixels-1;
 
           CopyImageData(sourceImagePointer, targetImagePointer, stride*height);
-          while (exchangedPixels!=previousValue)
+          while (remainingPixels!=previousValue)
             {
-              previousValue = exchangedPixels;
-              exchangedPixels = 0;
+              previousValue = remainingPixels;
+              remainingPixels = 0;
 
               for (int iInner = 0; iInner<structuringElements.Length; iInner++)
                 {
@@ -55,7 +55,7 @@ namespace TubeBase.ImageProcessing
                                 }
                               else
                                 {
-                                  exchangedPixels++;
+                                  remainingPixels++;
                                 }
                             }
                         }
