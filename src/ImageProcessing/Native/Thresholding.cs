@@ -32,8 +32,7 @@ namespace TubeBase.ImageProcessing
                     {
                         for (int x = 0; x < width; x++)
                         {
-                            byte source = (byte)Math.Abs((short)sourcePer[x]);
-                            if (thresholds.Red.IsOutOfLimit((byte)source))
+                            if (thresholds.Red.IsOutOfLimit(sourcePer[x]))
                             {
                                 targetPtr[x] = 255;
                             }

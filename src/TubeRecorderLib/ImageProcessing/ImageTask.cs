@@ -318,9 +318,7 @@ namespace TubeBase.ImageProcessing
 
         protected ExecutionInfo GetExecutionInfo(int imageStride, int imageWidth, int imageHeight, bool isGray = true)
         {
-            ExecutionInfo execInfo = new ExecutionInfo(Roi == null ? new Rectangle(0, 0, imageWidth, imageHeight) : Roi.Value);
-
-            return execInfo;
+            return new ExecutionInfo(Roi == null ? new Rectangle(0, 0, imageWidth, imageHeight) : Roi.Value);
         }
 
         protected static uint[] UintsFromColorList(List<Color> colorList)

@@ -90,7 +90,7 @@ namespace TubeBase.ImageProcessing
                                     StartY = startY,
                                     EndX = kernel.ValidLastExternalIndex(centerX, width),
                                     EndY = kernel.ValidLastExternalIndex(centerY, height),
-                                    StartPointer = (IntPtr)(byte*)centerPointer-(radius-startX)-(radius-startY)*stride,
+                                    StartPointer = centerPointer-(radius-startX)-(radius-startY)*stride,
                                     ImageHeight = height,
                                     ImageWidth = width,
                                     Stride = stride
@@ -339,8 +339,8 @@ namespace TubeBase.ImageProcessing
                   byte b = kernelData[kernelIndex];
                   if (b==0)
                     {
-                      byte* pointer = (byte*)(inputImagePointer+imageIndex);
-                      if (*(byte*)(inputImagePointer+imageIndex)==255)
+                      byte* pointer = inputImagePointer+imageIndex;
+                      if (*pointer==255)
                           stack.Push(new Point(offsetX, offsetY));
                       *pointer=b;
                     }

@@ -87,7 +87,7 @@ namespace TubeBase.GrayValueProfile
                             }
                         }
                         if (labeled) graphics.DrawString(val.ToString("000"), Font, pen.Brush, new Point(x + 3, Math.Max(0, newY - 15)));
-                        lastMarkedXIndex = (int)xIndex;
+                        lastMarkedXIndex = xIndex;
                     }
                     lastY = newY;
                     lastX = x;

@@ -13,7 +13,6 @@ namespace TubeBase.ImageProcessing
         {
             if (Roi == null) Roi = new Rectangle(0, 0, width, height);
             CheckTargetImageSize(width, height);
-            Rectangle roi = (Rectangle)Roi;
             bool isGrayScale = stride - width < 4;
             int lineCount = NumberOfLinesToProcess;
             int lineLength = NumberOfPixelToProcessPerLine;
