@@ -24,11 +24,11 @@ namespace TubeBase.ImageProcessing
 					{
 						if (ConditionMet(*pSrcLocal, *pDstLocal))
 						{
-							*pSrcLocal = 0;
+							*pSrcLocal = FOREGROUND;
 						}
 						else
 						{
-							*pSrcLocal = 255;
+							*pSrcLocal = BACKGROUND;
 						}
 						pSrcLocal++;
 						pDstLocal++;
@@ -46,7 +46,7 @@ namespace TubeBase.ImageProcessing
 	{
 		protected override bool ConditionMet(byte gValSrc, byte gValDst)
 		{
-			return gValSrc == 0 || gValDst == 0;
+			return gValSrc == FOREGROUND || gValDst == FOREGROUND;
 		}
 	}
 }

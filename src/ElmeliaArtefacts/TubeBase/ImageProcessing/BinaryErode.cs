@@ -46,7 +46,7 @@ namespace TubeBase.ImageProcessing
         /// <param name="height">Height of the underlying image</param>
         public override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
-            ErodeDilate(sourceImagePointer, targetImagePointer, stride, width, height, kernel, 0xff);
+            ErodeDilate(sourceImagePointer, targetImagePointer, stride, width, height, kernel, BACKGROUND);
         }
 
 

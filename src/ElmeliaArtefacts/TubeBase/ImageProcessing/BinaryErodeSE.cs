@@ -57,7 +57,7 @@ namespace TubeBase.ImageProcessing
         /// <param name="height">Height of the underlying image</param>
         public override void Execute(IntPtr sourceImagePointer, IntPtr targetImagePointer, int stride, int width, int height)
         {
-            ErodeDilate(sourceImagePointer, targetImagePointer, stride, width, height, kernel, structuringElement, 0xff, 0x00);
+            ErodeDilate(sourceImagePointer, targetImagePointer, stride, width, height, kernel, structuringElement, BACKGROUND, FOREGROUND);
         }
 
 

@@ -138,13 +138,13 @@ namespace TubeBase.ImageProcessing
           byte* linePointer = executionInfo.GetStartPointer(((byte*)sourceImagePointer), stride);
           byte* pointer = linePointer;
           for (int x = roi.Left; x<roi.Right; x++)
-              if (pointer[x-roi.Left]==255)
+              if (pointer[x-roi.Left]==BACKGROUND)
                   return new Point(x, roi.Top);
 
           int lastX = roi.Right-1;
           for (int y = roi.Top; y<roi.Bottom; y++)
             {
-              if (pointer[lastX-roi.Left]==255)
+              if (pointer[lastX-roi.Left]==BACKGROUND)
                   return new Point(lastX, y);
               pointer+=stride;
             }
@@ -153,13 +153,13 @@ namespace TubeBase.ImageProcessing
           pointer = linePointer;
           pointer+=stride*(lastY-roi.Top);
           for (int x = roi.Left; x<roi.Right; x++)
-              if (pointer[x-roi.Left]==255)
+              if (pointer[x-roi.Left]==BACKGROUND)
                   return new Point(x, lastY);
 
           pointer = linePointer;
           for (int y = roi.Top; y<roi.Bottom; y++)
             {
-              if (*pointer==255)
+              if (*pointer==BACKGROUND)
                   return new Point(roi.Left, y);
               pointer+=stride;
             }
@@ -267,7 +267,7 @@ namespace TubeBase.ImageProcessing
 
               for (int x = validRectangle.Left; x<validRectangle.Right; x++)
                 {
-                  if (*pixelPointer==0)
+                  if (*pixelPointer==FOREGROUND)
                     {
                       Point pixelCoordinate = new Point(x, y);
                       double distance = GetEuclideanDistance(p, pixelCoordinate);
@@ -337,10 +337,10 @@ namespace TubeBase.ImageProcessing
                   int imageIndex = offsetY*stride+offsetX;
 
                   byte b = kernelData[kernelIndex];
-                  if (b==0)
+                  if (b==FOREGROUND)
                     {
                       byte* pointer = inputImagePointer+imageIndex;
-                      if (*pointer==255)
+                      if (*pointer==BACKGROUND)
                           stack.Push(new Point(offsetX, offsetY));
                       *pointer=b;
                     }

@@ -18,7 +18,7 @@ namespace TubeBase.ImageProcessing
           for (int y = roi.Top; y<roi.Bottom; y++)
             {
               for (int x = roi.Left; x<roi.Right; x++)
-                lineTargetPointer[x] = (lineSourcePointer[x]==0) ? (byte)255 : (byte)0;
+                lineTargetPointer[x] = (lineSourcePointer[x]==FOREGROUND) ? BACKGROUND : FOREGROUND;
               lineSourcePointer+=stride;
               lineTargetPointer+=stride;
             }
