@@ -59,13 +59,11 @@ namespace TubeBase.ImageProcessing
             WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_source_initial", sourceImagePointer, stride, width, height);
             WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_target_initial", targetImagePointer, stride, width, height);
 
-            double executionTime = 0;
-
             if (needToFillHoles)
             {
                 actualTargetImagePointer = targetImagePointer;
 
-                executionTime += closingTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height).ProcessingTime.TotalMilliseconds;
+                closingTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height);
 
                 WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_target_afterClosing", targetImagePointer, stride, width, height);
 
@@ -75,7 +73,7 @@ namespace TubeBase.ImageProcessing
                     // с sourceImage выведется в targetImage и наоборот, после манипуляций с targetImage - в sourceImage
                     SwapPointers(ref actualSourceImagePointer, ref actualTargetImagePointer);
 
-                    executionTime += dilationTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height).ProcessingTime.TotalMilliseconds;
+                    dilationTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height);
 
                     WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_source_afterDilation", sourceImagePointer, stride, width, height);
                 }
@@ -85,7 +83,7 @@ namespace TubeBase.ImageProcessing
                     // с sourceImage выведется в targetImage и наоборот, после манипуляций с targetImage - в sourceImage
                     SwapPointers(ref actualSourceImagePointer, ref actualTargetImagePointer);
 
-                    executionTime += erosionTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height).ProcessingTime.TotalMilliseconds;
+                    erosionTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height);
 
                     WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_source_afterErosion", sourceImagePointer, stride, width, height);
                 }
@@ -96,7 +94,7 @@ namespace TubeBase.ImageProcessing
                 {
                     actualTargetImagePointer = targetImagePointer;
 
-                    executionTime += dilationTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height).ProcessingTime.TotalMilliseconds;
+                    dilationTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height);
 
                     WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_target_afterDilation", targetImagePointer, stride, width, height);
                 }
@@ -104,7 +102,7 @@ namespace TubeBase.ImageProcessing
                 {
                     actualTargetImagePointer = targetImagePointer;
 
-                    executionTime += erosionTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height).ProcessingTime.TotalMilliseconds;
+                    erosionTask.Run(actualSourceImagePointer, actualTargetImagePointer, stride, width, height);
 
                     WriteDebugImageAction?.Invoke(nameof(BinaryCombinedExpandOrShrinkAndFillingHolesTask) + "_target_afterErosion", targetImagePointer, stride, width, height);
                 }

@@ -1,5 +1,3 @@
-using System.Threading.Tasks;
-
 namespace TubeBase.ImageProcessing
 {
     /// <summary>Task-объект для компресии красного канала цвета у RGB-32 изображения</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Linq;
 
 namespace TubeBase.ImageProcessing
 {
@@ -45,7 +44,7 @@ namespace TubeBase.ImageProcessing
                 byte* sourceRunPointer;
                 byte* targetRunPointer;
 
-                // hach from left
+                // scan from left
                 byte* currentLineSourcePointer = sourceBasePointer;
                 byte* currentLineTargetPointer = targetBasePointer;
                 for (int y = roi.Top; y < roi.Bottom; y++)
@@ -68,7 +67,7 @@ namespace TubeBase.ImageProcessing
                     currentLineTargetPointer += stride;
                 }
 
-                // hach from right
+                // scan from right
                 
                 currentLineSourcePointer = sourceBasePointer + roi.Width-1;
                 currentLineTargetPointer = targetBasePointer + roi.Width-1;
@@ -93,7 +92,7 @@ namespace TubeBase.ImageProcessing
                     currentLineTargetPointer += stride;
                 }
 
-                // hach from top
+                // scan from top
                 for (int x = 0; x < roi.Width; x++)
                 {
                     sourceRunPointer = sourceBasePointer + x;
@@ -111,7 +110,7 @@ namespace TubeBase.ImageProcessing
                     }
                 }
 
-                // hach from bottom
+                // scan from bottom
                 int stride_height = stride * (roi.Height - 1);
                 for (int x = 0; x < roi.Width; x++)
                 {

@@ -213,8 +213,7 @@ namespace TubeBase.ImageProcessing
                     sourcePointer += stride;
                 }
             }
-            Action<string, IntPtr, int, int, int> logImageAction = ImageTask.WriteDebugImageAction;
-            logImageAction?.Invoke("ccl32_target2", targetImagePointer, stride, width, height);
+            logAction?.Invoke("ccl32_target2", targetImagePointer, stride, width, height);
 
 
             // Apply filling to the temporary target image to get the area of the blobs filled
@@ -228,7 +227,7 @@ namespace TubeBase.ImageProcessing
             // First fill with white, else noise confuses the stack and we get a mess
             FillImageData((IntPtr)((byte*)workTarget + roi.Top * stride + roi.Left), 255, stride, roi.Height, roi.Width);
             fillTask.Execute(workSource, workTarget, stride, width, height);
-            logImageAction?.Invoke("ccl32_filled", workTarget, stride, width, height);
+            logAction?.Invoke("ccl32_filled", workTarget, stride, width, height);
             if (Inverted)
             {
                 return;
@@ -239,7 +238,6 @@ namespace TubeBase.ImageProcessing
                 Roi = roi
             };
             invert.Execute(workTarget, workSource, stride, width, height);
-            return;
         }
 
         /// <summary>

@@ -1,6 +1,3 @@
-using System.Drawing.Imaging;
-using TubeBase.GrayValueProfile;
-
 namespace TubeBase.GrayValueProfile
 {
     /// <summary>

@@ -45,7 +45,7 @@ namespace TubeBase.GrayValueProfile
                     }
                     else
                     {
-                        *ptrToRow = -16777216 + (redPtr[index] << 16) + (greenPtr[index] << 8) + bluePtr[index];
+                        *ptrToRow = (255 << 24) + (redPtr[index] << 16) + (greenPtr[index] << 8) + bluePtr[index];
                     }
                     ptrToRow++;
                 }

@@ -1,5 +1,4 @@
 using System;
-using TubeBase;
 
 namespace TubeBase.ImageProcessing
  {
