@@ -16,19 +16,19 @@ namespace TubeBase.ImageProcessing
 			byte* pDst = executionInfo.GetStartPointer((byte*)targetImagePointer, stride);
 			unsafe
 			{
-				for (int oldY = roi.Top; oldY < roi.Bottom; oldY++)
+				for (int y = roi.Top; y < roi.Bottom; y++)
 				{
 					byte* pSrcLocal = pSrc;
 					byte* pDstLocal = pDst;
-					for (int oldX = roi.Left; oldX < roi.Right; oldX++)
+					for (int x = roi.Left; x < roi.Right; x++)
 					{
 						if (ConditionMet(*pSrcLocal, *pDstLocal))
 						{
-							*pSrcLocal = 0;
+							*pSrcLocal = FOREGROUND;
 						}
 						else
 						{
-							*pSrcLocal = 255;
+							*pSrcLocal = BACKGROUND;
 						}
 						pSrcLocal++;
 						pDstLocal++;
@@ -46,7 +46,7 @@ namespace TubeBase.ImageProcessing
 	{
 		protected override bool ConditionMet(byte gValSrc, byte gValDst)
 		{
-			return gValSrc == 0 || gValDst == 0;
+			return gValSrc == FOREGROUND || gValDst == FOREGROUND;
 		}
 	}
 }

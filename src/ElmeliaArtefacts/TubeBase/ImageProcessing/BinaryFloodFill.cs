@@ -1,8 +1,6 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 
 namespace TubeBase.ImageProcessing
 {
@@ -56,7 +54,7 @@ namespace TubeBase.ImageProcessing
             stack.Push(seed);
 
             int index = seed.Y * stride + seed.X;
-            byte predicatValue = basePointerSource[index];
+            byte seedValue = basePointerSource[index];
             while (stack.Count > 0)
             {
                 // pick process a element from the top of the stack
@@ -68,7 +66,7 @@ namespace TubeBase.ImageProcessing
                 byte* targetCurrent = basePointerTarget + index;
 
                 // fill pixels with the seed value that have not been filled yet
-                if (*sourceCurrent == predicatValue && *targetCurrent != 0x00)
+                if (*sourceCurrent == seedValue && *targetCurrent != 0x00)
                 {
                     *targetCurrent = 0x00;
                     AddValidNeighboursToStack(stack, p, width, height);
