@@ -89,11 +89,11 @@ namespace TubeBase.ImageProcessing
 
         // check if a given 32 Bit value is a background pixel
 
-        protected bool IsBackgroundPixel(uint grayValue)
+        protected bool IsBackgroundPixel(uint argbValue)
         {
             foreach (var c in BackgroundColorsToIgnore)
             {
-                if ((int)grayValue == c.ToArgb())
+                if ((int)argbValue == c.ToArgb())
                     return true;
             }
             return false;

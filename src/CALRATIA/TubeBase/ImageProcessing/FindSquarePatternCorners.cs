@@ -102,12 +102,12 @@ namespace TubeBase.ImageProcessing
             if (!Evaluate(histo1) || !Evaluate(histo2) || !Evaluate(histo3) || !Evaluate(histo4))
                 return byte.MaxValue;
 
-            int top1, top2, top3, top4;
+            int peakTopLeft, peakBottomRight, peakTopRight, peakBottomLeft;
 
-            if (!Evaluate(histo1, histo4, out top1, out top2) || !Evaluate(histo2, histo3, out top3, out top4))
+            if (!Evaluate(histo1, histo4, out peakTopLeft, out peakBottomRight) || !Evaluate(histo2, histo3, out peakTopRight, out peakBottomLeft))
                 return byte.MaxValue;
 
-            if (!CrossCheck(top1, top2, top3, top4))
+            if (!CrossCheck(peakTopLeft, peakBottomRight, peakTopRight, peakBottomLeft))
                 return byte.MaxValue;
 
             return 0;

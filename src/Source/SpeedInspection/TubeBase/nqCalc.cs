@@ -248,10 +248,10 @@ namespace TubeBase
             int shiftedBackInSpeedYYMinus = 0;
 
             double HistMultiplicator = 1.25;
-            int histMutliplied = (int)Math.Ceiling(useRepeatHeight * HistMultiplicator);
+            int histMultiplied = (int)Math.Ceiling(useRepeatHeight * HistMultiplicator);
             double historyMultiplier = HistMultiplicator * 2;
             int useRepeatHeightMultiplied = (int)Math.Ceiling(useRepeatHeight * historyMultiplier);
-            int indexMultiplierY = histMutliplied * GD.SystemSettings.RepeatsInReferenceImage;
+            int indexMultiplierY = histMultiplied * GD.SystemSettings.RepeatsInReferenceImage;
 
             #region SHIFTUP
             {
@@ -273,7 +273,7 @@ namespace TubeBase
 
             try
             {
-                nqBaseAlgorithms.fastCalculateSumOfAbsDiffFromI32ToI64(aHistogramRefYData, aHistogramActYData, useRepeatHeightMultiplied, histMutliplied, aEnergyDensityYSAD);
+                nqBaseAlgorithms.fastCalculateSumOfAbsDiffFromI32ToI64(aHistogramRefYData, aHistogramActYData, useRepeatHeightMultiplied, histMultiplied, aEnergyDensityYSAD);
             }
 
             catch (IndexOutOfRangeException ex)
@@ -286,8 +286,8 @@ namespace TubeBase
             {
                 aBuffer.Shift(shiftedBackInSpeedYYMinus);
 
-                int half_historyNumerator = (int)Math.Round(useRepeatHeight * 0.5);
-                registrationY = FindPeakY(aEnergyDensityYSAD, 0, half_historyNumerator, out YSAD_Peak);
+                int peakSearchEnd = (int)Math.Round(useRepeatHeight * 0.5);
+                registrationY = FindPeakY(aEnergyDensityYSAD, 0, peakSearchEnd, out YSAD_Peak);
 
                 registrationY -= shiftedBackInSpeedYYMinus;
             }
@@ -296,8 +296,8 @@ namespace TubeBase
             {
                 MayBeWrong = true;
 
-                int half_historyNumerator = (int)(Math.Round(useRepeatHeight * 1.1));
-                registrationY = FindPeakY(aEnergyDensityYSAD, 0, half_historyNumerator, out YSAD_Peak);
+                int peakSearchEnd = (int)(Math.Round(useRepeatHeight * 1.1));
+                registrationY = FindPeakY(aEnergyDensityYSAD, 0, peakSearchEnd, out YSAD_Peak);
             }
 
             int position = Math.Abs(registrationY);
@@ -349,9 +349,9 @@ namespace TubeBase
             double lightScale = aUniformLightToleranceScale ? aGridSizeX * aGridSizeY : 1.0;
             int actColCnt = aBuffer.Width;
             int outColCnt = aMinReferenceBuffer.R.Width;
-            int Rk = (int)((((aLightToleranceBlue) * 255) * lightScale)); //Blau
-            int Gk = (int)((((aLightToleranceGreen) * 255) * lightScale)); //Grün
-            int Rt = (int)((((aLightToleranceRed) * 255) * lightScale)); //Rot
+            int blueLightOffset = (int)((((aLightToleranceBlue) * 255) * lightScale)); //Blau
+            int greenLightOffset = (int)((((aLightToleranceGreen) * 255) * lightScale)); //Grün
+            int redLightOffset = (int)((((aLightToleranceRed) * 255) * lightScale)); //Rot
 
             int col = 0;
             int resultCol = 0;
@@ -414,17 +414,17 @@ namespace TubeBase
                     calcGreenBaseDiff = (int)(actTotalG * (1.0 - aColorToleranceGreen));
                     calcBlueBaseDiff = (int)(actTotalB * (1.0 - aColorToleranceRed));
 
-                    pRedPixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcBlueBaseDiff) - Rt);
-                    pGreenPixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcGreenBaseDiff) - Gk);
-                    pBluePixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcRedBaseDiff) - Rk);
+                    pRedPixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcBlueBaseDiff) - redLightOffset);
+                    pGreenPixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcGreenBaseDiff) - greenLightOffset);
+                    pBluePixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcRedBaseDiff) - blueLightOffset);
 
                     sumR = (int)(actTotalR * (1.0 + aColorToleranceBlue));
                     sumG = (int)(actTotalG * (1.0 + aColorToleranceGreen));
                     sumB = (int)(actTotalB * (1.0 + aColorToleranceRed));
 
-                    pRedPixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumB) + Rt;
-                    pGreenPixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumG) + Gk;
-                    pBluePixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumR) + Rk;
+                    pRedPixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumB) + redLightOffset;
+                    pGreenPixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumG) + greenLightOffset;
+                    pBluePixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumR) + blueLightOffset;
                     col += aGridSizeX;
 
                     resultCol++;
@@ -623,7 +623,7 @@ namespace TubeBase
             int aDefectsInRadius,
             int aYPad)
         {
-            int RedTrue = 0;
+            int laneNumber = 0;
 
             aInLiveAverageRedBuffer.Lock();
             aInLiveAverageGreenBuffer.Lock();
@@ -665,12 +665,12 @@ namespace TubeBase
             int* pLiveAverageR = (int*)liveAverageRedPtr.ToPointer();
             int* pLiveAverageG = (int*)liveAverageGreenPtr.ToPointer();
             int* pLiveAverageB = (int*)liveAverageBluePtr.ToPointer();
-            int* pRightREF = (int*)refMinRedPtr.ToPointer();
-            int* pLeftREF = (int*)refMinGreenPtr.ToPointer();
-            int* pLowerREF = (int*)refMinBluePtr.ToPointer();
-            int* pThresholdRightREF = (int*)refMaxRedPtr.ToPointer();
-            int* pThresholdLeftREF = (int*)refMaxGreenPtr.ToPointer();
-            int* pThresholdLowerREF = (int*)refMaxBluePtr.ToPointer();
+            int* pMinReferenceR = (int*)refMinRedPtr.ToPointer();
+            int* pMinReferenceG = (int*)refMinGreenPtr.ToPointer();
+            int* pMinReferenceB = (int*)refMinBluePtr.ToPointer();
+            int* pMaxReferenceR = (int*)refMaxRedPtr.ToPointer();
+            int* pMaxReferenceG = (int*)refMaxGreenPtr.ToPointer();
+            int* pMaxReferenceB = (int*)refMaxBluePtr.ToPointer();
             int* pOutPutBuffer = (int*)outputPtr.ToPointer();
             int* pZoneBuffer = (int*)zoneBufferPtr.ToPointer();
 
@@ -679,8 +679,8 @@ namespace TubeBase
             int defectCountGreen = 0;
             int defectCountBlue = 0;
             int PCIndex = 0;
-            int LABBcol = aInLiveAverageRedBuffer.Width;
-            int MINBBcol = aInMinReferenceRedBuffer.Width;
+            int liveAverageWidth = aInLiveAverageRedBuffer.Width;
+            int referenceWidth = aInMinReferenceRedBuffer.Width;
 
             for (int row = aSearchRadius + aYPad; row < actRowCnt - aSearchRadius - aYPad; row++)
             {
@@ -694,27 +694,27 @@ namespace TubeBase
                     {
                         for (int j = -aSearchRadius; j <= aSearchRadius; j++)
                         {
-                            int srcPixelR = pLiveAverageR[((row + i) * LABBcol) + col + j];
-                            int srcPixelG = pLiveAverageG[((row + i) * LABBcol) + col + j];
-                            int srcPixelB = pLiveAverageB[((row + i) * LABBcol) + col + j];
+                            int srcPixelR = pLiveAverageR[((row + i) * liveAverageWidth) + col + j];
+                            int srcPixelG = pLiveAverageG[((row + i) * liveAverageWidth) + col + j];
+                            int srcPixelB = pLiveAverageB[((row + i) * liveAverageWidth) + col + j];
 
-                            int minPixelR = pThresholdRightREF[((row + i) * MINBBcol) + col + j];
-                            int minPixelG = pThresholdLeftREF[((row + i) * MINBBcol) + col + j];
-                            int minPixelB = pThresholdLowerREF[((row + i) * MINBBcol) + col + j];
+                            int upperR = pMaxReferenceR[((row + i) * referenceWidth) + col + j];
+                            int upperG = pMaxReferenceG[((row + i) * referenceWidth) + col + j];
+                            int upperB = pMaxReferenceB[((row + i) * referenceWidth) + col + j];
 
-                            int maxPixelR = pRightREF[((row + i) * MINBBcol) + col + j];
-                            int maxPixelG = pLeftREF[((row + i) * MINBBcol) + col + j];
-                            int maxPixelB = pLowerREF[((row + i) * MINBBcol) + col + j];
+                            int lowerR = pMinReferenceR[((row + i) * referenceWidth) + col + j];
+                            int lowerG = pMinReferenceG[((row + i) * referenceWidth) + col + j];
+                            int lowerB = pMinReferenceB[((row + i) * referenceWidth) + col + j];
 
-                            if (srcPixelR > minPixelR || srcPixelR < maxPixelR)
+                            if (srcPixelR > upperR || srcPixelR < lowerR)
                             {
                                 defectCountRed++;
                             }
-                            if (srcPixelG > minPixelG || srcPixelG < maxPixelG)
+                            if (srcPixelG > upperG || srcPixelG < lowerG)
                             {
                                 defectCountGreen++;
                             }
-                            if (srcPixelB > minPixelB || srcPixelB < maxPixelB)
+                            if (srcPixelB > upperB || srcPixelB < lowerB)
                             {
                                 defectCountBlue++;
                             }
@@ -745,18 +745,18 @@ namespace TubeBase
                     {
                         defectCountBlue = 0;
                     }
-                    int buckVal = pZoneBuffer[row * aInInspectionZonesBuffer.Width + col];
+                    int zoneValue = pZoneBuffer[row * aInInspectionZonesBuffer.Width + col];
 
-                    PCIndex = (((buckVal) & 224) >> 5);
-                    RedTrue = (buckVal & 31);
+                    PCIndex = (((zoneValue) & 224) >> 5);
+                    laneNumber = (zoneValue & 31);
 
-                    if (RedTrue > 0)
+                    if (laneNumber > 0)
                     {
-                        int aaRed = (defectCountBlue & 255) | ((defectCountGreen << 8) & 65280) | ((defectCountRed << 16) & 16711680);
-                        pOutPutBuffer[row * aOutDefectBuffer.Width + col] = aaRed;
-                        if (aaRed > 0)
+                        int defectPixel = (defectCountBlue & 255) | ((defectCountGreen << 8) & 65280) | ((defectCountRed << 16) & 16711680);
+                        pOutPutBuffer[row * aOutDefectBuffer.Width + col] = defectPixel;
+                        if (defectPixel > 0)
                         {
-                            aOutInspectionResults[PCIndex, RedTrue]++;
+                            aOutInspectionResults[PCIndex, laneNumber]++;
                             defectCount++;
                         }
                     }

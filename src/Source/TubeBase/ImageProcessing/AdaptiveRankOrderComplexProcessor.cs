@@ -23,7 +23,7 @@ namespace TubeBase.ImageProcessing
             int k = (int)Math.Sqrt(n);
             int N = k * (k - 1);
 
-            double[] ptuplel = new double[N];
+            double[] differences = new double[N];
             double total = 0;
             int differenceCount = 0;
 
@@ -34,22 +34,22 @@ namespace TubeBase.ImageProcessing
                     int position = i * k + j;   //horizontal
                     int difference = pixels[position + 1] - pixels[position];
                     total += difference;
-                    ptuplel[differenceCount++] = difference;
+                    differences[differenceCount++] = difference;
                 }
             }
 
-            //calculate the average ptuplel value
-            double average = total / N;    //compute mean of the ptuplel values
+            //calculate the average difference
+            double average = total / N;    //compute mean of the differences
 
-            //standard deviation of the ptuplel values
-            double ptuplelStandardDeviation = 0;
+            //standard deviation of the differences
+            double horizontalStdDev = 0;
 
             for (int i = 0; i < N; i++)
             {
-                ptuplelStandardDeviation += Math.Pow((ptuplel[i] - average), 2);
+                horizontalStdDev += Math.Pow((differences[i] - average), 2);
             }
-            ptuplelStandardDeviation /= N;
-            ptuplelStandardDeviation = Math.Sqrt(ptuplelStandardDeviation);
+            horizontalStdDev /= N;
+            horizontalStdDev = Math.Sqrt(horizontalStdDev);
 
 
             total = 0;
@@ -62,24 +62,24 @@ namespace TubeBase.ImageProcessing
                     int position = i * k + j;       //veritical
                     int difference = pixels[position] - pixels[position - k];
                     total += difference;
-                    ptuplel[differenceCount++] = difference;
+                    differences[differenceCount++] = difference;
                 }
             }
 
-            //compute average of the ptuplel values
+            //compute average of the differences
             average = total / N;
 
-            //standard deviation of the ptuplel values
-            double ptuplelStandardDeviation2 = 0;
+            //standard deviation of the differences
+            double verticalStdDev = 0;
 
             for (int i = 0; i < N; i++)
             {
-                ptuplelStandardDeviation2 += Math.Pow((ptuplel[i] - average), 2);
+                verticalStdDev += Math.Pow((differences[i] - average), 2);
             }
-            ptuplelStandardDeviation2 /= N;
-            ptuplelStandardDeviation2 = Math.Sqrt(ptuplelStandardDeviation2);
+            verticalStdDev /= N;
+            verticalStdDev = Math.Sqrt(verticalStdDev);
              
-            var r = (int)((ptuplelStandardDeviation + ptuplelStandardDeviation2) / (diff));
+            var r = (int)((horizontalStdDev + verticalStdDev) / (diff));
             return data[r];
         }
     }

@@ -131,23 +131,23 @@ namespace TubeBase.ImageProcessing
 
                         if (y > 0)
                         {
-                            var index = 0;
-                            var maxDifference = 0;
+                            var channelIndex = 0;
+                            var maxChannelSum = 0;
                             for (var i = 0; i < 3; i++)
                             {
-                                if (SumsRGB[x, y, i] > maxDifference)
+                                if (SumsRGB[x, y, i] > maxChannelSum)
                                 {
-                                    maxDifference = SumsRGB[x, y, i];
-                                    index = i;
+                                    maxChannelSum = SumsRGB[x, y, i];
+                                    channelIndex = i;
                                 }
                             }
 
-                            var difference = Math.Abs(maxDifference - SumsRGB[x, y - 1, index]);
+                            var difference = Math.Abs(maxChannelSum - SumsRGB[x, y - 1, channelIndex]);
                             if (difference > result.MaximumDifferenceAbsolute)
                             {
                                 result.MaximumDifferenceAbsolute = difference;
                                 result.BestGridElement = new Point(x, y);
-                                result.ColorIndex = index;
+                                result.ColorIndex = channelIndex;
                             }
                         }
                     }

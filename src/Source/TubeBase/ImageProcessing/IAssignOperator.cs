@@ -71,11 +71,11 @@ namespace TubeBase.ImageProcessing
             byte og = (byte)((value >> 8));
             byte or = (byte)((value));
 
-            byte na = ImageTask.CalculateOverlayPixel(ob, (byte)(oldValue >> 16), this.Opaqueness, this.Transparency);
+            byte nb = ImageTask.CalculateOverlayPixel(ob, (byte)(oldValue >> 16), this.Opaqueness, this.Transparency);
             byte ng = ImageTask.CalculateOverlayPixel(og, (byte)(oldValue >> 8), this.Opaqueness, this.Transparency);
             byte nr = ImageTask.CalculateOverlayPixel(or, (byte)(oldValue), this.Opaqueness, this.Transparency);
 
-            *((uint*)target) = ((uint)((oa << 24) + (na << 16) + (ng << 8) + nr));
+            *((uint*)target) = ((uint)((oa << 24) + (nb << 16) + (ng << 8) + nr));
         }
     }
 }

@@ -49,9 +49,9 @@ namespace TubeBase.ImageProcessing
 
     public class Xor : ArithmeticalTask
     {
-        public override byte Operate(byte input1, byte subtrahend)
+        public override byte Operate(byte input1, byte input2)
         {
-            return (byte) Math.Max(0, Math.Min(255, Bias + (input1 ^ subtrahend)));
+            return (byte) Math.Max(0, Math.Min(255, Bias + (input1 ^ input2)));
         }
     }
 

@@ -102,7 +102,6 @@ namespace TubeBase.PatternMatching
             int lowestDifference = maxDifference;
             int bestMatchX = 0;
             int bestMatchY = 0;
-            int[] ta = templateAverage;
 
             templateImage.Lock();
             liveImage.Lock();
@@ -139,7 +138,7 @@ namespace TubeBase.PatternMatching
                         livePointer = livePointer + rightDistLive;
                     }
 
-                    int[] lm = new int[] { (int)(sums[0] / pixelsNumber), (int)(sums[1] / pixelsNumber), (int)(sums[2] / pixelsNumber) };
+                    int[] liveAverage = new int[] { (int)(sums[0] / pixelsNumber), (int)(sums[1] / pixelsNumber), (int)(sums[2] / pixelsNumber) };
                     
                     #endregion bestimme Summe des Live-Bildbereiches für die Mittelwert-Bildung
 
@@ -153,9 +152,9 @@ namespace TubeBase.PatternMatching
                     {
                         for (int x = 0; x < patternWidth; x++)
                         {
-                            difference += Math.Abs((*workTemplatePointer & 0xFF) - ta[0] - (*livePointer & 0xFF) + lm[0]);
-                            difference += Math.Abs((*workTemplatePointer >> 8 & 0xFF) - ta[1] - (*livePointer >> 8 & 0xFF) + lm[1]);
-                            difference += Math.Abs((*workTemplatePointer >> 16 & 0xFF) - ta[2] - (*livePointer >> 16 & 0xFF) + lm[2]);
+                            difference += Math.Abs((*workTemplatePointer & 0xFF) - templateAverage[0] - (*livePointer & 0xFF) + liveAverage[0]);
+                            difference += Math.Abs((*workTemplatePointer >> 8 & 0xFF) - templateAverage[1] - (*livePointer >> 8 & 0xFF) + liveAverage[1]);
+                            difference += Math.Abs((*workTemplatePointer >> 16 & 0xFF) - templateAverage[2] - (*livePointer >> 16 & 0xFF) + liveAverage[2]);
                             workTemplatePointer++;
                             livePointer++;
                         }
@@ -325,14 +324,14 @@ namespace TubeBase.PatternMatching
         protected unsafe int[] GetAverage(ExclusiveNativeBuffer image, Rectangle roi)
         {
             long pixelsNumber = roi.Width * roi.Height;
-            int widthOffset = image.Stride / 4;
+            int strideInPixels = image.Stride / 4;
             long[] sums = new long[] { 0, 0, 0 };
 
             image.Lock();
 
-            int rowOffset = widthOffset - roi.Width;
+            int rowOffset = strideInPixels - roi.Width;
 
-            int* dataPtr = (((int*)image.MemoryPtr) + roi.Left + roi.Top * widthOffset);
+            int* dataPtr = (((int*)image.MemoryPtr) + roi.Left + roi.Top * strideInPixels);
             for (int y = 0; y < roi.Height; y++)
             {
                 for (int x = 0; x < roi.Width; x++)

@@ -25,9 +25,9 @@ namespace TubeBase.ImageProcessing
             int r = kernel.Size / 2;
 
             IKernelProcessor p = KernelProcessor;
-            var strp = GetExecutionInfo(stride, width, height, isGray);
+            var executionInfo = GetExecutionInfo(stride, width, height, isGray);
 
-            var roi = strp.Roi;
+            var roi = executionInfo.Roi;
 
             int y1 = Math.Max(roi.Top, r);
             int y2 = Math.Min(roi.Bottom, height - r);

@@ -42,11 +42,11 @@ namespace TubeBase.ImageProcessing
             // calculate local information
             Point p = SourceImageOffset;
             Point q = new Point(p.X + (int)PixelMapOffset.X, p.Y + (int)PixelMapOffset.Y);
-            int x = isGray ? stride : width;
+            int sourceRowLength = isGray ? stride : width;
             Size tSize = TargetImageSize;
             int tWidth = tSize.Width;
-            int sourceStart = p.Y * x + p.X;
-            int pixelMapStart = q.Y * x + q.X;
+            int sourceStart = p.Y * sourceRowLength + p.X;
+            int pixelMapStart = q.Y * sourceRowLength + q.X;
             bool raise = false;
             var roi = Roi.Value;
 
@@ -67,8 +67,8 @@ namespace TubeBase.ImageProcessing
                     raise = (t = y + q.Y) < 0 || t >= height;
 
                     byte* varS = varSourcePos;
-                    byte* varO = varResultPos;
-                    uint* varR = (uint*)(raise ? PixelMap : (IntPtr)varOverlayPos);
+                    byte* varResult = varResultPos;
+                    uint* varMap = (uint*)(raise ? PixelMap : (IntPtr)varOverlayPos);
                     uint* varT = varTargetPos;
 
 
@@ -82,7 +82,7 @@ namespace TubeBase.ImageProcessing
                             pixelRaise = true;
                         }
 
-                        mapColor = pixelRaise ? 0xff000000 : *varR;
+                        mapColor = pixelRaise ? 0xff000000 : *varMap;
 
                         pixelColor = *varS;
 
@@ -100,7 +100,7 @@ namespace TubeBase.ImageProcessing
                         {
                             byte intensity = 0;
                             Color overlayColor = OverlayColors[0]; // fist color may be default return value
-                            *varO = 0;
+                            *varResult = 0;
 
                             DeterminePixelColorAndIntensity(mapColor, ref intensity, ref overlayColor);
 
@@ -114,12 +114,12 @@ namespace TubeBase.ImageProcessing
                         *varT = color;
 
                         ++varS;
-                        ++varO;
+                        ++varResult;
                         ++varT;
-                        ++varR;
+                        ++varMap;
                     }
 
-                    varSourcePos += x;
+                    varSourcePos += sourceRowLength;
                     varResultPos += strideSource;
                     varOverlayPos += strideTarget;
                     varTargetPos += tWidth;
@@ -128,14 +128,14 @@ namespace TubeBase.ImageProcessing
             else
             {
                 uint* varSource = (uint*)(varTargetExecI.GetStartPointer((int*)sourceImagePointer, strideTarget) +
-                                  (p.Y * x + p.X));
+                                  (p.Y * sourceRowLength + p.X));
                 for (int y = roi.Top; y < roi.Bottom; y++)
                 {
                     int t;
                     raise = (t = y + q.Y) < 0 || t >= height;
                     uint* varS = varSource;
-                    byte* varO = varResultPos;
-                    uint* varR = (uint*)(raise ? PixelMap : (IntPtr)varOverlayPos);
+                    byte* varResult = varResultPos;
+                    uint* varMap = (uint*)(raise ? PixelMap : (IntPtr)varOverlayPos);
                     uint* varT = varTargetPos;
 
                     for (int xx = roi.Left; xx < roi.Right; xx++)
@@ -154,7 +154,7 @@ namespace TubeBase.ImageProcessing
                         }
                         else
                         {
-                            mapColor = *varR;
+                            mapColor = *varMap;
                         }
 
                         if (mapColor > PixelMapColorOverlay1Opaque && mapColor < PixelMapColorErased && !pixelRaise)
@@ -171,7 +171,7 @@ namespace TubeBase.ImageProcessing
                             byte intensity = 0;
                             Color overlayColor = OverlayColors[0]; // fist color may be default return value
 
-                            *varO = 0;
+                            *varResult = 0;
 
                             DeterminePixelColorAndIntensity(mapColor, ref intensity, ref overlayColor);
 
@@ -186,11 +186,11 @@ namespace TubeBase.ImageProcessing
                         *varT = color;
 
                         ++varS;
-                        ++varO;
+                        ++varResult;
                         ++varT;
-                        ++varR;
+                        ++varMap;
                     }
-                    varSource += x;
+                    varSource += sourceRowLength;
                     varResultPos += strideSource;
                     varOverlayPos += strideTarget;
                     varTargetPos += tWidth;

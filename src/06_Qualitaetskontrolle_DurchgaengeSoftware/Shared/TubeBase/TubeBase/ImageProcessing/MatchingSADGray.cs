@@ -36,7 +36,7 @@ namespace TubeBase.ImageProcessing
             Rectangle f_roi = this.Roi.Value;
             Rectangle v_area = this.SearchArea;
             int g_size_x = stride;
-            int g_stride_x = ImageTask.GetStrideGrayFromWidth(this.TargetImageSize.Width);
+            int f_size_x = ImageTask.GetStrideGrayFromWidth(this.TargetImageSize.Width);
 
             long max_sad = f_roi.Width * f_roi.Height * 255;
             var min_sad = max_sad;
@@ -47,7 +47,7 @@ namespace TubeBase.ImageProcessing
 
             // set target - source pointer fix stuff
             int g_stride = g_size_x - f_roi.Width;
-            int f_stride = g_stride_x - f_roi.Width;
+            int f_stride = f_size_x - f_roi.Width;
 
             byte* g = this.GetSourcePointerGray(patternPointer, g_size_x);
 
@@ -57,7 +57,7 @@ namespace TubeBase.ImageProcessing
                 {
                     this.targetStartLocation = new Point(x, y);
 
-                    byte* f = this.GetTargetPointerGray(searchPointer, g_stride_x);
+                    byte* f = this.GetTargetPointerGray(searchPointer, f_size_x);
 
                     // from here no more multiplications needed
                     var g_temp = g;

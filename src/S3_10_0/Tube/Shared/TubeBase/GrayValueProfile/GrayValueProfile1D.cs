@@ -410,10 +410,10 @@ namespace TubeBase.GrayValueProfile
                 risingEdgeIndex = Math.Abs(risingEdgeIndex);
 
                 int avgStart = i == 0 ? 0 : Math.Max(0, risingEdgeIndex - 1);
-                double leftAverage = GetAvarage(ptrChannel, avgStart, risingEdgeIndex);
+                double leftAverage = GetAverage(ptrChannel, avgStart, risingEdgeIndex);
                 avgStart = fallingEdgeIndex;
                 int avgEnd = i == (edgeBorderIndicesCount - 2) ? bufferSize - 1 : Math.Min(bufferSize - 1, fallingEdgeIndex + 1);
-                double rightAverage = GetAvarage(ptrChannel, avgStart, avgEnd);
+                double rightAverage = GetAverage(ptrChannel, avgStart, avgEnd);
 
                 if (risingEdgeIndex == fallingEdgeIndex - 1)
                 {   // Absolute accurate edge
@@ -531,7 +531,7 @@ namespace TubeBase.GrayValueProfile
             }
         }
 
-        private unsafe double GetAvarage(int* ptrChannel, int startIndex, int stopIndex)
+        private unsafe double GetAverage(int* ptrChannel, int startIndex, int stopIndex)
         {
             int sum = 0;
             for (int i = startIndex; i <= stopIndex; i++)
