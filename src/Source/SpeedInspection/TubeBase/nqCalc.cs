@@ -138,8 +138,7 @@ namespace TubeBase
 
             aBuffer.Lock();
 
-            IntPtr pReferenceImage = aBuffer.MemoryPtr;
-            int* pPixels = (int*)pReferenceImage.ToPointer();
+            int* pPixels = (int*)aBuffer.MemoryPtr.ToPointer();
 
             for (int col = 0; col < aHistogramW; col++)
             {
@@ -414,17 +413,17 @@ namespace TubeBase
                     calcGreenBaseDiff = (int)(actTotalG * (1.0 - aColorToleranceGreen));
                     calcBlueBaseDiff = (int)(actTotalB * (1.0 - aColorToleranceRed));
 
-                    pRedPixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcBlueBaseDiff) - redLightOffset);
-                    pGreenPixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcGreenBaseDiff) - greenLightOffset);
-                    pBluePixelMinREF[resultRow * outColCnt + resultCol] = (int)((calcRedBaseDiff) - blueLightOffset);
+                    pRedPixelMinREF[resultRow * outColCnt + resultCol] = calcBlueBaseDiff - redLightOffset;
+                    pGreenPixelMinREF[resultRow * outColCnt + resultCol] = calcGreenBaseDiff - greenLightOffset;
+                    pBluePixelMinREF[resultRow * outColCnt + resultCol] = calcRedBaseDiff - blueLightOffset;
 
                     sumR = (int)(actTotalR * (1.0 + aColorToleranceBlue));
                     sumG = (int)(actTotalG * (1.0 + aColorToleranceGreen));
                     sumB = (int)(actTotalB * (1.0 + aColorToleranceRed));
 
-                    pRedPixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumB) + redLightOffset;
-                    pGreenPixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumG) + greenLightOffset;
-                    pBluePixelMaxREF[resultRow * outColCnt + resultCol] = (int)(sumR) + blueLightOffset;
+                    pRedPixelMaxREF[resultRow * outColCnt + resultCol] = sumB + redLightOffset;
+                    pGreenPixelMaxREF[resultRow * outColCnt + resultCol] = sumG + greenLightOffset;
+                    pBluePixelMaxREF[resultRow * outColCnt + resultCol] = sumR + blueLightOffset;
                     col += aGridSizeX;
 
                     resultCol++;
@@ -515,8 +514,7 @@ namespace TubeBase
             int actLeftOffset = GD.Settings.LeftOffsetInReferenceImage;
 
             aOutInspectionZonesBuffer.Lock();
-            IntPtr inspectionZonePtr = aOutInspectionZonesBuffer.MemoryPtr;
-            int* pInspectionZoneValue = (int*)inspectionZonePtr.ToPointer();
+            int* pInspectionZoneValue = (int*)aOutInspectionZonesBuffer.MemoryPtr.ToPointer();
             int columnOffset = 0;
             int rowOffset = 0;
 

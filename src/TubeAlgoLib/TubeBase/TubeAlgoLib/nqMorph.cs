@@ -877,8 +877,7 @@ namespace TubeBase
             res2 /= 9;
             res3 /= 9;
 
-            int res = ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static uint SeparatedAverage9u(uint val1, uint val2, uint val3, uint val4, uint val5, uint val6, uint val7, uint val8, uint val9)
@@ -928,8 +927,7 @@ namespace TubeBase
             res2 /= 9;
             res3 /= 9;
 
-            uint res = ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static int SeparatedAverage6(int val1, int val2, int val3, int val4, int val5, int val6)
@@ -966,8 +964,7 @@ namespace TubeBase
             res2 /= 6;
             res3 /= 6;
 
-            int res = ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static uint SeparatedAverage6u(uint val1, uint val2, uint val3, uint val4, uint val5, uint val6)
@@ -1005,8 +1002,7 @@ namespace TubeBase
             res2 /= 6;
             res3 /= 6;
 
-            uint res = ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static int SeparatedAverage4(int val1, int val2, int val3, int val4)
@@ -1035,8 +1031,7 @@ namespace TubeBase
             res2 /= 4;
             res3 /= 4;
 
-            int res = ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static uint SeparatedAverage4u(uint val1, uint val2, uint val3, uint val4)
@@ -1066,8 +1061,7 @@ namespace TubeBase
             res2 /= 4;
             res3 /= 4;
 
-            uint res = ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static int SeparatedAverage9AndNot8(int val1, int val2, int val3, int val4, int val5, int val6, int val7, int val8, int val9)
@@ -1116,8 +1110,7 @@ namespace TubeBase
             res2 /= 9;
             res3 /= 9;
 
-            int res = ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
-            return res;
+            return ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
         }
 
         private static int SeparatedAverage6AndNot8(int val1, int val2, int val3, int val4, int val5, int val6)
@@ -1154,8 +1147,7 @@ namespace TubeBase
             res2 /= 6;
             res3 /= 6;
 
-            int res = ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
-            return res;
+            return ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
         }
 
         private static int SeparatedAverage4AndNot8(int val1, int val2, int val3, int val4)
@@ -1184,8 +1176,7 @@ namespace TubeBase
             res2 /= 4;
             res3 /= 4;
 
-            int res = ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
-            return res;
+            return ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
         }
 
         public unsafe static void AverageRawAndNot8Image(Native.ExclusiveNativeBuffer aInBuffer, Native.ExclusiveNativeBuffer aOutBuffer)
@@ -1200,8 +1191,6 @@ namespace TubeBase
             int rowsInUse = aInBuffer.RowsInUse;
             int colInUse = aInBuffer.ColumnsInUse;
 
-            int rowmm = 0;
-
             int* pPixelsIn = (int*)ptrInRaw.ToPointer();
             int* pPixelsOut = (int*)ptrOutRaw.ToPointer();
 
@@ -1210,13 +1199,12 @@ namespace TubeBase
 
             for (i = 1; i < rowsInUse - 1; i++)
             {
-                rowmm = i;
                 for (j = 1; j < colInUse - 1; j++)
 
                 {
                     p0 = (pPixelsIn[stride * i + j]);
 
-                    p1 = (pPixelsIn[stride * (rowmm - 1) + j - 1]);
+                    p1 = (pPixelsIn[stride * (i - 1) + j - 1]);
                     p2 = (pPixelsIn[stride * (i - 1) + j]);
                     p3 = (pPixelsIn[stride * (i - 1) + j + 1]);
                     p4 = (pPixelsIn[stride * i + j - 1]);

@@ -492,8 +492,7 @@ namespace TubeBase.GrayValueProfile
         protected unsafe int* GetPointer(int left, int top)
         {
             int projectedRow = bufferLineOffset + top & rowMask;
-            int* ptr = (int*)sourceImagePointer.ToPointer();
-            return ptr + projectedRow * sourceBufferWidth + left;
+            return (int*)sourceImagePointer.ToPointer() + projectedRow * sourceBufferWidth + left;
         }
 
         protected Rectangle RotateRectangle(Rectangle rectangleToRotate)

@@ -73,16 +73,14 @@ namespace TubeBase.Commands
         public override Brush Brush
         {
             get {
-                Brush ret = Brushes[zoneTypeIndex];
-                return ret; 
+                return Brushes[zoneTypeIndex];
             }
         }
 
         public override Pen Pen
         {
             get {
-	            Pen ret = Pens[zoneTypeIndex];
-	            return ret; 
+	            return Pens[zoneTypeIndex];
             }
         }
     }
