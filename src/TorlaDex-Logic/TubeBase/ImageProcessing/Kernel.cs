@@ -197,19 +197,19 @@ namespace TubeBase.ImageProcessing
         public void FillBackgroundOnBoundary(IntPtr imageCenter, int byteOffset, int centerX, int centerY, int stride,
             int imageWidth, int imageHeight)
         {
-            FillColorOnBoundary(imageCenter, byteOffset, centerX, centerY, stride, imageWidth, imageHeight, 255);
+            FillColorOnBoundary(imageCenter, byteOffset, centerX, centerY, stride, imageWidth, imageHeight, Constants.Background);
         }
 
         public void FillBackgroundOnBoundary(IntPtr imageCenter, int byteOffset, int centerX, int centerY, int stride,
             Rectangle roi)
         {
-            FillColorOnBoundary(imageCenter, byteOffset, centerX, centerY, stride, roi, 255);
+            FillColorOnBoundary(imageCenter, byteOffset, centerX, centerY, stride, roi, Constants.Background);
         }
 
         public void FillForegroundOnBoundary(IntPtr imageCenter, int byteOffset, int centerX, int centerY, int stride,
             int imageWidth, int imageHeight)
         {
-            FillColorOnBoundary(imageCenter, byteOffset, centerX, centerY, stride, imageWidth, imageHeight, 0);
+            FillColorOnBoundary(imageCenter, byteOffset, centerX, centerY, stride, imageWidth, imageHeight, Constants.Foreground);
         }
 
         public unsafe bool CheckColorConsideringBoundary(byte color)

@@ -45,7 +45,7 @@ namespace TubeBase.Commands
         public static readonly Color PenColorSecondary = Color.FromArgb(unchecked((int)0xFFFF00F1));
         public static readonly Color PenColorMask = Color.FromArgb(unchecked((int)0xFFFFFF00));
 
-        public static Brush BrushMatrix { get {return Brushes[1];} }
+        public static Brush BrushMatrix { get {return Brushes[(int)ZoneType.Matrix];} }
 
         private static readonly Brush[] Brushes;
 	    public static readonly Pen[] Pens;
@@ -131,15 +131,15 @@ namespace TubeBase.Commands
         protected List<ColorMap[]> colorMaps = new List<ColorMap[]> {
                 new [] {
                     new ColorMap { OldColor = Color.White , NewColor = Color.FromArgb(0x0) },
-                    new ColorMap { OldColor = Color.Black , NewColor = DrawPenCommand.Pens[0].Color }                    
+                    new ColorMap { OldColor = Color.Black , NewColor = DrawPenCommand.Pens[(int)ZoneType.Mask].Color }                    
                 },
                 new [] {
                     new ColorMap { OldColor = Color.White , NewColor = Color.FromArgb(0x0) },
-                    new ColorMap { OldColor = Color.Black , NewColor = DrawPenCommand.Pens[1].Color }                    
+                    new ColorMap { OldColor = Color.Black , NewColor = DrawPenCommand.Pens[(int)ZoneType.Matrix].Color }                    
                 },
                 new [] {
                     new ColorMap { OldColor = Color.White , NewColor = Color.FromArgb(0x0) },
-                    new ColorMap { OldColor = Color.Black , NewColor = DrawPenCommand.Pens[2].Color }                    
+                    new ColorMap { OldColor = Color.Black , NewColor = DrawPenCommand.Pens[(int)ZoneType.Secondary].Color }                    
                 },
             };
 
