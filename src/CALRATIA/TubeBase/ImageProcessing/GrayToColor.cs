@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System;
 using System.Drawing;
 
-using TubeBase;
-
 namespace TubeBase.ImageProcessing
 {
     public class GrayToColor : ImageTranslateTask
@@ -57,7 +55,6 @@ namespace TubeBase.ImageProcessing
                 {
                     for (int i = 0; i < grayValuesToCheck.Count; i++)
                     {
-                        var c = Color.FromArgb(*processSource);
                         if (grayValuesToCheck[i] == *processSource)
                         {
                             assignmentOperator.Assign(colorsToSet[i], processTarget);

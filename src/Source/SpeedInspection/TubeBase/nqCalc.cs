@@ -300,7 +300,7 @@ namespace TubeBase
             }
 
             int position = Math.Abs(registrationY);
-            if (Math.Abs(registrationY) >= useRepeatHeight * 0.9 - 0.0)
+            if (Math.Abs(registrationY) >= useRepeatHeight * 0.9)
             {
                 int signDiff = Math.Sign(registrationY);
                 position -= useRepeatHeight;

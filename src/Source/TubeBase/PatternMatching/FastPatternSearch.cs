@@ -42,25 +42,21 @@ namespace TubeBase.PatternMatching
             this.searchOffsetRight = searchOffsetRight;
             this.searchOffsetBottom = searchOffsetBottom;
 
-            this.searchOffsetLeft = searchOffsetLeft;
             while (this.searchOffsetLeft + this.patternArea.Left < 0)
             {
                 this.searchOffsetLeft++;
             }
 
-            this.searchOffsetTop = searchOffsetTop;
             while (this.searchOffsetTop + this.patternArea.Top < 0)
             {
                 this.searchOffsetTop++;
             }
 
-            this.searchOffsetRight = searchOffsetRight;
             while (this.searchOffsetRight + this.patternArea.Right > templateImage.Width)
             {
                 this.searchOffsetRight--;
             }
 
-            this.searchOffsetBottom = searchOffsetBottom;
             while (this.searchOffsetBottom + this.patternArea.Bottom > templateImage.Height)
             {
                 this.searchOffsetBottom--;

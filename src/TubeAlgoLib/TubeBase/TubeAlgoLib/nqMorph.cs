@@ -230,7 +230,7 @@ namespace TubeBase
                 g4 = pPixelsIn[stride + j];
                 g5 = pPixelsIn[stride + j + 1];
 
-                gConvoluted = Math.Max(Math.Max(Math.Max(g0, g1), Math.Max(g2, g3)), Math.Max(Math.Max(g4, g5), g5));
+                gConvoluted = Math.Max(Math.Max(Math.Max(g0, g1), Math.Max(g2, g3)), Math.Max(g4, g5));
                 pPixelsOut[j] = gConvoluted;
             }
 
@@ -245,7 +245,7 @@ namespace TubeBase
                 f4 = pPixelsIn[stride * (rowsInUse - 1) + j - 1];
                 f5 = pPixelsIn[stride * (rowsInUse - 1) + j + 1];
 
-                fConvoluted = Math.Max(Math.Max(Math.Max(f0, f1), Math.Max(f2, f3)), Math.Max(Math.Max(f4, f5), f5));
+                fConvoluted = Math.Max(Math.Max(Math.Max(f0, f1), Math.Max(f2, f3)), Math.Max(f4, f5));
                 pPixelsOut[stride * (rowsInUse - 1) + j] = fConvoluted;
             }
 
@@ -261,7 +261,7 @@ namespace TubeBase
                 e4 = pPixelsIn[stride * (i + 1)];
                 e5 = pPixelsIn[stride * (i + 1) + 1];
 
-                eConvoluted = Math.Max(Math.Max(Math.Max(e0, e1), Math.Max(e2, e3)), Math.Max(Math.Max(e4, e5), e5));
+                eConvoluted = Math.Max(Math.Max(Math.Max(e0, e1), Math.Max(e2, e3)), Math.Max(e4, e5));
                 pPixelsOut[stride * i] = eConvoluted;
             }
 
@@ -554,7 +554,7 @@ namespace TubeBase
                 g4 = pPixelsIn[stride + j];
                 g5 = pPixelsIn[stride + j + 1];
 
-                gConvoluted = Math.Min(Math.Min(Math.Min(g0, g1), Math.Min(g2, g3)), Math.Min(Math.Min(g4, g5), g5));
+                gConvoluted = Math.Min(Math.Min(Math.Min(g0, g1), Math.Min(g2, g3)), Math.Min(g4, g5));
                 pPixelsOut[j] = gConvoluted;
             }
 
@@ -569,7 +569,7 @@ namespace TubeBase
                 f4 = pPixelsIn[stride * (rowsInUse - 1) + j - 1];
                 f5 = pPixelsIn[stride * (rowsInUse - 1) + j + 1];
 
-                fConvoluted = Math.Min(Math.Min(Math.Min(f0, f1), Math.Min(f2, f3)), Math.Min(Math.Min(f4, f5), f5));
+                fConvoluted = Math.Min(Math.Min(Math.Min(f0, f1), Math.Min(f2, f3)), Math.Min(f4, f5));
                 pPixelsOut[stride * (rowsInUse - 1) + j] = fConvoluted;
             }
 
@@ -585,7 +585,7 @@ namespace TubeBase
                 e4 = pPixelsIn[stride * (i + 1)];
                 e5 = pPixelsIn[stride * (i + 1) + 1];
 
-                eConvoluted = Math.Min(Math.Min(Math.Min(e0, e1), Math.Min(e2, e3)), Math.Min(Math.Min(e4, e5), e5));
+                eConvoluted = Math.Min(Math.Min(Math.Min(e0, e1), Math.Min(e2, e3)), Math.Min(e4, e5));
                 pPixelsOut[stride * i] = eConvoluted;
             }
 

@@ -2,7 +2,6 @@ namespace TubeBase.ImageProcessing
 {
     using System;
     using System.Drawing;
-    using TubeBase.ImageProcessing;
 
     public abstract class MatchingTask : ImageTranslateTask
     {

@@ -99,9 +99,7 @@ namespace TubeBase.Commands
 
         public override void Execute(object o)
         {
-#pragma warning disable 168
             Graphics g = o as Graphics;
-#pragma warning restore 168
             foreach (var line in lines) 
             {
                 Pen.Width = (float)line.StrokeThickness;
