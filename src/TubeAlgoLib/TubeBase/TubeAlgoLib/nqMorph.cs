@@ -230,7 +230,7 @@ namespace TubeBase
                 g4 = pPixelsIn[stride + j];
                 g5 = pPixelsIn[stride + j + 1];
 
-                gConvoluted = Math.Max(Math.Max(Math.Max(g0, g1), Math.Max(g2, g3)), Math.Max(Math.Max(g4, g5), g5));
+                gConvoluted = Math.Max(Math.Max(Math.Max(g0, g1), Math.Max(g2, g3)), Math.Max(g4, g5));
                 pPixelsOut[j] = gConvoluted;
             }
 
@@ -245,7 +245,7 @@ namespace TubeBase
                 f4 = pPixelsIn[stride * (rowsInUse - 1) + j - 1];
                 f5 = pPixelsIn[stride * (rowsInUse - 1) + j + 1];
 
-                fConvoluted = Math.Max(Math.Max(Math.Max(f0, f1), Math.Max(f2, f3)), Math.Max(Math.Max(f4, f5), f5));
+                fConvoluted = Math.Max(Math.Max(Math.Max(f0, f1), Math.Max(f2, f3)), Math.Max(f4, f5));
                 pPixelsOut[stride * (rowsInUse - 1) + j] = fConvoluted;
             }
 
@@ -261,7 +261,7 @@ namespace TubeBase
                 e4 = pPixelsIn[stride * (i + 1)];
                 e5 = pPixelsIn[stride * (i + 1) + 1];
 
-                eConvoluted = Math.Max(Math.Max(Math.Max(e0, e1), Math.Max(e2, e3)), Math.Max(Math.Max(e4, e5), e5));
+                eConvoluted = Math.Max(Math.Max(Math.Max(e0, e1), Math.Max(e2, e3)), Math.Max(e4, e5));
                 pPixelsOut[stride * i] = eConvoluted;
             }
 
@@ -554,7 +554,7 @@ namespace TubeBase
                 g4 = pPixelsIn[stride + j];
                 g5 = pPixelsIn[stride + j + 1];
 
-                gConvoluted = Math.Min(Math.Min(Math.Min(g0, g1), Math.Min(g2, g3)), Math.Min(Math.Min(g4, g5), g5));
+                gConvoluted = Math.Min(Math.Min(Math.Min(g0, g1), Math.Min(g2, g3)), Math.Min(g4, g5));
                 pPixelsOut[j] = gConvoluted;
             }
 
@@ -569,7 +569,7 @@ namespace TubeBase
                 f4 = pPixelsIn[stride * (rowsInUse - 1) + j - 1];
                 f5 = pPixelsIn[stride * (rowsInUse - 1) + j + 1];
 
-                fConvoluted = Math.Min(Math.Min(Math.Min(f0, f1), Math.Min(f2, f3)), Math.Min(Math.Min(f4, f5), f5));
+                fConvoluted = Math.Min(Math.Min(Math.Min(f0, f1), Math.Min(f2, f3)), Math.Min(f4, f5));
                 pPixelsOut[stride * (rowsInUse - 1) + j] = fConvoluted;
             }
 
@@ -585,7 +585,7 @@ namespace TubeBase
                 e4 = pPixelsIn[stride * (i + 1)];
                 e5 = pPixelsIn[stride * (i + 1) + 1];
 
-                eConvoluted = Math.Min(Math.Min(Math.Min(e0, e1), Math.Min(e2, e3)), Math.Min(Math.Min(e4, e5), e5));
+                eConvoluted = Math.Min(Math.Min(Math.Min(e0, e1), Math.Min(e2, e3)), Math.Min(e4, e5));
                 pPixelsOut[stride * i] = eConvoluted;
             }
 
@@ -877,8 +877,7 @@ namespace TubeBase
             res2 /= 9;
             res3 /= 9;
 
-            int res = ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static uint SeparatedAverage9u(uint val1, uint val2, uint val3, uint val4, uint val5, uint val6, uint val7, uint val8, uint val9)
@@ -928,8 +927,7 @@ namespace TubeBase
             res2 /= 9;
             res3 /= 9;
 
-            uint res = ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static int SeparatedAverage6(int val1, int val2, int val3, int val4, int val5, int val6)
@@ -966,8 +964,7 @@ namespace TubeBase
             res2 /= 6;
             res3 /= 6;
 
-            int res = ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static uint SeparatedAverage6u(uint val1, uint val2, uint val3, uint val4, uint val5, uint val6)
@@ -1005,8 +1002,7 @@ namespace TubeBase
             res2 /= 6;
             res3 /= 6;
 
-            uint res = ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static int SeparatedAverage4(int val1, int val2, int val3, int val4)
@@ -1035,8 +1031,7 @@ namespace TubeBase
             res2 /= 4;
             res3 /= 4;
 
-            int res = ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1 & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static uint SeparatedAverage4u(uint val1, uint val2, uint val3, uint val4)
@@ -1066,8 +1061,7 @@ namespace TubeBase
             res2 /= 4;
             res3 /= 4;
 
-            uint res = ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
-            return res;
+            return ((res1u & 0xFF) | ((res2 << 8) & 0xFF00) | ((res3 << 16) & 0xFF0000));
         }
 
         private static int SeparatedAverage9AndNot8(int val1, int val2, int val3, int val4, int val5, int val6, int val7, int val8, int val9)
@@ -1116,8 +1110,7 @@ namespace TubeBase
             res2 /= 9;
             res3 /= 9;
 
-            int res = ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
-            return res;
+            return ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
         }
 
         private static int SeparatedAverage6AndNot8(int val1, int val2, int val3, int val4, int val5, int val6)
@@ -1154,8 +1147,7 @@ namespace TubeBase
             res2 /= 6;
             res3 /= 6;
 
-            int res = ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
-            return res;
+            return ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
         }
 
         private static int SeparatedAverage4AndNot8(int val1, int val2, int val3, int val4)
@@ -1184,8 +1176,7 @@ namespace TubeBase
             res2 /= 4;
             res3 /= 4;
 
-            int res = ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
-            return res;
+            return ((res1 & 0xF8) | ((res2 << 8) & 0xF800) | ((res3 << 16) & 0xF80000));
         }
 
         public unsafe static void AverageRawAndNot8Image(Native.ExclusiveNativeBuffer aInBuffer, Native.ExclusiveNativeBuffer aOutBuffer)
@@ -1200,8 +1191,6 @@ namespace TubeBase
             int rowsInUse = aInBuffer.RowsInUse;
             int colInUse = aInBuffer.ColumnsInUse;
 
-            int rowmm = 0;
-
             int* pPixelsIn = (int*)ptrInRaw.ToPointer();
             int* pPixelsOut = (int*)ptrOutRaw.ToPointer();
 
@@ -1210,13 +1199,12 @@ namespace TubeBase
 
             for (i = 1; i < rowsInUse - 1; i++)
             {
-                rowmm = i;
                 for (j = 1; j < colInUse - 1; j++)
 
                 {
                     p0 = (pPixelsIn[stride * i + j]);
 
-                    p1 = (pPixelsIn[stride * (rowmm - 1) + j - 1]);
+                    p1 = (pPixelsIn[stride * (i - 1) + j - 1]);
                     p2 = (pPixelsIn[stride * (i - 1) + j]);
                     p3 = (pPixelsIn[stride * (i - 1) + j + 1]);
                     p4 = (pPixelsIn[stride * i + j - 1]);
