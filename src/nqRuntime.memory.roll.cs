@@ -9,12 +9,12 @@ namespace TubeBase
         public TubeRollHistory.PdfRollDefectHistory RollDefectHistoryShadow;
         public TubeRollHistory.PdfRollDefectHistory RollDefectHistoryCopy;
 
-		public tsManagedMemory(int MaximumNumberOfRepeatsPerRoll, int nqSystemConst_MaxNumberOfImagesPerRepeat, 
+		public tsManagedMemory(int maximumNumberOfRepeatsPerRoll, int maxNumberOfImagesPerRepeat, 
             int maxNumberOfLanes, int maxNumberOfMeasurementZonesPerRepeat)
 		{
-            RollDefectHistory = new TubeRollHistory.PdfRollDefectHistory(MaximumNumberOfRepeatsPerRoll, nqSystemConst_MaxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
-            RollDefectHistoryShadow = new TubeRollHistory.PdfRollDefectHistory(MaximumNumberOfRepeatsPerRoll, nqSystemConst_MaxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
-            RollDefectHistoryCopy = new TubeRollHistory.PdfRollDefectHistory(MaximumNumberOfRepeatsPerRoll, nqSystemConst_MaxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
+            RollDefectHistory = new TubeRollHistory.PdfRollDefectHistory(maximumNumberOfRepeatsPerRoll, maxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
+            RollDefectHistoryShadow = new TubeRollHistory.PdfRollDefectHistory(maximumNumberOfRepeatsPerRoll, maxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
+            RollDefectHistoryCopy = new TubeRollHistory.PdfRollDefectHistory(maximumNumberOfRepeatsPerRoll, maxNumberOfImagesPerRepeat, maxNumberOfLanes, maxNumberOfMeasurementZonesPerRepeat);
 		}
 
         /// <summary>

@@ -1079,19 +1079,19 @@ namespace TubeBase
         {
             get
             {
-                long local;
+                long cameraToDefect_lines;
                 var cameraToDefect_px = (long)Math.Ceiling(CameraToDefect_mm / stripeCamera_cameraResolution_mm);
                 var cameraToTarget_px = (long)Math.Ceiling(CameraToTarget_mm / stripeCamera_cameraResolution_mm);
                 if (UseRewinderControl)
                 {
-                    local = (cameraToDefect_px * CurrentCameraToTarget_lines) / cameraToTarget_px;
+                    cameraToDefect_lines = (cameraToDefect_px * CurrentCameraToTarget_lines) / cameraToTarget_px;
                 }
                 else
                 {
-                    local = cameraToDefect_px +
+                    cameraToDefect_lines = cameraToDefect_px +
                             (long)Math.Ceiling(scanModeInspectionSetting.PlacementOffset_mm / stripeCamera_cameraResolution_mm);
                 }
-                return local;
+                return cameraToDefect_lines;
             }
         }
         [XmlIgnore]
@@ -1341,9 +1341,9 @@ namespace TubeBase
         {
             get
             {
-                double localVariable = CurrentCylinderSetting == null ? PhysicalRepeatHeight_mm + LengthOffset_mm : CurrentCylinderSetting.RealLength_mm;
-                last_DistanceBetweenImages_mm = localVariable;
-                return localVariable;
+                double distanceBetweenImages_mm = CurrentCylinderSetting == null ? PhysicalRepeatHeight_mm + LengthOffset_mm : CurrentCylinderSetting.RealLength_mm;
+                last_DistanceBetweenImages_mm = distanceBetweenImages_mm;
+                return distanceBetweenImages_mm;
             }
         }
         [XmlIgnore]

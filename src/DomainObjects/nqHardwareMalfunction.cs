@@ -22,39 +22,39 @@ namespace TubeBase
 
         public static PointF[] MakeRandomPolygonF(int num_vertices, Rectangle bounds)
         {
-            // Give the polygon random relative angles.
-            double[] relative_angles = new double[num_vertices];
+            // Pick random relative radii.
+            double[] relative_radii = new double[num_vertices];
             for (int i = 0; i < num_vertices; i++)
-                relative_angles[i] = rand.NextDouble(0.5, 1);
+                relative_radii[i] = rand.NextDouble(0.5, 1);
 
-            // Give the polygon random relative side lengths.
-            double[] relative_lengths = new double[num_vertices];
-            double total_length = 0;
+            // Pick random angle weights.
+            double[] angle_weights = new double[num_vertices];
+            double total_weight = 0;
             for (int i = 0; i < num_vertices; i++)
             {
-                relative_lengths[i] = rand.NextDouble(1, 10);
-                total_length += relative_lengths[i];
+                angle_weights[i] = rand.NextDouble(1, 10);
+                total_weight += angle_weights[i];
             }
 
-            // Scale the polygon's relative side lengths to sum to 2 * pi.
-            double[] thetas = new double[num_vertices];
-            double scale = 2 * Math.PI / total_length;
+            // Scale the angle weights to angles that sum to 2 * pi.
+            double[] angle_steps = new double[num_vertices];
+            double to_radians = 2 * Math.PI / total_weight;
             for (int i = 0; i < num_vertices; i++)
-                thetas[i] = relative_lengths[i] * scale;
+                angle_steps[i] = angle_weights[i] * to_radians;
 
             // Make the polygon.
             PointF[] points = new PointF[num_vertices];
-            float frx = bounds.Width / 2f;
-            float fry = bounds.Height / 2f;
+            float rx = bounds.Width / 2f;
+            float ry = bounds.Height / 2f;
             float cx = bounds.MidX();
             float cy = bounds.MidY();
             double theta = 0;
             for (int i = 0; i < num_vertices; i++)
             {
                 points[i] = new PointF(
-                    (int)(cx + frx * relative_angles[i] * Math.Cos(theta)),
-                    (int)(cy + fry * relative_angles[i] * Math.Sin(theta)));
-                theta += thetas[i];
+                    (int)(cx + rx * relative_radii[i] * Math.Cos(theta)),
+                    (int)(cy + ry * relative_radii[i] * Math.Sin(theta)));
+                theta += angle_steps[i];
             }
 
             return points;

@@ -64,11 +64,11 @@ namespace TubeHardware
         {
         }
 
-        public void InitStripeAOIs(bool aLeftRightMirror, bool aUpDownMirror, int GD_Production_CameraSensorHeightOfStripeCameras, int GD_Production_StripeWidthPerCamera, int GD_Production_CameraStripeHeight_lines, int aGlobalStripeOffset, int[] aStripeOffsets)
+        public void InitStripeAOIs(bool aLeftRightMirror, bool aUpDownMirror, int cameraSensorHeightOfStripeCameras, int stripeWidthPerCamera, int cameraStripeHeight_lines, int aGlobalStripeOffset, int[] aStripeOffsets)
         {
         }
 
-        public void SetLedsParams(bool aTraversingCamera_IsHardwareFullResolutionMode, bool aLocateLedsLive, bool aLocateLedsInCalibrationMode)
+        public void SetLedsParams(bool aIsHardwareFullResolutionMode, bool aLocateLedsLive, bool aLocateLedsInCalibrationMode)
         {
         }
 

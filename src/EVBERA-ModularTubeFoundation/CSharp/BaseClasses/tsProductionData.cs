@@ -99,10 +99,10 @@ namespace TubeBase
         private static RepeatConfig CreateRepeatConfig()
         {
             var laneSizes = new List<LaneSize>();
-            var getRelativePosition = (double)GD.Settings.UserControlWindowWidth / GD.Settings.StripeWidthTotalNumberOfUsedPixels / GD.Settings.CameraResolution_mm;
+            var controlPixelsPerMm = (double)GD.Settings.UserControlWindowWidth / GD.Settings.StripeWidthTotalNumberOfUsedPixels / GD.Settings.CameraResolution_mm;
             for (var i = 0; i < GD.Settings.NumberOfLanes; i++)
             {
-                laneSizes.Add(new LaneSize(GD.Settings.Lanes[i].left_pos / getRelativePosition, GD.Settings.Lanes[i].width / getRelativePosition));
+                laneSizes.Add(new LaneSize(GD.Settings.Lanes[i].left_pos / controlPixelsPerMm, GD.Settings.Lanes[i].width / controlPixelsPerMm));
             }
 
             var repeatHeight = GD.Settings.PhysicalRepeatHeight_mm;
@@ -878,7 +878,7 @@ namespace TubeBase
                 }
                 else
                 {
-                    this.currentDefectFilmRelativeDirectory = this.CreateOrderSubDirectoyName();
+                    this.currentDefectFilmRelativeDirectory = this.CreateOrderSubDirectoryName();
                     this.currentDefectFilmAbsoluteDirectory = Path.Combine(nqDirectory.BasePath,nqDirectory.PathProcessData, this.currentDefectFilmRelativeDirectory);
                 }
             }
@@ -889,7 +889,7 @@ namespace TubeBase
             }
             else
             {
-                var currentOrderDirectoryName = this.CreateOrderSubDirectoyName(this.CurrentRollTicket.LocalCreationTime);
+                var currentOrderDirectoryName = this.CreateOrderSubDirectoryName(this.CurrentRollTicket.LocalCreationTime);
                 if (!currentOrderDirectoryName.Equals(this.currentDefectFilmRelativeDirectory))
                 {
                     this.currentDefectFilmRelativeDirectory = currentOrderDirectoryName;
@@ -906,12 +906,12 @@ namespace TubeBase
         /// Create a sub directory name for the recorded data depending on the machine, the changing order name and time.
         /// </summary>
         /// <returns>The created name for the new sub directory name for a new order.</returns>
-        private string CreateOrderSubDirectoyName()
+        private string CreateOrderSubDirectoryName()
         {
            return string.Format("{1}{0}{2}{0}{3}{0}{4}@", currentDefectFilmPathSeparator[0], tsProductionLicense.LicenseSystemSN, CurrentlyLoadedJobName, this.RollCounter, DateTime.Now.ToString(nqFile.CasualDateTimeFormat));
         }
 
-        private string CreateOrderSubDirectoyName(DateTime aDateTime)
+        private string CreateOrderSubDirectoryName(DateTime aDateTime)
         {
            return string.Format("{1}{0}{2}{0}{3}{0}{4}@", currentDefectFilmPathSeparator[0], tsProductionLicense.LicenseSystemSN, CurrentlyLoadedJobName, this.RollCounter, aDateTime.ToString(nqFile.CasualDateTimeFormat));
         }

@@ -120,13 +120,13 @@ namespace TubeBase
             ulong BitmapLongLineWidth = (ulong)(aBitmap.Width / 2);  
             ulong BufferLongLineWidth = (ulong)(aBuffer.Width / 2);
 
-            bool HaveRemainPixel64 = ((((long)BitmapLongLineWidth) * 2) == aBitmap.Width) && 
+            bool widthsAreEven = ((((long)BitmapLongLineWidth) * 2) == aBitmap.Width) && 
                                     ((((long)BufferLongLineWidth) * 2) == aBuffer.Width);
 
             aBuffer.Lock();
             IntPtr InputBuffer = aBitmapData.Scan0;
             IntPtr OutputBuffer = aBuffer.MemoryPtr;
-            if (HaveRemainPixel64)
+            if (widthsAreEven)
             {
                 ulong ClearAlphaMask = (ulong)(aClearAlpha ? 0x00FFFFFF00FFFFFFUL : 0xFFFFFFFFFFFFFFFFUL);
 

@@ -55,9 +55,9 @@ namespace TubeHardware
             IIlluminationSettings illuminationSettingsEV,
             bool isHardwareFullResolutionMode);
 
-        void InitStripeAOIs(bool aLeftRightMirror, bool aUpDownMirror, int GD_Production_CameraSensorHeightOfStripeCameras, int GD_Production_StripeWidthPerCamera, int GD_Production_CameraStripeHeight_lines, int aGlobalStripeOffset, int[] aStripeOffsets);
+        void InitStripeAOIs(bool aLeftRightMirror, bool aUpDownMirror, int cameraSensorHeightOfStripeCameras, int stripeWidthPerCamera, int cameraStripeHeight_lines, int aGlobalStripeOffset, int[] aStripeOffsets);
 
-        void SetLedsParams(bool aTraversingCamera_IsHardwareFullResolutionMode, bool aLocateLedsLive, bool aLocateLedsInCalibrationMode);
+        void SetLedsParams(bool aIsHardwareFullResolutionMode, bool aLocateLedsLive, bool aLocateLedsInCalibrationMode);
 
         void SetLeftRightMirrorForStripeCameras(bool activate);
 

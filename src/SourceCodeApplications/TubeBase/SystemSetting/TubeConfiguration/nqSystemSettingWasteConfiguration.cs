@@ -82,14 +82,14 @@ namespace TubeBase
 
 		public static readonly WasteMode Default = (WasteMode)nqWasteMode.wmNone;
 
-		public static explicit operator String(WasteMode WasteMode)
+		public static explicit operator String(WasteMode mode)
 		{
-			return WasteMode.name;
+			return mode.name;
 		}
 
-		public static explicit operator nqWasteMode(WasteMode WasteMode)
+		public static explicit operator nqWasteMode(WasteMode mode)
 		{
-			return (nqWasteMode)WasteMode.value;
+			return (nqWasteMode)mode.value;
 		}
 
 		public static explicit operator WasteMode(String str)
@@ -98,16 +98,16 @@ namespace TubeBase
 			{
 				return Default;
 			}
-			WasteMode StdPal;
+			WasteMode result;
 
-			if (instanceName.TryGetValue(str.ToLowerInvariant(), out StdPal))
+			if (instanceName.TryGetValue(str.ToLowerInvariant(), out result))
 			{
-				return StdPal;
+				return result;
 			}
 
-			if (instanceGUI.TryGetValue(str.ToLowerInvariant(), out StdPal))
+			if (instanceGUI.TryGetValue(str.ToLowerInvariant(), out result))
 			{
-				return StdPal;
+				return result;
 			}
 
 			throw new InvalidCastException();
@@ -115,20 +115,20 @@ namespace TubeBase
 
 		public static explicit operator WasteMode(int val)
 		{
-			WasteMode WasteMode;
-			if (instanceValue.TryGetValue(val, out WasteMode))
+			WasteMode result;
+			if (instanceValue.TryGetValue(val, out result))
 			{
-				return WasteMode;
+				return result;
 			}
 			throw new InvalidCastException();
 		}
 
 		public static explicit operator WasteMode(nqWasteMode val)
 		{
-			WasteMode WasteMode;
-			if (instanceValue.TryGetValue((int)val, out WasteMode))
+			WasteMode result;
+			if (instanceValue.TryGetValue((int)val, out result))
 			{
-				return WasteMode;
+				return result;
 			}
 			throw new InvalidCastException();
 		}
@@ -209,14 +209,14 @@ namespace TubeBase
 
 		public static readonly WasteDataReduction Default = (WasteDataReduction)nqWasteDataReduction.wdrNormal;
 
-		public static explicit operator String(WasteDataReduction WasteDataReduction)
+		public static explicit operator String(WasteDataReduction reduction)
 		{
-			return WasteDataReduction.name;
+			return reduction.name;
 		}
 
-		public static explicit operator nqWasteDataReduction(WasteDataReduction WasteDataReduction)
+		public static explicit operator nqWasteDataReduction(WasteDataReduction reduction)
 		{
-			return (nqWasteDataReduction)WasteDataReduction.value;
+			return (nqWasteDataReduction)reduction.value;
 		}
 
 		public static explicit operator WasteDataReduction(String str)
@@ -226,16 +226,16 @@ namespace TubeBase
 				return Default;
 			}
 
-			WasteDataReduction StdPal;
+			WasteDataReduction result;
 
-			if (instanceName.TryGetValue(str.ToLowerInvariant(), out StdPal))
+			if (instanceName.TryGetValue(str.ToLowerInvariant(), out result))
 			{
-				return StdPal;
+				return result;
 			}
 
-			if (instanceGUI.TryGetValue(str.ToLowerInvariant(), out StdPal))
+			if (instanceGUI.TryGetValue(str.ToLowerInvariant(), out result))
 			{
-				return StdPal;
+				return result;
 			}
 
 			throw new InvalidCastException();
@@ -243,20 +243,20 @@ namespace TubeBase
 
 		public static explicit operator WasteDataReduction(int val)
 		{
-			WasteDataReduction WasteDataReduction;
-			if (instanceValue.TryGetValue(val, out WasteDataReduction))
+			WasteDataReduction result;
+			if (instanceValue.TryGetValue(val, out result))
 			{
-				return WasteDataReduction;
+				return result;
 			}
 			throw new InvalidCastException();
 		}
 
 		public static explicit operator WasteDataReduction(nqWasteDataReduction val)
 		{
-			WasteDataReduction WasteDataReduction;
-			if (instanceValue.TryGetValue((int)val, out WasteDataReduction))
+			WasteDataReduction result;
+			if (instanceValue.TryGetValue((int)val, out result))
 			{
-				return WasteDataReduction;
+				return result;
 			}
 			throw new InvalidCastException();
 		}
