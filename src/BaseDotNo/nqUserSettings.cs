@@ -1002,8 +1002,7 @@ namespace TubeBase
             get { return Math.Round(WebMovementXMax * CameraResolution_mm, 1); }
             set
             {
-                int mylocal = AuxMath.LimitValue((int)(value / CameraResolution_mm), 0, (int)(mSystemSettings.WebMovementLimit_mm / CameraResolution_mm));
-                WebMovementXMax = mylocal;
+                WebMovementXMax = AuxMath.LimitValue((int)(value / CameraResolution_mm), 0, (int)(mSystemSettings.WebMovementLimit_mm / CameraResolution_mm));
             }
         }
         public int WebMovementXMax = 40; // in Pixel

@@ -71,9 +71,7 @@ namespace TubeBase
 
     public void Insert(int aIndex, string aName)
     {
-      nqCylinderSetting myElemet = new nqCylinderSetting(aName);
-
-      _cylinderList.Insert(aIndex, myElemet);
+      _cylinderList.Insert(aIndex, new nqCylinderSetting(aName));
     }
 
     public int Count

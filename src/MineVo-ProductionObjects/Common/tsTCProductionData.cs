@@ -388,7 +388,7 @@ namespace TubeBase
                 }
                 else
                 {
-                    return (double)this.NumberOfImagesSinceLastReference / ((TimeSpan)(DateTime.Now - this.TimeStampOfReferenceImage)).TotalSeconds;
+                    return (double)this.NumberOfImagesSinceLastReference / (DateTime.Now - this.TimeStampOfReferenceImage).TotalSeconds;
                 }
             }
         }

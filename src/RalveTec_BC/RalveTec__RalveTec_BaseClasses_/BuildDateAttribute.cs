@@ -7,7 +7,7 @@ internal class BuildDateAttribute : Attribute
 {
     public BuildDateAttribute(string value)
     {
-        this.DateTime = DateTime.ParseExact(value, "yyyyMMddHHmmss", (IFormatProvider)CultureInfo.InvariantCulture, DateTimeStyles.None);
+        this.DateTime = DateTime.ParseExact(value, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None);
     }
 
     public DateTime DateTime { get; }

@@ -264,8 +264,7 @@ namespace TubeBase
         if (value == 0) return 0;
         return GetValidInputDurations(value);
       }
-      value = (uint)AuxMath.LimitValue(value, minimumExposureTime, maxDurationBefore5M570);
-      return value;
+      return AuxMath.LimitValue(value, minimumExposureTime, maxDurationBefore5M570);
     }
 
     /// <summary>

@@ -338,16 +338,14 @@ namespace TubeBase
 
             protected internal void RaiseLedsLocationsChanged()
             {
-                var localLedsLocationsChanged = LedsLocationsChanged;
-                localLedsLocationsChanged?.Invoke(this);
+                LedsLocationsChanged?.Invoke(this);
             }
 
             public event SyncLedsParametersChangedDelegate BrightnessThresholdChanged;
 
             private void RaiseBrightnessThresholdChanged()
             {
-                var localBrightnessThresholdChanged = BrightnessThresholdChanged;
-                localBrightnessThresholdChanged?.Invoke(this);
+                BrightnessThresholdChanged?.Invoke(this);
             }
 
             public delegate void SyncLedsParametersChangedDelegate(nqSyncLeds aSynLeds);

@@ -65,8 +65,7 @@ namespace TubeBase
 
         public void GenerateNewRollTicket()
         {
-            var currentRepeatConfig = CreateRepeatConfig();
-            this.CurrentRollTicket = new RollTicket(this.CurrentlyLoadedJobNameOrNoName, this.RollCounter, currentRepeatConfig);
+            this.CurrentRollTicket = new RollTicket(this.CurrentlyLoadedJobNameOrNoName, this.RollCounter, CreateRepeatConfig());
 
             if (GD.Production.State.IsInProduction)
             {
@@ -88,8 +87,7 @@ namespace TubeBase
         {
             if (this.CurrentRollTicket != null)
             {
-                var currentRepeatConfig = CreateRepeatConfig();
-                this.CurrentRollTicket.RepeatConfig = currentRepeatConfig;
+                this.CurrentRollTicket.RepeatConfig = CreateRepeatConfig();
             }
         }
         /// <summary>

@@ -128,7 +128,7 @@ namespace TubeBase
             IntPtr OutputBuffer = aBuffer.MemoryPtr;
             if (widthsAreEven)
             {
-                ulong ClearAlphaMask = (ulong)(aClearAlpha ? 0x00FFFFFF00FFFFFFUL : 0xFFFFFFFFFFFFFFFFUL);
+                ulong ClearAlphaMask = aClearAlpha ? 0x00FFFFFF00FFFFFFUL : 0xFFFFFFFFFFFFFFFFUL;
 
                 ulong* bitmapInput = (ulong*)InputBuffer.ToPointer();
                 ulong* bitmapOutput = (ulong*)OutputBuffer.ToPointer();
@@ -140,7 +140,7 @@ namespace TubeBase
                         ulong BitmapMemOffset = (BitmapLongLineWidth * y + x); 
                         ulong BufferMemOffset = (BufferLongLineWidth * y + x);
 
-                        ulong bp = (ulong)bitmapInput[BitmapMemOffset];
+                        ulong bp = bitmapInput[BitmapMemOffset];
                         bp &= ClearAlphaMask;
                         bitmapOutput[BufferMemOffset] = bp;
                     }
@@ -148,7 +148,7 @@ namespace TubeBase
             }
             else
             {
-                uint ClearAlphaMask = (uint)(aClearAlpha ? 0xFFFFFF : 0xFFFFFFFF);
+                uint ClearAlphaMask = aClearAlpha ? 0xFFFFFF : 0xFFFFFFFF;
 
                 uint* bitmapInput = (uint*)InputBuffer.ToPointer();
                 uint* bitmapOutput = (uint*)OutputBuffer.ToPointer();

@@ -141,7 +141,7 @@ namespace TubeBase
                     if (localDefectStorageIndex > 0 && Interlocked.CompareExchange(ref selectedDefectStorageIndex, 0, localDefectStorageIndex) == localDefectStorageIndex)
                     {
                         ulong entryNumber = (ulong)localDefectStorageIndex;
-                        uint localWasteMask = (uint)selectedDefectWasteMask;
+                        uint localWasteMask = selectedDefectWasteMask;
                         selectedDefectWasteMask = 0;
                         SelectDefectStorageEntry(entryNumber, localWasteMask);
                     }
@@ -178,8 +178,7 @@ namespace TubeBase
         {
             if (defectFileR.GotoAndReadEntry(aDefectEntryIndex, false))
             {
-                nqDefectFile.EntryData aEntryData = defectFileR.CurrentEntry;
-                SelectDefectStorageEntry(aEntryData, WasteMask);
+                SelectDefectStorageEntry(defectFileR.CurrentEntry, WasteMask);
             }
         }
 

@@ -13,8 +13,7 @@ namespace TubeBase
         {            
             // Get software version from assembly.
             Assembly thisAssembly = Assembly.GetEntryAssembly() ?? typeof(nqTubeScanVersion).Assembly;
-            var version = FileVersionInfo.GetVersionInfo(thisAssembly.Location).ProductVersion;
-			return version;
+            return FileVersionInfo.GetVersionInfo(thisAssembly.Location).ProductVersion;
         }
 
         public static readonly string Version = GetVersion();
