@@ -491,7 +491,7 @@ namespace TubeBase
         #endregion
         #region IlluminationSetting
 
-        string mIlluminationSettingKeyName = "DEFAULT";
+        string mIlluminationSettingKeyName = nqIlluminationSettings.DefaultSettingsName;
         nqIlluminationSetting illuminationSettingsDigitalStrobe;
 
         public string IlluminationSettingKeyName
@@ -511,7 +511,7 @@ namespace TubeBase
             private set { illuminationSettingsDigitalStrobe = value; }
         }
 
-        string mEagleViewIlluminationSettingKeyName = "EAGLEVIEW";
+        string mEagleViewIlluminationSettingKeyName = nqIlluminationSettings.EagleViewSettingsName;
         nqIlluminationSetting illuminationSettingsEagleView;
 
         public string EagleViewIlluminationSettingKeyName

@@ -9,7 +9,7 @@ namespace TubeBase
         public static nqWebViewingSettings CreateDefault()
         {
             nqWebViewingSettings _WebViewingSetting = new nqWebViewingSettings();
-            _WebViewingSetting.Add("NORMAL", new nqWebViewingSetting());
+            _WebViewingSetting.Add(nqUserSettings.ScanModeNormalSettingsKeyName, new nqWebViewingSetting());
 
             return _WebViewingSetting;
         }
@@ -20,7 +20,7 @@ namespace TubeBase
                 return this[aKeyName];
 
             nqWebViewingSetting key = new nqWebViewingSetting();
-            nqWebViewingSetting defaultSet = this["NORMAL"];
+            nqWebViewingSetting defaultSet = this[nqUserSettings.ScanModeNormalSettingsKeyName];
             key.Localizable = defaultSet.Localizable;
             key.Localization = defaultSet.Localization;
             key.MirrorUpDown = defaultSet.MirrorUpDown;

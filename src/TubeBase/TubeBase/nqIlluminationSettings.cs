@@ -39,9 +39,9 @@ namespace TubeBase
     private bool IsFpga5M570 => GD.SystemSettings.HardwareDefinition.HasFpgaType5M570;
 
     #region uvLight
-    private int uvLightFlashDelay_us = -25;
-    private uint uvLightFlashDuration_us = 45;
-    private uint uvLightMaxDuration_us = 200;
+    private int uvLightFlashDelay_us = flashDelayDefaultValue;
+    private uint uvLightFlashDuration_us = flashDurationDefaultValue;
+    private uint uvLightMaxDuration_us = maxDurationDefaultUV;
 
     public bool WhiteLightEnabled
     {
@@ -190,18 +190,18 @@ namespace TubeBase
 
     #region frontLight
     private bool frontLightEnabled = true;
-    private int frontLightFlashDelay_us = -25;
-    private uint frontLightFlashDuration_us = 45;
-    private uint frontLightMaxDuration_us = 100;
+    private int frontLightFlashDelay_us = flashDelayDefaultValue;
+    private uint frontLightFlashDuration_us = flashDurationDefaultValue;
+    private uint frontLightMaxDuration_us = maxDurationDefault;
     #endregion frontLight
 
     #region backLight
-    private int backLight1FlashDelay_us = -25;
-    private uint backLight1FlashDuration_us = 45;
-    private uint backLight1MaxDuration_us = 100;
-    private int backLight2FlashDelay_us = -25;
-    private uint backLight2FlashDuration_us = 45;
-    private uint backLight2MaxDuration_us = 100;
+    private int backLight1FlashDelay_us = flashDelayDefaultValue;
+    private uint backLight1FlashDuration_us = flashDurationDefaultValue;
+    private uint backLight1MaxDuration_us = maxDurationDefault;
+    private int backLight2FlashDelay_us = flashDelayDefaultValue;
+    private uint backLight2FlashDuration_us = flashDurationDefaultValue;
+    private uint backLight2MaxDuration_us = maxDurationDefault;
     #endregion backLight
 
     #region FpgaWiper

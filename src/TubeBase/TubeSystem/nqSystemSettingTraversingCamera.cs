@@ -397,7 +397,7 @@ namespace TubeBase
             /// Gets a value indicating wether all LED positions are defined or not (no X coordinate is 0).
             /// </summary>
             [XmlIgnore]
-            public bool PositionsValid => _ledX[3] != 0 && _ledX[2] != 0 && _ledX[1] != 0 && _ledX[0] != 0;
+            public bool PositionsValid => _ledX[Right] != 0 && _ledX[MidRight] != 0 && _ledX[MidLeft] != 0 && _ledX[Left] != 0;
         }
 
         public class nqStepperMotor : IStepperMotorConfiguration, nqIStepperMotorParameters
