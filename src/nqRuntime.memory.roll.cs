@@ -1,6 +1,3 @@
-using TubeBase;
-using Drawing = System.Drawing;
-
 namespace TubeBase
 {
 	public class tsManagedMemory

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows.Media;
 using System.Xml.Serialization;
-using XmlIgnoreAttribute = System.Xml.Serialization.XmlIgnoreAttribute;
 using TubeStorage.Xml;
 
 namespace TubeBase
@@ -477,7 +476,7 @@ namespace TubeBase
             {
                 mSharpenVisualSettingKeyName = value;
                 var keyName = mSharpenVisualSettingKeyName.Equals("DEFAULT", StringComparison.InvariantCultureIgnoreCase) ? "NONE" : mSharpenVisualSettingKeyName.ToUpper();
-                SharpenVisualSetting = mSharpenVisualSettings[keyName.ToUpper()];
+                SharpenVisualSetting = mSharpenVisualSettings[keyName];
             }
         }
 

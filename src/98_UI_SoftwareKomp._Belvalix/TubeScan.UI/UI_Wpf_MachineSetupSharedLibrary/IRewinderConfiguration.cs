@@ -29,7 +29,7 @@ namespace TubeBase.SystemSettings.QLink
 
         /// <summary>
         /// Gets the offset of the defect detection sensor, 
-        /// translated to meters.
+        /// translated to millimeters.
         /// </summary>
         long WorkflowDefectOffset { get; }
 
@@ -41,7 +41,7 @@ namespace TubeBase.SystemSettings.QLink
 
         /// <summary>
         /// Gets the offset of the retrospect detection sensor, 
-        /// translated to meters.
+        /// translated to millimeters.
         /// </summary>
         long WorkflowToWasteOffset { get; }
 

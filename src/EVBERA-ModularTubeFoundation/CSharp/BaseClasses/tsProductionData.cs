@@ -1047,7 +1047,7 @@ namespace TubeBase
 
         public static int nqEye_NumberOfLinesToSkipFromTopDuringCopyStripe(bool leftRightMirror, bool upDownMirror, int sensorHeight, int requestedStripeHeight, int stripeOffset)
         {
-            int modifiedStripeStartX; // Y-coord of top of stripe (calculated), 0=top
+            int modifiedStripeStartX; // X-coord of stripe start (calculated)
             int desiredStripeStartY;
             int modifiedStripeStartY;
             int modifiedStripeHeight; // height of stripe (calculated)
@@ -1181,9 +1181,7 @@ namespace TubeBase
 
         private int countedStripeLEDCodeDialogs;
 
-#pragma warning disable IDE0060 // Nicht verwendete Parameter entfernen
         public void StripeLEDCodeDialogsToggler(bool aValue)
-#pragma warning restore IDE0060 // Nicht verwendete Parameter entfernen
         {
             this.countedStripeLEDCodeDialogs += (aValue) ? +1 : -1;
         }

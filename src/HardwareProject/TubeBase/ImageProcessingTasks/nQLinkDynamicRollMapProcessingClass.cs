@@ -15,7 +15,6 @@ namespace TubeBase
 
         protected override nqThread ThreadCreate()
         {
-            System.Threading.SynchronizationContext sc = System.Threading.SynchronizationContext.Current;
             return nqQLinkRollMapUIProcessingThreadFactory.Instance.CreateThread(DynamicRollMapProcessingThread);
         }
 

@@ -117,7 +117,6 @@ namespace TubeBase
 
         protected virtual nqThread ThreadCreate()
         {
-            System.Threading.SynchronizationContext scontext = System.Threading.SynchronizationContext.Current;
             return nqDynamicRollMapUIProcessingThreadFactory.Instance.CreateThread(DynamicRollMapProcessingThread);
         }
 
