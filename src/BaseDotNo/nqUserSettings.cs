@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows.Media;
 using System.Xml.Serialization;
-using XmlIgnoreAttribute = System.Xml.Serialization.XmlIgnoreAttribute;
 using TubeStorage.Xml;
 
 namespace TubeBase
@@ -477,7 +476,7 @@ namespace TubeBase
             {
                 mSharpenVisualSettingKeyName = value;
                 var keyName = mSharpenVisualSettingKeyName.Equals("DEFAULT", StringComparison.InvariantCultureIgnoreCase) ? "NONE" : mSharpenVisualSettingKeyName.ToUpper();
-                SharpenVisualSetting = mSharpenVisualSettings[keyName.ToUpper()];
+                SharpenVisualSetting = mSharpenVisualSettings[keyName];
             }
         }
 
@@ -491,7 +490,7 @@ namespace TubeBase
         #endregion
         #region IlluminationSetting
 
-        string mIlluminationSettingKeyName = "DEFAULT";
+        string mIlluminationSettingKeyName = nqIlluminationSettings.DefaultSettingsName;
         nqIlluminationSetting illuminationSettingsDigitalStrobe;
 
         public string IlluminationSettingKeyName
@@ -511,7 +510,7 @@ namespace TubeBase
             private set { illuminationSettingsDigitalStrobe = value; }
         }
 
-        string mEagleViewIlluminationSettingKeyName = "EAGLEVIEW";
+        string mEagleViewIlluminationSettingKeyName = nqIlluminationSettings.EagleViewSettingsName;
         nqIlluminationSetting illuminationSettingsEagleView;
 
         public string EagleViewIlluminationSettingKeyName
@@ -1002,8 +1001,7 @@ namespace TubeBase
             get { return Math.Round(WebMovementXMax * CameraResolution_mm, 1); }
             set
             {
-                int mylocal = AuxMath.LimitValue((int)(value / CameraResolution_mm), 0, (int)(mSystemSettings.WebMovementLimit_mm / CameraResolution_mm));
-                WebMovementXMax = mylocal;
+                WebMovementXMax = AuxMath.LimitValue((int)(value / CameraResolution_mm), 0, (int)(mSystemSettings.WebMovementLimit_mm / CameraResolution_mm));
             }
         }
         public int WebMovementXMax = 40; // in Pixel
@@ -1079,19 +1077,19 @@ namespace TubeBase
         {
             get
             {
-                long local;
+                long cameraToDefect_lines;
                 var cameraToDefect_px = (long)Math.Ceiling(CameraToDefect_mm / stripeCamera_cameraResolution_mm);
                 var cameraToTarget_px = (long)Math.Ceiling(CameraToTarget_mm / stripeCamera_cameraResolution_mm);
                 if (UseRewinderControl)
                 {
-                    local = (cameraToDefect_px * CurrentCameraToTarget_lines) / cameraToTarget_px;
+                    cameraToDefect_lines = (cameraToDefect_px * CurrentCameraToTarget_lines) / cameraToTarget_px;
                 }
                 else
                 {
-                    local = cameraToDefect_px +
+                    cameraToDefect_lines = cameraToDefect_px +
                             (long)Math.Ceiling(scanModeInspectionSetting.PlacementOffset_mm / stripeCamera_cameraResolution_mm);
                 }
-                return local;
+                return cameraToDefect_lines;
             }
         }
         [XmlIgnore]
@@ -1341,9 +1339,9 @@ namespace TubeBase
         {
             get
             {
-                double localVariable = CurrentCylinderSetting == null ? PhysicalRepeatHeight_mm + LengthOffset_mm : CurrentCylinderSetting.RealLength_mm;
-                last_DistanceBetweenImages_mm = localVariable;
-                return localVariable;
+                double distanceBetweenImages_mm = CurrentCylinderSetting == null ? PhysicalRepeatHeight_mm + LengthOffset_mm : CurrentCylinderSetting.RealLength_mm;
+                last_DistanceBetweenImages_mm = distanceBetweenImages_mm;
+                return distanceBetweenImages_mm;
             }
         }
         [XmlIgnore]

@@ -338,16 +338,14 @@ namespace TubeBase
 
             protected internal void RaiseLedsLocationsChanged()
             {
-                var localLedsLocationsChanged = LedsLocationsChanged;
-                localLedsLocationsChanged?.Invoke(this);
+                LedsLocationsChanged?.Invoke(this);
             }
 
             public event SyncLedsParametersChangedDelegate BrightnessThresholdChanged;
 
             private void RaiseBrightnessThresholdChanged()
             {
-                var localBrightnessThresholdChanged = BrightnessThresholdChanged;
-                localBrightnessThresholdChanged?.Invoke(this);
+                BrightnessThresholdChanged?.Invoke(this);
             }
 
             public delegate void SyncLedsParametersChangedDelegate(nqSyncLeds aSynLeds);
@@ -399,7 +397,7 @@ namespace TubeBase
             /// Gets a value indicating wether all LED positions are defined or not (no X coordinate is 0).
             /// </summary>
             [XmlIgnore]
-            public bool PositionsValid => _ledX[3] != 0 && _ledX[2] != 0 && _ledX[1] != 0 && _ledX[0] != 0;
+            public bool PositionsValid => _ledX[Right] != 0 && _ledX[MidRight] != 0 && _ledX[MidLeft] != 0 && _ledX[Left] != 0;
         }
 
         public class nqStepperMotor : IStepperMotorConfiguration, nqIStepperMotorParameters

@@ -65,8 +65,7 @@ namespace TubeBase
 
         public void GenerateNewRollTicket()
         {
-            var currentRepeatConfig = CreateRepeatConfig();
-            this.CurrentRollTicket = new RollTicket(this.CurrentlyLoadedJobNameOrNoName, this.RollCounter, currentRepeatConfig);
+            this.CurrentRollTicket = new RollTicket(this.CurrentlyLoadedJobNameOrNoName, this.RollCounter, CreateRepeatConfig());
 
             if (GD.Production.State.IsInProduction)
             {
@@ -88,8 +87,7 @@ namespace TubeBase
         {
             if (this.CurrentRollTicket != null)
             {
-                var currentRepeatConfig = CreateRepeatConfig();
-                this.CurrentRollTicket.RepeatConfig = currentRepeatConfig;
+                this.CurrentRollTicket.RepeatConfig = CreateRepeatConfig();
             }
         }
         /// <summary>
@@ -99,10 +97,10 @@ namespace TubeBase
         private static RepeatConfig CreateRepeatConfig()
         {
             var laneSizes = new List<LaneSize>();
-            var getRelativePosition = (double)GD.Settings.UserControlWindowWidth / GD.Settings.StripeWidthTotalNumberOfUsedPixels / GD.Settings.CameraResolution_mm;
+            var controlPixelsPerMm = (double)GD.Settings.UserControlWindowWidth / GD.Settings.StripeWidthTotalNumberOfUsedPixels / GD.Settings.CameraResolution_mm;
             for (var i = 0; i < GD.Settings.NumberOfLanes; i++)
             {
-                laneSizes.Add(new LaneSize(GD.Settings.Lanes[i].left_pos / getRelativePosition, GD.Settings.Lanes[i].width / getRelativePosition));
+                laneSizes.Add(new LaneSize(GD.Settings.Lanes[i].left_pos / controlPixelsPerMm, GD.Settings.Lanes[i].width / controlPixelsPerMm));
             }
 
             var repeatHeight = GD.Settings.PhysicalRepeatHeight_mm;
@@ -878,7 +876,7 @@ namespace TubeBase
                 }
                 else
                 {
-                    this.currentDefectFilmRelativeDirectory = this.CreateOrderSubDirectoyName();
+                    this.currentDefectFilmRelativeDirectory = this.CreateOrderSubDirectoryName();
                     this.currentDefectFilmAbsoluteDirectory = Path.Combine(nqDirectory.BasePath,nqDirectory.PathProcessData, this.currentDefectFilmRelativeDirectory);
                 }
             }
@@ -889,7 +887,7 @@ namespace TubeBase
             }
             else
             {
-                var currentOrderDirectoryName = this.CreateOrderSubDirectoyName(this.CurrentRollTicket.LocalCreationTime);
+                var currentOrderDirectoryName = this.CreateOrderSubDirectoryName(this.CurrentRollTicket.LocalCreationTime);
                 if (!currentOrderDirectoryName.Equals(this.currentDefectFilmRelativeDirectory))
                 {
                     this.currentDefectFilmRelativeDirectory = currentOrderDirectoryName;
@@ -906,12 +904,12 @@ namespace TubeBase
         /// Create a sub directory name for the recorded data depending on the machine, the changing order name and time.
         /// </summary>
         /// <returns>The created name for the new sub directory name for a new order.</returns>
-        private string CreateOrderSubDirectoyName()
+        private string CreateOrderSubDirectoryName()
         {
            return string.Format("{1}{0}{2}{0}{3}{0}{4}@", currentDefectFilmPathSeparator[0], tsProductionLicense.LicenseSystemSN, CurrentlyLoadedJobName, this.RollCounter, DateTime.Now.ToString(nqFile.CasualDateTimeFormat));
         }
 
-        private string CreateOrderSubDirectoyName(DateTime aDateTime)
+        private string CreateOrderSubDirectoryName(DateTime aDateTime)
         {
            return string.Format("{1}{0}{2}{0}{3}{0}{4}@", currentDefectFilmPathSeparator[0], tsProductionLicense.LicenseSystemSN, CurrentlyLoadedJobName, this.RollCounter, aDateTime.ToString(nqFile.CasualDateTimeFormat));
         }
@@ -1049,7 +1047,7 @@ namespace TubeBase
 
         public static int nqEye_NumberOfLinesToSkipFromTopDuringCopyStripe(bool leftRightMirror, bool upDownMirror, int sensorHeight, int requestedStripeHeight, int stripeOffset)
         {
-            int modifiedStripeStartX; // Y-coord of top of stripe (calculated), 0=top
+            int modifiedStripeStartX; // X-coord of stripe start (calculated)
             int desiredStripeStartY;
             int modifiedStripeStartY;
             int modifiedStripeHeight; // height of stripe (calculated)
@@ -1183,9 +1181,7 @@ namespace TubeBase
 
         private int countedStripeLEDCodeDialogs;
 
-#pragma warning disable IDE0060 // Nicht verwendete Parameter entfernen
         public void StripeLEDCodeDialogsToggler(bool aValue)
-#pragma warning restore IDE0060 // Nicht verwendete Parameter entfernen
         {
             this.countedStripeLEDCodeDialogs += (aValue) ? +1 : -1;
         }

@@ -120,15 +120,15 @@ namespace TubeBase
             ulong BitmapLongLineWidth = (ulong)(aBitmap.Width / 2);  
             ulong BufferLongLineWidth = (ulong)(aBuffer.Width / 2);
 
-            bool HaveRemainPixel64 = ((((long)BitmapLongLineWidth) * 2) == aBitmap.Width) && 
+            bool widthsAreEven = ((((long)BitmapLongLineWidth) * 2) == aBitmap.Width) && 
                                     ((((long)BufferLongLineWidth) * 2) == aBuffer.Width);
 
             aBuffer.Lock();
             IntPtr InputBuffer = aBitmapData.Scan0;
             IntPtr OutputBuffer = aBuffer.MemoryPtr;
-            if (HaveRemainPixel64)
+            if (widthsAreEven)
             {
-                ulong ClearAlphaMask = (ulong)(aClearAlpha ? 0x00FFFFFF00FFFFFFUL : 0xFFFFFFFFFFFFFFFFUL);
+                ulong ClearAlphaMask = aClearAlpha ? 0x00FFFFFF00FFFFFFUL : 0xFFFFFFFFFFFFFFFFUL;
 
                 ulong* bitmapInput = (ulong*)InputBuffer.ToPointer();
                 ulong* bitmapOutput = (ulong*)OutputBuffer.ToPointer();
@@ -140,7 +140,7 @@ namespace TubeBase
                         ulong BitmapMemOffset = (BitmapLongLineWidth * y + x); 
                         ulong BufferMemOffset = (BufferLongLineWidth * y + x);
 
-                        ulong bp = (ulong)bitmapInput[BitmapMemOffset];
+                        ulong bp = bitmapInput[BitmapMemOffset];
                         bp &= ClearAlphaMask;
                         bitmapOutput[BufferMemOffset] = bp;
                     }
@@ -148,7 +148,7 @@ namespace TubeBase
             }
             else
             {
-                uint ClearAlphaMask = (uint)(aClearAlpha ? 0xFFFFFF : 0xFFFFFFFF);
+                uint ClearAlphaMask = aClearAlpha ? 0xFFFFFF : 0xFFFFFFFF;
 
                 uint* bitmapInput = (uint*)InputBuffer.ToPointer();
                 uint* bitmapOutput = (uint*)OutputBuffer.ToPointer();
