@@ -33,8 +33,8 @@ namespace TubeBase
 	    {
 	        IntPtr fileHandleIntPtr = fileHandle.DangerousGetHandle();
 
-	        var hase = fileHandleIntPtr != IntPtr.Zero;
-	        fileHandle.DangerousAddRef(ref hase);
+	        var refAdded = fileHandleIntPtr != IntPtr.Zero;
+	        fileHandle.DangerousAddRef(ref refAdded);
 
             buffer.Lock();
 	        IntPtr memoryPtr = buffer.MemoryPtr;
@@ -309,13 +309,13 @@ namespace TubeBase
             refBuffer.Lock();
             int pitch = refBuffer.ColumnsInUse * refBuffer.BytesPerPixel;
             int strideBuffer = refBuffer.Stride;
-            IntPtr dest = aEntryData.ReferenceDataPtr;
-            IntPtr src = refBuffer.MemoryPtr;
+            IntPtr source = aEntryData.ReferenceDataPtr;
+            IntPtr target = refBuffer.MemoryPtr;
             for (int i = 0; i < refBuffer.RowsInUse; i++)
             {
-                MemCpy(src, dest, (UInt64) pitch);
-                dest = dest + pitch;
-                src = src + strideBuffer;
+                MemCpy(target, source, (UInt64) pitch);
+                source = source + pitch;
+                target = target + strideBuffer;
             }
             refBuffer.Unlock();
         }

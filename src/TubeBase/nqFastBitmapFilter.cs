@@ -32,24 +32,24 @@ namespace TubeBase
 
         public static Color ZeroColor = Color.FromArgb(0, 0, 0, 0);
 
-        internal static int _MaskedRGBMultColorFilter(nqLockBitmap aSrc, nqLockBitmap aDst, int aMaskOffX, int aMaskOffY, double r, double g, double b)
+        internal static int _MaskedRGBMultColorFilter(nqLockBitmap aSrc, nqLockBitmap aMask, int aMaskOffX, int aMaskOffY, double r, double g, double b)
         {
             aSrc.LockBits();
-            aDst.LockBits();
+            aMask.LockBits();
 
             byte a, rc, gc, bc;
             Color color;
             int c = 0;
 
-            int dstHeight = Math.Min(aDst.Height, aSrc.Height - aMaskOffY);
-            int dstWidth = Math.Min(aDst.Width, aSrc.Width - aMaskOffX);
+            int maskHeight = Math.Min(aMask.Height, aSrc.Height - aMaskOffY);
+            int maskWidth = Math.Min(aMask.Width, aSrc.Width - aMaskOffX);
             int rowStart = Math.Max(0, -aMaskOffY);
             int colStart = Math.Max(0, -aMaskOffX);
-            for (int y = rowStart; y < dstHeight; ++y)
+            for (int y = rowStart; y < maskHeight; ++y)
             {
-                for (int x = colStart; x < dstWidth; ++x)
+                for (int x = colStart; x < maskWidth; ++x)
                 {
-                    if (aDst.GetPixel(x, y) != ZeroColor)
+                    if (aMask.GetPixel(x, y) != ZeroColor)
                     {
                         ++c;
                         color = aSrc.GetPixel(x + aMaskOffX, y + aMaskOffY);
@@ -61,7 +61,7 @@ namespace TubeBase
                     }
                 }
             }
-            aDst.UnlockBits();
+            aMask.UnlockBits();
             aSrc.UnlockBits();
             return c;
         }

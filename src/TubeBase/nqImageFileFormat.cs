@@ -61,10 +61,10 @@ namespace TubeBase
         /// <summary>
         /// Cast to C# string type
         /// </summary>
-        /// <param name="ImageFileFormat"></param>
-        public static explicit operator string(ImageFileFormat ImageFileFormat)
+        /// <param name="aFormat"></param>
+        public static explicit operator string(ImageFileFormat aFormat)
         {
-            return ImageFileFormat.name;            
+            return aFormat.name;            
         }
 
         /// <summary>

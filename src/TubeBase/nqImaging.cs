@@ -14,7 +14,7 @@ namespace TubeBase
   {
     public static void FillStripe(IntPtr aStripeDataPtr, int aStripeWidth, int stripe_y_start, int stripe_y_end_plus_1)
     {
-      const int water = 0xff00ff;
+      const int fillColor = 0xff00ff;
       long width = aStripeWidth;
       unsafe
       {
@@ -24,7 +24,7 @@ namespace TubeBase
           for (long x = 0; x < width; ++x)
           {
             long i = (width * y) + x;
-            *(int*)(((int*)stripeData) + i) = water;
+            *(int*)(((int*)stripeData) + i) = fillColor;
           }
         }
       }
@@ -83,10 +83,10 @@ namespace TubeBase
     public static void CopyStripesWithWhiteBalance(Native.ExclusiveNativeSnapshootBuffer aOutBuffer, int[] aTopLines, IntPtr[] aInputDatas)
     {
       aOutBuffer.Lock();
-      var com = GD.Settings.CameraIDSequenceForCopyStripe;
-      for (int j = 0; j < com.Length; j++)
+      var cameraIdSequence = GD.Settings.CameraIDSequenceForCopyStripe;
+      for (int j = 0; j < cameraIdSequence.Length; j++)
       {
-        int i = com[j] - 1;
+        int i = cameraIdSequence[j] - 1;
         whiteBalanceBuffers[i] = (GD.Production.UseWhiteBalanceShadowBuffer[i]) ? GD.Memory.WhiteBalanceShadowBuffer[i] : GD.Memory.WhiteBalanceBuffer[i];
         whiteBalanceBuffers[i].Lock();
         whiteBalanceBuffers_as_IntPtrs[i] = whiteBalanceBuffers[i].MemoryPtr;

@@ -154,28 +154,28 @@ namespace TubeBase
     public Color GetPixel(int x, int y)
     {
       Color clr = Color.Empty;
-      int usageDepth = Depth / 8;
-      int cCount = y * stride + x * usageDepth;
-      if (cCount > Pixels.Length - usageDepth)
+      int bytesPerPixel = Depth / 8;
+      int offset = y * stride + x * bytesPerPixel;
+      if (offset > Pixels.Length - bytesPerPixel)
         throw new IndexOutOfRangeException();
       if (Depth == 32) // For 32 bpp get Red, Green, Blue and Alpha
       {
-        byte b = (Pixels[cCount + 0]);
-        byte g = (Pixels[cCount + 1]);
-        byte r = (Pixels[cCount + 2]);
-        byte a = (Pixels[cCount + 3]);
+        byte b = (Pixels[offset + 0]);
+        byte g = (Pixels[offset + 1]);
+        byte r = (Pixels[offset + 2]);
+        byte a = (Pixels[offset + 3]);
         clr = Color.FromArgb(a, r, g, b);
       }
       if (Depth == 24) // For 24 bpp get Red, Green and Blue
       {
-        byte b = (Pixels[cCount + 0]);
-        byte g = (Pixels[cCount + 1]);
-        byte r = (Pixels[cCount + 2]);
+        byte b = (Pixels[offset + 0]);
+        byte g = (Pixels[offset + 1]);
+        byte r = (Pixels[offset + 2]);
         clr = Color.FromArgb(r, g, b);
       }
       if (Depth == 8) // For 8 bpp get color value (Red, Green and Blue values are the same)
       {
-        byte c = (Pixels[cCount]);
+        byte c = (Pixels[offset]);
         clr = Color.FromArgb(c, c, c);
       }
       return clr;
@@ -188,24 +188,24 @@ namespace TubeBase
     /// <param name="color"></param>
     public void SetPixel(int x, int y, Color color)
     {
-      int usageDepth = Depth / 8;
-      int cCount = y * stride + x * usageDepth;
+      int bytesPerPixel = Depth / 8;
+      int offset = y * stride + x * bytesPerPixel;
       if (Depth == 32) // For 32 bpp set Red, Green, Blue and Alpha
       {
-        Pixels[cCount] = color.B;
-        Pixels[cCount + 1] = color.G;
-        Pixels[cCount + 2] = color.R;
-        Pixels[cCount + 3] = color.A;
+        Pixels[offset] = color.B;
+        Pixels[offset + 1] = color.G;
+        Pixels[offset + 2] = color.R;
+        Pixels[offset + 3] = color.A;
       }
       if (Depth == 24) // For 24 bpp set Red, Green and Blue
       {
-        Pixels[cCount] = color.B;
-        Pixels[cCount + 1] = color.G;
-        Pixels[cCount + 2] = color.R;
+        Pixels[offset] = color.B;
+        Pixels[offset + 1] = color.G;
+        Pixels[offset + 2] = color.R;
       }
       if (Depth == 8) // For 8 bpp set color value (Red, Green and Blue values are the same)
       {
-        Pixels[cCount] = color.B;
+        Pixels[offset] = color.B;
       }
     }
   }

@@ -171,10 +171,10 @@ namespace TubeBase.SystemQueues
                             else
                             {
                                 var nextPos = TopPosition;
-                                var estTimeMs = (int)(Math.Round(
+                                var stripesToNextSignal = (int)(Math.Round(
                                     (Queue[nextPos].SignalPosition - aAcquiredLines)
                                     / (double)GD.Settings.CameraStripeHeight_lines) + 1);
-                                SignalDurationCounter = Math.Max(1, estTimeMs - aSignalDuration_stripes);
+                                SignalDurationCounter = Math.Max(1, stripesToNextSignal - aSignalDuration_stripes);
                             }
 
                             mTimer.ReStartInterval((uint)mDurationTimerIntervalMs);

@@ -131,21 +131,21 @@ namespace TubeBase
     {
       List<SupportingPoint> Results = new List<SupportingPoint>();
 
-      List<nqTraversingCameraCalibrationPosition> SupportingPoints = this.supportingPoints[GD.Settings.WebViewingSettingKeyName];
+      List<nqTraversingCameraCalibrationPosition> points = this.supportingPoints[GD.Settings.WebViewingSettingKeyName];
 
-      if (SupportingPoints.Count < 1)
+      if (points.Count < 1)
       {
         return null;
       }
 
-      foreach (nqTraversingCameraCalibrationPosition nqTraversingCameraCalibrationPosition in SupportingPoints.OrderBy(x => x.XPosition).ToList())
+      foreach (nqTraversingCameraCalibrationPosition position in points.OrderBy(x => x.XPosition).ToList())
       {
         SupportingPoint spp = new SupportingPoint();
 
-        spp.Position = nqTraversingCameraCalibrationPosition.XPosition;
-        spp.Offset = -nqTraversingCameraCalibrationPosition.XOffset;
+        spp.Position = position.XPosition;
+        spp.Offset = -position.XOffset;
 
-        if (ReferenceEquals(SupportingPoints[0], nqTraversingCameraCalibrationPosition))
+        if (ReferenceEquals(points[0], position))
         {
           spp.Offset = 0;
         }
@@ -164,12 +164,12 @@ namespace TubeBase
 
       if (calibrationPoints.Count < 1)
       {
-        double pos_mm = settings.StepperMotorResolution * stepperPosition / settings.StripeCameraResolution;
+        double imagePosition = settings.StepperMotorResolution * stepperPosition / settings.StripeCameraResolution;
         if (settings.SwapXPosition)
         {
-          pos_mm = settings.ReferenceImageWidth - 1 - pos_mm;
+          imagePosition = settings.ReferenceImageWidth - 1 - imagePosition;
         }
-        return (int)pos_mm;
+        return (int)imagePosition;
       }
       
       if (calibrationPoints.Count == 1)
@@ -206,18 +206,18 @@ namespace TubeBase
       nqTraversingCameraCalibrationPosition Item1 = smallerPositions[smallerPositions.Count - 1];
       nqTraversingCameraCalibrationPosition Item2 = biggerPositions[0];
 
-      int stepDiff = Item2.CorrectedXPosition - Item1.CorrectedXPosition;
+      int positionDiff = Item2.CorrectedXPosition - Item1.CorrectedXPosition;
 
       double factor = ((double)(stepperPosition - Item1.XTraverse_steps) / (Item2.XTraverse_steps - Item1.XTraverse_steps));
 
-      return (int)(Item1.CorrectedXPosition + (stepDiff * factor));     
+      return (int)(Item1.CorrectedXPosition + (positionDiff * factor));     
 
     }
 
     protected int CalculateImagePositionFromSingleSupportingPoint(nqTraversingCameraCalibrationPosition position, double stepperPosition, ITraversingCameraConfiguration settings)
     {
-      double pos_mm = (stepperPosition - position.XTraverse_steps) * settings.StepperMotorResolution / settings.StripeCameraResolution;
-      return (int)(position.CorrectedXPosition + (settings.SwapXPosition ? -pos_mm : pos_mm));
+      double offsetInPixels = (stepperPosition - position.XTraverse_steps) * settings.StepperMotorResolution / settings.StripeCameraResolution;
+      return (int)(position.CorrectedXPosition + (settings.SwapXPosition ? -offsetInPixels : offsetInPixels));
     }
 
     /// <summary>
@@ -274,8 +274,8 @@ namespace TubeBase
 
     protected double CalculateStepperPositionFromSingleSupportingPoint(nqTraversingCameraCalibrationPosition position, int imageXPosition, ITraversingCameraConfiguration settings)
     {
-      double pos_mm = (imageXPosition - position.CorrectedXPosition) * settings.StripeCameraResolution / settings.StepperMotorResolution;
-      return position.XTraverse_steps + (settings.SwapXPosition ? -pos_mm : pos_mm);
+      double offsetInSteps = (imageXPosition - position.CorrectedXPosition) * settings.StripeCameraResolution / settings.StepperMotorResolution;
+      return position.XTraverse_steps + (settings.SwapXPosition ? -offsetInSteps : offsetInSteps);
     }
 
     public int GetXOffsetFromEntryBefore(int x, bool suppressFirst)

@@ -230,8 +230,8 @@ namespace TubeBase
 
     public void OnWriteDebugImage(string name, IntPtr imageBuffer, int stride, int width, int height)
     {
-      var hasNoPadding = stride - width < 4; // img, which we get from zonepixelmap is 4 bytes aligned 
-      var image = new Image(imageBuffer, width, height, hasNoPadding, name);
+      var isGray = stride - width < 4; // img, which we get from zonepixelmap is 4 bytes aligned 
+      var image = new Image(imageBuffer, width, height, isGray, name);
       DebugSaveImageFromImage(image, name + ".bmp");
     }
 
@@ -639,8 +639,8 @@ namespace TubeBase
         }
         else
         {
-          var diffToLast = (int)(gap.FinalPosition * scaleX);
-          if (position - diffToLast < minimimLabelWidthInPixel)
+          var lastGapPosition = (int)(gap.FinalPosition * scaleX);
+          if (position - lastGapPosition < minimimLabelWidthInPixel)
             match = closestMatchWithConditionTrue!;
           else
           {
@@ -1025,21 +1025,21 @@ namespace TubeBase
     public bool DetermineCurrentZoneBoundaries(List<nqShape> shapes)
     {
       // fills BoundingBoxOfAllZones
-      int maxWidthPos = Int32.MaxValue;
-      int minWidthPos = Int32.MaxValue;
-      int maxHeightPos = 0;
-      int minHeightPos = 0;
+      int left = Int32.MaxValue;
+      int top = Int32.MaxValue;
+      int right = 0;
+      int bottom = 0;
 
       foreach (var shape in shapes)
       {
         var boundingBox = shape.BoundingBox;
-        maxWidthPos = Math.Min(maxWidthPos, boundingBox.Left);
-        minWidthPos = Math.Min(minWidthPos, boundingBox.Top);
-        maxHeightPos = Math.Max(maxHeightPos, boundingBox.Right);
-        minHeightPos = Math.Max(minHeightPos, boundingBox.Bottom);
+        left = Math.Min(left, boundingBox.Left);
+        top = Math.Min(top, boundingBox.Top);
+        right = Math.Max(right, boundingBox.Right);
+        bottom = Math.Max(bottom, boundingBox.Bottom);
       }
 
-      var result = Rectangle.FromLTRB(maxWidthPos, minWidthPos, maxHeightPos, minHeightPos);
+      var result = Rectangle.FromLTRB(left, top, right, bottom);
 
       var referenceBuffer = cclLabelImage32bpp!.Lock();
       boundingBoxFromUserDrawnZonesTask.Run(referenceBuffer.Scan0, IntPtr.Zero, referenceBuffer.Stride, referenceBuffer.Width, referenceBuffer.Height);
@@ -1295,7 +1295,7 @@ namespace TubeBase
         result.Add(new Rectangle(xOffset, targetOffsetY, GetScaledLanePosition(lanes[0].left_pos), height));
       }
 
-      var indexOfPreorigEnabledLane = Int32.MaxValue;
+      var indexOfPreviousDisabledLane = Int32.MaxValue;
 
       for (int i = 0; i < numberOfLanes; i++)
       {
@@ -1309,7 +1309,7 @@ namespace TubeBase
         if (!lane.enabled)
         {
           result.Add(new Rectangle(xOffset + GetScaledLanePosition(lane.left_pos), targetOffsetY, GetScaledLanePosition(width), height));
-          if (indexOfPreorigEnabledLane == i - 1)
+          if (indexOfPreviousDisabledLane == i - 1)
           {
             // there are more than one consecutively disabled lanes
             var index = result.Count - 2;
@@ -1321,7 +1321,7 @@ namespace TubeBase
               result[index] = lastRectangle;
             }
           }
-          indexOfPreorigEnabledLane = i;
+          indexOfPreviousDisabledLane = i;
         }
       }
 

@@ -322,7 +322,7 @@ namespace TubeBase
       return fileName;
     }
 
-    private String GetTemporalFileName(String aDirectory)
+    private String GetTemporaryFileName(String aDirectory)
     {
       String fullFileName = Path.Combine(aDirectory, Guid.NewGuid().ToString() + ".tmp");
 
@@ -331,7 +331,7 @@ namespace TubeBase
 
     private void TestCreateAndDeleteFile(string aDirectory)
     {
-      String fileName = GetTemporalFileName(aDirectory);
+      String fileName = GetTemporaryFileName(aDirectory);
 
       Boolean exceptionOccured = false;
       Boolean fileWasWritten = false;

@@ -319,18 +319,18 @@ namespace TubeBase
 		{
 			IntPtr addr = StripeBuffer.MemoryPtr;
 
-			uint linesToRead = (uint)(GD.Settings.CameraStripeHeight_lines * GD.Settings.StripeWidthPerCamera * 4 /* RGB32 = 4 Bytes / pixel */);
+			uint bytesToRead = (uint)(GD.Settings.CameraStripeHeight_lines * GD.Settings.StripeWidthPerCamera * 4 /* RGB32 = 4 Bytes / pixel */);
 
 			uint bytesRead = 0;
-			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);
+			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, bytesToRead, out bytesRead, IntPtr.Zero);
 
-			if (bytesRead < linesToRead)
+			if (bytesRead < bytesToRead)
 			{
 				addr = addr + (int)bytesRead;
 				long pos;
 				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, 0, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
-				linesToRead -= bytesRead;
-				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);
+				bytesToRead -= bytesRead;
+				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, bytesToRead, out bytesRead, IntPtr.Zero);
 			}
 		}
 		private void ReadToBufferOld()
@@ -355,18 +355,18 @@ namespace TubeBase
 
 		private void ReadLinesFromFileToBuffer(IntPtr addr, int aLines)
 		{
-			uint linesToRead = (uint)(StripeAOI.s32Width * aLines * 4 /* RGB32 = 4 Bytes / pixel */);
+			uint bytesToRead = (uint)(StripeAOI.s32Width * aLines * 4 /* RGB32 = 4 Bytes / pixel */);
 
 			uint bytesRead = 0;
-			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);
+			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, bytesToRead, out bytesRead, IntPtr.Zero);
 
-			if (linesToRead > bytesRead)
+			if (bytesToRead > bytesRead)
 			{
-				uint restLinesToRead = linesToRead - bytesRead;
+				uint restBytesToRead = bytesToRead - bytesRead;
 				addr = addr + (int)bytesRead;
 				long pos;
 				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, 0, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
-				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, restLinesToRead, out bytesRead, IntPtr.Zero);
+				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, restBytesToRead, out bytesRead, IntPtr.Zero);
 			}
 		}
 

@@ -1082,15 +1082,15 @@ namespace TubeBase
         //   would result in an even number, 0 included
         public int SetAoi(int x, int y, int width, int height)
         {
-            uEye.IS_RECT PicADR2;
-            PicADR2.s32X = x;
-            PicADR2.s32Y = y;
-            PicADR2.s32Width = width;
-            PicADR2.s32Height = height;
+            uEye.IS_RECT aoiRect;
+            aoiRect.s32X = x;
+            aoiRect.s32Y = y;
+            aoiRect.s32Width = width;
+            aoiRect.s32Height = height;
             IntPtr Values;
-            int size = Marshal.SizeOf(PicADR2);
+            int size = Marshal.SizeOf(aoiRect);
             Values = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(PicADR2, Values, true);
+            Marshal.StructureToPtr(aoiRect, Values, true);
 
             int returnValue = AOI(ErrorMessages.IS_AOI_IMAGE_SET_AOI, Values, (uint)(size));
             Marshal.FreeHGlobal(Values);
@@ -1100,13 +1100,13 @@ namespace TubeBase
         public int set_Flash(int FlashDelay, UInt32 FlashDuration)
         {
             int returnValue;
-            uEye.IO_FLASH_PARAMS FlashADR = new uEye.IO_FLASH_PARAMS();
-            FlashADR.u32Duration = FlashDuration;
-            FlashADR.s32Delay = FlashDelay;
+            uEye.IO_FLASH_PARAMS flashParams = new uEye.IO_FLASH_PARAMS();
+            flashParams.u32Duration = FlashDuration;
+            flashParams.s32Delay = FlashDelay;
 
             IntPtr buffer;
-            buffer = Marshal.AllocHGlobal(Marshal.SizeOf(FlashADR));
-            Marshal.StructureToPtr(FlashADR, buffer, true);
+            buffer = Marshal.AllocHGlobal(Marshal.SizeOf(flashParams));
+            Marshal.StructureToPtr(flashParams, buffer, true);
             returnValue = IO(ErrorMessages.IS_IO_CMD_FLASH_SET_PARAMS, buffer, 8);
             Marshal.FreeHGlobal(buffer);
             return returnValue;
@@ -1205,12 +1205,12 @@ namespace TubeBase
         {
             //Nr shutter modus bestimmen
             uint shutter;
-            int returnValue2 = GetShutterMode(out shutter);
+            int returnValue = GetShutterMode(out shutter);
             int index = -1;
             bool hasShutterModeFailed = false;
             try
             {
-                uEyeThreadClass.CheckUEyeReturnCode(returnValue2);
+                uEyeThreadClass.CheckUEyeReturnCode(returnValue);
             }
             catch
             {
@@ -1323,7 +1323,7 @@ namespace TubeBase
         {
             string filenamePrefix = AppendCameraModelAndCameraModeToFilenamePrefix(nqFile.DefaultCameraIniFilenamePrefix, '_');
             string namedIniFile = filenamePrefix + ".ini";
-            string defaultFileFilePath = Path.Combine(nqDirectory.pathNycamConfig, namedIniFile);
+            string defaultFilePath = Path.Combine(nqDirectory.pathNycamConfig, namedIniFile);
 
             //NEW for version 3.2 - If target does not exist, but the old default file exists: Rename it into the new format
             string namedIniFileWithSerialNumber = AppendSerialNumberToFilename(namedIniFile, '_');
@@ -1339,7 +1339,7 @@ namespace TubeBase
             if (File.Exists(namedIniFileWithSerialNumberPath) == false)
             {
                 nqMessageBox.Show(string.Format("Could not find camera initialization file \"{0}\". Creating it from default \"{1}\".", namedIniFileWithSerialNumber, namedIniFile), nqMessageBox.nqMessageBoxButtons.OK);
-                File.Copy(defaultFileFilePath, namedIniFileWithSerialNumberPath);
+                File.Copy(defaultFilePath, namedIniFileWithSerialNumberPath);
             }
 
             var returnValue = LoadParameters(Encoding.ASCII.GetBytes(namedIniFileWithSerialNumberPath));

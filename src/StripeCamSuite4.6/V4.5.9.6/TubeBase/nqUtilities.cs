@@ -369,15 +369,15 @@ namespace TubeBase
             {
                 for (c = 0; c < w; c++)
                 {
-                    int wb = 0, gb = 0, rb = 0; // in bmpRGB the the bits from left to rigth are [X,R,G,B]
+                    int bb = 0, gb = 0, rb = 0; // in bmpRGB the the bits from left to rigth are [X,R,G,B]
                     int temp = (pSrc + r * inWidth)[c];
-                    wb = temp & 0xff;
+                    bb = temp & 0xff;
                     gb = (temp >> 8) & 0xff;
                     rb = (temp >> 16) & 0xff;
 
                     (pDstRed + r * outWidth)[c] = rb;
                     (pDstGreen + r * outWidth)[c] = gb;
-                    (pDstBlue + r * outWidth)[c] = wb;
+                    (pDstBlue + r * outWidth)[c] = bb;
                 }
             }
 
@@ -740,17 +740,17 @@ namespace TubeBase
 
         }
 
-        public static void SaveWhtBalLUT(ExclusiveNativeBuffer aWhiteBalBuffer,string Globals_pathDebugLog,string whiteBalLUTFilename)
+        public static void SaveWhtBalLUT(ExclusiveNativeBuffer aWhiteBalBuffer,string aPath,string whiteBalLUTFilename)
         {
             try
             {
                 Bitmap lBitmap = aWhiteBalBuffer.ToBitmap(false);
-                lBitmap.Save(Path.Combine(Globals_pathDebugLog, whiteBalLUTFilename), ImageFormat.Bmp);
+                lBitmap.Save(Path.Combine(aPath, whiteBalLUTFilename), ImageFormat.Bmp);
                 lBitmap.Dispose();
             }
             catch
             {
-                MessageBox.Show("Debug Image " + Globals_pathDebugLog + whiteBalLUTFilename + " could not be generated");
+                MessageBox.Show("Debug Image " + aPath + whiteBalLUTFilename + " could not be generated");
             }
         }
 
@@ -979,18 +979,18 @@ namespace TubeBase
 
         public static ExclusiveNativeBuffer FromFile(string aFileName)
         {
-            var result = Kernel32.OpenFile(aFileName, out var openStruct, Kernel32.OpenFileStyle.Read);
-            Kernel32.GetFileSizeEx(result, out long lFileSize);
+            var fileHandle = Kernel32.OpenFile(aFileName, out var openStruct, Kernel32.OpenFileStyle.Read);
+            Kernel32.GetFileSizeEx(fileHandle, out long lFileSize);
             int lNumberOfBytes = (int)lFileSize;
             int lWidth = GD.Settings.StripeWidthPerCamera;
             int lLinewidth = lWidth * 4;
             int lNumberOfLines = lNumberOfBytes / lLinewidth;
             var lBuffer = new ExclusiveNativeBuffer(0, lWidth, lNumberOfLines, false);
             lBuffer.Lock();
-            Kernel32.ReadFile(result, lBuffer.MemoryPtr, (uint)(lLinewidth * lNumberOfLines), out uint numBytesRead, IntPtr.Zero);
+            Kernel32.ReadFile(fileHandle, lBuffer.MemoryPtr, (uint)(lLinewidth * lNumberOfLines), out uint numBytesRead, IntPtr.Zero);
             lBuffer.Unlock();
 
-            Kernel32.CloseHandle(new IntPtr(result));
+            Kernel32.CloseHandle(new IntPtr(fileHandle));
 
             lBuffer.RowsInUse = lBuffer.Height;
             lBuffer.ColumnsInUse = lBuffer.Width;

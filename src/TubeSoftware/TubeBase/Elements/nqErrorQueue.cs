@@ -127,10 +127,10 @@ namespace TubeBase
 		public void EnsureMaxDistance(long aCurrentCameraPosition)
 		{
 			aCurrentCameraPosition += GD.Settings.CameraStripeHeight_lines;
-			long DistToBee0 = aCurrentCameraPosition - mMaxDistance;	// => Point B
-			DistToBee0 += 4 * GD.Settings.CameraRepeatHeightCorrected_lines;	// => Point C
+			long oldestPositionToKeep = aCurrentCameraPosition - mMaxDistance;	// => Point B
+			oldestPositionToKeep += 4 * GD.Settings.CameraRepeatHeightCorrected_lines;	// => Point C
 
-			while (Top != 0 && Top <= DistToBee0) // equal shoul be neede, just in case...
+			while (Top != 0 && Top <= oldestPositionToKeep) // equal shoul be neede, just in case...
 			{
 				Dequeue();
 			}

@@ -38,7 +38,7 @@ public class nqDistanceMonitoring
     private int skippedCsvEntries = 0;
     private DistanceMonitoringProtocolEntryFrequency previousFreq;
 
-    private int skipNextMeasurement = 0;
+    private int skippedMeasurementCount = 0;
     private int previousAmountOfMeasurementsToSkip = 0;
 
     private nqDistanceMonitoring()
@@ -250,30 +250,30 @@ public class nqDistanceMonitoring
         if (configSkipMeasurements != this.previousAmountOfMeasurementsToSkip)
         {
             // make sure that no history from an older logic remains
-            this.skipNextMeasurement = 0;
+            this.skippedMeasurementCount = 0;
         }
 
         this.previousAmountOfMeasurementsToSkip = configSkipMeasurements;
         bool skipMeasurementsConfigured = configSkipMeasurements > 0;
-        bool skipMeasurements = this.skipNextMeasurement > 0 && skipMeasurementsConfigured;
+        bool skipMeasurements = this.skippedMeasurementCount > 0 && skipMeasurementsConfigured;
         bool doFinalMeasurement = false;
 
         if (skipMeasurements)
         {
-            if (this.skipNextMeasurement == configSkipMeasurements)
+            if (this.skippedMeasurementCount == configSkipMeasurements)
             {
                 doFinalMeasurement = true;
-                this.skipNextMeasurement = 0;
+                this.skippedMeasurementCount = 0;
             }
             else
             {
-                this.skipNextMeasurement++;
+                this.skippedMeasurementCount++;
                 return null;
             }
         }
         else if (skipMeasurementsConfigured)
         {
-            this.skipNextMeasurement++;
+            this.skippedMeasurementCount++;
         }
 
         Array.Clear(zoneResults, 0, zoneResults.Length);
