@@ -106,10 +106,10 @@ namespace TubeBase
 
             int numberOfBytesToWrite = 22;
             // defect pixel information
-            Native.ExclusiveNativeBuffer.CopyMemory((IntPtr)workingArea + numberOfBytesToWrite, defectPixelsRleData, numberOfDefectRleBlocks*4);
+            Native.ExclusiveNativeBuffer.CopyMemory(workingArea + numberOfBytesToWrite, defectPixelsRleData, numberOfDefectRleBlocks*4);
             numberOfBytesToWrite += numberOfDefectRleBlocks * 4;
             // live pixel information
-            Native.ExclusiveNativeBuffer.CopyMemory((IntPtr)workingArea + numberOfBytesToWrite, livePixelsBgrData, numberOfLivePixels * 3);
+            Native.ExclusiveNativeBuffer.CopyMemory(workingArea + numberOfBytesToWrite, livePixelsBgrData, numberOfLivePixels * 3);
             numberOfBytesToWrite += numberOfLivePixels * 3;
 
             Kernel32.WriteFile(fileStream, workingArea, (uint)numberOfBytesToWrite, out numberOfBytesWritten, IntPtr.Zero);

@@ -24,7 +24,7 @@ namespace TubeBase
           for (long x = 0; x < width; ++x)
           {
             long i = (width * y) + x;
-            *(int*)(((int*)stripeData) + i) = fillColor;
+            stripeData[i] = fillColor;
           }
         }
       }
@@ -33,12 +33,11 @@ namespace TubeBase
     public static void CopyStripeOldForTools(Native.ExclusiveNativeSnapshootBuffer aOutBuffer, long aTopLine, int aStripeWidth, int stripe_y_start, int stripe_y_end_plus_1, IntPtr aInputData)
     {
       aOutBuffer.Lock();
-      var imageData = aOutBuffer.MemoryPtr;
       var width = aStripeWidth;
       unsafe
       {
         // into output buffer
-        int* imageDataPtr = (int*)imageData.ToPointer();
+        int* imageDataPtr = (int*)aOutBuffer.MemoryPtr.ToPointer();
 
         // source
         int* sourceDataPtr = (int*)aInputData.ToPointer();

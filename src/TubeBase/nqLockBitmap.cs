@@ -107,9 +107,8 @@ namespace TubeBase
           Iptr = bufferSource.MemoryPtr;
           stride = bufferSource.Stride;
         }
-        int bytes = stride * Height;
         // Copy the values into an array.
-        Pixels = new byte[bytes];
+        Pixels = new byte[stride * Height];
         System.Runtime.InteropServices.Marshal.Copy(Iptr, Pixels, 0, Pixels.Length);
       }
       catch (Exception ex)

@@ -32,9 +32,8 @@ namespace TubeBase.RollMapOffline
                         entryData.CurrentLane.SelectIndexedPosition(lIndex);
 
                         var laneNumberFromZero = entryData.CurrentLane.RealLaneNumber - 1;
-                        var metalWasteState = entryData.CurrentEntryNumber;
                         if (!aWorkflowInstance.Contains(laneNumberFromZero, (int)currentRepeat))
-                            aDefectsDataInstance.AddLaneDefectOnCurrentPosition(laneNumberFromZero, (int)metalWasteState, WasteState.MetalWaste);
+                            aDefectsDataInstance.AddLaneDefectOnCurrentPosition(laneNumberFromZero, (int)entryData.CurrentEntryNumber, WasteState.MetalWaste);
                     }
                 }
             }

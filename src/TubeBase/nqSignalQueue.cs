@@ -91,8 +91,7 @@ namespace TubeBase.SystemQueues
         {
             get
             {
-                var curTop = TopPosition;
-                return Queue[curTop].SignalPosition;
+                return Queue[TopPosition].SignalPosition;
             }
         }
 

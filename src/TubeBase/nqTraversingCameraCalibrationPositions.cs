@@ -208,7 +208,7 @@ namespace TubeBase
 
       int positionDiff = Item2.CorrectedXPosition - Item1.CorrectedXPosition;
 
-      double factor = ((double)(stepperPosition - Item1.XTraverse_steps) / (Item2.XTraverse_steps - Item1.XTraverse_steps));
+      double factor = ((stepperPosition - Item1.XTraverse_steps) / (Item2.XTraverse_steps - Item1.XTraverse_steps));
 
       return (int)(Item1.CorrectedXPosition + (positionDiff * factor));     
 

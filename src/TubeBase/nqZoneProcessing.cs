@@ -953,8 +953,7 @@ namespace TubeBase
 
     public Image ImageFromZonePixelMap()
     {
-      var result = new Image(GD.Memory.mZonePixelMap.ToBitmap(false), "temp");
-      return result;
+      return new Image(GD.Memory.mZonePixelMap.ToBitmap(false), "temp");
     }
 
     public void SetNewUserDrawnImage(Image image)

@@ -317,16 +317,12 @@ namespace TubeBase
 
     private string GetSnapshotFileName(Int32 aSnaphotNumber, string aJobName, Double aRunningDistance, Int32 aRunningRapportNumber)
     {
-      DateTime dt = DateTime.Now;
-      string fileName = System.IO.Path.Combine(snapshotsDestination, String.Format(fileNameCreationMask, aSnaphotNumber, aJobName, aRunningDistance, aRunningRapportNumber, dt));
-      return fileName;
+      return System.IO.Path.Combine(snapshotsDestination, String.Format(fileNameCreationMask, aSnaphotNumber, aJobName, aRunningDistance, aRunningRapportNumber, DateTime.Now));
     }
 
     private String GetTemporaryFileName(String aDirectory)
     {
-      String fullFileName = Path.Combine(aDirectory, Guid.NewGuid().ToString() + ".tmp");
-
-      return fullFileName;
+      return Path.Combine(aDirectory, Guid.NewGuid().ToString() + ".tmp");
     }
 
     private void TestCreateAndDeleteFile(string aDirectory)

@@ -343,9 +343,7 @@ namespace TubeBase
 
 		private void ReadLines(int aLines)
 		{
-			IntPtr addr = StripeBuffer.MemoryPtr;
-
-			ReadLinesFromFileToBuffer(addr, aLines);
+			ReadLinesFromFileToBuffer(StripeBuffer.MemoryPtr, aLines);
 		}
 
 		private void SkipLines(int aLines)
@@ -380,8 +378,7 @@ namespace TubeBase
 			if (movePosition > pos)
 			{
 				long beyondOverflow = movePosition - pos;
-				long newPosition = beyondOverflow;
-				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, newPosition, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
+				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, beyondOverflow, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
 			}
 		}
 

@@ -484,8 +484,7 @@ namespace TubeBase
 
                     fixed (void* p = &buffer[0])
                     {
-                        var buffer1 = new IntPtr(p);
-                        returnValue = mEye.EdgeEnhancement(ErrorMessages.IS_EDGE_ENHANCEMENT_CMD_SET, buffer1, 0x4);
+                        returnValue = mEye.EdgeEnhancement(ErrorMessages.IS_EDGE_ENHANCEMENT_CMD_SET, new IntPtr(p), 0x4);
                     }
                 }
                 return returnValue;
@@ -976,7 +975,7 @@ namespace TubeBase
                 GCHandle gch = GCHandle.Alloc(pixelClock, GCHandleType.Pinned);
 
                 int returnValue = mEye.PixelClock(ErrorMessages.IS_PIXELCLOCK_CMD_GET, gch.AddrOfPinnedObject(), 4);
-                aPixelClock = (UInt32)pixelClock[0];
+                aPixelClock = pixelClock[0];
                 gch.Free();
 
                 return returnValue;
@@ -1176,14 +1175,12 @@ namespace TubeBase
 
         public int set_UpDownMirror(bool activate)
         {
-            var returnValue = SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_UPDOWN, activate ? 1 : 0, 0);
-            return returnValue;
+            return SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_UPDOWN, activate ? 1 : 0, 0);
         }
 
         public int set_LeftRightMirror(bool activate)
         {
-            var returnValue = SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_LEFTRIGHT, activate ? 1 : 0, 0);
-            return returnValue;
+            return SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_LEFTRIGHT, activate ? 1 : 0, 0);
         }
 
         public int UnlockAllImageBuffers()
@@ -1315,8 +1312,7 @@ namespace TubeBase
             int returnValue = GetSensorInfo(ref sensorInfo);
             uEyeThreadClass.CheckUEyeReturnCode(returnValue);
 
-            string cameraModel = sensorInfo.strSensorName.TrimEnd('\0');
-            return cameraModel;
+            return sensorInfo.strSensorName.TrimEnd('\0');
         }
 
         public void LoadIniFile(UInt32 maxPixelClock, out UInt32 pixelClock)
@@ -1408,24 +1404,21 @@ namespace TubeBase
                     break;
             }
 
-            string filenamePrefixWithCameraModel = filenamePrefix + separator + cameraModel + separator + cameraMode;
-            return filenamePrefixWithCameraModel;
+            return filenamePrefix + separator + cameraModel + separator + cameraMode;
         }
 
         private string AppendSerialNumberToFilename(string filename, char separator)
         {
             string serialNumber = GetSerialNumber();
 
-            string modifiedFilename = filename.Insert(filename.LastIndexOf('.'), separator + serialNumber);
-            return modifiedFilename;
+            return filename.Insert(filename.LastIndexOf('.'), separator + serialNumber);
         }
 
         private string AppendStrobeModeToFilename(string filename, int StrobeModeIndex, char separator)
         {
             if (StrobeModeIndex == 1)
             {
-                string modifiedFilename = filename.Insert(filename.LastIndexOf('.'), separator + "Expert");
-                return modifiedFilename;
+                return filename.Insert(filename.LastIndexOf('.'), separator + "Expert");
             }
             return filename;
         }
@@ -1455,8 +1448,7 @@ namespace TubeBase
 
         private static bool IsUseRealCameras()
         {
-            bool useRealCameras = !GD.StartParams.UseSimulation && string.IsNullOrWhiteSpace(GD.StartParams.InputSimulationStreamFileNamePattern);
-            return useRealCameras;
+            return !GD.StartParams.UseSimulation && string.IsNullOrWhiteSpace(GD.StartParams.InputSimulationStreamFileNamePattern);
         }
 
         // leftRightMirror:              Fetched by the caller from GD.Production.bLeftRightMirror - GD.SystemSettings.StripeCameraConfiguration.InvertCameraLocationDuringCopySripe

@@ -121,8 +121,7 @@ namespace TubeBase
         try
         {
           process.Kill();
-          bool terminationIsProvenSuccessfull = process.WaitForExit(processKillWaitTimeMs);
-          result &= terminationIsProvenSuccessfull;
+          result &= process.WaitForExit(processKillWaitTimeMs);
         }
         catch (System.Runtime.CompilerServices.RuntimeWrappedException)
         {

@@ -718,7 +718,7 @@ namespace TubeBase
                 for (c = 0; c < w4; c++)
                 {
                     uint b = (pSrc + r * inWidth)[c*2];
-                    uint b_next = *(uint*)(pSrc + r * inWidth + c * 2 + 1);
+                    uint b_next = *(pSrc + r * inWidth + c * 2 + 1);
                     uint b_hi1 = (b & 0xff0000) >> 16;
                     uint b_lo1 = (b & 0xff);
                     uint b_hi2 = (b_next & 0xff0000) >> 16;
@@ -807,7 +807,7 @@ namespace TubeBase
             if ((aSource != IntPtr.Zero) && (numberOfEntries > 0))
             {
                 StringBuilder s = new StringBuilder();
-                int* t = ((int*)(void*)(IntPtr)aSource) + firstEntry;
+                int* t = ((int*)(void*)aSource) + firstEntry;
                 for (int i = firstEntry; i < firstEntry+numberOfEntries; i++)
                 {
                     int v1 = *t;
@@ -825,7 +825,7 @@ namespace TubeBase
             if ((aSource != IntPtr.Zero) && (numberOfEntries > 0))
             {
                 StringBuilder s = new StringBuilder();
-                byte* t = ((byte*)(void*)(IntPtr)aSource) + firstEntry;
+                byte* t = ((byte*)(void*)aSource) + firstEntry;
                 for (int i = firstEntry; i < firstEntry + numberOfEntries; i++)
                 {
                     int v1 = *t;
@@ -867,7 +867,7 @@ namespace TubeBase
             {
                 string p = Path.Combine(aPath, aFileName);
                 StringBuilder s = new StringBuilder();
-                char* t = ((char*)(void*)(IntPtr)aSource) + firstEntry;
+                char* t = ((char*)(void*)aSource) + firstEntry;
                 for (int i = firstEntry; i < firstEntry + numberOfEntries; i++)
                 {
                     int v1 = *t;
@@ -1002,8 +1002,7 @@ namespace TubeBase
             using (ExclusiveNativeBuffer lBuffer = FromFile(aFileName))
             {
                 lBuffer.RowsInUse = aRows;
-                Bitmap lBmp = lBuffer.ToBitmap(false);
-                return lBmp;
+                return lBuffer.ToBitmap(false);
             }
         }
 	}

@@ -24,7 +24,7 @@ namespace TubeBase
         private static readonly byte[] INSTRUCTION_RESET_POSITION = new byte[] { 0x86 };
         private static readonly TimeSpan POLLING_TIMEOUT_TIMESPAN = new TimeSpan(0, 0, 10);
         private const int POLLING_INTERVAL = 500; // [ms]
-        private const int POLLING_TIMEOUT = (int)10000; // [ms]
+        private const int POLLING_TIMEOUT = 10000; // [ms]
         private const int WAIT_TIME_AFTER_SENDING_INSTRUCTION = 25; // [ms]
 
         private const Byte STEP_LOSS_FLAG = 0x40;
@@ -126,29 +126,26 @@ namespace TubeBase
 
         private byte[] GetFullStatus(bool status1)
         {
-            byte[] returnValues = SendReceive(status1 ? INSTRUCTION_GET_FULL_STATUS_1 : INSTRUCTION_GET_FULL_STATUS_2, 8);
-            return returnValues;
+            return SendReceive(status1 ? INSTRUCTION_GET_FULL_STATUS_1 : INSTRUCTION_GET_FULL_STATUS_2, 8);
         }
 
         private bool GetStepLoss()
         {
             byte[] returnValues = GetFullStatus(true);
-            bool stepLossStatus = (returnValues[4] & STEP_LOSS_FLAG) == STEP_LOSS_FLAG;
-            return stepLossStatus;
+            return (returnValues[4] & STEP_LOSS_FLAG) == STEP_LOSS_FLAG;
         }
 
         private bool GetStalled()
         {
             byte[] returnValues = GetFullStatus(false);
-            bool stalledStatus = (returnValues[7] & ABS_STALL_FLAG) == ABS_STALL_FLAG;
-            return stalledStatus;
+            return (returnValues[7] & ABS_STALL_FLAG) == ABS_STALL_FLAG;
         }
 
         private void FindLimit(bool leftLimit)
         {
             SendReceive(INSTRUCTION_RESET_POSITION); // Set left limit to zero.
             SendReceive(instructionSetStallParam);
-            SetTargetPositionInSteps(leftLimit ? (short)Int16.MinValue : (short)Int16.MaxValue);
+            SetTargetPositionInSteps(leftLimit ? Int16.MinValue : Int16.MaxValue);
             WaitForStall();
             SendReceive(instructionSetMotorParam);
         }
