@@ -88,7 +88,7 @@ namespace TubeBase
     {
       get
       {
-        if (GD.Settings.WebViewingSettingKeyName == "NORMAL")
+        if (GD.Settings.WebViewingSettingKeyName == nqUserSettings.ScanModeNormalSettingsKeyName)
         {
           return this.YOffsetNormal;
         }
@@ -97,7 +97,7 @@ namespace TubeBase
       }
       set
       {
-        if (GD.Settings.WebViewingSettingKeyName == "NORMAL")
+        if (GD.Settings.WebViewingSettingKeyName == nqUserSettings.ScanModeNormalSettingsKeyName)
         {
           this.YOffsetNormal = value;
           return;

@@ -1430,7 +1430,7 @@ namespace TubeBase
       parallelRectanglesToGray = new ParallelTaskManager<RectanglesToGray>(sequentialNumberOfTasks, parallelNumberOfTasks, fullWidth, repeatHeight);
       rectanglesToColorTask = new RectanglesToColor();
 
-      parallelUserDrawnZonesToAllZonesSelected = new ParallelTaskManager<ColorToColor>(3, 3, fullWidth, repeatHeight);
+      parallelUserDrawnZonesToAllZonesSelected = new ParallelTaskManager<ColorToColor>(sequentialNumberOfTasks, parallelNumberOfTasks, fullWidth, repeatHeight);
       parallelUserDrawnZonesToAllZonesSelected.Tasks.ForEach(x =>
       {
         x.AssignOperator = new AssignEqualsUint();
@@ -1439,7 +1439,7 @@ namespace TubeBase
         x.TargetImageSize = new Size(fullWidth, repeatHeight);
       });
 
-      paralleCopyMatrixAndSecondaryZonesToInspectionBuffer = new ParallelTaskManager<ColorToColor>(3, 3, fullWidth, repeatHeight);
+      paralleCopyMatrixAndSecondaryZonesToInspectionBuffer = new ParallelTaskManager<ColorToColor>(sequentialNumberOfTasks, parallelNumberOfTasks, fullWidth, repeatHeight);
       paralleCopyMatrixAndSecondaryZonesToInspectionBuffer.Tasks.ForEach(x =>
       {
         x.AssignOperator = new AssignEqualsUintKeepBlue();
@@ -1448,7 +1448,7 @@ namespace TubeBase
         x.TargetImageSize = new Size(fullWidth, repeatHeight);
       });
 
-      paralleClearMaskInInspectionBuffer = new ParallelTaskManager<ColorToColor>(3, 3, fullWidth, repeatHeight);
+      paralleClearMaskInInspectionBuffer = new ParallelTaskManager<ColorToColor>(sequentialNumberOfTasks, parallelNumberOfTasks, fullWidth, repeatHeight);
       paralleClearMaskInInspectionBuffer.Tasks.ForEach(x =>
       {
         x.AssignOperator = new AssignEqualsUint();
@@ -1457,7 +1457,7 @@ namespace TubeBase
         x.TargetImageSize = new Size(fullWidth, repeatHeight);
       });
 
-      paralleClearMaskedPixelFromPixelMapInInspectionBuffer = new ParallelTaskManager<ColorToColor>(3, 3, fullWidth, repeatHeight);
+      paralleClearMaskedPixelFromPixelMapInInspectionBuffer = new ParallelTaskManager<ColorToColor>(sequentialNumberOfTasks, parallelNumberOfTasks, fullWidth, repeatHeight);
       paralleClearMaskedPixelFromPixelMapInInspectionBuffer.Tasks.ForEach(x =>
       {
         x.AssignOperator = new AssignEqualsUint();

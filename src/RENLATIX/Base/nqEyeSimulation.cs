@@ -10,7 +10,7 @@ namespace TubeBase
 
 	public class nqEyeSimulation
 	{
-		protected uint _shutterMode = 2u;
+		protected uint _shutterMode = nqStrobeMode.Classic.ShutterMode;
 
 		///////////////////////////////////////////////////////////////////////
 
@@ -82,7 +82,7 @@ namespace TubeBase
 
 			}
 
-			return 0; //nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -90,13 +90,13 @@ namespace TubeBase
 		{
 			_open = false;
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int ForceTrigger()
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -135,13 +135,13 @@ namespace TubeBase
 		{
 			StripeAOI = (uEye.IS_RECT)Marshal.PtrToStructure(pParam, typeof(uEye.IS_RECT));
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int ClearSequence()
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -152,13 +152,13 @@ namespace TubeBase
 		{
 			StripeBuffer = new Native.ExclusiveNativeBuffer(-1, width, height, false);
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int Renumerate(int mode)
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -166,20 +166,20 @@ namespace TubeBase
 		{
 			Termination.SafeDispose(ref StripeBuffer);
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int SetImageMem(IntPtr pImgMem, int id)
 		{
 			// Nothing to do in simulation.
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int AddToSequence(IntPtr pMem, int nId)
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 
@@ -208,7 +208,7 @@ namespace TubeBase
 			sensorInfo.nMaxWidth = w;
 			sensorInfo.nMaxHeight = h;
 
-			return 0;
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -229,14 +229,14 @@ namespace TubeBase
 			pCameraInfo.SerNo = sn;
 			pCameraInfo.Version = "Brilato Camera Simulator";
 
-			return 0;
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int ExitImageQueue()
 		{
 			imageID = 0;
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -246,28 +246,28 @@ namespace TubeBase
 			{
 				StripeBuffer.Unlock();
 			}
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int InitImageQueue(int Mode)
 		{
 			imageID = 0;
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int SetShutterMode(uint shutterMode)
 		{
 			_shutterMode = shutterMode;
-			return 0; // uEye.Defines.Status.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int GetShutterMode(out uint shutterMode)
 		{
 			shutterMode = _shutterMode;
-			return 0; // uEye.Defines.Status.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////

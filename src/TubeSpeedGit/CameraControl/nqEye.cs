@@ -69,7 +69,7 @@ namespace TubeBase
             else
             {
                 pnNumCams = GD.Settings.NumberOfCamerasExpected;
-                return 0;
+                return ErrorMessages.IS_SUCCESS;
             }
         }
 
@@ -254,7 +254,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -432,7 +432,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -445,7 +445,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -492,7 +492,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -562,7 +562,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -576,7 +576,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -604,7 +604,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -618,7 +618,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -699,7 +699,7 @@ namespace TubeBase
             }
             else if (mEyeSim != null)
             {
-                return 0;
+                return ErrorMessages.IS_SUCCESS;
             }
             throw new NotImplementedException();
         }
@@ -712,7 +712,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -726,7 +726,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -800,7 +800,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -814,7 +814,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -899,7 +899,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -913,7 +913,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -928,7 +928,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -942,7 +942,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -962,7 +962,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -984,7 +984,7 @@ namespace TubeBase
                 if (mEyeSim != null)
                 {
                     aPixelClock = 0;
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -999,7 +999,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1014,7 +1014,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1029,7 +1029,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1044,7 +1044,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1191,8 +1191,8 @@ namespace TubeBase
             int i = 0;
             for (i = 0; i < this.ImageBuffers.Length; i++)
             {
-                returnValue = UnlockSeqBuf(-1, mEye != null ? new IntPtr(Marshal.ReadInt64(ImageBuffers[i].pMemory)) : ImageBuffers[i].pMemory);
-                if (returnValue != -1)
+                returnValue = UnlockSeqBuf(IS.IGNORE_PARAMETER, mEye != null ? new IntPtr(Marshal.ReadInt64(ImageBuffers[i].pMemory)) : ImageBuffers[i].pMemory);
+                if (returnValue != ErrorMessages.IS_NO_SUCCESS)
                     numberOfUnlockedBuffers++;
             }
             return numberOfUnlockedBuffers;
@@ -1218,11 +1218,11 @@ namespace TubeBase
             if (!hasShutterModeFailed)
             {
                 // Rolling==2 Global==64
-                if (shutter == 2)
+                if (shutter == nqStrobeMode.Classic.ShutterMode)
                 {
                     index = 0;
                 }
-                else if (shutter == 64)
+                else if (shutter == nqStrobeMode.Expert.ShutterMode)
                 {
                     index = 1;
                 }

@@ -205,14 +205,14 @@ namespace TubeBase
             lock (lockObject)
             {
                 int returnValue = CameraProvidingI2C.WriteI2C(I2C_ADDRESS_WRITE, 0x20000000, instruction);
-                if (returnValue == 0)
+                if (returnValue == ErrorMessages.IS_SUCCESS)
                 {
                     Thread.Sleep(WAIT_TIME_AFTER_SENDING_INSTRUCTION);
                     if (numberOfBytesToReceive > 0)
                     {
                         values = new byte[numberOfBytesToReceive];
                         returnValue = CameraProvidingI2C.ReadI2C(I2C_ADDRESS_READ, 0x20000000, ref values);
-                        if (returnValue == 0)
+                        if (returnValue == ErrorMessages.IS_SUCCESS)
                         {
                             Thread.Sleep(WAIT_TIME_AFTER_SENDING_INSTRUCTION);
                         }
