@@ -38,7 +38,7 @@ namespace TubeBase.SystemQueues
             foreach (var ch in queue)
             {
                 var index = queue.BinarySearch(ch, Comparer<char>.Default);
-                Console.WriteLine(string.Format("Item {0} at position {1}", ch, index), ch, index);
+                Console.WriteLine(string.Format("Item {0} at position {1}", ch, index));
             }
 
             Console.WriteLine();
@@ -49,7 +49,7 @@ namespace TubeBase.SystemQueues
                 if (index <0)
                 {
                     index = ~index;
-                    Console.WriteLine(string.Format("Item {0} could  be inserted at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} could  be inserted at position {1}", newChar, index));
                 }
 
                 Console.WriteLine();
@@ -60,7 +60,7 @@ namespace TubeBase.SystemQueues
                 foreach (var ch in queue)
                 {
                     var i = queue.BinarySearch(ch, Comparer<char>.Default);
-                    Console.WriteLine(string.Format("Item {0} at position {1}", ch, i), ch, i);
+                    Console.WriteLine(string.Format("Item {0} at position {1}", ch, i));
                 }
 
                 Console.WriteLine();
@@ -68,7 +68,7 @@ namespace TubeBase.SystemQueues
                 index = queue.BinarySearch(newChar, Comparer<char>.Default);
                 if (index >=0)
                 {
-                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newChar, index));
                 }
 
                 Console.WriteLine();
@@ -84,7 +84,7 @@ namespace TubeBase.SystemQueues
             foreach (var ch in queue)
             {
                 var index = queue.BinarySearch(ch, Comparer<char>.Default);
-                Console.WriteLine(string.Format("Item {0} at position {1}", ch, index), ch, index);
+                Console.WriteLine(string.Format("Item {0} at position {1}", ch, index));
             }
 
             Console.WriteLine();
@@ -96,15 +96,15 @@ namespace TubeBase.SystemQueues
                 if (index <0)
                 {
                     index = ~index;
-                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newChar, index));
                     queue.Insert(index, newChar);
 
                     index = queue.BinarySearch(newChar, Comparer<char>.Default);
-                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newChar, index));
                 }
                 else
                 {
-                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newChar, index));
                 }
 
                 Console.WriteLine();
@@ -116,15 +116,15 @@ namespace TubeBase.SystemQueues
                 if (index <0)
                 {
                     index = ~index;
-                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newChar, index));
                     queue.Insert(index, newChar);
 
                     index = queue.BinarySearch(newChar, Comparer<char>.Default);
-                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newChar, index));
                 }
                 else
                 {
-                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newChar, index), newChar, index);
+                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newChar, index));
                 }
 
                 Console.WriteLine();
@@ -134,7 +134,7 @@ namespace TubeBase.SystemQueues
                 foreach (var ch in queue)
                 {
                     var index = queue.BinarySearch(ch, Comparer<char>.Default);
-                    Console.WriteLine(string.Format("Item {0} at position {1}", ch, index), ch, index);
+                    Console.WriteLine(string.Format("Item {0} at position {1}", ch, index));
                 }
 
                 Console.WriteLine();
@@ -366,7 +366,7 @@ namespace TubeBase.SystemQueues
             foreach (var item in queue)
             {
                 var index = queue.BinarySearch(item, Comparer<LongValueAdapter>.Default);
-                Console.WriteLine(string.Format("Item {0} at position {1}", item, index), item, index);
+                Console.WriteLine(string.Format("Item {0} at position {1}", item, index));
             }
             Console.WriteLine();
 
@@ -393,7 +393,7 @@ namespace TubeBase.SystemQueues
             foreach (var item in queue)
             {
                 var index = queue.BinarySearch(item, Comparer<LongValueAdapter>.Default);
-                Console.WriteLine(string.Format("Item {0} at position {1}", item, index), item, index);
+                Console.WriteLine(string.Format("Item {0} at position {1}", item, index));
             }
 
             Console.WriteLine();
@@ -403,21 +403,21 @@ namespace TubeBase.SystemQueues
                 var index = queue.BinarySearch(newItem, Comparer<LongValueAdapter>.Default);
                 if (queue.OrderedInsertWithTolerance(ref newItem, 1))
                 {
-                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newItem, ~index), newItem, ~index);
+                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newItem, ~index));
 
                     index = queue.BinarySearch(newItem, Comparer<LongValueAdapter>.Default);
-                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newItem, index), newItem, index);
+                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newItem, index));
 
                     Console.WriteLine(string.Format("Queue has {0} items.", queue.Count()));
                     foreach (var item in queue)
                     {
                         var i = queue.BinarySearch(item, Comparer<LongValueAdapter>.Default);
-                        Console.WriteLine(string.Format("Item {0} at position {1}", item, i), item, i);
+                        Console.WriteLine(string.Format("Item {0} at position {1}", item, i));
                     }
                 }
                 else
                 {
-                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newItem, ~index), newItem, ~index);
+                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newItem, ~index));
                 }
 
                 Console.WriteLine();
@@ -428,21 +428,21 @@ namespace TubeBase.SystemQueues
                 var index = queue.BinarySearch(newItem, Comparer<LongValueAdapter>.Default);
                 if (queue.OrderedInsertWithTolerance(ref newItem, 3))
                 {
-                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newItem, ~index), newItem, ~index);
+                    Console.WriteLine(string.Format("Item {0} could be inserted at position {1}", newItem, ~index));
 
                     index = queue.BinarySearch(newItem, Comparer<LongValueAdapter>.Default);
-                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newItem, index), newItem, index);
+                    Console.WriteLine(string.Format("Item {0} is now at position {1}", newItem, index));
 
                     Console.WriteLine(string.Format("Queue has {0} items.", queue.Count()));
                     foreach (var item in queue)
                     {
                         var i = queue.BinarySearch(item, Comparer<LongValueAdapter>.Default);
-                        Console.WriteLine(string.Format("Item {0} at position {1}", item, i), item, i);
+                        Console.WriteLine(string.Format("Item {0} at position {1}", item, i));
                     }
                 }
                 else
                 {
-                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newItem, ~index), newItem, ~index);
+                    Console.WriteLine(string.Format("Item {0} is already found at position {1}", newItem, ~index));
                 }
 
                 Console.WriteLine();
@@ -490,7 +490,7 @@ namespace TubeBase.SystemQueues
             foreach (var item in queue)
             {
                 var index = queue.IndexOf(item, Comparer<LongValueAdapter>.Default);
-                Console.WriteLine(string.Format("Item {0} at position {1}", item, index), item, index);
+                Console.WriteLine(string.Format("Item {0} at position {1}", item, index));
             }
 
             Console.WriteLine("Get removable indicies with tolerance of 2.");
@@ -516,7 +516,7 @@ namespace TubeBase.SystemQueues
 
                 {
                     var index = queue.IndexOf(item, Comparer<LongValueAdapter>.Default);
-                    Console.WriteLine(string.Format("Item {0} at position {1}", item, index), item, index);
+                    Console.WriteLine(string.Format("Item {0} at position {1}", item, index));
                 }
             }
 
@@ -529,7 +529,7 @@ namespace TubeBase.SystemQueues
                 foreach (var item in queue)
                 {
                     var index = queue.BinarySearch(item, Comparer<LongValueAdapter>.Default);
-                    Console.WriteLine(string.Format("Item {0} at position {1}", item, index), item, index);
+                    Console.WriteLine(string.Format("Item {0} at position {1}", item, index));
                 }
 
                 Console.WriteLine();

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using AuxiliaryFunctions;
 using Native;
-using TubeLog = TubeBase;
 using TubeSystem;
 
 
@@ -202,14 +201,14 @@ namespace TubeBase
     {
       if (snapshotRecordingThread != null)
       {
-        TubeLog.nqLog.LogInfo("Try to shutdown Snapshot Recording thread with sequency ID {0}.", snapshotRecordingThread.uniqueSequencyID);
+        nqLog.LogInfo("Try to shutdown Snapshot Recording thread with sequency ID {0}.", snapshotRecordingThread.uniqueSequencyID);
 
         cancellThread = true;
         _queueNotifier.Set();
         snapshotRecordingThread.Join();
         _queueNotifier.Reset();
 
-        TubeLog.nqLog.LogInfo("Snapshot Recording thread with sequency ID {0} is terminated normally.", snapshotRecordingThread.uniqueSequencyID);
+        nqLog.LogInfo("Snapshot Recording thread with sequency ID {0} is terminated normally.", snapshotRecordingThread.uniqueSequencyID);
         snapshotRecordingThread = null;
       }
     }
@@ -219,10 +218,10 @@ namespace TubeBase
     {
       if (snapshotRecordingThread == null)
       {
-        TubeLog.nqLog.LogInfo("Try to create and start Snapshot Recording thread.");
+        nqLog.LogInfo("Try to create and start Snapshot Recording thread.");
 
         snapshotRecordingThread = nqSnapshotRecordingThreadFactory.Instance.CreateThread(SnapshotRecordingThreadBody, SnapshotRecordingThreadStop);
-        TubeLog.nqLog.LogInfo("Snapshot Recording thread with sequency ID {0} is created.", snapshotRecordingThread.uniqueSequencyID);
+        nqLog.LogInfo("Snapshot Recording thread with sequency ID {0} is created.", snapshotRecordingThread.uniqueSequencyID);
 
         snapshotRecordingThread.Start();
       }
@@ -242,7 +241,7 @@ namespace TubeBase
       Int32 threadID = aThreadId;
       try
       {
-        TubeLog.nqLog.LogInfo("Snapshot Recording thread with sequency ID {0} started.", threadID);
+        nqLog.LogInfo("Snapshot Recording thread with sequency ID {0} started.", threadID);
         TestCreateAndDeleteFile(this.snapshotsDestination);
 
         while (!cancellThread)

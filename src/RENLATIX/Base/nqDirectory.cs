@@ -299,10 +299,6 @@ namespace TubeBase
 		}
 
 		/// <summary>
-		/// LogFileArchive
-		/// Within pathLog
-		/// </summary>
-		/// <summary>
 		/// The configuration directory under its newer name
 		/// </summary>
 		public static string pathNycamConfig
@@ -332,6 +328,10 @@ namespace TubeBase
 			get { return Path.GetDirectoryName((System.Reflection.Assembly.GetEntryAssembly() ?? typeof(nqDirectory).Assembly).Location); }
 		}
 
+		/// <summary>
+		/// LogFileArchive
+		/// Within pathLog
+		/// </summary>
 		public static string LogFileArchive = "Archive";
 
 		public static string CreateDateTimeSubDir(string aBaseDirectory, string aHint = null, string aErrorString = null)

@@ -248,7 +248,6 @@ namespace TubeBase
             AuxiliaryFunctions.Termination.SafeDispose(ref mMinLiveGrRGB);
             AuxiliaryFunctions.Termination.SafeDispose(ref mMaxLiveGrRGB);
 
-            AuxiliaryFunctions.Termination.SafeDispose(ref mMaxLiveGrRGB);
             AuxiliaryFunctions.Termination.SafeDispose(ref mMinLiveGrRGBTmp);
             AuxiliaryFunctions.Termination.SafeDispose(ref mMaxLiveGrRGBTmp);
 

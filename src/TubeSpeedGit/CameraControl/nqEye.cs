@@ -17,11 +17,6 @@ namespace TubeBase
             Traversing = 1
         };
 
-        /// <summary>
-        /// needed for nqEye.Renumerate()
-        /// </summary>
-        private const int IS_RENUM_BY_HOST = 1;
-
         public CameraModes CameraMode;
 
         /// <summary>
@@ -455,37 +450,34 @@ namespace TubeBase
             if (mEye != null)
             {
                 int returnValue = ErrorMessages.IS_SUCCESS;
-                if (mEye != null)
-                {
-                    var buffer = new uint[] { 4 };
+                var buffer = new uint[] { 4 };
 
-                    if (edgeEnhancement == nqEdgeEnhancement.None)
+                if (edgeEnhancement == nqEdgeEnhancement.None)
+                {
+                    buffer[0] = 0x0;
+                }
+                else
+                    if (edgeEnhancement == nqEdgeEnhancement.Weak)
                     {
-                        buffer[0] = 0x0;
+                        buffer[0] = 0x4;
                     }
                     else
-                        if (edgeEnhancement == nqEdgeEnhancement.Weak)
+                        if (edgeEnhancement == nqEdgeEnhancement.Medium)
                         {
-                            buffer[0] = 0x4;
+                            buffer[0] = 0x7;
+                        }
+                        else if (edgeEnhancement == nqEdgeEnhancement.Strong)
+                        {
+                            buffer[0] = 0x9;
                         }
                         else
-                            if (edgeEnhancement == nqEdgeEnhancement.Medium)
-                            {
-                                buffer[0] = 0x7;
-                            }
-                            else if (edgeEnhancement == nqEdgeEnhancement.Strong)
-                            {
-                                buffer[0] = 0x9;
-                            }
-                            else
-                            {
-                                buffer[0] = 0x0;
-                            }
+                        {
+                            buffer[0] = 0x0;
+                        }
 
-                    fixed (void* p = &buffer[0])
-                    {
-                        returnValue = mEye.EdgeEnhancement(ErrorMessages.IS_EDGE_ENHANCEMENT_CMD_SET, new IntPtr(p), 0x4);
-                    }
+                fixed (void* p = &buffer[0])
+                {
+                    returnValue = mEye.EdgeEnhancement(ErrorMessages.IS_EDGE_ENHANCEMENT_CMD_SET, new IntPtr(p), 0x4);
                 }
                 return returnValue;
             }

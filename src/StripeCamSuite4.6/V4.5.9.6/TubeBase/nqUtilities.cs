@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using TubeBase;
 using Native;
 using TubeInterop;
 using AuxiliaryFunctions;
@@ -155,7 +154,7 @@ namespace TubeBase
             int* pSrc = (int*)pSrcPtr.ToPointer();
 
             long srcTopLine = srcBuffer.TopLine;
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
             
             for (long j = 0; j < srcBuffer.RowsInUse; j++)
             {
@@ -229,7 +228,7 @@ namespace TubeBase
             int* pDst = (int*)pDstPtr.ToPointer();
 
             long srcTopLine = srcBuffer.ApplyOffset(srcBuffer.TopLine, aYShift);
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
 
             for (long j = -(long)numberOfInvisibleExtraLinesToCopyBeforeAndAfterRepeat; j < (long)n * srcBuffer.RowsInUse + (long)numberOfInvisibleExtraLinesToCopyBeforeAndAfterRepeat; j++)
             {
@@ -270,7 +269,7 @@ namespace TubeBase
             int* pDst = (int*)((byte*)pDstPtrIgnoreExtraLines.ToPointer() + (destinationFromLine * sWidth) * 4);
 
             long srcTopLine = srcBuffer.ApplyOffset(srcBuffer.TopLine, sourceFromLine);
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
 
             for (long j = 0; j < numberOfLines; j++)
             {
@@ -311,7 +310,7 @@ namespace TubeBase
             int* pSrc = (int*)pSrcPtr.ToPointer();
 
             long srcTopLine = srcBuffer.TopLine + aYShift;
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
 
             for (long j = 0; j < srcBuffer.RowsInUse; j++)
             {
