@@ -33,8 +33,8 @@ namespace TubeBase
 	    {
 	        IntPtr fileHandleIntPtr = fileHandle.DangerousGetHandle();
 
-	        var hase = fileHandleIntPtr != IntPtr.Zero;
-	        fileHandle.DangerousAddRef(ref hase);
+	        var refAdded = fileHandleIntPtr != IntPtr.Zero;
+	        fileHandle.DangerousAddRef(ref refAdded);
 
             buffer.Lock();
 	        IntPtr memoryPtr = buffer.MemoryPtr;
@@ -106,10 +106,10 @@ namespace TubeBase
 
             int numberOfBytesToWrite = 22;
             // defect pixel information
-            Native.ExclusiveNativeBuffer.CopyMemory((IntPtr)workingArea + numberOfBytesToWrite, defectPixelsRleData, numberOfDefectRleBlocks*4);
+            Native.ExclusiveNativeBuffer.CopyMemory(workingArea + numberOfBytesToWrite, defectPixelsRleData, numberOfDefectRleBlocks*4);
             numberOfBytesToWrite += numberOfDefectRleBlocks * 4;
             // live pixel information
-            Native.ExclusiveNativeBuffer.CopyMemory((IntPtr)workingArea + numberOfBytesToWrite, livePixelsBgrData, numberOfLivePixels * 3);
+            Native.ExclusiveNativeBuffer.CopyMemory(workingArea + numberOfBytesToWrite, livePixelsBgrData, numberOfLivePixels * 3);
             numberOfBytesToWrite += numberOfLivePixels * 3;
 
             Kernel32.WriteFile(fileStream, workingArea, (uint)numberOfBytesToWrite, out numberOfBytesWritten, IntPtr.Zero);
@@ -309,13 +309,13 @@ namespace TubeBase
             refBuffer.Lock();
             int pitch = refBuffer.ColumnsInUse * refBuffer.BytesPerPixel;
             int strideBuffer = refBuffer.Stride;
-            IntPtr dest = aEntryData.ReferenceDataPtr;
-            IntPtr src = refBuffer.MemoryPtr;
+            IntPtr source = aEntryData.ReferenceDataPtr;
+            IntPtr target = refBuffer.MemoryPtr;
             for (int i = 0; i < refBuffer.RowsInUse; i++)
             {
-                MemCpy(src, dest, (UInt64) pitch);
-                dest = dest + pitch;
-                src = src + strideBuffer;
+                MemCpy(target, source, (UInt64) pitch);
+                source = source + pitch;
+                target = target + strideBuffer;
             }
             refBuffer.Unlock();
         }

@@ -91,8 +91,7 @@ namespace TubeBase.SystemQueues
         {
             get
             {
-                var curTop = TopPosition;
-                return Queue[curTop].SignalPosition;
+                return Queue[TopPosition].SignalPosition;
             }
         }
 
@@ -171,10 +170,10 @@ namespace TubeBase.SystemQueues
                             else
                             {
                                 var nextPos = TopPosition;
-                                var estTimeMs = (int)(Math.Round(
+                                var stripesToNextSignal = (int)(Math.Round(
                                     (Queue[nextPos].SignalPosition - aAcquiredLines)
                                     / (double)GD.Settings.CameraStripeHeight_lines) + 1);
-                                SignalDurationCounter = Math.Max(1, estTimeMs - aSignalDuration_stripes);
+                                SignalDurationCounter = Math.Max(1, stripesToNextSignal - aSignalDuration_stripes);
                             }
 
                             mTimer.ReStartInterval((uint)mDurationTimerIntervalMs);

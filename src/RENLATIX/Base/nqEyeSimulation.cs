@@ -10,7 +10,7 @@ namespace TubeBase
 
 	public class nqEyeSimulation
 	{
-		protected uint _shutterMode = 2u;
+		protected uint _shutterMode = nqStrobeMode.Classic.ShutterMode;
 
 		///////////////////////////////////////////////////////////////////////
 
@@ -82,7 +82,7 @@ namespace TubeBase
 
 			}
 
-			return 0; //nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -90,13 +90,13 @@ namespace TubeBase
 		{
 			_open = false;
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int ForceTrigger()
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -135,13 +135,13 @@ namespace TubeBase
 		{
 			StripeAOI = (uEye.IS_RECT)Marshal.PtrToStructure(pParam, typeof(uEye.IS_RECT));
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int ClearSequence()
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -152,13 +152,13 @@ namespace TubeBase
 		{
 			StripeBuffer = new Native.ExclusiveNativeBuffer(-1, width, height, false);
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int Renumerate(int mode)
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -166,20 +166,20 @@ namespace TubeBase
 		{
 			Termination.SafeDispose(ref StripeBuffer);
 
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int SetImageMem(IntPtr pImgMem, int id)
 		{
 			// Nothing to do in simulation.
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int AddToSequence(IntPtr pMem, int nId)
 		{
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 
@@ -208,7 +208,7 @@ namespace TubeBase
 			sensorInfo.nMaxWidth = w;
 			sensorInfo.nMaxHeight = h;
 
-			return 0;
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -229,14 +229,14 @@ namespace TubeBase
 			pCameraInfo.SerNo = sn;
 			pCameraInfo.Version = "Brilato Camera Simulator";
 
-			return 0;
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int ExitImageQueue()
 		{
 			imageID = 0;
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -246,28 +246,28 @@ namespace TubeBase
 			{
 				StripeBuffer.Unlock();
 			}
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int InitImageQueue(int Mode)
 		{
 			imageID = 0;
-			return 0; // nqEyeStatus.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int SetShutterMode(uint shutterMode)
 		{
 			_shutterMode = shutterMode;
-			return 0; // uEye.Defines.Status.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
 		public int GetShutterMode(out uint shutterMode)
 		{
 			shutterMode = _shutterMode;
-			return 0; // uEye.Defines.Status.SUCCESS
+			return IS_SUCCESS;
 		}
 
 		///////////////////////////////////////////////////////////////////////
@@ -319,18 +319,18 @@ namespace TubeBase
 		{
 			IntPtr addr = StripeBuffer.MemoryPtr;
 
-			uint linesToRead = (uint)(GD.Settings.CameraStripeHeight_lines * GD.Settings.StripeWidthPerCamera * 4 /* RGB32 = 4 Bytes / pixel */);
+			uint bytesToRead = (uint)(GD.Settings.CameraStripeHeight_lines * GD.Settings.StripeWidthPerCamera * 4 /* RGB32 = 4 Bytes / pixel */);
 
 			uint bytesRead = 0;
-			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);
+			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, bytesToRead, out bytesRead, IntPtr.Zero);
 
-			if (bytesRead < linesToRead)
+			if (bytesRead < bytesToRead)
 			{
 				addr = addr + (int)bytesRead;
 				long pos;
 				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, 0, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
-				linesToRead -= bytesRead;
-				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);
+				bytesToRead -= bytesRead;
+				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, bytesToRead, out bytesRead, IntPtr.Zero);
 			}
 		}
 		private void ReadToBufferOld()
@@ -343,9 +343,7 @@ namespace TubeBase
 
 		private void ReadLines(int aLines)
 		{
-			IntPtr addr = StripeBuffer.MemoryPtr;
-
-			ReadLinesFromFileToBuffer(addr, aLines);
+			ReadLinesFromFileToBuffer(StripeBuffer.MemoryPtr, aLines);
 		}
 
 		private void SkipLines(int aLines)
@@ -355,18 +353,18 @@ namespace TubeBase
 
 		private void ReadLinesFromFileToBuffer(IntPtr addr, int aLines)
 		{
-			uint linesToRead = (uint)(StripeAOI.s32Width * aLines * 4 /* RGB32 = 4 Bytes / pixel */);
+			uint bytesToRead = (uint)(StripeAOI.s32Width * aLines * 4 /* RGB32 = 4 Bytes / pixel */);
 
 			uint bytesRead = 0;
-			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, linesToRead, out bytesRead, IntPtr.Zero);
+			TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, bytesToRead, out bytesRead, IntPtr.Zero);
 
-			if (linesToRead > bytesRead)
+			if (bytesToRead > bytesRead)
 			{
-				uint restLinesToRead = linesToRead - bytesRead;
+				uint restBytesToRead = bytesToRead - bytesRead;
 				addr = addr + (int)bytesRead;
 				long pos;
 				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, 0, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
-				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, restLinesToRead, out bytesRead, IntPtr.Zero);
+				TubeInterop.Kernel32.ReadFile(safeFileHandle, addr, restBytesToRead, out bytesRead, IntPtr.Zero);
 			}
 		}
 
@@ -380,8 +378,7 @@ namespace TubeBase
 			if (movePosition > pos)
 			{
 				long beyondOverflow = movePosition - pos;
-				long newPosition = beyondOverflow;
-				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, newPosition, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
+				TubeInterop.Kernel32.SetFilePointerEx(safeFileHandle, beyondOverflow, out pos, TubeInterop.Kernel32.MoveMethod.FILE_BEGIN);
 			}
 		}
 

@@ -17,11 +17,6 @@ namespace TubeBase
             Traversing = 1
         };
 
-        /// <summary>
-        /// needed for nqEye.Renumerate()
-        /// </summary>
-        private const int IS_RENUM_BY_HOST = 1;
-
         public CameraModes CameraMode;
 
         /// <summary>
@@ -69,7 +64,7 @@ namespace TubeBase
             else
             {
                 pnNumCams = GD.Settings.NumberOfCamerasExpected;
-                return 0;
+                return ErrorMessages.IS_SUCCESS;
             }
         }
 
@@ -254,7 +249,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -432,7 +427,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -445,7 +440,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -455,45 +450,41 @@ namespace TubeBase
             if (mEye != null)
             {
                 int returnValue = ErrorMessages.IS_SUCCESS;
-                if (mEye != null)
-                {
-                    var buffer = new uint[] { 4 };
+                var buffer = new uint[] { 4 };
 
-                    if (edgeEnhancement == nqEdgeEnhancement.None)
+                if (edgeEnhancement == nqEdgeEnhancement.None)
+                {
+                    buffer[0] = 0x0;
+                }
+                else
+                    if (edgeEnhancement == nqEdgeEnhancement.Weak)
                     {
-                        buffer[0] = 0x0;
+                        buffer[0] = 0x4;
                     }
                     else
-                        if (edgeEnhancement == nqEdgeEnhancement.Weak)
+                        if (edgeEnhancement == nqEdgeEnhancement.Medium)
                         {
-                            buffer[0] = 0x4;
+                            buffer[0] = 0x7;
+                        }
+                        else if (edgeEnhancement == nqEdgeEnhancement.Strong)
+                        {
+                            buffer[0] = 0x9;
                         }
                         else
-                            if (edgeEnhancement == nqEdgeEnhancement.Medium)
-                            {
-                                buffer[0] = 0x7;
-                            }
-                            else if (edgeEnhancement == nqEdgeEnhancement.Strong)
-                            {
-                                buffer[0] = 0x9;
-                            }
-                            else
-                            {
-                                buffer[0] = 0x0;
-                            }
+                        {
+                            buffer[0] = 0x0;
+                        }
 
-                    fixed (void* p = &buffer[0])
-                    {
-                        var buffer1 = new IntPtr(p);
-                        returnValue = mEye.EdgeEnhancement(ErrorMessages.IS_EDGE_ENHANCEMENT_CMD_SET, buffer1, 0x4);
-                    }
+                fixed (void* p = &buffer[0])
+                {
+                    returnValue = mEye.EdgeEnhancement(ErrorMessages.IS_EDGE_ENHANCEMENT_CMD_SET, new IntPtr(p), 0x4);
                 }
                 return returnValue;
             }
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -563,7 +554,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -577,7 +568,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -605,7 +596,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -619,7 +610,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -700,7 +691,7 @@ namespace TubeBase
             }
             else if (mEyeSim != null)
             {
-                return 0;
+                return ErrorMessages.IS_SUCCESS;
             }
             throw new NotImplementedException();
         }
@@ -713,7 +704,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -727,7 +718,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -801,7 +792,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -815,7 +806,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -900,7 +891,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -914,7 +905,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -929,7 +920,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -943,7 +934,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
             throw new NotImplementedException();
         }
@@ -963,7 +954,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -976,7 +967,7 @@ namespace TubeBase
                 GCHandle gch = GCHandle.Alloc(pixelClock, GCHandleType.Pinned);
 
                 int returnValue = mEye.PixelClock(ErrorMessages.IS_PIXELCLOCK_CMD_GET, gch.AddrOfPinnedObject(), 4);
-                aPixelClock = (UInt32)pixelClock[0];
+                aPixelClock = pixelClock[0];
                 gch.Free();
 
                 return returnValue;
@@ -985,7 +976,7 @@ namespace TubeBase
                 if (mEyeSim != null)
                 {
                     aPixelClock = 0;
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1000,7 +991,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1015,7 +1006,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1030,7 +1021,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1045,7 +1036,7 @@ namespace TubeBase
             else
                 if (mEyeSim != null)
                 {
-                    return 0;
+                    return ErrorMessages.IS_SUCCESS;
                 }
 
             throw new NotImplementedException();
@@ -1082,15 +1073,15 @@ namespace TubeBase
         //   would result in an even number, 0 included
         public int SetAoi(int x, int y, int width, int height)
         {
-            uEye.IS_RECT PicADR2;
-            PicADR2.s32X = x;
-            PicADR2.s32Y = y;
-            PicADR2.s32Width = width;
-            PicADR2.s32Height = height;
+            uEye.IS_RECT aoiRect;
+            aoiRect.s32X = x;
+            aoiRect.s32Y = y;
+            aoiRect.s32Width = width;
+            aoiRect.s32Height = height;
             IntPtr Values;
-            int size = Marshal.SizeOf(PicADR2);
+            int size = Marshal.SizeOf(aoiRect);
             Values = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(PicADR2, Values, true);
+            Marshal.StructureToPtr(aoiRect, Values, true);
 
             int returnValue = AOI(ErrorMessages.IS_AOI_IMAGE_SET_AOI, Values, (uint)(size));
             Marshal.FreeHGlobal(Values);
@@ -1100,13 +1091,13 @@ namespace TubeBase
         public int set_Flash(int FlashDelay, UInt32 FlashDuration)
         {
             int returnValue;
-            uEye.IO_FLASH_PARAMS FlashADR = new uEye.IO_FLASH_PARAMS();
-            FlashADR.u32Duration = FlashDuration;
-            FlashADR.s32Delay = FlashDelay;
+            uEye.IO_FLASH_PARAMS flashParams = new uEye.IO_FLASH_PARAMS();
+            flashParams.u32Duration = FlashDuration;
+            flashParams.s32Delay = FlashDelay;
 
             IntPtr buffer;
-            buffer = Marshal.AllocHGlobal(Marshal.SizeOf(FlashADR));
-            Marshal.StructureToPtr(FlashADR, buffer, true);
+            buffer = Marshal.AllocHGlobal(Marshal.SizeOf(flashParams));
+            Marshal.StructureToPtr(flashParams, buffer, true);
             returnValue = IO(ErrorMessages.IS_IO_CMD_FLASH_SET_PARAMS, buffer, 8);
             Marshal.FreeHGlobal(buffer);
             return returnValue;
@@ -1176,14 +1167,12 @@ namespace TubeBase
 
         public int set_UpDownMirror(bool activate)
         {
-            var returnValue = SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_UPDOWN, activate ? 1 : 0, 0);
-            return returnValue;
+            return SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_UPDOWN, activate ? 1 : 0, 0);
         }
 
         public int set_LeftRightMirror(bool activate)
         {
-            var returnValue = SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_LEFTRIGHT, activate ? 1 : 0, 0);
-            return returnValue;
+            return SetRopEffect(ErrorMessages.IS_SET_ROP_MIRROR_LEFTRIGHT, activate ? 1 : 0, 0);
         }
 
         public int UnlockAllImageBuffers()
@@ -1194,8 +1183,8 @@ namespace TubeBase
             int i = 0;
             for (i = 0; i < this.ImageBuffers.Length; i++)
             {
-                returnValue = UnlockSeqBuf(-1, mEye != null ? new IntPtr(Marshal.ReadInt64(ImageBuffers[i].pMemory)) : ImageBuffers[i].pMemory);
-                if (returnValue != -1)
+                returnValue = UnlockSeqBuf(IS.IGNORE_PARAMETER, mEye != null ? new IntPtr(Marshal.ReadInt64(ImageBuffers[i].pMemory)) : ImageBuffers[i].pMemory);
+                if (returnValue != ErrorMessages.IS_NO_SUCCESS)
                     numberOfUnlockedBuffers++;
             }
             return numberOfUnlockedBuffers;
@@ -1205,12 +1194,12 @@ namespace TubeBase
         {
             //Nr shutter modus bestimmen
             uint shutter;
-            int returnValue2 = GetShutterMode(out shutter);
+            int returnValue = GetShutterMode(out shutter);
             int index = -1;
             bool hasShutterModeFailed = false;
             try
             {
-                uEyeThreadClass.CheckUEyeReturnCode(returnValue2);
+                uEyeThreadClass.CheckUEyeReturnCode(returnValue);
             }
             catch
             {
@@ -1221,11 +1210,11 @@ namespace TubeBase
             if (!hasShutterModeFailed)
             {
                 // Rolling==2 Global==64
-                if (shutter == 2)
+                if (shutter == nqStrobeMode.Classic.ShutterMode)
                 {
                     index = 0;
                 }
-                else if (shutter == 64)
+                else if (shutter == nqStrobeMode.Expert.ShutterMode)
                 {
                     index = 1;
                 }
@@ -1315,15 +1304,14 @@ namespace TubeBase
             int returnValue = GetSensorInfo(ref sensorInfo);
             uEyeThreadClass.CheckUEyeReturnCode(returnValue);
 
-            string cameraModel = sensorInfo.strSensorName.TrimEnd('\0');
-            return cameraModel;
+            return sensorInfo.strSensorName.TrimEnd('\0');
         }
 
         public void LoadIniFile(UInt32 maxPixelClock, out UInt32 pixelClock)
         {
             string filenamePrefix = AppendCameraModelAndCameraModeToFilenamePrefix(nqFile.DefaultCameraIniFilenamePrefix, '_');
             string namedIniFile = filenamePrefix + ".ini";
-            string defaultFileFilePath = Path.Combine(nqDirectory.pathNycamConfig, namedIniFile);
+            string defaultFilePath = Path.Combine(nqDirectory.pathNycamConfig, namedIniFile);
 
             //NEW for version 3.2 - If target does not exist, but the old default file exists: Rename it into the new format
             string namedIniFileWithSerialNumber = AppendSerialNumberToFilename(namedIniFile, '_');
@@ -1339,7 +1327,7 @@ namespace TubeBase
             if (File.Exists(namedIniFileWithSerialNumberPath) == false)
             {
                 nqMessageBox.Show(string.Format("Could not find camera initialization file \"{0}\". Creating it from default \"{1}\".", namedIniFileWithSerialNumber, namedIniFile), nqMessageBox.nqMessageBoxButtons.OK);
-                File.Copy(defaultFileFilePath, namedIniFileWithSerialNumberPath);
+                File.Copy(defaultFilePath, namedIniFileWithSerialNumberPath);
             }
 
             var returnValue = LoadParameters(Encoding.ASCII.GetBytes(namedIniFileWithSerialNumberPath));
@@ -1408,24 +1396,21 @@ namespace TubeBase
                     break;
             }
 
-            string filenamePrefixWithCameraModel = filenamePrefix + separator + cameraModel + separator + cameraMode;
-            return filenamePrefixWithCameraModel;
+            return filenamePrefix + separator + cameraModel + separator + cameraMode;
         }
 
         private string AppendSerialNumberToFilename(string filename, char separator)
         {
             string serialNumber = GetSerialNumber();
 
-            string modifiedFilename = filename.Insert(filename.LastIndexOf('.'), separator + serialNumber);
-            return modifiedFilename;
+            return filename.Insert(filename.LastIndexOf('.'), separator + serialNumber);
         }
 
         private string AppendStrobeModeToFilename(string filename, int StrobeModeIndex, char separator)
         {
             if (StrobeModeIndex == 1)
             {
-                string modifiedFilename = filename.Insert(filename.LastIndexOf('.'), separator + "Expert");
-                return modifiedFilename;
+                return filename.Insert(filename.LastIndexOf('.'), separator + "Expert");
             }
             return filename;
         }
@@ -1455,8 +1440,7 @@ namespace TubeBase
 
         private static bool IsUseRealCameras()
         {
-            bool useRealCameras = !GD.StartParams.UseSimulation && string.IsNullOrWhiteSpace(GD.StartParams.InputSimulationStreamFileNamePattern);
-            return useRealCameras;
+            return !GD.StartParams.UseSimulation && string.IsNullOrWhiteSpace(GD.StartParams.InputSimulationStreamFileNamePattern);
         }
 
         // leftRightMirror:              Fetched by the caller from GD.Production.bLeftRightMirror - GD.SystemSettings.StripeCameraConfiguration.InvertCameraLocationDuringCopySripe

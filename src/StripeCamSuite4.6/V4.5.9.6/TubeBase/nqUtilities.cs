@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using TubeBase;
 using Native;
 using TubeInterop;
 using AuxiliaryFunctions;
@@ -155,7 +154,7 @@ namespace TubeBase
             int* pSrc = (int*)pSrcPtr.ToPointer();
 
             long srcTopLine = srcBuffer.TopLine;
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
             
             for (long j = 0; j < srcBuffer.RowsInUse; j++)
             {
@@ -229,7 +228,7 @@ namespace TubeBase
             int* pDst = (int*)pDstPtr.ToPointer();
 
             long srcTopLine = srcBuffer.ApplyOffset(srcBuffer.TopLine, aYShift);
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
 
             for (long j = -(long)numberOfInvisibleExtraLinesToCopyBeforeAndAfterRepeat; j < (long)n * srcBuffer.RowsInUse + (long)numberOfInvisibleExtraLinesToCopyBeforeAndAfterRepeat; j++)
             {
@@ -270,7 +269,7 @@ namespace TubeBase
             int* pDst = (int*)((byte*)pDstPtrIgnoreExtraLines.ToPointer() + (destinationFromLine * sWidth) * 4);
 
             long srcTopLine = srcBuffer.ApplyOffset(srcBuffer.TopLine, sourceFromLine);
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
 
             for (long j = 0; j < numberOfLines; j++)
             {
@@ -311,7 +310,7 @@ namespace TubeBase
             int* pSrc = (int*)pSrcPtr.ToPointer();
 
             long srcTopLine = srcBuffer.TopLine + aYShift;
-            long srcCircularRowsMask = srcBuffer.CircularRowsMask; ;
+            long srcCircularRowsMask = srcBuffer.CircularRowsMask;
 
             for (long j = 0; j < srcBuffer.RowsInUse; j++)
             {
@@ -369,15 +368,15 @@ namespace TubeBase
             {
                 for (c = 0; c < w; c++)
                 {
-                    int wb = 0, gb = 0, rb = 0; // in bmpRGB the the bits from left to rigth are [X,R,G,B]
+                    int bb = 0, gb = 0, rb = 0; // in bmpRGB the the bits from left to rigth are [X,R,G,B]
                     int temp = (pSrc + r * inWidth)[c];
-                    wb = temp & 0xff;
+                    bb = temp & 0xff;
                     gb = (temp >> 8) & 0xff;
                     rb = (temp >> 16) & 0xff;
 
                     (pDstRed + r * outWidth)[c] = rb;
                     (pDstGreen + r * outWidth)[c] = gb;
-                    (pDstBlue + r * outWidth)[c] = wb;
+                    (pDstBlue + r * outWidth)[c] = bb;
                 }
             }
 
@@ -718,7 +717,7 @@ namespace TubeBase
                 for (c = 0; c < w4; c++)
                 {
                     uint b = (pSrc + r * inWidth)[c*2];
-                    uint b_next = *(uint*)(pSrc + r * inWidth + c * 2 + 1);
+                    uint b_next = *(pSrc + r * inWidth + c * 2 + 1);
                     uint b_hi1 = (b & 0xff0000) >> 16;
                     uint b_lo1 = (b & 0xff);
                     uint b_hi2 = (b_next & 0xff0000) >> 16;
@@ -740,17 +739,17 @@ namespace TubeBase
 
         }
 
-        public static void SaveWhtBalLUT(ExclusiveNativeBuffer aWhiteBalBuffer,string Globals_pathDebugLog,string whiteBalLUTFilename)
+        public static void SaveWhtBalLUT(ExclusiveNativeBuffer aWhiteBalBuffer,string aPath,string whiteBalLUTFilename)
         {
             try
             {
                 Bitmap lBitmap = aWhiteBalBuffer.ToBitmap(false);
-                lBitmap.Save(Path.Combine(Globals_pathDebugLog, whiteBalLUTFilename), ImageFormat.Bmp);
+                lBitmap.Save(Path.Combine(aPath, whiteBalLUTFilename), ImageFormat.Bmp);
                 lBitmap.Dispose();
             }
             catch
             {
-                MessageBox.Show("Debug Image " + Globals_pathDebugLog + whiteBalLUTFilename + " could not be generated");
+                MessageBox.Show("Debug Image " + aPath + whiteBalLUTFilename + " could not be generated");
             }
         }
 
@@ -807,7 +806,7 @@ namespace TubeBase
             if ((aSource != IntPtr.Zero) && (numberOfEntries > 0))
             {
                 StringBuilder s = new StringBuilder();
-                int* t = ((int*)(void*)(IntPtr)aSource) + firstEntry;
+                int* t = ((int*)(void*)aSource) + firstEntry;
                 for (int i = firstEntry; i < firstEntry+numberOfEntries; i++)
                 {
                     int v1 = *t;
@@ -825,7 +824,7 @@ namespace TubeBase
             if ((aSource != IntPtr.Zero) && (numberOfEntries > 0))
             {
                 StringBuilder s = new StringBuilder();
-                byte* t = ((byte*)(void*)(IntPtr)aSource) + firstEntry;
+                byte* t = ((byte*)(void*)aSource) + firstEntry;
                 for (int i = firstEntry; i < firstEntry + numberOfEntries; i++)
                 {
                     int v1 = *t;
@@ -867,7 +866,7 @@ namespace TubeBase
             {
                 string p = Path.Combine(aPath, aFileName);
                 StringBuilder s = new StringBuilder();
-                char* t = ((char*)(void*)(IntPtr)aSource) + firstEntry;
+                char* t = ((char*)(void*)aSource) + firstEntry;
                 for (int i = firstEntry; i < firstEntry + numberOfEntries; i++)
                 {
                     int v1 = *t;
@@ -979,18 +978,18 @@ namespace TubeBase
 
         public static ExclusiveNativeBuffer FromFile(string aFileName)
         {
-            var result = Kernel32.OpenFile(aFileName, out var openStruct, Kernel32.OpenFileStyle.Read);
-            Kernel32.GetFileSizeEx(result, out long lFileSize);
+            var fileHandle = Kernel32.OpenFile(aFileName, out var openStruct, Kernel32.OpenFileStyle.Read);
+            Kernel32.GetFileSizeEx(fileHandle, out long lFileSize);
             int lNumberOfBytes = (int)lFileSize;
             int lWidth = GD.Settings.StripeWidthPerCamera;
             int lLinewidth = lWidth * 4;
             int lNumberOfLines = lNumberOfBytes / lLinewidth;
             var lBuffer = new ExclusiveNativeBuffer(0, lWidth, lNumberOfLines, false);
             lBuffer.Lock();
-            Kernel32.ReadFile(result, lBuffer.MemoryPtr, (uint)(lLinewidth * lNumberOfLines), out uint numBytesRead, IntPtr.Zero);
+            Kernel32.ReadFile(fileHandle, lBuffer.MemoryPtr, (uint)(lLinewidth * lNumberOfLines), out uint numBytesRead, IntPtr.Zero);
             lBuffer.Unlock();
 
-            Kernel32.CloseHandle(new IntPtr(result));
+            Kernel32.CloseHandle(new IntPtr(fileHandle));
 
             lBuffer.RowsInUse = lBuffer.Height;
             lBuffer.ColumnsInUse = lBuffer.Width;
@@ -1002,8 +1001,7 @@ namespace TubeBase
             using (ExclusiveNativeBuffer lBuffer = FromFile(aFileName))
             {
                 lBuffer.RowsInUse = aRows;
-                Bitmap lBmp = lBuffer.ToBitmap(false);
-                return lBmp;
+                return lBuffer.ToBitmap(false);
             }
         }
 	}
