@@ -9,7 +9,7 @@ namespace TubeBase.Tests
 {
     public class ExtensionManagerTests : IDisposable
     {
-        private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "svc_ext_" + Guid.NewGuid().ToString("N"));
+        private readonly string m_Dir = Path.Combine(Path.GetTempPath(), "ExtensionManagerTests_" + Guid.NewGuid().ToString("N"));
 
         public ExtensionManagerTests()
         {

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace TubeBase.Tests
 {
-    /// <summary>An 8-bit image in unmanaged memory, as the image tasks take it.</summary>
+    /// <summary>An image in unmanaged memory, as the image tasks take it: one byte a pixel, or bytesPerPixel bytes (4 for colour and label images).</summary>
     public sealed class GrayImage : IDisposable
     {
         public GrayImage(int width, int height, byte fill = 255, int bytesPerPixel = 1)

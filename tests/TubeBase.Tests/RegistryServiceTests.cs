@@ -254,7 +254,7 @@ namespace TubeBase.Tests
                 Services.Clear();
                 GD.SystemProvider = new nqSystemProvider();
                 GD.SystemSettings = new nqSystemSettings();
-                Folder = Path.Combine(Path.GetTempPath(), "svc2_" + Guid.NewGuid().ToString("N"));
+                Folder = Path.Combine(Path.GetTempPath(), "RegistryServiceTests_" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(Folder);
             }
 

@@ -14,14 +14,13 @@ using Xunit;
 namespace TubeBase.Tests
 {
     /// <summary>
-    /// Jobs of the files that came into the build with the central classes: traversing-camera calibration, dynamic roll map processing,
-    /// snapshot recording and the window manager.
+    /// Traversing-camera calibration, dynamic roll map processing, snapshot recording and the window manager.
     /// </summary>
-    public class IntegrationJobTests : IDisposable
+    public class CalibrationRollMapSnapshotAndWindowManagerTests : IDisposable
     {
         private readonly string mFolder = Path.Combine(Path.GetTempPath(), "TubeBaseIntegration_" + Guid.NewGuid().ToString("N"));
 
-        public IntegrationJobTests()
+        public CalibrationRollMapSnapshotAndWindowManagerTests()
         {
             Directory.CreateDirectory(mFolder);
             GD.Settings = CoreTests.NewUserSettings(new nqIlluminationSettings { { "DEFAULT", new nqIlluminationSetting() } });
