@@ -8,8 +8,7 @@ namespace AuxiliaryFunctions
     {
         public static void SafeDispose<T>(ref T aObject) where T : class, IDisposable
         {
-            T obj = Interlocked.Exchange(ref aObject, null);
-            obj?.Dispose();
+            Interlocked.Exchange(ref aObject, null)?.Dispose();
         }
 
         /// Waits up to aTimeout ms for the thread to end, aborts it otherwise; returns true if it ended by itself.

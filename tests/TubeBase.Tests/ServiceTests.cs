@@ -48,8 +48,7 @@ namespace TubeBase.Tests
             Assert.NotEqual(testThread, workerThread);
 
             queue.Stop();
-            bool refused = SpinWait.SpinUntil(() => !queue.Enqueue(() => { }), 5000);
-            Assert.True(refused);
+            Assert.True(SpinWait.SpinUntil(() => !queue.Enqueue(() => { }), 5000));
         }
 
         [Fact]

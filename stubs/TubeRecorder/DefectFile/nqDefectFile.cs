@@ -279,8 +279,7 @@ namespace TubeRecorder.DefectFile
                 return false;
             }
             CurrentEntry.ReadEntryHeader(header, lanes);
-            ulong entryNumber = CurrentEntry.CurrentEntryNumber;
-            if (entryNumber == (ulong)mEntryOffsets.Count + 1)
+            if (CurrentEntry.CurrentEntryNumber == (ulong)mEntryOffsets.Count + 1)
             {
                 mEntryOffsets.Add(aOffset);
                 mIndexEnd = next;
