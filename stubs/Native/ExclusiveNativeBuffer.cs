@@ -214,7 +214,7 @@ namespace Native
             {
                 for (int y = 0; y < aBitmap.Height; y++)
                 {
-                    Buffer.MemoryCopy((byte*)data.Scan0 + (long)y * data.Stride, (byte*)buffer.MemoryPtr + (long)y * buffer.Stride, buffer.Stride, (long)aBitmap.Width * 4);
+                    Buffer.MemoryCopy((byte*)data.Scan0 + (long)y * data.Stride, (byte*)buffer.MemoryPtr + (long)y * buffer.Stride, buffer.Stride, (long)aBitmap.Width * buffer.BytesPerPixel);
                 }
             }
             finally
@@ -235,7 +235,7 @@ namespace Native
             {
                 for (int y = 0; y < rows; y++)
                 {
-                    Buffer.MemoryCopy((byte*)data.Scan0 + (long)y * data.Stride, (byte*)MemoryPtr + (long)y * Stride, Stride, columns * 4L);
+                    Buffer.MemoryCopy((byte*)data.Scan0 + (long)y * data.Stride, (byte*)MemoryPtr + (long)y * Stride, Stride, (long)columns * BytesPerPixel);
                 }
                 ColumnsInUse = columns;
                 RowsInUse = rows;

@@ -95,7 +95,7 @@ namespace TubeBase.Tests
         {
             aImage = IntPtr.Zero;
             int id = 0;
-            Assert.Equal(0, aCamera.WaitForNextImage(1000, ref aImage, ref id));
+            Assert.Equal(ErrorMessages.IS_SUCCESS, aCamera.WaitForNextImage(1000, ref aImage, ref id));
             var pixels = new int[Width * Lines];
             Marshal.Copy(aImage, pixels, 0, pixels.Length);
             return pixels.Select(p => (uint)p).ToArray();
@@ -111,15 +111,15 @@ namespace TubeBase.Tests
             GD.Settings.CameraSerialNumberOfCameraIDMinus1[0] = "4103000001";
             GD.Settings.CameraSerialNumberOfCameraIDMinus1[1] = "4103000002";
 
-            Assert.Equal(0, nqEye.GetNumberOfCameras(out int cameraCount));
+            Assert.Equal(ErrorMessages.IS_SUCCESS, nqEye.GetNumberOfCameras(out int cameraCount));
             Assert.Equal(2, cameraCount);
             var cameras = new[] { nqEye.CreateCamera(0, false), nqEye.CreateCamera(1, false) };
             foreach (nqEye camera in cameras)
             {
                 Assert.True(camera.IsOpen());
-                Assert.Equal(0, camera.SetAoi(0, 0, Width, Lines));
+                Assert.Equal(ErrorMessages.IS_SUCCESS, camera.SetAoi(0, 0, Width, Lines));
                 camera.InitializeImageMemory();
-                Assert.Equal(0, camera.CaptureVideo(0));
+                Assert.Equal(ErrorMessages.IS_SUCCESS, camera.CaptureVideo(0));
             }
             Assert.Equal("4103000001", cameras[0].GetSerialNumber());
             Assert.Equal("4103000002", cameras[1].GetSerialNumber());
@@ -140,10 +140,10 @@ namespace TubeBase.Tests
                     for (int x = 0; x < 12; x++)
                         Assert.Equal(StripePixel(x / 6, 0, y, x % 6 + 1), (uint)rows[((6 + y) & 7) * 12 + x]);
             }
-            Assert.Equal(0, cameras[0].UnlockSeqBuf(-1, image0));
+            Assert.Equal(ErrorMessages.IS_SUCCESS, cameras[0].UnlockSeqBuf(-1, image0));
 
             // without live video the simulation times out
-            Assert.Equal(0, cameras[0].StopLiveVideo(0));
+            Assert.Equal(ErrorMessages.IS_SUCCESS, cameras[0].StopLiveVideo(0));
             IntPtr none = IntPtr.Zero;
             int noId = 0;
             Assert.Equal(122 /* IS_TIMED_OUT */, cameras[0].WaitForNextImage(1, ref none, ref noId));
@@ -209,7 +209,7 @@ namespace TubeBase.Tests
                             uint expected = (raw >> 16 & 255) << 16 | (raw >> 8 & 255) * 77 / 64 << 8 | Math.Min(255, (raw & 255) * 2);
                             Assert.Equal(expected, (uint)rows[y * 12 + x]);
                         }
-                    Assert.Equal(0, cameras[0].UnlockSeqBuf(-1, images[0]) | cameras[1].UnlockSeqBuf(-1, images[1])); // the grabbed images live until given back
+                    Assert.Equal(ErrorMessages.IS_SUCCESS, cameras[0].UnlockSeqBuf(-1, images[0]) | cameras[1].UnlockSeqBuf(-1, images[1])); // the grabbed images live until given back
                 }
             }
             finally
