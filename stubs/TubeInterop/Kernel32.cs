@@ -9,7 +9,7 @@ namespace TubeInterop
     /// The kernel32 file calls the library makes. Under Mono a file handle is the operating system's file descriptor
     /// (also the value of a FileStream's SafeFileHandle), so the calls go to the C library's open/read/write/lseek/close.
     /// </summary>
-    public static partial class Kernel32
+    public static class Kernel32
     {
         #region defect-file and raw buffer file I/O
 

@@ -116,7 +116,7 @@ namespace TubeBase.Tests
             string path = Path.Combine(mFolder, "blob.bin");
             int handle = Kernel32.OpenFile(path, out _, Kernel32.OpenFileStyle.Create | Kernel32.OpenFileStyle.ReadWrite);
             WriteBlob(new IntPtr(handle), nqDefectBlobFlags.NQ_DBFLAGS_NONE, 40, 30, 42, 31, new ushort[] { 1, 2 }, new byte[] { 0x80, 0x00, 0x10, 0x80, 0x00, 0x20 });
-            Kernel32.SetFilePointerEx(new IntPtr(handle), 0, out long position, Kernel32.MoveMethod.FILE_BEGIN);
+            Kernel32.SetFilePointerEx(new IntPtr(handle), 0, out _, Kernel32.MoveMethod.FILE_BEGIN);
 
             using (var buffer = new ExclusiveNativeBuffer(0, 4, 4, false))
             {
