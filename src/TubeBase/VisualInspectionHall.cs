@@ -149,16 +149,7 @@ namespace TubeBase
 	    public static Native.ExclusiveNativeBuffer AsReferenceEntryToBuffer(this EntryData currentSelectedEntryData)
 	    {
             Native.ExclusiveNativeBuffer defectBuffer = new Native.ExclusiveNativeBuffer(0, (int)currentSelectedEntryData.ReferenceWidth, (int)currentSelectedEntryData.ReferenceHeight, false);
-            defectBuffer.RowsInUse = (int)currentSelectedEntryData.ReferenceRowsInUse;
-            defectBuffer.ColumnsInUse = (int)currentSelectedEntryData.ReferenceColumnsInUse;
-
-            defectBuffer.Lock();
-            int referencePitch = defectBuffer.ColumnsInUse * defectBuffer.BytesPerPixel;
-            for (int row = 0; row < defectBuffer.RowsInUse; row++)
-            {
-                MemCpy(defectBuffer.MemoryPtr + row * defectBuffer.Stride, currentSelectedEntryData.ReferenceDataPtr + row * referencePitch, (ulong)referencePitch);
-            }
-            defectBuffer.Unlock();
+            AsReferenceImageToBuffer(defectBuffer, currentSelectedEntryData);
 
             return defectBuffer;
 	    }
