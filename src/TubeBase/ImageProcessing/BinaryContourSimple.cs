@@ -38,8 +38,8 @@ namespace TubeBase.ImageProcessing
             Rectangle roi = executionInfo.Roi;
             FillImageData(targetImagePointer, 255, (stride * height));
 
-            byte* sourceBasePointer = executionInfo.GetLinePointer((byte*)sourceImagePointer, stride) + roi.Left;
-            byte* targetBasePointer = executionInfo.GetLinePointer((byte*)targetImagePointer, stride) + roi.Left;
+            byte* sourceBasePointer = executionInfo.GetStartPointer((byte*)sourceImagePointer, stride);
+            byte* targetBasePointer = executionInfo.GetStartPointer((byte*)targetImagePointer, stride);
             {
                 byte* sourceRunPointer;
                 byte* targetRunPointer;
