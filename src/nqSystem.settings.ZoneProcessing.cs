@@ -65,7 +65,7 @@ namespace TubeBase
         public Color MatrixColor
         {
             get => ResolveColorFromName(matrixColorName);
-            set => matrixColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
+            set => matrixColorName = ColorToName(value);
         }
 
 
@@ -92,7 +92,7 @@ namespace TubeBase
         public Color MaskColor
         {
             get => ResolveColorFromName(maskColorName);
-            set => maskColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
+            set => maskColorName = ColorToName(value);
         }
 
         [XmlIgnore]
@@ -120,7 +120,7 @@ namespace TubeBase
       public Color SecondaryZoneColor     
       {
           get => ResolveColorFromName(secondaryZoneColorName);
-          set => secondaryZoneColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
+          set => secondaryZoneColorName = ColorToName(value);
       }
 
     
@@ -137,7 +137,12 @@ namespace TubeBase
         public Color AllZonesSelectedColor  
         {
             get =>ResolveColorFromName(allZonesSelectedColorName);
-            set => allZonesSelectedColorName = value.IsNamedColor ? value.Name : $"{{{value.A};{value.R};{value.G};{value.B}}}";
+            set => allZonesSelectedColorName = ColorToName(value);
+        }
+
+        private static string ColorToName(Color color)
+        {
+            return color.IsNamedColor ? color.Name : $"{{{color.A};{color.R};{color.G};{color.B}}}";
         }
 
         private Color ResolveColorFromName(string colorName)
