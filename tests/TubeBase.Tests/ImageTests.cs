@@ -149,6 +149,24 @@ namespace TubeBase.Tests
         }
 
         [Fact]
+        public void AreaDetectionPicksTheGridCellWithTheLargestVerticalChangeOfAnyChannel()
+        {
+            using (var image = new GrayImage(40, 40, 0, 4))
+            {
+                for (int y = 0; y < 40; y++)
+                    for (int x = 0; x < 40; x++)
+                        image.SetInt(x, y, y < 20 ? 0xC80000 : x < 20 ? 0xC80064 : 0xD20000); // blue rises by 100 in the lower left cell, red by 10 in the lower right
+                var area = new AreaDetectAveraging();
+                area.Initialize(0, 0, 0, 0, new Size(20, 20), 40, 40, false);
+                area.Execute(image.Pointer, image.Pointer, image.Stride, 40, 40);
+                Assert.Equal(new Point(0, 1), area.Result.BestGridElement);
+                Assert.Equal(2, area.Result.ColorIndex);
+                Assert.Equal(100 * 400, area.Result.MaximumDifferenceAbsolute);
+                Assert.Equal(new Rectangle(0, 0, 20, 40), area.Result.BestMatchingArea);
+            }
+        }
+
+        [Fact]
         public void ArithmeticOfTwoImagesGivesTheExpectedPixels()
         {
             using (var a = new GrayImage(8, 4, 200))

@@ -132,17 +132,16 @@ namespace TubeBase.ImageProcessing
                         if (y > 0)
                         {
                             var channelIndex = 0;
-                            var maxChannelSum = 0;
+                            var difference = 0;
                             for (var i = 0; i < 3; i++)
                             {
-                                if (SumsRGB[x, y, i] > maxChannelSum)
+                                if (Math.Abs(SumsRGB[x, y, i] - SumsRGB[x, y - 1, i]) > difference)
                                 {
-                                    maxChannelSum = SumsRGB[x, y, i];
+                                    difference = Math.Abs(SumsRGB[x, y, i] - SumsRGB[x, y - 1, i]);
                                     channelIndex = i;
                                 }
                             }
 
-                            var difference = Math.Abs(maxChannelSum - SumsRGB[x, y - 1, channelIndex]);
                             if (difference > result.MaximumDifferenceAbsolute)
                             {
                                 result.MaximumDifferenceAbsolute = difference;
