@@ -135,9 +135,10 @@ namespace TubeBase.ImageProcessing
                             var difference = 0;
                             for (var i = 0; i < 3; i++)
                             {
-                                if (Math.Abs(SumsRGB[x, y, i] - SumsRGB[x, y - 1, i]) > difference)
+                                var channelDifference = Math.Abs(GetDifferenceOfSums(x, y, i));
+                                if (channelDifference > difference)
                                 {
-                                    difference = Math.Abs(SumsRGB[x, y, i] - SumsRGB[x, y - 1, i]);
+                                    difference = channelDifference;
                                     channelIndex = i;
                                 }
                             }
